@@ -1,0 +1,7 @@
+using System.Collections.Concurrent;
+using System.Resources;
+namespace ModelingCommands.Resources {
+    internal class Strings {
+        
+    }
+}

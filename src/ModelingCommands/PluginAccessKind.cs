@@ -1,0 +1,8 @@
+namespace ModelingCommands;
+
+internal enum PluginAccessKind
+{
+    Cancelled = 0,
+    GuideSession = 1,
+    ApiKeyOnly = 2,
+}
