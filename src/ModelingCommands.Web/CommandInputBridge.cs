@@ -1,4 +1,3 @@
-using ModelingCommands.Moban;
 using ModelingCommands.Seam;
 
 namespace ModelingCommands.Web;
