@@ -8,7 +8,6 @@ using Rhino.Commands;
 using Rhino.DocObjects;
 using Rhino.Geometry;
 using Rhino.Input.Custom;
-using Rhino.UI.Controls;
 using Eto.Forms;
 using RhinoCommand   = Rhino.Commands.Command;
 using EtoCommand     = Eto.Forms.Command;
@@ -101,7 +100,7 @@ namespace ModelingCommands
             var finalInfoAxonTransformed = new System.Collections.Generic.List<CurveProjection>(finalInfoAxon.Count);
             foreach (var info in finalInfoAxon)
             {
-                if (info == null || info.Curve == null || !info.Curve.IsValid) continue;
+                if (info.Curve == null || !info.Curve.IsValid) continue;
                 var transformedCurve = info.Curve.DuplicateCurve();
                 if (transformedCurve == null || !transformedCurve.IsValid) continue;
                 transformedCurve.Transform(xT);
@@ -125,7 +124,7 @@ namespace ModelingCommands
                         var projected = PerspectiveProjectBreps(group.Breps, planeAxon, camTargetAxon, tolerance, groupOccluderMesh);
                         foreach (var info in projected)
                         {
-                            if (info == null || info.Curve == null || !info.Curve.IsValid) continue;
+                            if (info.Curve == null || !info.Curve.IsValid) continue;
                             var transformedCurve = info.Curve.DuplicateCurve();
                             if (transformedCurve == null || !transformedCurve.IsValid) continue;
                             transformedCurve.Transform(xT);
@@ -142,7 +141,7 @@ namespace ModelingCommands
                         var projected = PerspectiveProjectRawCurves(group.Curves, planeAxon, camTargetAxon, tolerance);
                         foreach (var info in projected)
                         {
-                            if (info == null || info.Curve == null || !info.Curve.IsValid) continue;
+                            if (info.Curve == null || !info.Curve.IsValid) continue;
                             var transformedCurve = info.Curve.DuplicateCurve();
                             if (transformedCurve == null || !transformedCurve.IsValid) continue;
                             transformedCurve.Transform(xT);
@@ -168,7 +167,7 @@ namespace ModelingCommands
                     var extraProjected = PerspectiveProjectBreps(extraBreps, planeAxon, camTargetAxon, tolerance);
                     foreach (var info in extraProjected)
                     {
-                        if (info == null || info.Curve == null || !info.Curve.IsValid) continue;
+                        if (info.Curve == null || !info.Curve.IsValid) continue;
                         var transformedCurve = info.Curve.DuplicateCurve();
                         if (transformedCurve == null || !transformedCurve.IsValid) continue;
                         transformedCurve.Transform(xT);
@@ -181,7 +180,7 @@ namespace ModelingCommands
                     var rawProjected = PerspectiveProjectRawCurves(extraCurves, planeAxon, camTargetAxon, tolerance);
                     foreach (var info in rawProjected)
                     {
-                        if (info == null || info.Curve == null || !info.Curve.IsValid) continue;
+                        if (info.Curve == null || !info.Curve.IsValid) continue;
                         var transformedCurve = info.Curve.DuplicateCurve();
                         if (transformedCurve == null || !transformedCurve.IsValid) continue;
                         transformedCurve.Transform(xT);
@@ -216,7 +215,7 @@ namespace ModelingCommands
                 var bbox = BoundingBox.Empty;
                 foreach (var info in infos)
                 {
-                    var curve = info?.Curve;
+                    var curve = info.Curve;
                     if (curve == null || !curve.IsValid) continue;
                     var c = curve.GetBoundingBox(true);
                     if (!c.IsValid) continue;
@@ -314,17 +313,17 @@ namespace ModelingCommands
             var vCutInner    = new ViewData(); // Inner cut lines (嵌套)
             var vText = new ViewData();
 
-            FillView(vWallFront, finalDisplayFront, finalInfoFront, frontTextHeight, vFront.Id, tolerance, true, true);
-            FillView(vWallTop, finalDisplayTop, finalInfoTop, topTextHeight, vTop.Id, tolerance, true, true);
-            FillView(vWallSide, finalDisplaySide, finalInfoSide, sideTextHeight, vSide.Id, tolerance, true, true);
-            FillView(vCutInner, finalInfoAxonTransformed, null, h1, vFront.Id, tolerance, true, false);
+            AddCurvesAndDimensionsToView(vWallFront, finalDisplayFront, finalInfoFront, frontTextHeight, vFront.Id, tolerance, true, true);
+            AddCurvesAndDimensionsToView(vWallTop, finalDisplayTop, finalInfoTop, topTextHeight, vTop.Id, tolerance, true, true);
+            AddCurvesAndDimensionsToView(vWallSide, finalDisplaySide, finalInfoSide, sideTextHeight, vSide.Id, tolerance, true, true);
+            AddCurvesAndDimensionsToView(vCutInner, finalInfoAxonTransformed, null, h1, vFront.Id, tolerance, true, false);
             if (groupedInfoAll.Count > 0)
             {
                 foreach (var groupedAxon in groupedInfoAll)
                 {
                     if (groupedAxon == null || groupedAxon.Count == 0) continue;
                     int start = vCutInner.Geometries.Count;
-                    FillView(vCutInner, groupedAxon, null, h1, vFront.Id, tolerance, true, false);
+                    AddCurvesAndDimensionsToView(vCutInner, groupedAxon, null, h1, vFront.Id, tolerance, true, false);
                     int count = vCutInner.Geometries.Count - start;
                     if (count > 0)
                     {
@@ -334,7 +333,7 @@ namespace ModelingCommands
             }
             else if (infoAll.Count > 0)
             {
-                FillView(vCutInner, infoAll, null, h1, vFront.Id, tolerance, true, false);
+                AddCurvesAndDimensionsToView(vCutInner, infoAll, null, h1, vFront.Id, tolerance, true, false);
             }
             
             // Add Thickness Lines (实厚度线)
@@ -407,13 +406,13 @@ namespace ModelingCommands
             // Flatten to Z=0 plane when requested (e.g. drawing/paste workflows).
             if (forceFlattenZ0)
             {
-                double targetZ = worldXY.Origin.Z;
-                var flatten = Rhino.Geometry.Transform.PlanarProjection(worldXY);
-                FlattenViewToZ(vWallFront, flatten, targetZ);
-                FlattenViewToZ(vWallTop, flatten, targetZ);
-                FlattenViewToZ(vWallSide, flatten, targetZ);
-                FlattenViewToZ(vCutInner, flatten, targetZ);
-                FlattenViewToZ(vText, flatten, targetZ);
+                var flattenContext = new FlattenContext { targetZ = worldXY.Origin.Z, flatten = Rhino.Geometry.Transform.PlanarProjection(worldXY) };
+                var flattenConfig = new GeneratedGeometryContext { tolerance = tolerance };
+                FlattenViewToTargetZ(vWallFront, ref flattenConfig, ref flattenContext);
+                FlattenViewToTargetZ(vWallTop, ref flattenConfig, ref flattenContext);
+                FlattenViewToTargetZ(vWallSide, ref flattenConfig, ref flattenContext);
+                FlattenViewToTargetZ(vCutInner, ref flattenConfig, ref flattenContext);
+                FlattenViewToTargetZ(vText, ref flattenConfig, ref flattenContext);
             }
 
             // 5. Add to Document
@@ -423,8 +422,9 @@ namespace ModelingCommands
             var allGeoms = new List<GeometryBase>();
             var generatedIds = new List<Guid>();
 
-            void AddView(ViewData data) => FillView(data, null, null);
-            void AddViewIds(ViewData data, List<Guid>? outIds) => FillView(data, outIds, null);
+            var output = new GeneratedGeometryContext { tolerance = tolerance, doc = doc, generatedIds = generatedIds, allGeoms = allGeoms };
+            void AddView(ViewData data) => CommitViewToDocument(data, null, ref output);
+            void AddViewIds(ViewData data, List<Guid>? outIds) => CommitViewToDocument(data, outIds, ref output);
             
             AddView(vWallFront);
             AddView(vWallTop);

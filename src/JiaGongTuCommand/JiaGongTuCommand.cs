@@ -11,14 +11,10 @@ using Rhino.Geometry;
 using Rhino.Geometry.Intersect;
 using Rhino.Input.Custom;
 using Rhino.DocObjects;
-using Rhino.DocObjects.Custom;
 using Rhino.Display;
-using Rhino.Render;
-using Rhino.UI.Controls;
 using Rhino.Collections;
 using Eto.Drawing;
 using Eto.Forms;
-using ModelingCommands.CustomGumball;
 using Rhino.UI;
 using System.Runtime.InteropServices;
 

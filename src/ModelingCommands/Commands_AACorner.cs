@@ -368,7 +368,7 @@ namespace ModelingCommands
             return defaultYes ? "T" : "F";
         }
 
-        private static void AppendUniqueLines(string text, ref UniqueLineAccumulator a)
+        private static void AppendUniqueLines(string text, ref SeenLineSet a)
         {
             if (string.IsNullOrWhiteSpace(text)) return;
             var normalized = text.Replace("\r\n", "\n").Replace("\r", "\n");
@@ -383,7 +383,7 @@ namespace ModelingCommands
             }
         }
 
-        private static int ComputePlacementTier(ref PlacementCandidateState a)
+        private static int ComputePlacementTier(ref CornerPlacementContext a)
         {
             int s = 0;
             if (a.validation.IsPass) s += 8;
@@ -459,7 +459,7 @@ namespace ModelingCommands
             }
         }
 
-        private static void FlattenViewToTargetZ(ViewData view, ref AppendLeftOuputsConfig a, ref AppendLeftOuputsContext b)
+        private static void FlattenViewToTargetZ(ViewData view, ref GeneratedGeometryContext a, ref FlattenContext b)
         {
             if (view == null || !view.IsValid || !view.BoundingBox.IsValid) return;
 
@@ -483,7 +483,7 @@ namespace ModelingCommands
             }
         }
 
-        private static void CommitViewToDocument(ViewData view, List<Guid>? idsByIndex, ref AppendLeftOuputsConfig a)
+        private static void CommitViewToDocument(ViewData view, List<Guid>? idsByIndex, ref GeneratedGeometryContext a)
         {
             if (!view.IsValid) return;
             for (int i = 0; i < view.Geometries.Count; i++)
@@ -503,7 +503,7 @@ namespace ModelingCommands
         private static System.Collections.Generic.IEnumerable<CurveProjection> EmptyIfNull(System.Collections.Generic.IReadOnlyList<CurveProjection> fallback) =>
             fallback ?? Array.Empty<CurveProjection>();
 
-        private static bool TryEvaluateOrientation(Transform solved, out double xDot, out double yDot, out double zDot, out bool orientationPass, ref CornerSolveContext a)
+        private static bool TryEvaluateOrientation(Transform solved, out double xDot, out double yDot, out double zDot, out bool orientationPass, ref TargetConstraintContext a)
         {
             xDot = double.NaN;
             yDot = double.NaN;
@@ -540,7 +540,7 @@ namespace ModelingCommands
             return true;
         }
 
-        private static bool TryEvaluateUpright(FaceEdgeConstraintRef source, Transform solved, out double uprightDot, out bool uprightPass, ref CornerSolveContext a)
+        private static bool TryEvaluateUpright(FaceEdgeConstraintRef source, Transform solved, out double uprightDot, out bool uprightPass, ref TargetConstraintContext a)
         {
             uprightDot = double.NaN;
             uprightPass = true;
@@ -576,7 +576,7 @@ namespace ModelingCommands
             out string solvedOrientationText,
             out double solvedUprightDot,
             out bool solvedUprightPass,
-            ref CornerSolveContext a)
+            ref TargetConstraintContext a)
         {
             solved = Transform.Identity;
             solvedValidation = CornerFitValidation.Invalid;
@@ -646,7 +646,7 @@ namespace ModelingCommands
             return true;
         }
 
-        private static bool IsPointOnFoldFace(Point3d point, out double surfaceDistance, ref FoldFaceProbeContext a)
+        private static bool IsPointOnFoldFace(Point3d point, out double surfaceDistance, ref FoldProbeContext a)
         {
             surfaceDistance = double.MaxValue;
             if (!point.IsValid)
@@ -666,7 +666,7 @@ namespace ModelingCommands
             return a.targetFoldFace.IsPointOnFace(u, v) != PointFaceRelation.Exterior;
         }
 
-        private static bool CheckAnchorProbes(Point3d anchor, string anchorName, Vector3d inwardDirection, ref FoldFaceProbeContext a)
+        private static bool CheckAnchorProbes(Point3d anchor, string anchorName, Vector3d inwardDirection, ref FoldProbeContext a)
         {
             if (!anchor.IsValid)
                 return false;
@@ -697,7 +697,7 @@ namespace ModelingCommands
             return true;
         }
 
-        private static bool CheckAnchorWithReverseFallback(Point3d anchor, string anchorName, ref FoldFaceProbeContext a)
+        private static bool CheckAnchorWithReverseFallback(Point3d anchor, string anchorName, ref FoldProbeContext a)
         {
             if (CheckAnchorProbes(anchor, anchorName, a.sourceInward, ref a))
                 return true;

@@ -372,11 +372,11 @@ namespace ModelingCommands
 
                 if (inPlace && group.SourceIds is { Count: > 0 })
                 {
-                    var fancyColorTf = GetFieldValue(attributes, "bright_color", "FancyColor", defaultValue: false);
-                    var holeBoardTf = GetFieldValue(attributes, "punching_plate", "HoleBoard", defaultValue: false);
-                    var specialReinforceTf = GetFieldValue(attributes, "special_rib", "SpecialReinforce", defaultValue: false);
-                    var subFrameTf = GetFieldValue(attributes, "extra_frame", "SubFrame", defaultValue: false);
-                    var laserCutTf = GetFieldValue(attributes, "laser_cutting", "LaserCut", defaultValue: true);
+                    var fancyColorTf = ResolveTrueFalseFlag(attributes, "bright_color", "FancyColor", defaultYes: false);
+                    var holeBoardTf = ResolveTrueFalseFlag(attributes, "punching_plate", "HoleBoard", defaultYes: false);
+                    var specialReinforceTf = ResolveTrueFalseFlag(attributes, "special_rib", "SpecialReinforce", defaultYes: false);
+                    var subFrameTf = ResolveTrueFalseFlag(attributes, "extra_frame", "SubFrame", defaultYes: false);
+                    var laserCutTf = ResolveTrueFalseFlag(attributes, "laser_cutting", "LaserCut", defaultYes: true);
                     foreach (var sourceId in group.SourceIds)
                     {
                         WriteBackMetadata(

@@ -6,8 +6,6 @@ using Rhino.Collections;
 using Rhino.Commands;
 using Rhino.Display;
 using Rhino.DocObjects;
-using Rhino.UI.Controls;
-using Rhino.UI.Forms;
 using Rhino.Geometry;
 using Rhino.Input;
 

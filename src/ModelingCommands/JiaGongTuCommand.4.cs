@@ -129,14 +129,15 @@ namespace ModelingCommands
             var instances = new CornerInstances();
             var workpieceHolePlacements = new List<CornerHolePlacement>();
             var deferredUprightCornerCandidates = new List<DeferredUprightCornerCandidate>();
-            var strictPassCount = 0;
-            var strictRejectOverlapCount = 0;
-            var fallbackPassCount = 0;
-            var committedCornerCount = 0;
             var severeUprightFailureSegments = new HashSet<int>();
             var foldInnerFaceHighlightByKey = new Dictionary<string, Brep>(StringComparer.Ordinal);
             var approvedFoldHighlightKeys = new HashSet<string>(StringComparer.Ordinal);
             var segmentFoldHighlightKeys = new Dictionary<int, string>();
+            var emit = new CornerEmitContext { segmentFoldHighlightKeys = segmentFoldHighlightKeys, approvedFoldHighlightKeys = approvedFoldHighlightKeys, sourceName = sourceName, sourceId = sourceId, workpieceHolePlacements = workpieceHolePlacements, instances = instances, template = template, tolerance = tolerance, fitDistanceTol = fitDistanceTol, brep = brep, doc = doc, severeUprightFailureSegments = severeUprightFailureSegments };
+            ref var strictPassCount = ref emit.strictPassCount;
+            ref var strictRejectOverlapCount = ref emit.strictRejectOverlapCount;
+            ref var fallbackPassCount = ref emit.fallbackPassCount;
+            ref var committedCornerCount = ref emit.committedCornerCount;
 
             for (var i = 0; i < foldSegments.Count; i++)
             {
@@ -434,24 +435,9 @@ namespace ModelingCommands
                     var finalized = false;
                     if (solvedRigidTransform || deferUprightFallback)
                     {
-                        finalized = TryFinalizeCornerInstance(
-                            template,
-                            brep,
-                            tolerance,
-                            doc,
-                            fitDistanceTol,
-                            diagnosticTag,
-                            segInfo,
-                            foldInnerFaceIndex,
-                            constraintInward,
-                            activeFoldConstraint,
-                            targetContactPoint,
-                            rigidTransform,
-                            ref placementMetadata,
-                            ref strictRejectOverlapCount,
-                            out transformToEmit,
-                            out cornerInstanceFaceToEmit,
-                            out recoveredByTranslationSnap);
+                        var foldContext = new FoldResolutionContext { foldResolved = foldResolved, seg = segInfo, foldFaceIndex = foldInnerFaceIndex, constraintInward = constraintInward };
+                        var placementContext = new CornerPlacementContext { validation = validation, placementMetadata = placementMetadata, diagnosticTag = diagnosticTag, activeFoldConstraint = activeFoldConstraint, targetContactPoint = targetContactPoint };
+                        finalized = emit.TryResolveFoldFacePlacement(rigidTransform, out transformToEmit, out cornerInstanceFaceToEmit, out recoveredByTranslationSnap, ref foldContext, ref placementContext);
                         if (!finalized)
                         {
                             continue;
@@ -578,10 +564,10 @@ namespace ModelingCommands
             if (deferredUprightCornerCandidates.Count > 0)
             {
                 var compatibleDeferredCandidates = deferredUprightCornerCandidates
-                    .Where(candidate => !severeUprightFailureSegments.Contains(candidate.Metadata?.SegmentIndex ?? -1))
+                    .Where(emit.IsOutsideSevereUprightFailure)
                     .ToList();
                 var discardedDeferredCandidatesBySeverity = deferredUprightCornerCandidates
-                    .Where(candidate => severeUprightFailureSegments.Contains(candidate.Metadata?.SegmentIndex ?? -1))
+                    .Where(emit.IsInSevereUprightFailure)
                     .ToList();
                 if (discardedDeferredCandidatesBySeverity.Count > 0)
                 {
@@ -602,18 +588,9 @@ namespace ModelingCommands
 
                 if (compatibleDeferredCandidates.Count > 0)
                 {
-                    ForceCommitDeferredUprightCornerCandidatesForTopologyAlignment(
+                    emit.CommitDeferredUprightCandidates(
                         compatibleDeferredCandidates,
-                        committedCornerCount == 0 ? "NO_STRICT_PASS" : "STRICT_AND_DEFERRED_COMPATIBLE",
-                        template,
-                        brep,
-                        tolerance,
-                        doc,
-                        sourceName,
-                        sourceId,
-                        fitDistanceTol,
-                        workpieceHolePlacements,
-                        instances);
+                        committedCornerCount == 0 ? "NO_STRICT_PASS" : "STRICT_AND_DEFERRED_COMPATIBLE");
                 }
                 else
                 {

@@ -110,7 +110,7 @@ public sealed partial class JiaGongTuCommand : ExpiringCommandBase
                 sourceInward = -sourceInward;
             }
 
-            Vector3d sourceZ = referenceCandidate.FaceNormal + sourceInward;
+            Vector3d sourceZ = referenceCandidate.FaceNormal;
             if (sourceZ.IsValid && sourceZ.Unitize())
             {
                 sourceZ = sourceZ - sourceX * Vector3d.Multiply(sourceZ, sourceX);
@@ -274,12 +274,14 @@ public sealed partial class JiaGongTuCommand : ExpiringCommandBase
         placementMetadata.InwardDot = inwardDot;
         placementMetadata.InwardPass = inwardPass;
         placementMetadata.OrientationAxes = orientationAxes;
-        if (TryGetCornerTransformOrientationDots(
+        var orientationContext = new TargetConstraintContext { targetPlane = targetPlane, orientationDotTolerance = orientationDotTolerance };
+        if (TryEvaluateOrientation(
                 result,
                 out var xDot,
                 out var yDot,
                 out var zDot,
-                out var orientationPassByAxes))
+                out var orientationPassByAxes,
+                ref orientationContext))
         {
             placementMetadata.XDot = xDot;
             placementMetadata.YDot = yDot;

@@ -1,10 +1,7 @@
 using System.Globalization;
 using System.Text;
 using Eto.Drawing;
-using ModelingCommands.Geometry;
-using ModelingCommands.Infrastructure;
 using ModelingCommands.Styles;
-using ModelingCommands.Utilities;
 using ModelingCommands.Web;
 using Rhino;
 using Rhino.Commands;

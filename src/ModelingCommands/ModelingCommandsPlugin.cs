@@ -165,7 +165,7 @@ namespace ModelingCommands
             PluginAuthManager.Initialize();
             EnsurePersistentBackend();
 
-            TryEnsureWebInterface(out _);
+            if (TryEnsureWebInterface(out var webUrl)) LorlariaWorkbenchPanelHost.TryShow(webUrl);
 
             TextDotDoubleClickManager.EnsureInitialized();
 

@@ -6,13 +6,11 @@ using System.Linq;
 using System.Security.Cryptography;
 using Eto.Drawing;
 using Eto.Forms;
-using Modeling;
 using Rhino;
 using Rhino.Collections;
 using Rhino.Commands;
 using Rhino.Display;
 using Rhino.DocObjects;
-using Rhino.DocObjects.Custom;
 using Rhino.Geometry;
 using Rhino.Geometry.Intersect;
 using Rhino.Input;
@@ -712,7 +710,7 @@ namespace ModelingCommands
     /// <summary>
     /// 单个工件上弯折构件放置过程的共享状态：计数、折腰高亮审批和孔位收集。
     /// </summary>
-    private sealed class CornerEmitContext
+    private sealed partial class CornerEmitContext
     {
       public Dictionary<int, string> segmentFoldHighlightKeys;
       public HashSet<string> approvedFoldHighlightKeys;

@@ -301,7 +301,7 @@ namespace ModelingCommands
                     breps,
                     s_cornerInnerFaceNormal,
                     s_cornerInnerFacePoint,
-                    strictBySide: true,
+                    hasTaggedPoint: true,
                     tolerance,
                     out var canonicalNormal,
                     out _,

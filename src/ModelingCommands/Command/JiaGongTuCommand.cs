@@ -11,7 +11,6 @@ using Rhino.DocObjects;
 using Rhino.Geometry;
 using Rhino.Input;
 using Rhino.Input.Custom;
-using Rhino.Render;
 namespace ModelingCommands
 {
     public sealed partial class JiaGongTuCommand : ExpiringCommandBase

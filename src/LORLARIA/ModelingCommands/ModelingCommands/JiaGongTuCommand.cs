@@ -9,7 +9,6 @@ using Rhino.DocObjects.Tables;
 using Rhino.FileIO;
 using Rhino.Geometry.Intersect;
 using Rhino.UI;
-using Rhino.UI.Gumball;
 using SR = ModelingCommands.Resources.Strings;
 
 namespace ModelingCommands

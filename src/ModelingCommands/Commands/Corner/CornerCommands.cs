@@ -18,7 +18,7 @@ namespace ModelingCommands
 {
     public sealed partial class JiaGongTuCommand : ExpiringCommandBase
     {
-        private sealed partial class aj
+        private sealed partial class CornerEmitContext
         {
             internal bool TryResolveFoldFacePlacement(Transform seedTransform, out Transform resolvedPlacementXf, out BrepFace resolvedTargetFoldFace, out bool recoveredByTranslationSnap, ref FoldResolutionContext foldContext, ref CornerPlacementContext placementContext)
             {

@@ -10,7 +10,8 @@ namespace ModelingCommands
 {
     internal sealed class PluginAuthClient
     {
-        private const string ApiBaseUrl = "https://rhino.auth-service.example/auth/guide";
+        // 服务根地址：环境变量 MODELING_COMMANDS_AUTH_BASE_URL（服务根，不含 /auth/guide）优先，否则使用默认地址
+        private static string ApiBaseUrl => (Environment.GetEnvironmentVariable("MODELING_COMMANDS_AUTH_BASE_URL")?.Trim().TrimEnd('/') is { Length: > 0 } env ? env : "https://rhino.auth-service.example") + "/auth/guide";
 
         private static readonly HttpClient SharedHttpClient = CreateHttpClient();
 

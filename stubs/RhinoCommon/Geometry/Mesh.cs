@@ -1,0 +1,152 @@
+// Stand-in for Rhino's API (RhinoCommon): triangle meshes (from planar brep faces by ear clipping).
+using Rhino.Geometry.Collections;
+
+namespace Rhino.Geometry
+{
+    public struct MeshFace
+    {
+        public MeshFace(int a, int b, int c) : this(a, b, c, c) { }
+        public MeshFace(int a, int b, int c, int d) { A = a; B = b; C = c; D = d; }
+        public int A { get; set; }
+        public int B { get; set; }
+        public int C { get; set; }
+        public int D { get; set; }
+        public bool IsQuad => C != D;
+        public bool IsTriangle => C == D;
+    }
+
+    public class MeshingParameters
+    {
+        public static MeshingParameters FastRenderMesh => new MeshingParameters();
+        public static MeshingParameters Default => new MeshingParameters();
+        public static MeshingParameters QualityRenderMesh => new MeshingParameters();
+    }
+
+    public class Mesh : GeometryBase
+    {
+        internal List<Point3d> V = new List<Point3d>();
+        internal List<MeshFace> Fc = new List<MeshFace>();
+        internal List<Vector3d> VN = new List<Vector3d>();
+        public Mesh() { }
+        public MeshVertexNormalList Normals => new MeshVertexNormalList(this);
+        public int VertexCount => V.Count;
+        public int FaceCount => Fc.Count;
+        public override bool IsValid => V.Count >= 3 && Fc.Count > 0;
+        internal override IEnumerable<Point3d> Points() => V;
+        internal override void ApplyTransform(Transform xf)
+        {
+            for (int i = 0; i < V.Count; i++) V[i] = xf * V[i];
+            if (VN.Count > 0) Normals.ComputeNormals();
+        }
+        protected override GeometryBase DuplicateCore() => new Mesh { V = V.ToList(), Fc = Fc.ToList(), VN = VN.ToList() };
+        public void Append(Mesh other)
+        {
+            if (other == null) return;
+            int o = V.Count; V.AddRange(other.V);
+            Fc.AddRange(other.Fc.Select(f => new MeshFace(f.A + o, f.B + o, f.C + o, f.D + o)));
+            if (VN.Count > 0 || other.VN.Count > 0) Normals.ComputeNormals();
+        }
+        public bool Compact()
+        {
+            var used = Fc.SelectMany(f => new[] { f.A, f.B, f.C, f.D }).Distinct().OrderBy(i => i).ToList();
+            var map = used.Select((v, i) => (v, i)).ToDictionary(x => x.v, x => x.i);
+            V = used.Select(i => V[i]).ToList(); VN = VN.Count > 0 ? used.Select(i => VN[i]).ToList() : VN;
+            Fc = Fc.Select(f => new MeshFace(map[f.A], map[f.B], map[f.C], map[f.D])).ToList();
+            return true;
+        }
+        internal Vector3d FaceNormal(MeshFace f)
+        {
+            var n = Vector3d.CrossProduct(V[f.B] - V[f.A], V[f.C] - V[f.A]);
+            if (f.IsQuad) n += Vector3d.CrossProduct(V[f.C] - V[f.A], V[f.D] - V[f.A]);
+            n.Unitize(); return n;
+        }
+        public static Mesh[] CreateFromBrep(Brep brep, MeshingParameters meshingParameters)
+        {
+            if (brep == null || brep.F.Count == 0) return null;
+            var res = new List<Mesh>();
+            foreach (var f in brep.F)
+            {
+                var m = new Mesh(); var loops = f.L.Select(l => l.To2d(f.Pl)).ToList();
+                var all = loops.SelectMany(l => l).ToList();
+                foreach (var q in all) m.V.Add(f.Pl.PointAt(q.X, q.Y));
+                foreach (var t in Triangulate(loops))
+                    m.Fc.Add(f.Rev ? new MeshFace(t.Item1, t.Item3, t.Item2) : new MeshFace(t.Item1, t.Item2, t.Item3));
+                if (m.Fc.Count > 0) { m.Normals.ComputeNormals(); res.Add(m); }
+            }
+            return res.ToArray();
+        }
+
+        /// <summary>Ear clipping of an outer loop (counter-clockwise) with holes (clockwise) bridged in; indices into the concatenated loops.</summary>
+        internal static List<(int, int, int)> Triangulate(List<List<Point2d>> loops)
+        {
+            var pts = loops.SelectMany(l => l).ToList(); var offs = new List<int>(); int o = 0;
+            foreach (var l in loops) { offs.Add(o); o += l.Count; }
+            var poly = Enumerable.Range(0, loops[0].Count).ToList();
+            foreach (var hi in Enumerable.Range(1, loops.Count - 1).OrderByDescending(h => loops[h].Max(p => p.X)))
+            {
+                var hole = Enumerable.Range(offs[hi], loops[hi].Count).ToList();
+                int hs = hole.OrderByDescending(i => pts[i].X).First(); int k = hole.IndexOf(hs);
+                hole = hole.Skip(k).Concat(hole.Take(k)).ToList();
+                var allSegs = new List<(Point2d, Point2d)>();
+                for (int i = 0; i < poly.Count; i++) allSegs.Add((pts[poly[i]], pts[poly[(i + 1) % poly.Count]]));
+                foreach (var h2 in Enumerable.Range(1, loops.Count - 1)) for (int i = 0; i < loops[h2].Count; i++) allSegs.Add((loops[h2][i], loops[h2][(i + 1) % loops[h2].Count]));
+                int best = -1;
+                foreach (var pi in Enumerable.Range(0, poly.Count).OrderBy(i => pts[poly[i]].DistanceTo(pts[hs])))
+                    if (!allSegs.Any(s => Crosses(s.Item1, s.Item2, pts[hs], pts[poly[pi]]))) { best = pi; break; }
+                if (best < 0) continue;
+                var merged = poly.Take(best + 1).Concat(hole).Append(hs).Append(poly[best]).Concat(poly.Skip(best + 1)).ToList();
+                poly = merged;
+            }
+            var tris = new List<(int, int, int)>(); var idx = poly.ToList();
+            double Cr(Point2d a, Point2d b, Point2d c) => (b.X - a.X) * (c.Y - a.Y) - (b.Y - a.Y) * (c.X - a.X);
+            int guard = 0;
+            while (idx.Count > 3 && guard++ < 100000)
+            {
+                bool cut = false;
+                for (int i = 0; i < idx.Count && !cut; i++)
+                {
+                    int a = idx[(i - 1 + idx.Count) % idx.Count], b = idx[i], c = idx[(i + 1) % idx.Count];
+                    if (Cr(pts[a], pts[b], pts[c]) <= 1e-14) continue;
+                    bool inside = false;
+                    foreach (var j in idx)
+                    {
+                        if (j == a || j == b || j == c || pts[j].DistanceTo(pts[a]) < 1e-12 || pts[j].DistanceTo(pts[b]) < 1e-12 || pts[j].DistanceTo(pts[c]) < 1e-12) continue;
+                        if (Cr(pts[a], pts[b], pts[j]) >= 0 && Cr(pts[b], pts[c], pts[j]) >= 0 && Cr(pts[c], pts[a], pts[j]) >= 0) { inside = true; break; }
+                    }
+                    if (inside) continue;
+                    tris.Add((a, b, c)); idx.RemoveAt(i); cut = true;
+                }
+                if (!cut) { // degenerate remainder: fan it
+                    for (int i = 1; i + 1 < idx.Count; i++) if (Math.Abs(Cr(pts[idx[0]], pts[idx[i]], pts[idx[i + 1]])) > 1e-14) tris.Add((idx[0], idx[i], idx[i + 1]));
+                    idx.Clear();
+                }
+            }
+            if (idx.Count == 3 && Math.Abs(Cr(pts[idx[0]], pts[idx[1]], pts[idx[2]])) > 1e-14) tris.Add((idx[0], idx[1], idx[2]));
+            return tris;
+        }
+        static bool Crosses(Point2d a, Point2d b, Point2d c, Point2d d)
+        {
+            double Cr(Point2d p, Point2d q, Point2d r) => (q.X - p.X) * (r.Y - p.Y) - (q.Y - p.Y) * (r.X - p.X);
+            double d1 = Cr(c, d, a), d2 = Cr(c, d, b), d3 = Cr(a, b, c), d4 = Cr(a, b, d);
+            return ((d1 > 1e-12 && d2 < -1e-12) || (d1 < -1e-12 && d2 > 1e-12)) && ((d3 > 1e-12 && d4 < -1e-12) || (d3 < -1e-12 && d4 > 1e-12));
+        }
+    }
+}
+
+namespace Rhino.Geometry.Collections
+{
+    public class MeshVertexNormalList
+    {
+        readonly Mesh m;
+        internal MeshVertexNormalList(Mesh mesh) { m = mesh; }
+        public int Count => m.VN.Count;
+        public Vector3d this[int i] => m.VN[i];
+        public bool ComputeNormals()
+        {
+            var n = m.V.Select(_ => Vector3d.Zero).ToList();
+            foreach (var f in m.Fc) { var fn = m.FaceNormal(f); foreach (var i in f.IsQuad ? new[] { f.A, f.B, f.C, f.D } : new[] { f.A, f.B, f.C }) n[i] += fn; }
+            for (int i = 0; i < n.Count; i++) { var v = n[i]; v.Unitize(); n[i] = v; }
+            m.VN = n; return m.Fc.Count > 0;
+        }
+    }
+}

@@ -1,0 +1,130 @@
+using System.Net;
+using System.Net.Http.Json;
+using System.Text.Json.Nodes;
+using ModelingCommands;
+using ModelingCommands.Web;
+using Rhino;
+using Rhino.Geometry;
+using Xunit;
+
+namespace ModelingCommands.Tests;
+
+public class WebPanelTests : IDisposable
+{
+    // 另用一个端口，避免与正在运行的宿主（5155）冲突。
+    private readonly CommandWebServer _server = new(5197);
+    private readonly HttpClient _http = new();
+
+    public WebPanelTests()
+    {
+        _server.Start();
+        _http.BaseAddress = new Uri(_server.BaseUrl);
+    }
+
+    public void Dispose()
+    {
+        _http.Dispose();
+        _server.Dispose();
+    }
+
+    // 等待请求时运行 UI 队列（宿主主线程的角色）。
+    private static T Pump<T>(Task<T> task)
+    {
+        var deadline = DateTime.UtcNow.AddSeconds(20);
+        while (!task.IsCompleted && DateTime.UtcNow < deadline)
+        {
+            RhinoApp.Wait();
+            Thread.Sleep(5);
+        }
+
+        return task.Result;
+    }
+
+    [Fact]
+    public void RootServesTheCommandPage()
+    {
+        var html = _http.GetStringAsync("").Result;
+        Assert.Equal(CommandWebPage.Html, html);
+        Assert.Contains("api/run/bianhao", html);
+    }
+
+    [Fact]
+    public void BianhaoFormSetsPrefixAndRunsCommandBehindTheGate()
+    {
+        _ = new BianhaoCommand();
+        var output = new StringWriter();
+        var previousOut = Console.Out;
+        Console.SetOut(output);
+        Console.SetIn(new StringReader(string.Empty));
+        try
+        {
+            var response = _http.PostAsJsonAsync("api/run/bianhao", new { prefix = " P7 " }).Result;
+            Assert.Equal(HttpStatusCode.OK, response.StatusCode);
+            RhinoApp.Wait();
+        }
+        finally
+        {
+            Console.SetOut(previousOut);
+        }
+
+        Assert.Contains("登录未完成，命令已取消。", output.ToString());
+        Assert.True(CommandInputBridge.TryConsumeBianhaoPrefix(out var prefix));
+        Assert.Equal("P7", prefix);
+    }
+
+    [Fact]
+    public void DoubleClickSettingFormWritesItsIniFile()
+    {
+        var path = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "ModelingCommands", "TextDotEditorSettings.ini");
+        var before = CommandInputBridge.GetTextDotDoubleClickEditEnabled();
+        try
+        {
+            var response = _http.PostAsJsonAsync("api/settings/textdot-doubleclick", new { enabled = !before }).Result;
+            Assert.Equal(HttpStatusCode.OK, response.StatusCode);
+            Assert.Contains("DoubleClickEditEnabled=" + (!before ? "true" : "false"), File.ReadAllText(path));
+            var read = JsonNode.Parse(_http.GetStringAsync("api/settings/textdot-doubleclick").Result)!;
+            Assert.Equal(!before, (bool)read["enabled"]!);
+        }
+        finally
+        {
+            CommandInputBridge.SetTextDotDoubleClickEditEnabled(before);
+        }
+    }
+
+    [Fact]
+    public void EditorEndpointsReadAndWriteTheTextDotInTheActiveDocument()
+    {
+        var doc = RhinoDoc.OpenNew();
+        var id = doc.Objects.AddTextDot(new TextDot("A-1", new Point3d(1, 2, 0)), doc.CreateDefaultAttributes());
+
+        var read = JsonNode.Parse(Pump(_http.GetStringAsync("api/textdot?id=" + id)))!;
+        Assert.Equal("A-1", (string)read["text"]!);
+
+        var response = Pump(_http.PostAsJsonAsync("api/textdot", new { id = id.ToString(), text = "B-2", secondaryText = "备注" }));
+        Assert.Equal(HttpStatusCode.OK, response.StatusCode);
+        var dot = (TextDot)RhinoDoc.ActiveDoc.Objects.FindId(id).Geometry;
+        Assert.Equal("B-2", dot.Text);
+        Assert.Equal("备注", dot.SecondaryText);
+    }
+
+    [Fact]
+    public void ReadingAnIdThatIsNoTextDotIsABadRequest()
+    {
+        RhinoDoc.OpenNew();
+        var response = Pump(_http.GetAsync("api/textdot?id=" + Guid.NewGuid()));
+        Assert.Equal(HttpStatusCode.BadRequest, response.StatusCode);
+    }
+
+    [Fact]
+    public void SecondStartKeepsServing()
+    {
+        _server.Start();
+        Assert.Equal(HttpStatusCode.OK, _http.GetAsync("").Result.StatusCode);
+    }
+
+    [Fact]
+    public void UnknownPathIsNotFound()
+    {
+        Assert.Equal(HttpStatusCode.NotFound, _http.GetAsync("api/nothing-here").Result.StatusCode);
+    }
+}
