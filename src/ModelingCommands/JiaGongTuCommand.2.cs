@@ -777,7 +777,7 @@ namespace ModelingCommands
             return anchor.IsValid;
         }
 
-        private static Brep? FormatBrep(
+        internal static Brep? FormatBrep(
             Brep? brep,
             double angleTolDeg,
             double distTol,

@@ -375,7 +375,7 @@ internal static class SeamGeometry
         double textHeight,
         string? layerName,
         string? fontName,
-        bool italic, bool bold)
+        bool italic = false, bool bold = false)
     {
         var sToTextDim = $"起始{startLen}间隔{interval}角码高度{holeHeight}";
 

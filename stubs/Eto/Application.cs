@@ -8,6 +8,9 @@ namespace Eto.Forms
         public static Application Instance { get; } = new Application();
         readonly ConcurrentQueue<Action> queue = new ConcurrentQueue<Action>();
 
+        /// <summary>The thread that last read input or ran the queue: the one the user works on.</summary>
+        internal Thread UiThread { get; set; }
+
         public void AsyncInvoke(Action action)
         {
             if (action != null) queue.Enqueue(action);
@@ -16,6 +19,7 @@ namespace Eto.Forms
         /// <summary>Runs the work queued so far on the calling thread (work it queues waits for the next call).</summary>
         public void RunIteration()
         {
+            UiThread = Thread.CurrentThread;
             int n = queue.Count;
             while (n-- > 0 && queue.TryDequeue(out var a)) a();
         }

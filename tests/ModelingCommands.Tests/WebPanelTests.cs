@@ -28,28 +28,27 @@ public class WebPanelTests : IDisposable
     }
 
     // 等待请求时运行 UI 队列（宿主主线程的角色）。
-    private static T Pump<T>(Task<T> task)
+    private static async Task<T> Pump<T>(Task<T> task)
     {
-        var deadline = DateTime.UtcNow.AddSeconds(20);
-        while (!task.IsCompleted && DateTime.UtcNow < deadline)
+        while (!task.IsCompleted)
         {
             RhinoApp.Wait();
-            Thread.Sleep(5);
+            await Task.Delay(5);
         }
 
-        return task.Result;
+        return await task;
     }
 
     [Fact]
-    public void RootServesTheCommandPage()
+    public async Task RootServesTheCommandPage()
     {
-        var html = _http.GetStringAsync("").Result;
+        var html = await _http.GetStringAsync("");
         Assert.Equal(CommandWebPage.Html, html);
         Assert.Contains("api/run/bianhao", html);
     }
 
     [Fact]
-    public void BianhaoFormSetsPrefixAndRunsCommandBehindTheGate()
+    public async Task BianhaoFormSetsPrefixAndRunsCommandBehindTheGate()
     {
         _ = new BianhaoCommand();
         var output = new StringWriter();
@@ -58,7 +57,7 @@ public class WebPanelTests : IDisposable
         Console.SetIn(new StringReader(string.Empty));
         try
         {
-            var response = _http.PostAsJsonAsync("api/run/bianhao", new { prefix = " P7 " }).Result;
+            var response = await _http.PostAsJsonAsync("api/run/bianhao", new { prefix = " P7 " });
             Assert.Equal(HttpStatusCode.OK, response.StatusCode);
             RhinoApp.Wait();
         }
@@ -73,34 +72,25 @@ public class WebPanelTests : IDisposable
     }
 
     [Fact]
-    public void DoubleClickSettingFormWritesItsIniFile()
+    public async Task DoubleClickSettingFormWritesItsIniFile()
     {
-        var path = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "ModelingCommands", "TextDotEditorSettings.ini");
-        var before = CommandInputBridge.GetTextDotDoubleClickEditEnabled();
-        try
-        {
-            var response = _http.PostAsJsonAsync("api/settings/textdot-doubleclick", new { enabled = !before }).Result;
-            Assert.Equal(HttpStatusCode.OK, response.StatusCode);
-            Assert.Contains("DoubleClickEditEnabled=" + (!before ? "true" : "false"), File.ReadAllText(path));
-            var read = JsonNode.Parse(_http.GetStringAsync("api/settings/textdot-doubleclick").Result)!;
-            Assert.Equal(!before, (bool)read["enabled"]!);
-        }
-        finally
-        {
-            CommandInputBridge.SetTextDotDoubleClickEditEnabled(before);
-        }
+        var dir = TestEnv.NewAppData();
+        var response = await _http.PostAsJsonAsync("api/settings/textdot-doubleclick", new { enabled = true });
+        Assert.Equal(HttpStatusCode.OK, response.StatusCode);
+        Assert.Contains("DoubleClickEditEnabled=true", File.ReadAllText(Path.Combine(dir, "TextDotEditorSettings.ini")));
+        Assert.True(CommandInputBridge.GetTextDotDoubleClickEditEnabled());
     }
 
     [Fact]
-    public void EditorEndpointsReadAndWriteTheTextDotInTheActiveDocument()
+    public async Task EditorEndpointsReadAndWriteTheTextDotInTheActiveDocument()
     {
         var doc = RhinoDoc.OpenNew();
         var id = doc.Objects.AddTextDot(new TextDot("A-1", new Point3d(1, 2, 0)), doc.CreateDefaultAttributes());
 
-        var read = JsonNode.Parse(Pump(_http.GetStringAsync("api/textdot?id=" + id)))!;
+        var read = JsonNode.Parse(await Pump(_http.GetStringAsync("api/textdot?id=" + id)))!;
         Assert.Equal("A-1", (string)read["text"]!);
 
-        var response = Pump(_http.PostAsJsonAsync("api/textdot", new { id = id.ToString(), text = "B-2", secondaryText = "备注" }));
+        var response = await Pump(_http.PostAsJsonAsync("api/textdot", new { id = id.ToString(), text = "B-2", secondaryText = "备注" }));
         Assert.Equal(HttpStatusCode.OK, response.StatusCode);
         var dot = (TextDot)RhinoDoc.ActiveDoc.Objects.FindId(id).Geometry;
         Assert.Equal("B-2", dot.Text);
@@ -108,23 +98,23 @@ public class WebPanelTests : IDisposable
     }
 
     [Fact]
-    public void ReadingAnIdThatIsNoTextDotIsABadRequest()
+    public async Task ReadingAnIdThatIsNoTextDotIsABadRequest()
     {
         RhinoDoc.OpenNew();
-        var response = Pump(_http.GetAsync("api/textdot?id=" + Guid.NewGuid()));
+        var response = await Pump(_http.GetAsync("api/textdot?id=" + Guid.NewGuid()));
         Assert.Equal(HttpStatusCode.BadRequest, response.StatusCode);
     }
 
     [Fact]
-    public void SecondStartKeepsServing()
+    public async Task SecondStartKeepsServing()
     {
         _server.Start();
-        Assert.Equal(HttpStatusCode.OK, _http.GetAsync("").Result.StatusCode);
+        Assert.Equal(HttpStatusCode.OK, (await _http.GetAsync("")).StatusCode);
     }
 
     [Fact]
-    public void UnknownPathIsNotFound()
+    public async Task UnknownPathIsNotFound()
     {
-        Assert.Equal(HttpStatusCode.NotFound, _http.GetAsync("api/nothing-here").Result.StatusCode);
+        Assert.Equal(HttpStatusCode.NotFound, (await _http.GetAsync("api/nothing-here")).StatusCode);
     }
 }

@@ -9,7 +9,6 @@ using Rhino.DocObjects.Tables;
 using Rhino.Geometry;
 using Rhino.Input;
 using Rhino.Input.Custom;
-using Rhino.UI.Controls;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -212,7 +211,7 @@ internal sealed class SeamWorkflow
                 var brep = Brep.TryConvertBrep(rhinoObj.Geometry);
                 if (brep is not null)
                 {
-                    var formattedBrep = BrepFormatter.FormatBrep(brep, 1.0, 0.01, 10);
+                    var formattedBrep = JiaGongTuCommand.FormatBrep(brep, 1.0, 0.01, true);
                     sourceBreps.Add((formattedBrep, rhinoObj.Attributes.Duplicate()));
                 }
             }

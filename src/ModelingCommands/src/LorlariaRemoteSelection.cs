@@ -27,7 +27,6 @@ namespace ModelingCommands
                 go.EnablePreSelect(true, true);
                 go.DeselectAllBeforePostSelect = false;
                 go.SubObjectSelect = false;
-                go.GroupSelect = true;
 
                 go.GetMultiple(1, 0);
                 if (go.CommandResult() != Result.Success)
@@ -100,8 +99,8 @@ namespace ModelingCommands
                 text = workpiece.Brep.GetUserString(key);
 
             // 备注写入的值可能带单位（如 "2.0mm"），取开头的数字。
-            var match = Regex.Match(text ?? string.Empty, @"^\s*[-+]?(\d+(\.\d*)?|\.\d+)");
-            return match.Success && double.TryParse(match.Value, NumberStyles.Float, CultureInfo.InvariantCulture, out var value) && value >= 0.0
+            var match = Regex.Match(text ?? string.Empty, @"^\s*(\d+(\.\d*)?|\.\d+)");
+            return match.Success && double.TryParse(match.Value, NumberStyles.Float, CultureInfo.InvariantCulture, out var value)
                 ? value
                 : fallback;
         }

@@ -109,8 +109,7 @@ namespace Rhino.Geometry
                 if (!a.IsClosed && a.PointAtStart.DistanceTo(b.PointAtStart) + a.PointAtEnd.DistanceTo(b.PointAtEnd) > a.PointAtStart.DistanceTo(b.PointAtEnd) + a.PointAtEnd.DistanceTo(b.PointAtStart))
                 { b.Reverse(); cs[i + 1] = b; }
                 double la = a.GetLength(), lb = b.GetLength();
-                var s = a.P.Select(p => { a.ClosestPoint(p, out var t); return a.LengthAt(t) / la; })
-                    .Concat(b.P.Select(p => { b.ClosestPoint(p, out var t); return b.LengthAt(t) / lb; }))
+                var s = a.T.Select(t => a.LengthAt(t) / la).Concat(b.T.Select(t => b.LengthAt(t) / lb))
                     .Select(x => Math.Round(x, 9)).Distinct().OrderBy(x => x).ToList();
                 for (int k = 0; k + 1 < s.Count; k++)
                 {

@@ -99,27 +99,22 @@ namespace Rhino.Geometry
             }
             var tris = new List<(int, int, int)>(); var idx = poly.ToList();
             double Cr(Point2d a, Point2d b, Point2d c) => (b.X - a.X) * (c.Y - a.Y) - (b.Y - a.Y) * (c.X - a.X);
-            int guard = 0;
-            while (idx.Count > 3 && guard++ < 100000)
+            var reflex = new HashSet<int>();
+            bool IsReflex(int k) => Cr(pts[idx[(k - 1 + idx.Count) % idx.Count]], pts[idx[k]], pts[idx[(k + 1) % idx.Count]]) <= 1e-14;
+            for (int k = 0; k < idx.Count; k++) if (IsReflex(k)) reflex.Add(idx[k]);
+            int e = 0, miss = 0;
+            while (idx.Count > 3)
             {
-                bool cut = false;
-                for (int i = 0; i < idx.Count && !cut; i++)
-                {
-                    int a = idx[(i - 1 + idx.Count) % idx.Count], b = idx[i], c = idx[(i + 1) % idx.Count];
-                    if (Cr(pts[a], pts[b], pts[c]) <= 1e-14) continue;
-                    bool inside = false;
-                    foreach (var j in idx)
-                    {
-                        if (j == a || j == b || j == c || pts[j].DistanceTo(pts[a]) < 1e-12 || pts[j].DistanceTo(pts[b]) < 1e-12 || pts[j].DistanceTo(pts[c]) < 1e-12) continue;
-                        if (Cr(pts[a], pts[b], pts[j]) >= 0 && Cr(pts[b], pts[c], pts[j]) >= 0 && Cr(pts[c], pts[a], pts[j]) >= 0) { inside = true; break; }
-                    }
-                    if (inside) continue;
-                    tris.Add((a, b, c)); idx.RemoveAt(i); cut = true;
-                }
-                if (!cut) { // degenerate remainder: fan it
-                    for (int i = 1; i + 1 < idx.Count; i++) if (Math.Abs(Cr(pts[idx[0]], pts[idx[i]], pts[idx[i + 1]])) > 1e-14) tris.Add((idx[0], idx[i], idx[i + 1]));
-                    idx.Clear();
-                }
+                if (miss > idx.Count) { for (int k = 1; k + 1 < idx.Count; k++) if (Math.Abs(Cr(pts[idx[0]], pts[idx[k]], pts[idx[k + 1]])) > 1e-14) tris.Add((idx[0], idx[k], idx[k + 1])); idx.Clear(); break; }
+                e %= idx.Count;
+                int a = idx[(e - 1 + idx.Count) % idx.Count], b = idx[e], c = idx[(e + 1) % idx.Count];
+                bool ear = Cr(pts[a], pts[b], pts[c]) > 1e-14 && !reflex.Any(j => j != a && j != b && j != c
+                    && pts[j].DistanceTo(pts[a]) > 1e-12 && pts[j].DistanceTo(pts[b]) > 1e-12 && pts[j].DistanceTo(pts[c]) > 1e-12
+                    && Cr(pts[a], pts[b], pts[j]) >= 0 && Cr(pts[b], pts[c], pts[j]) >= 0 && Cr(pts[c], pts[a], pts[j]) >= 0);
+                if (!ear) { e++; miss++; continue; }
+                tris.Add((a, b, c)); idx.RemoveAt(e); miss = 0;
+                foreach (var k in new[] { (e - 1 + idx.Count) % idx.Count, e % idx.Count }) if (!IsReflex(k)) reflex.Remove(idx[k]); else reflex.Add(idx[k]);
+                e = (e - 1 + idx.Count) % idx.Count;
             }
             if (idx.Count == 3 && Math.Abs(Cr(pts[idx[0]], pts[idx[1]], pts[idx[2]])) > 1e-14) tris.Add((idx[0], idx[1], idx[2]));
             return tris;

@@ -26,11 +26,14 @@ namespace Rhino
         public static void InvokeOnUiThread(Delegate method, params object[] args)
         {
             if (method == null) return;
-            Application.Instance.AsyncInvoke(() =>
+            Action run = () =>
             {
                 try { method.DynamicInvoke(args); }
                 catch (System.Reflection.TargetInvocationException ex) { Console.WriteLine("UI 线程任务出错: " + ex.InnerException?.Message); }
-            });
+            };
+            // On the UI thread itself the work runs at once, as in Rhino; other threads queue it.
+            if (Application.Instance.UiThread == Thread.CurrentThread) run();
+            else Application.Instance.AsyncInvoke(run);
         }
 
         public static void Wait() => Application.Instance.RunIteration();
