@@ -35,7 +35,8 @@ while (true)
     var line = StandInConsole.ReadLine()?.Trim();
     if (line == null) break;
     if (line.Length == 0) continue;
-    var words = line.Split((char[])null, StringSplitOptions.RemoveEmptyEntries);
+    var words = line.TrimStart('!').Split((char[])null, StringSplitOptions.RemoveEmptyEntries);
+    if (words.Length == 0) continue;
     var name = words[0].TrimStart('!', '_', '-');
     doc = RhinoDoc.ActiveDoc;
     if (line.StartsWith('#'))

@@ -37,27 +37,39 @@ namespace Rhino.Geometry
         public Plane Pl; public bool Rev; public List<Loop3> L = new List<Loop3>();
         public Vector3d N => Rev ? -Pl.Normal : Pl.Normal;
         public FaceData Clone() => new FaceData { Pl = Pl, Rev = Rev, L = L.Select(l => l.Clone()).ToList() };
+        List<List<Point2d>> q; List<(double u0, double u1, double v0, double v1)> qb;
+        /// <summary>Loops in plane coordinates (cached; Dirty() after changing points or plane).</summary>
+        public List<List<Point2d>> Q
+        {
+            get
+            {
+                if (q != null) return q;
+                q = L.Select(l => l.To2d(Pl)).ToList();
+                qb = q.Select(o => o.Count == 0 ? (0.0, 0.0, 0.0, 0.0) : (o.Min(p => p.X), o.Max(p => p.X), o.Min(p => p.Y), o.Max(p => p.Y))).ToList();
+                return q;
+            }
+        }
+        public void Dirty() => q = null;
         /// <summary>Makes the outer loop (largest) counter-clockwise about Pl and holes clockwise.</summary>
         public FaceData Normalize()
         {
             L = L.Where(l => l.N >= 3).OrderByDescending(l => Math.Abs(l.Area2d(Pl))).ToList();
             for (int i = 0; i < L.Count; i++) if ((L[i].Area2d(Pl) > 0) != (i == 0)) L[i].Reverse();
-            return this;
+            Dirty(); return this;
         }
         public void Transform(Transform xf)
         {
             foreach (var l in L) l.Transform(xf);
             var pl = Pl; pl.Transform(xf);
             if (xf.Det3 < 0) Rev = !Rev;   // a mirror keeps the loops counter-clockwise about the new plane but turns the face over
-            Pl = pl;
+            Pl = pl; Dirty();
         }
         /// <summary>Area integrals in plane coordinates: A, Su, Sv, Suu, Suv, Svv.</summary>
         public double[] Moments()
         {
             var m = new double[6];
-            foreach (var l in L)
+            foreach (var q in Q)
             {
-                var q = l.To2d(Pl);
                 for (int i = 0; i < q.Count; i++)
                 {
                     var a = q[i]; var b = q[(i + 1) % q.Count]; double c = a.X * b.Y - b.X * a.Y;
@@ -72,10 +84,11 @@ namespace Rhino.Geometry
         public Point3d Centroid { get { var m = Moments(); return m[0] == 0 ? Pl.Origin : Pl.PointAt(m[1] / m[0], m[2] / m[0]); } }
         public PointFaceRelation Relation(Point2d q, double tol)
         {
-            bool inside = false;
-            foreach (var l in L)
+            bool inside = false; var loops = Q;
+            for (int i = 0; i < loops.Count; i++)
             {
-                var p = l.To2d(Pl);
+                var p = loops[i]; var b = qb[i];
+                if (q.X < b.u0 - tol || q.X > b.u1 + tol || q.Y < b.v0 - tol || q.Y > b.v1 + tol) { if (i == 0) return PointFaceRelation.Exterior; continue; }
                 if (Region2D.OnBoundary(p, q, tol)) return PointFaceRelation.Boundary;
                 if (Region2D.Inside(p, q)) inside = !inside;
             }
@@ -245,6 +258,7 @@ namespace Rhino.Geometry
                         i += hits.Count;
                     }
                 }
+            foreach (var f in b.F) f.Dirty();
             Vertices = vpos.Select((p, i) => new BrepVertex(b, i, p)).ToList();
             var byEnds = new Dictionary<(int, int), List<BrepEdge>>();
             for (int fi = 0; fi < b.F.Count; fi++)
@@ -370,7 +384,7 @@ namespace Rhino.Geometry
         internal List<BrepLoop> LoopList = new List<BrepLoop>();
         void SetFrom(FaceData d)
         {
-            Pl = d.Pl; var q = d.L[0].To2d(d.Pl);
+            Pl = d.Pl; var q = d.Q[0];
             U = new Interval(q.Min(p => p.X), q.Max(p => p.X)); V = new Interval(q.Min(p => p.Y), q.Max(p => p.Y));
         }
         public Brep Brep { get; }

@@ -342,7 +342,7 @@ namespace Rhino.Geometry
                         }
                         l.P[i] = MeetPlanes(p, ns);
                     }
-                res.Add(nf);
+                nf.Dirty(); res.Add(nf);
             }
             return new[] { new Brep(res, tol) };
         }
@@ -364,9 +364,8 @@ namespace Rhino.Geometry
             f.Pl.ClosestParameter(p, out u, out v); onBoundary = false;
             if (f.Relation(new Point2d(u, v), 0) != PointFaceRelation.Exterior) return f.Pl.PointAt(u, v);
             var q = new Point2d(u, v); double best = double.MaxValue; var bq = q;
-            foreach (var l in f.L)
+            foreach (var pts in f.Q)
             {
-                var pts = l.To2d(f.Pl);
                 for (int i = 0; i < pts.Count; i++)
                 {
                     var a = pts[i]; var d = pts[(i + 1) % pts.Count] - a; double l2 = d * d;
@@ -382,9 +381,8 @@ namespace Rhino.Geometry
         {
             var ts = new List<double>();
             var q = c.P.Select(p => { f.Pl.ClosestParameter(p, out var u, out var v); return new Point2d(u, v); }).ToList();
-            foreach (var l in f.L)
+            foreach (var b in f.Q)
             {
-                var b = l.To2d(f.Pl);
                 for (int i = 0; i + 1 < q.Count; i++)
                     for (int j = 0; j < b.Count; j++)
                     {

@@ -86,7 +86,26 @@ namespace Rhino.Geometry
                 else if (g is Curve c) { var hc = c.DuplicateCurve(); hc.Transform(w2h); curves.Add((hc, obj)); }
             }
             var front = faces.Where(f => Math.Abs(f.Pl.Normal.Z) > 1e-9).ToList();
-            var loops2 = front.Select(f => f.L.SelectMany(l => Enumerable.Range(0, l.N).Select(i => (l.P[i], l.P[(i + 1) % l.N]))).ToList()).ToList();
+            var loops2 = front.Select(f => f.L.Select(l => (box: new BoundingBox(l.P), segs: Enumerable.Range(0, l.N).Select(i => (l.P[i], l.P[(i + 1) % l.N])).ToArray())).ToList()).ToList();
+            var bx = front.Select(f => new BoundingBox(f.L[0].P)).ToList();
+            bool Near(int k, double x0, double x1, double y0, double y1) => bx[k].Min.X <= x1 + tol && bx[k].Max.X >= x0 - tol && bx[k].Min.Y <= y1 + tol && bx[k].Max.Y >= y0 - tol;
+            // faces by grid cell of their xy box
+            var all = new BoundingBox(bx.SelectMany(b => new[] { b.Min, b.Max })); double cs = Math.Max(tol, Math.Max(all.Diagonal.X, all.Diagonal.Y) / 64);
+            (int, int) Cell(double x, double y) => ((int)Math.Floor((x - all.Min.X) / cs), (int)Math.Floor((y - all.Min.Y) / cs));
+            var grid = new Dictionary<(int, int), List<int>>();
+            for (int k = 0; k < front.Count; k++)
+            {
+                var (x0, y0) = Cell(bx[k].Min.X - tol, bx[k].Min.Y - tol); var (x1, y1) = Cell(bx[k].Max.X + tol, bx[k].Max.Y + tol);
+                for (int i = x0; i <= x1; i++) for (int j = y0; j <= y1; j++) { if (!grid.TryGetValue((i, j), out var l)) grid[(i, j)] = l = new List<int>(); l.Add(k); }
+            }
+            var stamp = new int[front.Count]; int round = 0;
+            List<int> Candidates(double x0, double x1, double y0, double y1)
+            {
+                var res = new List<int>(); round++; var (i0, j0) = Cell(x0, y0); var (i1, j1) = Cell(x1, y1);
+                for (int i = i0; i <= i1; i++) for (int j = j0; j <= j1; j++)
+                        if (grid.TryGetValue((i, j), out var l)) foreach (var k in l) if (stamp[k] != round && Near(k, x0, x1, y0, y1)) { stamp[k] = round; res.Add(k); }
+                return res;
+            }
             foreach (var (c, obj) in curves)
             {
                 var parent = new HiddenLineDrawingObjectCurve { SourceObject = obj, OriginalCurve = c };
@@ -94,10 +113,12 @@ namespace Rhino.Geometry
                 for (int i = 0; i + 1 < c.P.Count; i++)
                 {
                     Point3d a = c.P[i], b = c.P[i + 1];
-                    for (int k = 0; k < front.Count; k++)
+                    foreach (var k in Candidates(Math.Min(a.X, b.X), Math.Max(a.X, b.X), Math.Min(a.Y, b.Y), Math.Max(a.Y, b.Y)))
                     {
-                        foreach (var (p, q) in loops2[k])
-                            if (Cross2(a, b, p, q, out var s)) ts.Add(c.T[i] + s * (c.T[i + 1] - c.T[i]));
+                        foreach (var (box, segs) in loops2[k])
+                            if (box.Min.X <= Math.Max(a.X, b.X) + tol && box.Max.X >= Math.Min(a.X, b.X) - tol && box.Min.Y <= Math.Max(a.Y, b.Y) + tol && box.Max.Y >= Math.Min(a.Y, b.Y) - tol)
+                                foreach (var (p, q) in segs)
+                                    if (Cross2(a, b, p, q, out var s)) ts.Add(c.T[i] + s * (c.T[i + 1] - c.T[i]));
                         double da = front[k].Pl.DistanceTo(a), db = front[k].Pl.DistanceTo(b);
                         if ((da > tol && db < -tol) || (da < -tol && db > tol)) ts.Add(c.T[i] + da / (da - db) * (c.T[i + 1] - c.T[i]));
                     }
@@ -106,7 +127,7 @@ namespace Rhino.Geometry
                 foreach (var piece in c.SplitAt(ts))
                 {
                     var m = piece.PointAtNormalizedLength(0.5);
-                    bool hidden = front.Any(f =>
+                    bool hidden = Candidates(m.X, m.X, m.Y, m.Y).Select(k => front[k]).Any(f =>
                     {
                         var n = f.Pl.Normal; double zf = m.Z - (n * (m - f.Pl.Origin)) / n.Z;
                         return zf > m.Z + tol && f.Relation(new Point3d(m.X, m.Y, zf), tol) != PointFaceRelation.Exterior;

@@ -99,21 +99,31 @@ namespace Rhino.Geometry
             }
             var tris = new List<(int, int, int)>(); var idx = poly.ToList();
             double Cr(Point2d a, Point2d b, Point2d c) => (b.X - a.X) * (c.Y - a.Y) - (b.Y - a.Y) * (c.X - a.X);
-            var reflex = new HashSet<int>();
-            bool IsReflex(int k) => Cr(pts[idx[(k - 1 + idx.Count) % idx.Count]], pts[idx[k]], pts[idx[(k + 1) % idx.Count]]) <= 1e-14;
-            for (int k = 0; k < idx.Count; k++) if (IsReflex(k)) reflex.Add(idx[k]);
+            // grid of the remaining vertices, so an ear is tested only against points near it
+            var bb = new BoundingBox(pts.Select(p => new Point3d(p.X, p.Y, 0)));
+            double cell = Math.Max(1e-9, Math.Sqrt(Math.Max(bb.Diagonal.X * bb.Diagonal.Y, 1e-18) / Math.Max(1, pts.Count)) * 2);
+            (int, int) Cell(Point2d p) => ((int)Math.Floor((p.X - bb.Min.X) / cell), (int)Math.Floor((p.Y - bb.Min.Y) / cell));
+            var grid = new Dictionary<(int, int), List<int>>(); var alive = new int[pts.Count];
+            foreach (var j in idx) { alive[j]++; var c = Cell(pts[j]); if (!grid.TryGetValue(c, out var l)) grid[c] = l = new List<int>(); if (alive[j] == 1) l.Add(j); }
+            bool Blocked(int a, int b, int c)
+            {
+                var (x0, y0) = Cell(new Point2d(Math.Min(pts[a].X, Math.Min(pts[b].X, pts[c].X)), Math.Min(pts[a].Y, Math.Min(pts[b].Y, pts[c].Y))));
+                var (x1, y1) = Cell(new Point2d(Math.Max(pts[a].X, Math.Max(pts[b].X, pts[c].X)), Math.Max(pts[a].Y, Math.Max(pts[b].Y, pts[c].Y))));
+                for (int gx = x0; gx <= x1; gx++) for (int gy = y0; gy <= y1; gy++)
+                        if (grid.TryGetValue((gx, gy), out var l))
+                            foreach (var j in l)
+                                if (alive[j] > 0 && j != a && j != b && j != c && pts[j].DistanceTo(pts[a]) > 1e-12 && pts[j].DistanceTo(pts[b]) > 1e-12 && pts[j].DistanceTo(pts[c]) > 1e-12
+                                    && Cr(pts[a], pts[b], pts[j]) >= 0 && Cr(pts[b], pts[c], pts[j]) >= 0 && Cr(pts[c], pts[a], pts[j]) >= 0) return true;
+                return false;
+            }
             int e = 0, miss = 0;
             while (idx.Count > 3)
             {
                 if (miss > idx.Count) { for (int k = 1; k + 1 < idx.Count; k++) if (Math.Abs(Cr(pts[idx[0]], pts[idx[k]], pts[idx[k + 1]])) > 1e-14) tris.Add((idx[0], idx[k], idx[k + 1])); idx.Clear(); break; }
                 e %= idx.Count;
                 int a = idx[(e - 1 + idx.Count) % idx.Count], b = idx[e], c = idx[(e + 1) % idx.Count];
-                bool ear = Cr(pts[a], pts[b], pts[c]) > 1e-14 && !reflex.Any(j => j != a && j != b && j != c
-                    && pts[j].DistanceTo(pts[a]) > 1e-12 && pts[j].DistanceTo(pts[b]) > 1e-12 && pts[j].DistanceTo(pts[c]) > 1e-12
-                    && Cr(pts[a], pts[b], pts[j]) >= 0 && Cr(pts[b], pts[c], pts[j]) >= 0 && Cr(pts[c], pts[a], pts[j]) >= 0);
-                if (!ear) { e++; miss++; continue; }
-                tris.Add((a, b, c)); idx.RemoveAt(e); miss = 0;
-                foreach (var k in new[] { (e - 1 + idx.Count) % idx.Count, e % idx.Count }) if (!IsReflex(k)) reflex.Remove(idx[k]); else reflex.Add(idx[k]);
+                if (Cr(pts[a], pts[b], pts[c]) <= 1e-14 || Blocked(a, b, c)) { e++; miss++; continue; }
+                tris.Add((a, b, c)); idx.RemoveAt(e); alive[b]--; miss = 0;
                 e = (e - 1 + idx.Count) % idx.Count;
             }
             if (idx.Count == 3 && Math.Abs(Cr(pts[idx[0]], pts[idx[1]], pts[idx[2]])) > 1e-14) tris.Add((idx[0], idx[1], idx[2]));
