@@ -192,8 +192,8 @@ namespace Eto.Forms
     public class DynamicControl : DynamicItem
     {
         public Control Control { get; set; }
-        public bool? XScale { get; set; }
-        public bool? YScale { get; set; }
+        internal bool? XScale { get; set; }
+        internal bool? YScale { get; set; }
         internal override IEnumerable<Control> Controls => new[] { Control };
     }
 
@@ -234,7 +234,7 @@ namespace Eto.Forms
     {
         public StackLayoutItem(Control control, bool expand = false) { Control = control; Expand = expand; }
         public Control Control { get; set; }
-        public bool Expand { get; set; }
+        internal bool Expand { get; set; }
         public static implicit operator StackLayoutItem(Control control) => new StackLayoutItem(control);
     }
 
@@ -251,14 +251,14 @@ namespace Eto.Forms
     {
         public TableCell(Control control, bool scaleWidth = false) { Control = control; ScaleWidth = scaleWidth; }
         public Control Control { get; set; }
-        public bool ScaleWidth { get; set; }
+        internal bool ScaleWidth { get; set; }
         public static implicit operator TableCell(Control control) => new TableCell(control);
     }
 
     public class TableRow
     {
         public TableRow(params TableCell[] cells) { if (cells != null) Cells.AddRange(cells); }
-        public List<TableCell> Cells { get; } = new List<TableCell>();
+        internal List<TableCell> Cells { get; } = new List<TableCell>();
         public bool ScaleHeight { get; set; }
     }
 

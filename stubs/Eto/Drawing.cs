@@ -3,7 +3,8 @@ namespace Eto.Drawing
 {
     public struct Color
     {
-        public float A, R, G, B;
+        public float A;
+        internal float R, G, B;
         public static Color FromArgb(int red, int green, int blue, int alpha = 255)
             => new Color { R = red / 255f, G = green / 255f, B = blue / 255f, A = alpha / 255f };
         public override string ToString() => $"#{(int)(R * 255):X2}{(int)(G * 255):X2}{(int)(B * 255):X2}";
@@ -28,7 +29,7 @@ namespace Eto.Drawing
         }
         public SystemFont SystemFont { get; }
         public float Size { get; }
-        public FontDecoration Decoration { get; }
+        internal FontDecoration Decoration { get; }
     }
 
     public static class SystemFonts
@@ -50,7 +51,8 @@ namespace Eto.Drawing
 
     public struct Padding
     {
-        public int Left, Top, Right, Bottom;
+        public int Left, Top;
+        internal int Right, Bottom;
         public Padding(int all) : this(all, all, all, all) { }
         public Padding(int horizontal, int vertical) : this(horizontal, vertical, horizontal, vertical) { }
         public Padding(int left, int top, int right, int bottom) { Left = left; Top = top; Right = right; Bottom = bottom; }

@@ -11,7 +11,8 @@ namespace Rhino.Display
     {
         internal RhinoViewport() { }
 
-        public bool IsParallelProjection => true;
+        /// <summary>The host's one view is the parallel Top view; tests may turn it to perspective.</summary>
+        public bool IsParallelProjection { get; internal set; } = true;
 
         public Plane ConstructionPlane() => Plane.WorldXY;
     }

@@ -6,15 +6,15 @@ namespace Rhino.DocObjects
     public class ViewportInfo
     {
         public bool IsParallelProjection { get; private set; }
-        public Point3d CameraLocation { get; private set; } = Point3d.Origin;
-        public Vector3d CameraDirection { get; private set; } = -Vector3d.ZAxis;
-        public Vector3d CameraUp { get; private set; } = Vector3d.YAxis;
-        public double FrustumLeft { get; private set; } = -1;
-        public double FrustumRight { get; private set; } = 1;
-        public double FrustumBottom { get; private set; } = -1;
-        public double FrustumTop { get; private set; } = 1;
-        public double FrustumNear { get; private set; } = 0.1;
-        public double FrustumFar { get; private set; } = 100;
+        internal Point3d CameraLocation { get; private set; } = Point3d.Origin;
+        internal Vector3d CameraDirection { get; private set; } = -Vector3d.ZAxis;
+        internal Vector3d CameraUp { get; private set; } = Vector3d.YAxis;
+        internal double FrustumLeft { get; private set; } = -1;
+        internal double FrustumRight { get; private set; } = 1;
+        internal double FrustumBottom { get; private set; } = -1;
+        internal double FrustumTop { get; private set; } = 1;
+        internal double FrustumNear { get; private set; } = 0.1;
+        internal double FrustumFar { get; private set; } = 100;
 
         public bool ChangeToParallelProjection(bool symmetricFrustum)
         {

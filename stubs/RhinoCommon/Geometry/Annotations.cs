@@ -9,8 +9,8 @@ namespace Rhino.Geometry
         public Point3d Point { get; set; }
         public string Text { get; set; }
         public string SecondaryText { get; set; }
-        public int FontHeight { get; set; } = 14;
-        public string FontFace { get; set; } = "Arial";
+        internal int FontHeight { get; set; } = 14;
+        internal string FontFace { get; set; } = "Arial";
         public override bool IsValid => Point.IsValid && !string.IsNullOrEmpty(Text);
         internal override IEnumerable<Point3d> Points() { yield return Point; }
         internal override void ApplyTransform(Transform xf) => Point = xf * Point;
@@ -25,8 +25,6 @@ namespace Rhino.Geometry
         public TextJustification Justification { get; set; } = TextJustification.BottomLeft;
         internal string TextOverride;
         public virtual string PlainText { get => TextOverride ?? ""; set => TextOverride = value; }
-        public string RichText { get => PlainText; set => PlainText = value; }
-        public string PlainTextWithFields => PlainText;
         public override bool IsValid => Plane.IsValid;
         /// <summary>Corners of the text box in plane coordinates, anchored at 'at' with the justification.</summary>
         internal IEnumerable<Point3d> TextBox(Point2d at)
@@ -56,7 +54,7 @@ namespace Rhino.Geometry
 
     public abstract class Dimension : AnnotationBase
     {
-        public abstract double NumericValue { get; }
+        internal abstract double NumericValue { get; }
         public override string PlainText { get => TextOverride ?? NumericValue.ToString("0.##", System.Globalization.CultureInfo.InvariantCulture); set => TextOverride = value; }
     }
 
@@ -94,12 +92,12 @@ namespace Rhino.Geometry
             };
         }
         internal bool Aligned;
-        public Point2d ExtensionLine1End { get; set; }
-        public Point2d ExtensionLine2End { get; set; }
-        public Point2d DimensionLinePoint { get; set; }
-        public Point3d Arrowhead1End => Plane.PointAt(ExtensionLine1End.X, DimensionLinePoint.Y);
-        public Point3d Arrowhead2End => Plane.PointAt(ExtensionLine2End.X, DimensionLinePoint.Y);
-        public override double NumericValue => Math.Abs(ExtensionLine2End.X - ExtensionLine1End.X);
+        internal Point2d ExtensionLine1End { get; set; }
+        internal Point2d ExtensionLine2End { get; set; }
+        internal Point2d DimensionLinePoint { get; set; }
+        internal Point3d Arrowhead1End => Plane.PointAt(ExtensionLine1End.X, DimensionLinePoint.Y);
+        internal Point3d Arrowhead2End => Plane.PointAt(ExtensionLine2End.X, DimensionLinePoint.Y);
+        internal override double NumericValue => Math.Abs(ExtensionLine2End.X - ExtensionLine1End.X);
         internal override IEnumerable<Point3d> Points()
         {
             yield return Plane.PointAt(ExtensionLine1End.X, ExtensionLine1End.Y);
@@ -118,7 +116,7 @@ namespace Rhino.Geometry
         public AngularDimension(Arc arc, double offset) { Arc = arc; Offset = offset; Plane = arc.Plane; }
         internal Arc Arc;
         internal double Offset;
-        public override double NumericValue => Arc.Angle * 180.0 / Math.PI;
+        internal override double NumericValue => Arc.Angle * 180.0 / Math.PI;
         public override bool IsValid => Arc.IsValid;
         internal override IEnumerable<Point3d> Points()
         {

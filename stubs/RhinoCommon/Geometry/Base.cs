@@ -29,7 +29,6 @@ namespace Rhino.Geometry
             if (value == null) UserStrings.Remove(key); else UserStrings[key] = value;
             return true;
         }
-        public int UserStringCount => UserStrings.Count;
         /// <summary>Points that carry the geometry (transforms act on these).</summary>
         internal abstract IEnumerable<Point3d> Points();
         internal abstract void ApplyTransform(Transform xf);
@@ -48,7 +47,6 @@ namespace Rhino.Geometry
         }
         public bool Translate(Vector3d v) => Transform(Geometry.Transform.Translation(v));
         public bool Translate(double x, double y, double z) => Translate(new Vector3d(x, y, z));
-        public bool Rotate(double angle, Vector3d axis, Point3d center) => Transform(Geometry.Transform.Rotation(angle, axis, center));
         public bool Scale(double s) => Transform(Geometry.Transform.Scale(Point3d.Origin, s));
         public BoundingBox GetBoundingBox(bool accurate) => new BoundingBox(Points());
         public BoundingBox GetBoundingBox(Transform xform) => new BoundingBox(Points().Select(p => xform * p));

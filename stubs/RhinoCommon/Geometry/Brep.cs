@@ -116,8 +116,6 @@ namespace Rhino.Geometry
 
         public override bool IsValid => F.Count > 0 && F.All(f => f.L.Count > 0 && f.Area > 0 && f.Pl.IsValid);
         public bool IsSolid => F.Count > 0 && Tp.Edges.Count > 0 && Tp.Edges.All(e => e.Valence == EdgeAdjacency.Interior);
-        public bool IsManifold => Tp.Edges.All(e => e.Valence != EdgeAdjacency.NonManifold);
-        public bool IsSurface => F.Count == 1;
         public BrepSolidOrientation SolidOrientation => !IsSolid ? BrepSolidOrientation.None : SignedVolume() >= 0 ? BrepSolidOrientation.Outward : BrepSolidOrientation.Inward;
 
         internal override IEnumerable<Point3d> Points() => F.SelectMany(f => f.L[0].P);
@@ -128,12 +126,9 @@ namespace Rhino.Geometry
         public bool Compact() => true;
         public double GetArea() => F.Sum(f => f.Area);
         public double GetArea(double relTol, double absTol) => GetArea();
-        public double GetVolume() => IsSolid ? Math.Abs(SignedVolume()) : 0;
         internal double SignedVolume() => F.Sum(f => f.Area * (f.N * (Vector3d)f.Centroid) / 3);
         public Curve[] DuplicateEdgeCurves() => Tp.Edges.Select(e => e.DuplicateCurve()).ToArray();
         public Curve[] DuplicateEdgeCurves(bool nakedOnly) => Tp.Edges.Where(e => !nakedOnly || e.Valence == EdgeAdjacency.Naked).Select(e => e.DuplicateCurve()).ToArray();
-        public Curve[] DuplicateNakedEdgeCurves(bool nakedOuter, bool nakedInner) =>
-            Tp.Edges.Where(e => e.Valence == EdgeAdjacency.Naked && (e.TrimsOf[0].Loop.LoopType == BrepLoopType.Outer ? nakedOuter : nakedInner)).Select(e => e.DuplicateCurve()).ToArray();
 
         public static Brep TryConvertBrep(GeometryBase geometry) => geometry switch
         {
@@ -324,7 +319,6 @@ namespace Rhino.Geometry
         internal BrepVertex(Brep b, int i, Point3d p) : base(p) { Brep = b; VertexIndex = i; }
         public Brep Brep { get; }
         public int VertexIndex { get; }
-        public int[] EdgeIndices() => Brep.Tp.Edges.Where(e => e.StartIdx == VertexIndex || e.EndIdx == VertexIndex).Select(e => e.EdgeIndex).ToArray();
     }
 
     public class BrepEdge : Curve
@@ -341,10 +335,8 @@ namespace Rhino.Geometry
         public BrepVertex StartVertex => Brep.Tp.Vertices[StartIdx];
         public BrepVertex EndVertex => Brep.Tp.Vertices[EndIdx];
         public Curve EdgeCurve => Make(P, Sm, K);
-        public int TrimCount => TrimsOf.Count;
         public EdgeAdjacency Valence => TrimsOf.Count == 1 ? EdgeAdjacency.Naked : TrimsOf.Count == 2 ? EdgeAdjacency.Interior : TrimsOf.Count > 2 ? EdgeAdjacency.NonManifold : EdgeAdjacency.None;
         public int[] AdjacentFaces() => TrimsOf.Select(t => t.Face.FaceIndex).ToArray();
-        public int[] TrimIndices() => TrimsOf.Select(t => t.TrimIndex).ToArray();
         protected override GeometryBase DuplicateCore() => Make(P, Sm, K);
     }
 
@@ -353,16 +345,10 @@ namespace Rhino.Geometry
         internal BrepLoop(Brep b, int i, BrepFace f, BrepLoopType t) { Brep = b; LoopIndex = i; Face = f; LoopType = t; }
         internal List<BrepTrim> TrimList = new List<BrepTrim>();
         public Brep Brep { get; }
-        public int LoopIndex { get; }
+        internal int LoopIndex { get; }
         public BrepFace Face { get; }
         public BrepLoopType LoopType { get; }
         public BrepTrimList Trims => new BrepTrimList(TrimList);
-        public Curve To3dCurve()
-        {
-            var l = Face.Data.L[Face.LoopList.IndexOf(this)];
-            var pts = l.P.Append(l.P[0]).ToList();
-            var c = Curve.Make(pts, l.Sm, l.K.Append(true).ToList()); return c;
-        }
     }
 
     public class BrepTrim
@@ -370,11 +356,11 @@ namespace Rhino.Geometry
         internal BrepTrim(Brep b, int i, BrepEdge e, BrepLoop l, bool rev) { Brep = b; TrimIndex = i; Edge = e; Loop = l; reversed = rev; }
         readonly bool reversed;
         public Brep Brep { get; }
-        public int TrimIndex { get; }
+        internal int TrimIndex { get; }
         public BrepEdge Edge { get; }
-        public BrepLoop Loop { get; }
+        internal BrepLoop Loop { get; }
         public BrepFace Face => Loop.Face;
-        public bool IsReversed() => reversed;
+        internal bool IsReversed() => reversed;
     }
 
     public class BrepFace : Surface
@@ -391,11 +377,9 @@ namespace Rhino.Geometry
         public int FaceIndex { get; }
         public bool OrientationIsReversed { get => Data.Rev; set { Data.Rev = value; } }
         public BrepLoopList Loops => new BrepLoopList(LoopList);
-        public BrepLoop OuterLoop => LoopList[0];
         public int[] AdjacentEdges() => LoopList.SelectMany(l => l.TrimList).Select(t => t.Edge.EdgeIndex).Distinct().ToArray();
         public int[] AdjacentFaces() => LoopList.SelectMany(l => l.TrimList).SelectMany(t => t.Edge.TrimsOf).Select(t => t.Face.FaceIndex).Where(i => i != FaceIndex).Distinct().ToArray();
         public Brep DuplicateFace(bool duplicateMeshes) => new Brep(new[] { Data.Clone() }, Brep.Tol);
-        public Surface DuplicateSurface() => UnderlyingSurface();
         public Surface UnderlyingSurface() => new PlaneSurface(Pl, U, V);
         public PointFaceRelation IsPointOnFace(double u, double v) => Data.Relation(new Point2d(u, v), Math.Max(Brep.Tol, 1e-9));
         public PointFaceRelation IsPointOnFace(double u, double v, double tolerance) => Data.Relation(new Point2d(u, v), G.Tol(tolerance));

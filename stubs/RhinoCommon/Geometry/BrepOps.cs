@@ -217,12 +217,17 @@ namespace Rhino.Geometry
             for (int i = 0; i + 1 < s.Count; i += 2) r.Add((s[i], s[i + 1]));
             return r;
         }
-        /// <summary>Segments where face g crosses face f (both planar).</summary>
-        internal static List<Line> FaceFaceCuts(FaceData f, FaceData g, double tol)
+        /// <summary>Segments where face g crosses face f (both planar); a coplanar g cuts f along its boundary.</summary>
+        internal static List<(Point3d, Point3d, bool)> FaceFaceCuts(FaceData f, FaceData g, double tol)
         {
-            var res = new List<Line>();
+            var res = new List<(Point3d, Point3d, bool)>();
             var n1 = f.Pl.Normal; var n2 = g.Pl.Normal; var u = Vector3d.CrossProduct(n1, n2);
-            if (u.Length < 1e-9) return res;
+            if (u.Length < 1e-9)
+            {
+                if (g.L[0].P.All(p => Math.Abs(f.Pl.DistanceTo(p)) <= tol))
+                    foreach (var l in g.L) for (int i = 0; i < l.N; i++) res.Add((f.Pl.ClosestPoint(l.P[i]), f.Pl.ClosestPoint(l.P[(i + 1) % l.N]), l.Sm[i]));
+                return res;
+            }
             double d1 = n1 * (Vector3d)f.Pl.Origin, d2 = n2 * (Vector3d)g.Pl.Origin;
             var l0 = (Point3d)((Vector3d.CrossProduct(n2, u) * d1 + Vector3d.CrossProduct(u, n1) * d2) / u.SquareLength);
             u.Unitize();
@@ -230,7 +235,7 @@ namespace Rhino.Geometry
             foreach (var x in a) foreach (var y in b)
                 {
                     double s0 = Math.Max(x.Item1, y.Item1), s1 = Math.Min(x.Item2, y.Item2);
-                    if (s1 - s0 > tol) res.Add(new Line(l0 + u * s0, l0 + u * s1));
+                    if (s1 - s0 > tol) res.Add((l0 + u * s0, l0 + u * s1, false));
                 }
             return res;
         }
@@ -273,7 +278,7 @@ namespace Rhino.Geometry
             var cs = cutters?.Where(c => c != null).ToList();
             if (b == null || cs == null || cs.Count == 0) return Array.Empty<Brep>();
             var tol = G.Tol(tolerance); var cf = cs.SelectMany(c => c.F).ToList();
-            return SplitAndSeparate(b, f => cf.SelectMany(g => FaceFaceCuts(f, g, tol)).Select(l => (l.From, l.To, false)),
+            return SplitAndSeparate(b, f => cf.SelectMany(g => FaceFaceCuts(f, g, tol)),
                 p => cf.Any(g => Math.Abs(g.Pl.DistanceTo(p)) <= tol && g.Relation(p, tol) != PointFaceRelation.Exterior), tol);
         }
         public static Brep[] SplitByCurves(Brep b, IEnumerable<Curve> curves, double tolerance)
@@ -302,7 +307,7 @@ namespace Rhino.Geometry
             {
                 foreach (var f in x.F)
                 {
-                    var pieces = SplitFaceData(f, other.F.SelectMany(g => FaceFaceCuts(f, g, tol)).Select(l => (l.From, l.To, false)), tol) ?? new List<FaceData> { f.Clone() };
+                    var pieces = SplitFaceData(f, other.F.SelectMany(g => FaceFaceCuts(f, g, tol)), tol) ?? new List<FaceData> { f.Clone() };
                     foreach (var p in pieces)
                     {
                         var q = Region2D.InteriorPoint(p.L.Select(l => l.To2d(p.Pl)).ToList()); if (q == null) continue;

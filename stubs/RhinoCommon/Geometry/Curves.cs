@@ -71,7 +71,6 @@ namespace Rhino.Geometry
                 T = T.Select(t => value.T0 + (t - d.T0) / d.Length * value.Length).ToList();
             }
         }
-        public int SpanCount => Math.Max(0, P.Count - 1);
         public Point3d PointAtStart => P.Count > 0 ? P[0] : Point3d.Unset;
         public Point3d PointAtEnd => P.Count > 0 ? P[^1] : Point3d.Unset;
         public bool IsClosed => P.Count >= 3 && P[0].DistanceTo(P[^1]) <= 1e-9 * (1 + Math.Abs(P[0].X) + Math.Abs(P[0].Y) + Math.Abs(P[0].Z)) && GetLength() > 0;
@@ -123,9 +122,7 @@ namespace Rhino.Geometry
             t = ParamAtLength(s * GetLength());
             return IsValid;
         }
-        public bool LengthParameter(double segmentLength, out double t) { t = ParamAtLength(segmentLength); return IsValid && segmentLength >= 0 && segmentLength <= GetLength() + 1e-9; }
         public Point3d PointAtNormalizedLength(double s) => IsValid ? PointAt(ParamAtLength(s * GetLength())) : Point3d.Unset;
-        public Point3d PointAtLength(double s) => IsValid ? PointAt(ParamAtLength(s)) : Point3d.Unset;
 
         public bool ClosestPoint(Point3d p, out double t)
         {
@@ -233,14 +230,12 @@ namespace Rhino.Geometry
             var r = Make(c.P, c.Sm, c.K); r.UserStrings = new Dictionary<string, string>(UserStrings); return r;
         }
 
-        /// <summary>Offset in a plane with sharp corners: every chord moves by distance to its right (tangent x plane normal).</summary>
+        /// <summary>Offset with sharp corners: seen along the plane normal, every chord moves by distance to its right (tangent x normal); points keep their height over the plane.</summary>
         public Curve[] Offset(Plane plane, double distance, double tolerance, CurveOffsetCornerStyle cornerStyle)
         {
             if (!IsValid || !plane.IsValid || distance == 0) return null;
             var toPl = Geometry.Transform.ChangeBasisToPlane(plane);
             var q = P.Select(p => toPl * p).ToList();
-            double w = q[0].Z;
-            if (q.Any(p => Math.Abs(p.Z - w) > Math.Max(G.Tol(tolerance), 1e-6 * (1 + GetLength())))) return null;
             bool closed = IsClosed; int n = q.Count - 1;
             var lines = new List<(Point3d a, Vector3d d)>();
             for (int i = 0; i < n; i++)
@@ -259,7 +254,7 @@ namespace Rhino.Geometry
                 res.Add(MeetXY(lines[a], lines[b]));
             }
             var from = Geometry.Transform.ChangeBasisFromPlane(plane);
-            var c = Make(res.Select(p => from * new Point3d(p.X, p.Y, w)).ToList(), Sm, K);
+            var c = Make(res.Select((p, i) => from * new Point3d(p.X, p.Y, q[i].Z)).ToList(), Sm, K);
             return c != null && c.IsValid ? new[] { c } : null;
         }
         static Point3d MeetXY((Point3d a, Vector3d d) l1, (Point3d a, Vector3d d) l2)
@@ -355,7 +350,6 @@ namespace Rhino.Geometry
         }
 
         public static Curve[] CreateBooleanDifference(Curve curveA, Curve curveB, double tolerance) => Region2D.CurveDifference(curveA, curveB, tolerance);
-        public static Curve[] CreateBooleanUnion(IEnumerable<Curve> curves, double tolerance) => Region2D.CurveUnion(curves, tolerance);
     }
 
     public class LineCurve : Curve
@@ -371,7 +365,6 @@ namespace Rhino.Geometry
         internal PolylineCurve() { }
         public PolylineCurve(IEnumerable<Point3d> points) { SetData(points.ToList(), null, null); }
         internal override List<double> DefaultParams() => Enumerable.Range(0, P.Count).Select(i => (double)i).ToList();
-        public int PointCount => P.Count;
         public Point3d Point(int index) => P[index];
         public Polyline ToPolyline() => new Polyline(P);
     }
@@ -392,17 +385,15 @@ namespace Rhino.Geometry
     public class PolyCurve : Curve
     {
         public PolyCurve() { }
-        public int SegmentCount { get; private set; }
         public bool AppendSegment(Curve curve)
         {
             if (curve == null || curve.P.Count < 2) return false;
-            if (P.Count == 0) { SetData(curve.P, curve.Sm, curve.K, curve.T); SegmentCount = 1; return true; }
+            if (P.Count == 0) { SetData(curve.P, curve.Sm, curve.K, curve.T); return true; }
             int skip = curve.P[0].DistanceTo(P[^1]) <= 1e-9 * (1 + Math.Abs(P[^1].X) + Math.Abs(P[^1].Y)) ? 1 : 0;
             double shift = T[^1] - curve.T[0] + (skip == 1 ? 0 : P[^1].DistanceTo(curve.P[0]));
             if (skip == 0) { P.Add(curve.P[0]); Sm.Add(false); K.Add(true); T.Add(curve.T[0] + shift); }
             K[^1] = true;
             for (int i = 1; i < curve.P.Count; i++) { P.Add(curve.P[i]); Sm.Add(curve.Sm[i - 1]); K.Add(curve.K[i]); T.Add(curve.T[i] + shift); }
-            SegmentCount++;
             return true;
         }
     }

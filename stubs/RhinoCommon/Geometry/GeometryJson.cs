@@ -24,6 +24,7 @@ namespace Rhino.Geometry
             JsonObject o;
             switch (g)
             {
+                case BrepFace bf: return Write(bf.DuplicateFace(false));
                 case Brep b:
                     o = new JsonObject { ["tolerance"] = b.Tol, ["faces"] = new JsonArray(b.F.Select(f => (JsonNode)new JsonObject
                     {

@@ -38,7 +38,7 @@ namespace Rhino.Geometry
         public HiddenLineDrawingObject SourceObject { get; internal set; }
         internal readonly List<HiddenLineDrawingSegment> Segs = new List<HiddenLineDrawingSegment>();
         public HiddenLineDrawingSegment[] Segments => Segs.ToArray();
-        public Curve OriginalCurve { get; internal set; }
+        internal Curve OriginalCurve { get; set; }
     }
 
     public class HiddenLineDrawingSegment

@@ -6,13 +6,13 @@ namespace Rhino.Geometry.Intersect
         public bool IsPoint => !IsOverlap;
         public bool IsOverlap { get; internal set; }
         public Point3d PointA { get; internal set; }
-        public Point3d PointA2 { get; internal set; }
+        internal Point3d PointA2 { get; set; }
         public Point3d PointB { get; internal set; }
-        public Point3d PointB2 { get; internal set; }
-        public double ParameterA { get; internal set; }
-        public double ParameterB { get; internal set; }
+        internal Point3d PointB2 { get; set; }
+        internal double ParameterA { get; set; }
+        internal double ParameterB { get; set; }
         public Interval OverlapA { get; internal set; }
-        public Interval OverlapB { get; internal set; }
+        internal Interval OverlapB { get; set; }
     }
 
     public class CurveIntersections : IEnumerable<IntersectionEvent>
@@ -20,7 +20,6 @@ namespace Rhino.Geometry.Intersect
         readonly List<IntersectionEvent> events;
         internal CurveIntersections(List<IntersectionEvent> e) { events = e; }
         public int Count => events.Count;
-        public IntersectionEvent this[int index] => events[index];
         public IEnumerator<IntersectionEvent> GetEnumerator() => events.GetEnumerator();
         System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator() => GetEnumerator();
     }

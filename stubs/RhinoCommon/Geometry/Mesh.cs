@@ -8,18 +8,16 @@ namespace Rhino.Geometry
         public MeshFace(int a, int b, int c) : this(a, b, c, c) { }
         public MeshFace(int a, int b, int c, int d) { A = a; B = b; C = c; D = d; }
         public int A { get; set; }
-        public int B { get; set; }
-        public int C { get; set; }
-        public int D { get; set; }
-        public bool IsQuad => C != D;
-        public bool IsTriangle => C == D;
+        internal int B { get; set; }
+        internal int C { get; set; }
+        internal int D { get; set; }
+        internal bool IsQuad => C != D;
     }
 
     public class MeshingParameters
     {
         public static MeshingParameters FastRenderMesh => new MeshingParameters();
         public static MeshingParameters Default => new MeshingParameters();
-        public static MeshingParameters QualityRenderMesh => new MeshingParameters();
     }
 
     public class Mesh : GeometryBase
@@ -29,8 +27,6 @@ namespace Rhino.Geometry
         internal List<Vector3d> VN = new List<Vector3d>();
         public Mesh() { }
         public MeshVertexNormalList Normals => new MeshVertexNormalList(this);
-        public int VertexCount => V.Count;
-        public int FaceCount => Fc.Count;
         public override bool IsValid => V.Count >= 3 && Fc.Count > 0;
         internal override IEnumerable<Point3d> Points() => V;
         internal override void ApplyTransform(Transform xf)
@@ -145,7 +141,6 @@ namespace Rhino.Geometry.Collections
         readonly Mesh m;
         internal MeshVertexNormalList(Mesh mesh) { m = mesh; }
         public int Count => m.VN.Count;
-        public Vector3d this[int i] => m.VN[i];
         public bool ComputeNormals()
         {
             var n = m.V.Select(_ => Vector3d.Zero).ToList();

@@ -261,9 +261,7 @@ namespace Rhino.Geometry
         internal static FaceData Face(RRegion r, Plane pl, bool rev) => new FaceData { Pl = pl, Rev = rev, L = new[] { r.Outer }.Concat(r.Holes).Select(x => To3d(x, pl)).ToList() };
         internal static Curve LoopCurve(Loop3 l)
         {
-            var c = Curve.Make(l.P.Append(l.P[0]).ToList(), l.Sm, l.K.Append(true).ToList());
-            if (c is PolyCurve || c is NurbsCurve) { var pc = new PolyCurve(); pc.SetData(c.P, c.Sm, c.K); c = pc; }
-            return c;
+            return Curve.Make(l.P.Append(l.P[0]).ToList(), l.Sm, l.K.Append(true).ToList());
         }
 
         /// <summary>Regions of a set of closed coplanar curves; keep decides from the number of curves around a point.</summary>
@@ -279,6 +277,5 @@ namespace Rhino.Geometry
             return regs.SelectMany(r => new[] { r.Outer }.Concat(r.Holes)).Select(l => LoopCurve(To3d(l, pl))).ToList();
         }
         public static Curve[] CurveDifference(Curve a, Curve b, double tol) => a == null || b == null ? Array.Empty<Curve>() : CurveRegions(new[] { a, b }, s => s[0] && !s[1], tol)?.ToArray() ?? Array.Empty<Curve>();
-        public static Curve[] CurveUnion(IEnumerable<Curve> cs, double tol) { var l = cs?.ToList(); return l == null || l.Count == 0 ? Array.Empty<Curve>() : CurveRegions(l, s => s.Any(x => x), tol)?.ToArray() ?? Array.Empty<Curve>(); }
     }
 }

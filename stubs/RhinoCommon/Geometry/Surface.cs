@@ -44,7 +44,7 @@ namespace Rhino.Geometry
     {
         internal Curve Profile; internal Vector3d Path; internal bool Capped;
         internal Extrusion(Curve profile, Vector3d path, bool cap) { Profile = profile; Path = path; Capped = cap; if (profile != null) profile.TryGetPlane(out Pl); }
-        public static Extrusion Create(Curve planarCurve, double height, bool cap)
+        internal static Extrusion Create(Curve planarCurve, double height, bool cap)
         {
             if (planarCurve == null || !planarCurve.TryGetPlane(out var pl)) return null;
             return new Extrusion(planarCurve.DuplicateCurve(), pl.Normal * height, cap && planarCurve.IsClosed);

@@ -49,7 +49,6 @@ namespace Rhino.Geometry
         public double DistanceTo(Point3d o) => (this - o).Length;
         public double DistanceToSquared(Point3d o) => (this - o).SquareLength;
         public void Transform(Transform xf) => this = xf * this;
-        public bool EpsilonEquals(Point3d o, double e) => Math.Abs(X - o.X) <= e && Math.Abs(Y - o.Y) <= e && Math.Abs(Z - o.Z) <= e;
         public static Point3d operator +(Point3d a, Point3d b) => new Point3d(a.X + b.X, a.Y + b.Y, a.Z + b.Z);
         public static Point3d operator +(Point3d a, Vector3d b) => new Point3d(a.X + b.X, a.Y + b.Y, a.Z + b.Z);
         public static Point3d operator +(Vector3d b, Point3d a) => a + b;
@@ -91,8 +90,8 @@ namespace Rhino.Geometry
         public bool Unitize() { var l = Length; if (!IsValid || !(l > 1e-300)) return false; X /= l; Y /= l; Z /= l; return true; }
         public bool Reverse() { X = -X; Y = -Y; Z = -Z; return true; }
         public void Transform(Transform xf) { this = xf * this; }
-        public bool IsParallelTo(Vector3d o, double angTol = Math.PI / 180) { var a = VectorAngle(this, o); return a <= angTol || a >= Math.PI - angTol; }
-        public bool PerpendicularTo(Vector3d v)
+        internal bool IsParallelTo(Vector3d o, double angTol = Math.PI / 180) { var a = VectorAngle(this, o); return a <= angTol || a >= Math.PI - angTol; }
+        internal bool PerpendicularTo(Vector3d v)
         {
             var u = Math.Abs(v.Z) > 0.9 * v.Length ? CrossProduct(YAxis, v) : CrossProduct(ZAxis, v);
             if (!u.Unitize()) return false; this = u; return true;
@@ -140,15 +139,13 @@ namespace Rhino.Geometry
         public double Length => T1 - T0;
         public bool IsValid => G.Ok(T0) && G.Ok(T1);
         public double ParameterAt(double normalized) => T0 + normalized * (T1 - T0);
-        public double NormalizedParameterAt(double t) => T1 == T0 ? 0 : (t - T0) / (T1 - T0);
-        public bool IncludesParameter(double t) => t >= Min && t <= Max;
         public override string ToString() => FormattableString.Invariant($"{T0},{T1}");
     }
 
     public struct Ray3d
     {
         public Ray3d(Point3d position, Vector3d direction) { Position = position; Direction = direction; }
-        public Point3d Position { get; set; }
+        internal Point3d Position { get; set; }
         public Vector3d Direction { get; set; }
     }
 
@@ -159,27 +156,10 @@ namespace Rhino.Geometry
         double[] M => m ?? new double[16];
         Transform(double[] v) { m = v; }
         public Transform(double diagonal) { m = new double[16]; m[0] = m[5] = m[10] = diagonal; m[15] = 1; }
-        public double this[int r, int c] { get => M[r * 4 + c]; set { if (m == null) this = new Transform(new double[16]); m[r * 4 + c] = value; } }
-        public double M00 { get => this[0, 0]; set => this[0, 0] = value; }
-        public double M01 { get => this[0, 1]; set => this[0, 1] = value; }
-        public double M02 { get => this[0, 2]; set => this[0, 2] = value; }
-        public double M03 { get => this[0, 3]; set => this[0, 3] = value; }
-        public double M10 { get => this[1, 0]; set => this[1, 0] = value; }
-        public double M11 { get => this[1, 1]; set => this[1, 1] = value; }
-        public double M12 { get => this[1, 2]; set => this[1, 2] = value; }
-        public double M13 { get => this[1, 3]; set => this[1, 3] = value; }
-        public double M20 { get => this[2, 0]; set => this[2, 0] = value; }
-        public double M21 { get => this[2, 1]; set => this[2, 1] = value; }
-        public double M22 { get => this[2, 2]; set => this[2, 2] = value; }
-        public double M23 { get => this[2, 3]; set => this[2, 3] = value; }
-        public double M30 { get => this[3, 0]; set => this[3, 0] = value; }
-        public double M31 { get => this[3, 1]; set => this[3, 1] = value; }
-        public double M32 { get => this[3, 2]; set => this[3, 2] = value; }
-        public double M33 { get => this[3, 3]; set => this[3, 3] = value; }
+        internal double this[int r, int c] { get => M[r * 4 + c]; set { if (m == null) this = new Transform(new double[16]); m[r * 4 + c] = value; } }
         public static Transform Identity => new Transform(1.0);
-        public static Transform ZeroTransformation => new Transform(new double[16]);
+        internal static Transform ZeroTransformation => new Transform(new double[16]);
         public bool IsValid => m != null && m.All(G.Ok) && m.Any(v => v != 0);
-        public bool IsIdentity => this == Identity;
         /// <summary>Determinant of the upper 3x3 part.</summary>
         internal double Det3 => this[0, 0] * (this[1, 1] * this[2, 2] - this[1, 2] * this[2, 1]) - this[0, 1] * (this[1, 0] * this[2, 2] - this[1, 2] * this[2, 0]) + this[0, 2] * (this[1, 0] * this[2, 1] - this[1, 1] * this[2, 0]);
 
@@ -314,8 +294,6 @@ namespace Rhino.Geometry
         public Vector3d ZAxis { get => z; set => z = value; }
         public Vector3d Normal => z;
         public static Plane WorldXY => new Plane(Point3d.Origin, Vector3d.XAxis, Vector3d.YAxis);
-        public static Plane WorldYZ => new Plane(Point3d.Origin, Vector3d.YAxis, Vector3d.ZAxis);
-        public static Plane WorldZX => new Plane(Point3d.Origin, Vector3d.ZAxis, Vector3d.XAxis);
         public static Plane Unset => new Plane { o = Point3d.Unset, x = Vector3d.Unset, y = Vector3d.Unset, z = Vector3d.Unset };
         public bool IsValid => o.IsValid && x.IsValid && Math.Abs(x.Length - 1) < 1e-6 && Math.Abs(y.Length - 1) < 1e-6 && Math.Abs(z.Length - 1) < 1e-6 && Math.Abs(x * y) < 1e-6;
         public Point3d PointAt(double u, double v) => o + x * u + y * v;
@@ -338,6 +316,8 @@ namespace Rhino.Geometry
             var pts = points?.Where(p => p.IsValid).ToList() ?? new List<Point3d>();
             if (pts.Count < 3) return PlaneFitResult.Failure;
             var c = new Point3d(pts.Average(p => p.X), pts.Average(p => p.Y), pts.Average(p => p.Z));
+            var far = pts.OrderByDescending(p => p.DistanceToSquared(c)).First(); var size = far.DistanceTo(c);
+            if (!(size > 0) || pts.All(p => new Line(c, far).DistanceTo(p, false) <= 1e-10 * size)) return PlaneFitResult.Failure;
             // Newell normal of the point sequence, then covariance fallback
             var n = Vector3d.Zero;
             for (int i = 0; i < pts.Count; i++) n += Vector3d.CrossProduct(pts[i] - c, pts[(i + 1) % pts.Count] - c);
@@ -411,7 +391,6 @@ namespace Rhino.Geometry
                            new Point3d(a.X, a.Y, b.Z), new Point3d(b.X, a.Y, b.Z), new Point3d(b.X, b.Y, b.Z), new Point3d(a.X, b.Y, b.Z) };
         }
         public Point3d ClosestPoint(Point3d p) => new Point3d(Math.Clamp(p.X, Min.X, Max.X), Math.Clamp(p.Y, Min.Y, Max.Y), Math.Clamp(p.Z, Min.Z, Max.Z));
-        public void Inflate(double d) { if (IsValid) { Min -= new Vector3d(d, d, d); Max += new Vector3d(d, d, d); } }
         public bool Transform(Transform xf)
         {
             if (!IsValid) return false;
@@ -443,7 +422,7 @@ namespace Rhino.Geometry
         public Line(Point3d from, Vector3d direction) : this(from, from + direction) { }
         public Line(double x0, double y0, double z0, double x1, double y1, double z1) : this(new Point3d(x0, y0, z0), new Point3d(x1, y1, z1)) { }
         public Point3d From { get; set; }
-        public Point3d To { get; set; }
+        internal Point3d To { get; set; }
         public double FromX { get => From.X; set => From = new Point3d(value, From.Y, From.Z); }
         public double FromY { get => From.Y; set => From = new Point3d(From.X, value, From.Z); }
         public double FromZ { get => From.Z; set => From = new Point3d(From.X, From.Y, value); }
@@ -451,7 +430,7 @@ namespace Rhino.Geometry
         public double ToY { get => To.Y; set => To = new Point3d(To.X, value, To.Z); }
         public double ToZ { get => To.Z; set => To = new Point3d(To.X, To.Y, value); }
         public Vector3d Direction => To - From;
-        public Vector3d UnitTangent { get { var d = Direction; d.Unitize(); return d; } }
+        internal Vector3d UnitTangent { get { var d = Direction; d.Unitize(); return d; } }
         public double Length => From.DistanceTo(To);
         public bool IsValid => From.IsValid && To.IsValid && From != To;
         public Point3d PointAt(double t) => From + (To - From) * t;
@@ -479,12 +458,6 @@ namespace Rhino.Geometry
         public bool IsClosed => Count > 3 && this[0].DistanceTo(this[Count - 1]) <= 1e-12 * Math.Max(1, this[0].DistanceTo(Point3d.Origin));
         public bool IsValid => Count >= 2 && this.All(p => p.IsValid) && Length > 0;
         public double Length { get { double l = 0; for (int i = 1; i < Count; i++) l += this[i - 1].DistanceTo(this[i]); return l; } }
-        public int SegmentCount => Math.Max(0, Count - 1);
-        public Line SegmentAt(int i) => new Line(this[i], this[i + 1]);
-        public Line[] GetSegments() => Enumerable.Range(0, SegmentCount).Select(SegmentAt).ToArray();
-        public Point3d First => this[0];
-        public Point3d Last => this[Count - 1];
-        public PolylineCurve ToPolylineCurve() => new PolylineCurve(this);
         public NurbsCurve ToNurbsCurve() => new NurbsCurve(this, false);
         public Polyline Duplicate() => new Polyline(this);
     }
@@ -497,8 +470,6 @@ namespace Rhino.Geometry
         public double Radius { get; set; }
         public Point3d Center => Plane.Origin;
         public Vector3d Normal => Plane.Normal;
-        public double Circumference => 2 * Math.PI * Math.Abs(Radius);
-        public double Diameter => 2 * Radius;
         public bool IsValid => Plane.IsValid && Radius > 0 && G.Ok(Radius);
         public Point3d PointAt(double t) => Plane.PointAt(Radius * Math.Cos(t), Radius * Math.Sin(t));
         public NurbsCurve ToNurbsCurve() => IsValid ? NurbsCurve.Sampled(PointAt, 2 * Math.PI, true) : null;
@@ -522,27 +493,25 @@ namespace Rhino.Geometry
         }
         public Plane Plane { get; set; }
         public double Radius { get; set; }
-        public double Angle { get; set; }
+        internal double Angle { get; set; }
         public Point3d Center => Plane.Origin;
         public double Length => Math.Abs(Radius * Angle);
-        public double Diameter => 2 * Radius;
         public bool IsValid => Plane.IsValid && Radius > 0 && G.Ok(Radius) && Angle > 0 && Angle <= 2 * Math.PI + 1e-12;
-        public bool IsCircle => Math.Abs(Angle - 2 * Math.PI) < 1e-9;
+        internal bool IsCircle => Math.Abs(Angle - 2 * Math.PI) < 1e-9;
         public Point3d PointAt(double t) => Plane.PointAt(Radius * Math.Cos(t), Radius * Math.Sin(t));
-        public Point3d StartPoint => PointAt(0);
-        public Point3d MidPoint => PointAt(Angle / 2);
-        public Point3d EndPoint => PointAt(Angle);
+        internal Point3d StartPoint => PointAt(0);
+        internal Point3d MidPoint => PointAt(Angle / 2);
+        internal Point3d EndPoint => PointAt(Angle);
         public NurbsCurve ToNurbsCurve() => IsValid ? NurbsCurve.Sampled(PointAt, Angle, IsCircle) : null;
     }
 
     public struct Cylinder
     {
         public Cylinder(Circle baseCircle, double height) { BasePlane = baseCircle.Plane; Radius = baseCircle.Radius; TotalHeight = height; }
-        public Plane BasePlane { get; set; }
+        internal Plane BasePlane { get; set; }
         public double Radius { get; set; }
-        public double TotalHeight { get; set; }
+        internal double TotalHeight { get; set; }
         public bool IsValid => BasePlane.IsValid && Radius > 0 && G.Ok(TotalHeight) && TotalHeight != 0;
-        public Circle CircleAt(double h) { var p = BasePlane; p.Origin += p.Normal * h; return new Circle(p, Radius); }
         /// <summary>Faceted: the side is a prism over the sampled base circle.</summary>
         public Brep ToBrep(bool capBottom, bool capTop)
         {
@@ -555,7 +524,7 @@ namespace Rhino.Geometry
     public struct ComponentIndex
     {
         public ComponentIndex(ComponentIndexType type, int index) { ComponentIndexType = type; Index = index; }
-        public ComponentIndexType ComponentIndexType { get; }
+        internal ComponentIndexType ComponentIndexType { get; }
         public int Index { get; }
         public static ComponentIndex Unset => new ComponentIndex(ComponentIndexType.InvalidType, -1);
     }

@@ -5,7 +5,7 @@ namespace Rhino
 
     public static class RhinoMath
     {
-        public const double UnsetValue = -1.23432101234321e+308;
+        internal const double UnsetValue = -1.23432101234321e+308;
         public const double ZeroTolerance = 2.3283064365386963e-10;
         public const double SqrtEpsilon = 1.490116119384765625e-8;
 
