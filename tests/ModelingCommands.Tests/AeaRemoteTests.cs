@@ -42,11 +42,8 @@ public sealed class AeaRemoteTests : IDisposable
     {
         var dir = new DirectoryInfo(AppContext.BaseDirectory);
         while (!File.Exists(Path.Combine(dir.FullName, "ModelingCommands.sln"))) dir = dir.Parent!;
-        var config = new DirectoryInfo(AppContext.BaseDirectory).Parent!.Parent!.Name;
-        var project = Path.Combine(dir.FullName, "stubs", "LorlariaServer");
-        var dll = Path.Combine(project, "bin", config, "net10.0", "LorlariaServer.dll");
-        if (!File.Exists(dll)) Process.Start("dotnet", $"build \"{project}\" -c {config}")!.WaitForExit();
-        return dll;
+        var config = new DirectoryInfo(AppContext.BaseDirectory.TrimEnd(Path.DirectorySeparatorChar)).Parent!.Name;
+        return Path.Combine(dir.FullName, "stubs", "LorlariaServer", "bin", config, "net10.0", "LorlariaServer.dll");
     }
 
     private void Post(string path) => new HttpClient().PostAsync(_baseUrl + path, null).Result.EnsureSuccessStatusCode();

@@ -53,17 +53,8 @@ public sealed class DialogJobsTests : IDisposable
         return port;
     }
 
-    private static (Result result, string output) Run(Command command, string method, RhinoDoc doc, string input)
-    {
-        var output = new StringWriter();
-        Console.SetIn(new StringReader(input));
-        Console.SetOut(output);
-        var run = command.GetType().GetMethod(method, BindingFlags.Instance | BindingFlags.NonPublic)!;
-        var result = (Result)run.Invoke(command, new object[] { doc, RunMode.Interactive })!;
-        RhinoApp.Wait();
-        RhinoApp.Wait();
-        return (result, output.ToString());
-    }
+    private static (Result result, string output) Run(Command command, string method, RhinoDoc doc, string input) =>
+        TestEnv.Run(command, doc, input, method, () => { RhinoApp.Wait(); RhinoApp.Wait(); });
 
     private (Result result, string output) Aea(string input) => Run(new AeaSettingCommand(), "RunCommand", RhinoDoc.ActiveDoc, input);
 

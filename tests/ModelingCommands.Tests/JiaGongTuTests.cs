@@ -18,16 +18,8 @@ public sealed class JiaGongTuTests : IDisposable
         Console.SetOut(_oldOut);
     }
 
-    private static (Result result, string output) Run(RhinoDoc doc, string input)
-    {
-        var output = new StringWriter();
-        Console.SetIn(new StringReader(input));
-        Console.SetOut(output);
-        var command = Activator.CreateInstance(Plugin.GetType("ModelingCommands.JiaGongTuCommand")!)!;
-        var run = command.GetType().GetMethod("RunCommandImpl", BindingFlags.Instance | BindingFlags.NonPublic)!;
-        var result = (Result)run.Invoke(command, new object[] { doc, RunMode.Interactive })!;
-        return (result, output.ToString());
-    }
+    private static (Result result, string output) Run(RhinoDoc doc, string input) =>
+        ModelingCommands.Tests.TestEnv.Run(new ModelingCommands.JiaGongTuCommand(), doc, input);
 
     private static Point3d[] Quad(double x0, double y0, double z0, double x1, double y1, double z1) =>
         x0 == x1 ? new[] { new Point3d(x0, y0, z0), new Point3d(x0, y1, z0), new Point3d(x0, y1, z1), new Point3d(x0, y0, z1) }

@@ -26,15 +26,8 @@ public sealed class LoginGateTests : IDisposable
         Directory.Delete(_configHome, true);
     }
 
-    private static (Result result, string output) Run(Command command, string input)
-    {
-        var output = new StringWriter();
-        Console.SetIn(new StringReader(input));
-        Console.SetOut(output);
-        var run = command.GetType().GetMethod("RunCommand", BindingFlags.Instance | BindingFlags.NonPublic)!;
-        var result = (Result)run.Invoke(command, new object[] { RhinoDoc.ActiveDoc, RunMode.Interactive })!;
-        return (result, output.ToString());
-    }
+    private static (Result result, string output) Run(Command command, string input) =>
+        ModelingCommands.Tests.TestEnv.Run(command, RhinoDoc.ActiveDoc, input, "RunCommand");
 
     private string SessionPath => Path.Combine(_configHome, "ModelingCommands", "PluginAuthSession.json");
 

@@ -22,15 +22,8 @@ public sealed class NumberingAndNotesTests : IDisposable
         Console.SetOut(_oldOut);
     }
 
-    private static (Result result, string output) Run(string command, RhinoDoc doc, string input)
-    {
-        var output = new StringWriter();
-        Console.SetIn(new StringReader(input));
-        Console.SetOut(output);
-        var instance = Activator.CreateInstance(Plugin.GetType("ModelingCommands." + command)!)!;
-        var run = instance.GetType().GetMethod("RunCommandImpl", BindingFlags.Instance | BindingFlags.NonPublic)!;
-        return ((Result)run.Invoke(instance, new object[] { doc, RunMode.Interactive })!, output.ToString());
-    }
+    private static (Result result, string output) Run(string command, RhinoDoc doc, string input) =>
+        ModelingCommands.Tests.TestEnv.Run((Command)Activator.CreateInstance(Plugin.GetType("ModelingCommands." + command)!)!, doc, input);
 
     private static void Bridge(string method, params object?[] args) =>
         Plugin.GetType("ModelingCommands.Web.CommandInputBridge")!.GetMethod(method)!.Invoke(null, args);
