@@ -110,7 +110,7 @@ public sealed partial class JiaGongTuCommand : ExpiringCommandBase
                 sourceInward = -sourceInward;
             }
 
-            Vector3d sourceZ = referenceCandidate.FaceNormal + sourceInward;
+            Vector3d sourceZ = referenceCandidate.FaceNormal;
             if (sourceZ.IsValid && sourceZ.Unitize())
             {
                 sourceZ = sourceZ - sourceX * Vector3d.Multiply(sourceZ, sourceX);

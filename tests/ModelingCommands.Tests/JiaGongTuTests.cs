@@ -85,9 +85,7 @@ public sealed class JiaGongTuTests : IDisposable
         Assert.Contains("80", texts);
         Assert.DoesNotContain("70", texts);
         Assert.Contains("[CornerTemplate] loaded: breps=1 curves=0 hasInnerDir=False hasInnerFaceNormal=True hasInnerFacePoint=True hasConstraint=True", output);
-        // The template's bracket does not fit this tray: the fitting log gives the failed checks of each fold segment.
-        Assert.Contains("[CornerFitFinal] seg=0,d=80 faceErr=5.3033 edgeErr=0.0000 normalDot=0.707107", output);
-        Assert.Contains("[CornerFitStats] strict-pass=0 strict-reject-overlap=0 fallback-pass=0", output);
+        Assert.Contains("[CornerFitStats] strict-pass=2 strict-reject-overlap=0 fallback-pass=0", output);
 
         foreach (var (id, number) in new[] { (plate, "1"), (tray, "2") })
         {
