@@ -15,8 +15,6 @@ internal static class PluginAuthManager
             "ModelingCommands",
             "PluginAuthSession.json");
 
-    internal static string LastSuccessfulCommand { get; private set; } = string.Empty;
-
     public static void Initialize()
     {
         RhinoApp.WriteLine(IsValid(LoadSession())
@@ -39,7 +37,7 @@ internal static class PluginAuthManager
 
     public static void NotifyCommandSuccess(string commandName)
     {
-        LastSuccessfulCommand = commandName ?? string.Empty;
+        // 会话不按命令计次或续期：命令成功无需记录。
     }
 
     private static PluginLoginResult ShowLoginDialog()

@@ -112,6 +112,26 @@ namespace Rhino.Input.Custom
 
         internal GetResult Done(GetResult r) { result = r; return r; }
 
+        /// <summary>Reads a number until one is taken: Enter takes the default; parse gives the value and, for a refused one, the message.</summary>
+        internal GetResult ReadNumber(Func<string, (double value, string refusal)> parse)
+        {
+            while (true)
+            {
+                var r = Read(DefaultNumber.HasValue ? Format(DefaultNumber.Value) : null, out var line);
+                if (r == GetResult.NoResult) continue;
+                if (r != null) return r.Value;
+                if (line.Length == 0)
+                {
+                    NumberValue = DefaultNumber ?? 0;
+                    return Enter(DefaultNumber.HasValue, GetResult.Number);
+                }
+                var (v, refusal) = parse(line);
+                if (refusal != null) { Console.WriteLine(refusal); continue; }
+                NumberValue = v;
+                return Done(GetResult.Number);
+            }
+        }
+
         /// <summary>Enter: the default when there is one, else Nothing when accepted, else Cancel (as Rhino ends a required get).</summary>
         internal GetResult Enter(bool hasDefault, GetResult valueResult)
             => Done(hasDefault ? valueResult : acceptNothing ? GetResult.Nothing : GetResult.Cancel);

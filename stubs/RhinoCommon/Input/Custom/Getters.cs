@@ -29,25 +29,11 @@ namespace Rhino.Input.Custom
 
         internal void SetUpperLimit(double upperLimit, bool strictlyLessThan) => (upper, strictUpper) = (upperLimit, strictlyLessThan);
 
-        public GetResult Get()
-        {
-            while (true)
-            {
-                var r = Read(DefaultNumber.HasValue ? Format(DefaultNumber.Value) : null, out var line);
-                if (r == GetResult.NoResult) continue;
-                if (r != null) return r.Value;
-                if (line.Length == 0)
-                {
-                    NumberValue = DefaultNumber ?? 0;
-                    return Enter(DefaultNumber.HasValue, GetResult.Number);
-                }
-                if (!TryNumber(line, out var v)) { Console.WriteLine("需要输入数值。"); continue; }
-                if (strictLower ? v <= lower : v < lower) { Console.WriteLine($"数值必须{(strictLower ? "大于" : "不小于")} {Format(lower)}。"); continue; }
-                if (strictUpper ? v >= upper : v > upper) { Console.WriteLine($"数值必须{(strictUpper ? "小于" : "不大于")} {Format(upper)}。"); continue; }
-                NumberValue = v;
-                return Done(GetResult.Number);
-            }
-        }
+        public GetResult Get() => ReadNumber(line =>
+            !TryNumber(line, out var v) ? (0, "需要输入数值。")
+            : (strictLower ? v <= lower : v < lower) ? (v, $"数值必须{(strictLower ? "大于" : "不小于")} {Format(lower)}。")
+            : (strictUpper ? v >= upper : v > upper) ? (v, $"数值必须{(strictUpper ? "小于" : "不大于")} {Format(upper)}。")
+            : (v, null));
     }
 
     public class GetInteger : GetBaseClass
@@ -59,24 +45,10 @@ namespace Rhino.Input.Custom
 
         public new int Number() => (int)NumberValue;
 
-        public GetResult Get()
-        {
-            while (true)
-            {
-                var r = Read(DefaultNumber.HasValue ? Format(DefaultNumber.Value) : null, out var line);
-                if (r == GetResult.NoResult) continue;
-                if (r != null) return r.Value;
-                if (line.Length == 0)
-                {
-                    NumberValue = DefaultNumber ?? 0;
-                    return Enter(DefaultNumber.HasValue, GetResult.Number);
-                }
-                if (!int.TryParse(line, NumberStyles.Integer, CultureInfo.InvariantCulture, out var v)) { Console.WriteLine("需要输入整数。"); continue; }
-                if (strictLower ? v <= lower : v < lower) { Console.WriteLine($"整数必须{(strictLower ? "大于" : "不小于")} {lower}。"); continue; }
-                NumberValue = v;
-                return Done(GetResult.Number);
-            }
-        }
+        public GetResult Get() => ReadNumber(line =>
+            !int.TryParse(line, NumberStyles.Integer, CultureInfo.InvariantCulture, out var v) ? (0, "需要输入整数。")
+            : (strictLower ? v <= lower : v < lower) ? (v, $"整数必须{(strictLower ? "大于" : "不小于")} {lower}。")
+            : (v, null));
     }
 
     public class GetOption : GetBaseClass
