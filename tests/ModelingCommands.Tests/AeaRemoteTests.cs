@@ -82,6 +82,7 @@ public sealed class AeaRemoteTests : IDisposable
     [Fact]
     public void UnpaidAccountStopsTheBatchAndCancelsEveryWorkpiece()
     {
+        AeaRemoteSettingsStore.SaveSimpleCommandDefaults(3, 25, 30);
         var doc = RhinoDoc.OpenNew();
         AddTray(doc, 0, "A_1");
         AddTray(doc, 1000, "A_2");
@@ -89,6 +90,7 @@ public sealed class AeaRemoteTests : IDisposable
         var (result, output, history) = RunAeaRemote(doc, "1 2\n\n\n");
 
         Assert.Equal(Result.Success, result);
+        Assert.Contains("Thickness=3  FoldHeightMin=25  FoldHeightMax=30", output);
         Assert.Contains("AEA_Remote: 批次因计费受限而停止。原始 2 件，上传 2 件。完成 0，失败 0，取消 2。", output);
         Assert.Equal(new[] { "A_1", "A_2" }, history.Select(x => x.ModelNumber));
         Assert.All(history, x => Assert.Equal("已取消", x.Status));

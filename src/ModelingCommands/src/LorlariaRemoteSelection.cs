@@ -97,6 +97,9 @@ namespace ModelingCommands
             var text = doc?.Objects.FindId(workpiece.SourceObjectId)?.Attributes?.GetUserString(key);
             if (string.IsNullOrWhiteSpace(text))
                 text = workpiece.Brep.GetUserString(key);
+            // 工件上没有时，取 AEASetting 保存的命令默认值（command_defaults）。
+            if (string.IsNullOrWhiteSpace(text))
+                text = (string?)AeaRemoteSettingsStore.GetValue(AeaRemoteSettingsStore.LoadSnapshot(), "command_defaults." + key);
 
             // 备注写入的值可能带单位（如 "2.0mm"），取开头的数字。
             var match = Regex.Match(text ?? string.Empty, @"^\s*(\d+(\.\d*)?|\.\d+)");
