@@ -254,8 +254,6 @@ internal sealed class CommandWebServer : IDisposable
             case "POST api/aea/defaults":
                 return DefaultsJson(AeaRemoteSettingsStore.SaveSimpleCommandDefaults(
                     (double?)b["thickness"] ?? double.NaN, (double?)b["foldHeightMin"] ?? double.NaN, (double?)b["foldHeightMax"] ?? double.NaN));
-            case "POST api/aea/account":
-                return LorlariaRemoteApiClient.GetApiKeyAccount((string?)b["apiKey"] ?? string.Empty);
         }
 
         return null;

@@ -106,6 +106,27 @@ public class WebPanelTests : IDisposable
     }
 
     [Fact]
+    public async Task AeaHistoryTableReadsTheRecordsNamesAndDeletesOneRecord()
+    {
+        TestEnv.NewAppData();
+        AeaExpandHistoryStore.Append(new AeaExpandHistoryRecord { Id = "a1", FileName = "tray.3dm", ModelNumber = "A_1", Status = "已完成", CostText = "$0.33", AreaText = "0.17 m²", BendKnifeCount = 4, GrooveCount = 2, GrooveLengthMeters = 1.2, WeldLengthMeters = 0.12 });
+        AeaExpandHistoryStore.Append(new AeaExpandHistoryRecord { Id = "a2", ModelNumber = "A_2" });
+        var html = await _http.GetStringAsync("");
+
+        var record = JsonNode.Parse(await _http.GetStringAsync("api/aea/history"))!.AsArray().Single(r => (string)r!["id"]! == "a1")!;
+        foreach (var key in new[] { "id", "file_name", "model_number", "order_time_utc", "status", "cost_text", "area_text", "bend_knife_count", "groove_count", "groove_length_meters", "weld_length_meters" })
+        {
+            Assert.Contains("r." + key, html);
+            Assert.NotNull(record[key]);
+        }
+
+        Assert.True((bool)JsonNode.Parse(await (await _http.PostAsJsonAsync("api/aea/history/delete", new { id = "a1" })).Content.ReadAsStringAsync())!["ok"]!);
+        Assert.Equal("a2", Assert.Single(AeaExpandHistoryStore.LoadRecent()).Id);
+        Assert.DoesNotContain("api/aea/account", html);
+        Assert.Equal(HttpStatusCode.NotFound, (await _http.PostAsJsonAsync("api/aea/account", new { apiKey = "k" })).StatusCode);
+    }
+
+    [Fact]
     public async Task SecondStartKeepsServing()
     {
         _server.Start();
