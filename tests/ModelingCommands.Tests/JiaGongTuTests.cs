@@ -36,14 +36,15 @@ public sealed class JiaGongTuTests : IDisposable
         return doc.Objects.AddBrep(brep, attributes);
     }
 
-    /// <summary>A 100 x 50 x 2 plate (num=1, thickness=2) and an open 200 x 100 tray with 20 high folds (num=2).</summary>
+    /// <summary>A 100 x 50 x 2 plate (num=1, thickness=2) and an open 200 x 100 tray with 20 high folds going down,
+    /// normals outward as the fold commands make it (num=2, thickness=2).</summary>
     private static (RhinoDoc doc, Guid plate, Guid tray) TwoParts()
     {
         var doc = RhinoDoc.OpenNew();
         var plate = AddPart(doc, Join(Quad(0, 0, 0, 100, 50, 0), Quad(0, 0, 2, 100, 50, 2), Quad(0, 0, 0, 100, 0, 2),
             Quad(0, 50, 0, 100, 50, 2), Quad(0, 0, 0, 0, 50, 2), Quad(100, 0, 0, 100, 50, 2)), ("num", "1"), ("thickness", "2"));
-        var tray = AddPart(doc, Join(Quad(300, 0, 0, 500, 100, 0), Quad(300, 0, 0, 500, 0, 20), Quad(300, 100, 0, 500, 100, 20),
-            Quad(300, 0, 0, 300, 100, 20), Quad(500, 0, 0, 500, 100, 20)), ("num", "2"));
+        var tray = AddPart(doc, Join(Quad(300, 0, 0, 500, 100, 0), Quad(300, 0, 0, 500, 0, -20), Quad(300, 100, 0, 500, 100, -20),
+            Quad(300, 0, 0, 300, 100, -20), Quad(500, 0, 0, 500, 100, -20)), ("num", "2"), ("thickness", "2"));
         return (doc, plate, tray);
     }
 
@@ -86,6 +87,8 @@ public sealed class JiaGongTuTests : IDisposable
         Assert.DoesNotContain("70", texts);
         Assert.Contains("[CornerTemplate] loaded: breps=1 curves=0 hasInnerDir=False hasInnerFaceNormal=True hasInnerFacePoint=True hasConstraint=True", output);
         Assert.Contains("[CornerFitStats] strict-pass=2 strict-reject-overlap=0 fallback-pass=0", output);
+        // The tray's thickness lines lie inside its outline (200 x 100, 20 high folds, 2 thick).
+        Assert.Equal(new[] { 18.0, 96, 196 }, OnLayer(doc, "LORLARIA_料厚线").Select(o => Math.Round(((Curve)o.Geometry).GetLength(), 3)).Distinct().Order());
 
         foreach (var (id, number) in new[] { (plate, "1"), (tray, "2") })
         {
