@@ -273,6 +273,7 @@ namespace ModelingCommands
 
                 dialog.DefaultButton = confirmButton;
                 dialog.AbortButton = cancelButton;
+                dialog.Result = CompletionChoice.Continue; // 直接关闭窗口时继续编号，不写入
 
                 var layout = new DynamicLayout
                 {
@@ -297,6 +298,7 @@ namespace ModelingCommands
             }
 
             var finalNumbers = BuildFinalNumbersWithShapeReuse(doc, pendingTargets);
+            var placedDots = new HashSet<Guid>();
             int updated = 0;
             foreach (var pending in pendingTargets)
             {
@@ -311,9 +313,9 @@ namespace ModelingCommands
                     continue;
                 }
 
-                if (ApplyNumber(doc, rhinoObject, number, out var quantity))
+                if (ApplyNumber(doc, rhinoObject, number, placedDots, out var quantity))
                 {
-                    PlaceTextDot(doc, rhinoObject, number, quantity);
+                    PlaceTextDot(doc, rhinoObject, number, quantity, placedDots);
                     updated++;
                 }
             }
@@ -389,7 +391,7 @@ namespace ModelingCommands
                 }
 
                 var rhinoObject = doc.Objects.FindId(pending.ObjectId);
-                if (rhinoObject?.Geometry is not Brep originalBrep || !originalBrep.IsValid)
+                if ((rhinoObject?.Geometry as Brep ?? (rhinoObject?.Geometry as Surface)?.ToBrep()) is not Brep originalBrep || !originalBrep.IsValid)
                 {
                     continue;
                 }
@@ -644,7 +646,7 @@ namespace ModelingCommands
                 && Math.Abs(bboxA.Max.Z - bboxB.Max.Z) <= axisTol;
         }
 
-        private static bool ApplyNumber(RhinoDoc doc, RhinoObject obj, string number, out int quantity)
+        private static bool ApplyNumber(RhinoDoc doc, RhinoObject obj, string number, HashSet<Guid> placedDots, out int quantity)
         {
             quantity = 1;
             if (doc == null || obj == null || string.IsNullOrWhiteSpace(number))
@@ -652,7 +654,7 @@ namespace ModelingCommands
                 return false;
             }
 
-            RemoveExistingNumberTexts(doc, obj);
+            RemoveExistingNumberTexts(doc, obj, placedDots);
             quantity = ResolveQuantity(obj);
             var quantityText = quantity.ToString(CultureInfo.InvariantCulture);
 
@@ -663,7 +665,7 @@ namespace ModelingCommands
             return doc.Objects.ModifyAttributes(obj, attr, true);
         }
 
-        private static void RemoveExistingNumberTexts(RhinoDoc doc, RhinoObject obj)
+        private static void RemoveExistingNumberTexts(RhinoDoc doc, RhinoObject obj, HashSet<Guid> placedDots)
         {
             if (doc == null || obj?.Geometry == null)
             {
@@ -684,14 +686,14 @@ namespace ModelingCommands
 
             foreach (var textDot in textDots)
             {
-                if (textDot.Geometry is TextDot dot && bbox.Contains(dot.Point))
+                if (textDot.Geometry is TextDot dot && bbox.Contains(dot.Point) && !placedDots.Contains(textDot.Id))
                 {
                     doc.Objects.Delete(textDot.Id, true);
                 }
             }
         }
 
-        private static void PlaceTextDot(RhinoDoc doc, RhinoObject obj, string text, int quantity)
+        private static void PlaceTextDot(RhinoDoc doc, RhinoObject obj, string text, int quantity, HashSet<Guid> placedDots)
         {
             if (doc == null || obj == null || string.IsNullOrWhiteSpace(text))
             {
@@ -703,7 +705,7 @@ namespace ModelingCommands
                 doc.Objects.Delete(previous, true);
             }
 
-            if (!(obj.Geometry is Brep brep) || !brep.IsValid)
+            if (!((obj.Geometry as Brep ?? (obj.Geometry as Surface)?.ToBrep()) is Brep brep) || !brep.IsValid)
             {
                 return;
             }
@@ -739,6 +741,8 @@ namespace ModelingCommands
             {
                 return;
             }
+
+            placedDots.Add(id);
 
             var updated = obj.Attributes.Duplicate();
             updated.SetUserString(DotUserKey, id.ToString());
@@ -852,6 +856,7 @@ namespace ModelingCommands
         {
             if (mode == BianhaoClickIncrementMode.Suffix)
             {
+                number = suffix >= 'Z' ? Math.Max(1, number + 1) : number;
                 suffix = suffix >= 'Z' ? 'A' : (char)(suffix + 1);
             }
             else

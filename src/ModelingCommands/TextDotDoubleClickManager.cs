@@ -66,11 +66,14 @@ namespace ModelingCommands
             {
                 TextDotEditorDiagnostics.Log("DoubleClick", "收到双击事件");
 
-                if (TrySuppressDefaultDoubleClick(e))
+                // 只在单选中且为 TextDot 时拦截默认双击
+                var current = Rhino.RhinoDoc.ActiveDoc?.Objects.GetSelectedObjects(false, false)?.ToList();
+                bool singleTextDot = current?.Count == 1 && current[0]?.Geometry is TextDot;
+                if (singleTextDot && TrySuppressDefaultDoubleClick(e))
                 {
                     TextDotEditorDiagnostics.Log("DoubleClick", "已尝试拦截 Rhino 默认双击行为");
                 }
-                else
+                else if (singleTextDot)
                 {
                     TextDotEditorDiagnostics.Log("DoubleClick", "未找到可写 Cancel/Handled，无法明确拦截默认双击");
                 }

@@ -283,10 +283,12 @@ public sealed class DialogJobsTests : IDisposable
         SelectOnly(doc, line);
         DoubleClick();
         Assert.Contains("已忽略：所选对象不是 TextDot", TextDotEditorDiagnostics.Dump());
+        Assert.DoesNotContain("拦截", TextDotEditorDiagnostics.Dump());
 
         SelectOnly(doc, a);
         DoubleClick();
         Assert.Contains("已忽略：防抖触发", TextDotEditorDiagnostics.Dump());
+        Assert.Contains("已尝试拦截 Rhino 默认双击行为", TextDotEditorDiagnostics.Dump());
         Assert.False(CommandInputBridge.TryConsumePendingTextDotEditorTarget(out _));
 
         DoubleClickSetting(false);

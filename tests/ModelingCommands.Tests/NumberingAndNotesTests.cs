@@ -109,6 +109,23 @@ public sealed class NumberingAndNotesTests : IDisposable
     }
 
     [Fact]
+    public void BianhaoClickLabelsASurfaceAndKeepsTheDotOfAPartNestedInALaterOne()
+    {
+        var doc = RhinoDoc.OpenNew();
+        var outer = Extrusion.Create(Outline(-50, -25, 150, -25, 150, 75, -50, 75), 10, true).ToBrep(true);
+        outer.Translate(0, 0, -4);
+        var surface = new PlaneSurface(new Plane(new Point3d(300, 0, 0), Vector3d.ZAxis), new Interval(0, 80), new Interval(0, 60));
+        var parts = new[] { doc.Objects.AddBrep(Plate(0, 100, 50)), doc.Objects.AddBrep(outer), doc.Objects.Add(surface, null) }.Select(doc.Objects.FindId).ToArray();
+
+        var (result, output) = Run("BianhaoClickCommand", doc, "P\n\n\n\n1\n2\n3\n\n2\n");
+
+        Assert.Equal(Result.Success, result);
+        Assert.Contains("更新 3 个对象", output);
+        Assert.Equal(new[] { "P1A", "P2A", "P3A" }, Names(parts));
+        Assert.Equal(new[] { "P1A", "P2A", "P3A" }, Dots(doc).Select(d => d.Text).OrderBy(t => t));
+    }
+
+    [Fact]
     public void BianhaoClickContinueKeepsTheQueueAndEndWritesNothing()
     {
         var (doc, parts) = Parts();
