@@ -801,7 +801,7 @@ namespace ModelingCommands
 
             for (var i = 0; i < MaxMergeIterations; i++)
             {
-                if (!working.MergeCoplanarFaces(angleTol, tolerance))
+                if (!working.MergeCoplanarFaces(tolerance, angleTol))
                 {
                     break;
                 }

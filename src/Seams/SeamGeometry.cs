@@ -191,7 +191,7 @@ internal static class SeamGeometry
                  polyline.Count >= 2)
         {
             dir = polyline[^1] - polyline[0];
-            origin = useMidpoint ? polyline[polyline.Count / 2] : polyline[0];
+            origin = useMidpoint ? 0.5 * (polyline[0] + polyline[^1]) : polyline[0];
         }
         else
         {

@@ -142,6 +142,19 @@ public sealed class FoldAndSeamTests : IDisposable
     }
 
     [Fact]
+    public void SeamFace_FoldsAnEdgeOffTheCutPlaneOnItsOwnInsteadOfRepeatingTheOnPlaneOnes()
+    {
+        var plate = Plate(600, 400);
+        var onPlane = plate.Edges.Single(e => e.PointAtStart.Y == 0 && e.PointAtEnd.Y == 0);
+        var offPlane = plate.Edges.Single(e => e.PointAtStart.X == 600 && e.PointAtEnd.X == 600);
+
+        var seam = new SeamFace(20, new[] { onPlane, offPlane }, new Plane(Point3d.Origin, Vector3d.YAxis), -Vector3d.ZAxis, tolerance: 0.001);
+
+        Assert.Equal(new[] { (0.0, 600.0, 0.0, 0.0), (600, 600, 0, 400) },
+            seam.Faces.Select(Box).Select(b => (b.Min.X, b.Max.X, b.Min.Y, b.Max.Y)).OrderBy(b => b.Item1));
+    }
+
+    [Fact]
     public void JiaofengZhebian_RefusesAPerspectiveView()
     {
         var doc = SeamPlate(preselectLine: true);

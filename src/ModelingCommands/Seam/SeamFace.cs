@@ -168,7 +168,7 @@ namespace ModelingCommands.Seam
 
                     foreach (var joinedFace in directJoined)
                     {
-                        joinedFace.MergeCoplanarFaces(angleTolRad, tol);
+                        joinedFace.MergeCoplanarFaces(tol, angleTolRad);
                         output.Add(joinedFace);
                     }
 
@@ -238,7 +238,7 @@ namespace ModelingCommands.Seam
 
                 foreach (var joinedFace in joined)
                 {
-                    joinedFace.MergeCoplanarFaces(angleTolRad, tol);
+                    joinedFace.MergeCoplanarFaces(tol, angleTolRad);
                     output.Add(joinedFace);
                 }
                 LogGroupDiagnostics(groupIdx, group.Count, outerEdges.Count, facesList.Count, refinedFaces.Count, cleanFaces.Count, overlapTrimmedFaces.Count, overlapCleanFaces.Count, joined.Length, "joined");
@@ -775,14 +775,14 @@ namespace ModelingCommands.Seam
                     var d1 = Math.Abs(plane.DistanceTo(e.PointAtStart));
                     var d2 = Math.Abs(plane.DistanceTo(e.PointAtEnd));
 
-                    if (d1 <= tol && d2 <= tol)
+                    if (d1 <= tol && d2 <= tol && !visited.Contains(e))
                     {
                         group.Add(e);
                         visited.Add(e);
                     }
                 }
 
-                // 如果 group 为空（理论上不会），fallback 加入当前边
+                // 如果 group 为空（当前边不在切铣平面上），当前边单独成组
                 if (group.Count == 0) 
                     group.Add(edge);
 
@@ -1040,6 +1040,7 @@ namespace ModelingCommands.Seam
                     var curve2Vec = (curve2End.DistanceTo(curve2.PointAtStart) > tol
                         ? curve2.PointAtStart
                         : curve2.PointAtEnd) - curve2End;
+                    curve2Vec.Unitize();
                     var new_dis2 = SolveX(height, topDistance, tempVal);
                     var topPoint2 = topPoint + curve2Vec * new_dis2;
                     curves.Add(new LineCurve(topPoint, topPoint2));

@@ -457,7 +457,7 @@ internal sealed class SeamWorkflow
 
             try
             {
-                candidateBrep.MergeCoplanarFaces(angleTol, cleanupTol);
+                candidateBrep.MergeCoplanarFaces(cleanupTol, angleTol);
             }
             catch
             {

@@ -41,14 +41,14 @@ internal static class ViewportUtilities
             return "BOTTOM";
         }
 
-        // Y 轴正方向 = FRONT
-        if (AngleTo(cpNormal, Vector3d.YAxis) <= maxAngle)
+        // Y 轴反方向 = FRONT（前视图工作平面法向指向 -Y）
+        if (AngleTo(cpNormal, -Vector3d.YAxis) <= maxAngle)
         {
             return "FRONT";
         }
 
-        // Y 轴反方向 = BACK
-        if (AngleTo(cpNormal, -Vector3d.YAxis) <= maxAngle)
+        // Y 轴正方向 = BACK
+        if (AngleTo(cpNormal, Vector3d.YAxis) <= maxAngle)
         {
             return "BACK";
         }

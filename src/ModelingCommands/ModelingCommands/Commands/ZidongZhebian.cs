@@ -143,6 +143,14 @@ namespace ModelingCommands
                     ZidongZhebianDiagnostics.Log(diagLabel, $"[{label}] join_with_original=failed; foldBreps={folds.Count}; singleEdges={(hasSingleEdge ? singleEdges.Count : 0)}");
                     foreach (var fold in folds)
                         doc.Objects.AddBrep(fold, sourceAttributes);
+                    var placed = new List<Brep>(folds.Prepend(brep));
+                    foreach (var edge in singleEdges ?? new List<BrepEdge>())
+                    {
+                        var single = BuildSingleEdgeFold(edge, foldHeight, tolerance, useExperimentalMode, experimentalEndpointTargets);
+                        var clipped = single == null ? null : ClipSingleFace(single, placed, tolerance, useExperimentalMode ? 0.5 * (edge.PointAtStart + edge.PointAtEnd) : (Point3d?)null, edge.EdgeIndex);
+                        if (clipped != null && clipped.IsValid && doc.Objects.AddBrep(clipped, sourceAttributes) != Guid.Empty)
+                            placed.Add(clipped);
+                    }
                     doc.Views.Redraw();
                 }
             }
@@ -2021,7 +2029,8 @@ namespace ModelingCommands
             try
             {
                 var interpolated = Curve.CreateInterpolatedCurve(interpolatedPoints, 3);
-                return interpolated != null && interpolated.IsValid ? interpolated : null;
+                if (interpolated != null && interpolated.IsValid)
+                    return interpolated;
             }
             catch
             {
