@@ -596,6 +596,11 @@ namespace ModelingCommands
                 return true;
             }
 
+            if (Version.TryParse(normalizedCurrent, out var current) && Version.TryParse(normalizedLatest, out var latest))
+            {
+                return latest > current;
+            }
+
             return !string.Equals(normalizedCurrent, normalizedLatest, StringComparison.OrdinalIgnoreCase);
         }
 
@@ -659,7 +664,7 @@ namespace ModelingCommands
                 };
                 startInfo.ArgumentList.Add("-R");
                 startInfo.ArgumentList.Add(filePath);
-                Process.Start(startInfo);
+                Process.Start(startInfo)?.Dispose();
             }
             catch
             {

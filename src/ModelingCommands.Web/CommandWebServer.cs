@@ -72,6 +72,15 @@ internal sealed class CommandWebServer : IDisposable
     {
         var request = context.Request;
         var path = request.Url?.AbsolutePath.TrimStart('/') ?? string.Empty;
+        // 只接受本服务页面（同源）发来的请求；回调地址由其一次性 session 保护，可由登录网页跨站调用。
+        var origin = request.Headers["Origin"];
+        if (origin is not null && path != "api/plugin-auth/callback" &&
+            !string.Equals(origin, request.Url?.GetLeftPart(UriPartial.Authority), StringComparison.OrdinalIgnoreCase))
+        {
+            Write(context, 403, "application/json", JsonConvert.SerializeObject(new { error = "拒绝跨站请求: " + origin }));
+            return;
+        }
+
         try
         {
             var body = new JObject();

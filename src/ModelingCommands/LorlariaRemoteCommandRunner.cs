@@ -475,7 +475,7 @@ internal static partial class LorlariaRemoteCommandRunner
         {
             HashSet<Guid> beforeIds = CaptureObjectIds(doc);
             File.WriteAllBytes(tempPath, resultBytes);
-            File3dm? file = File3dm.Read(tempPath);
+            using File3dm? file = File3dm.Read(tempPath);
             if (!doc.Import(tempPath))
             {
                 throw new InvalidOperationException("导入远端结果失败。");

@@ -75,6 +75,23 @@ public sealed class DialogJobsTests : IDisposable
     }
 
     [Fact]
+    public void AeaSettingReadsADecimalCommaOnACommaDecimalSystem()
+    {
+        var culture = System.Globalization.CultureInfo.CurrentCulture;
+        System.Globalization.CultureInfo.CurrentCulture = new System.Globalization.CultureInfo("de-DE");
+        try
+        {
+            Aea("13=2,5\n42\n");
+        }
+        finally
+        {
+            System.Globalization.CultureInfo.CurrentCulture = culture;
+        }
+
+        Assert.Equal(2.5, (double)Setting("command_defaults.thickness"));
+    }
+
+    [Fact]
     public void AeaSettingResetWritesTheDefaults()
     {
         AeaRemoteSettingsStore.SaveSimpleCommandDefaults(3.0, 15.0, 40.0);

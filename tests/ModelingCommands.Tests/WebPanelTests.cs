@@ -127,6 +127,37 @@ public class WebPanelTests : IDisposable
     }
 
     [Fact]
+    public async Task AeaHistoryThatCannotBeReadIsNeitherOverwrittenByADeleteNorByANewRecord()
+    {
+        var dir = TestEnv.NewAppData();
+        Directory.CreateDirectory(dir);
+        File.WriteAllText(AeaExpandHistoryStore.FilePath, "[{\"Id\":\"a1\"");
+
+        var deleted = JsonNode.Parse(await (await _http.PostAsJsonAsync("api/aea/history/delete", new { id = "a1" })).Content.ReadAsStringAsync())!;
+        AeaExpandHistoryStore.Append(new AeaExpandHistoryRecord { Id = "a2" });
+
+        Assert.False((bool)deleted["ok"]!);
+        Assert.Equal("[{\"Id\":\"a1\"", File.ReadAllText(AeaExpandHistoryStore.FilePath));
+    }
+
+    [Fact]
+    public async Task RequestsFromAnotherSitesPageAreRefusedButTheSignInCallbackIsNot()
+    {
+        CommandInputBridge.TryConsumeBianhaoPrefix(out _);
+        async Task<HttpStatusCode> Post(string path, string origin)
+        {
+            using var request = new HttpRequestMessage(HttpMethod.Post, path) { Content = JsonContent.Create(new { prefix = "X" }) };
+            request.Headers.Add("Origin", origin);
+            return (await _http.SendAsync(request)).StatusCode;
+        }
+
+        Assert.Equal(HttpStatusCode.Forbidden, await Post("api/run/bianhao", "http://evil.example"));
+        Assert.False(CommandInputBridge.TryConsumeBianhaoPrefix(out _));
+        Assert.Equal(HttpStatusCode.OK, await Post("api/plugin-auth/callback?session=none", "https://auth.example"));
+        Assert.Equal(HttpStatusCode.OK, await Post("api/settings/bianhao-click", _server.BaseUrl.TrimEnd('/')));
+    }
+
+    [Fact]
     public async Task SecondStartKeepsServing()
     {
         _server.Start();

@@ -251,7 +251,7 @@ namespace ModelingCommands
         return false;
       }
 
-      return double.TryParse(rawValue, NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out value)
+      return double.TryParse(rawValue, NumberStyles.Float, CultureInfo.InvariantCulture, out value)
         || double.TryParse(rawValue, NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.CurrentCulture, out value);
     }
   }

@@ -776,7 +776,7 @@ namespace ModelingCommands
 
         private static byte[] SerializeWorkpiece(Brep brep)
         {
-            var tempDoc = new File3dm();
+            using var tempDoc = new File3dm();
             tempDoc.Objects.AddBrep(brep, new ObjectAttributes());
 
             var tempPath = Path.Combine(Path.GetTempPath(), "modelingcommands-lorlaria-remote-" + Guid.NewGuid().ToString("N") + ".3dm");

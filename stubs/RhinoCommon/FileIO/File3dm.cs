@@ -10,8 +10,9 @@ using Rhino.Geometry;
 
 namespace Rhino.FileIO
 {
-    public class File3dm
+    public class File3dm : IDisposable
     {
+        public void Dispose() { }
         public File3dmLayerTable AllLayers { get; } = new File3dmLayerTable();
         public File3dmObjectTable Objects { get; } = new File3dmObjectTable();
 

@@ -41,7 +41,9 @@ namespace ModelingCommands
                 return;
             lock (SyncRoot)
             {
-                var all = LoadUnsafe();
+                var all = LoadUnsafe(true);
+                if (all == null)
+                    return; // 历史文件读取失败时不覆盖已有记录
                 if (string.IsNullOrWhiteSpace(record.Id))
                     record.Id = Guid.NewGuid().ToString("N");
                 if (string.IsNullOrWhiteSpace(record.FileName))
@@ -65,7 +67,9 @@ namespace ModelingCommands
                 return false;
             lock (SyncRoot)
             {
-                var all = LoadUnsafe();
+                var all = LoadUnsafe(true);
+                if (all == null)
+                    return false;
                 int removed = all.RemoveAll(record =>
                     record != null
                     && string.Equals(record.Id, recordId.Trim(), StringComparison.OrdinalIgnoreCase));
@@ -76,7 +80,7 @@ namespace ModelingCommands
             }
         }
 
-        private static List<AeaExpandHistoryRecord> LoadUnsafe()
+        private static List<AeaExpandHistoryRecord> LoadUnsafe(bool nullOnError = false)
         {
             var path = FilePath;
             if (!File.Exists(path))
@@ -89,7 +93,7 @@ namespace ModelingCommands
             }
             catch
             {
-                return new List<AeaExpandHistoryRecord>();
+                return nullOnError ? null : new List<AeaExpandHistoryRecord>();
             }
         }
 

@@ -22,7 +22,7 @@ namespace ModelingCommands
                     FileName = url,
                     UseShellExecute = true
                 };
-                Process.Start(psi);
+                Process.Start(psi)?.Dispose();
                 return true;
             }
             catch (Exception ex)
