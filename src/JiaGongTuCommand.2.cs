@@ -68,6 +68,7 @@ namespace ModelingCommands
             {
                 // Fallback if settings are degenerate.
                 viewDir = new Vector3d(1, 1, -1);
+                viewDir.Unitize();
             }
             var camTargetAxon = (axonBBox.IsValid ? axonBBox.Center : Point3d.Origin) - viewDir * camOffset;
 

@@ -152,7 +152,7 @@ namespace ModelingCommands
                 var faceNormalCandidate = Vector3d.Unset;
                 Vector3d inward;
                 if (!TryGetFaceInwardDirection(segInfo, tolerance, out inward, out faceNormalCandidate) &&
-                    !TryGetFoldInwardDirection(segInfo.Edge, linearEdges, angleToleranceRad, MaxFoldParallelDistance, tolerance, out inward))
+                    !TryGetFoldInwardDirection(segInfo.Edge, linearEdges, angleToleranceRad, maxFoldParallelDistance, tolerance, out inward))
                 {
                     var loopNormal = layoutReferencePlane.Normal;
                     if (!loopNormal.Unitize())

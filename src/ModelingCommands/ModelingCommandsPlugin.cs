@@ -16,6 +16,7 @@ namespace ModelingCommands
     {
         private const string CornerInnerFaceTag = "CornerInnerFace";
         private const string LayerUserKey = "TargetLayer";
+        private const string HelperUserKey = "CornerInnerFaceHelper";
 
         public override string EnglishName => "MarkCornerInnerFace";
 
@@ -59,6 +60,7 @@ namespace ModelingCommands
 
                     var attr = rhObj.Attributes.Duplicate();
                     TagAttributes(attr);
+                    attr.SetUserString(HelperUserKey, "1");
 
                     if (Guid.Empty == doc.Objects.AddBrep(faceBrep, attr))
                         return Result.Failure;
@@ -119,6 +121,13 @@ namespace ModelingCommands
 
                 if (!nameMatches && !tagMatches && !arrMatches)
                     continue;
+
+                // 子面辅助对象：重新标记时删除，不保留未标记的面副本
+                if (!string.IsNullOrWhiteSpace(attr.GetUserString(HelperUserKey)))
+                {
+                    doc.Objects.Delete(obj.Id, true);
+                    continue;
+                }
 
                 var newAttr = attr.Duplicate();
                 if (newAttr.Name != null && newAttr.Name.Equals(CornerInnerFaceTag, StringComparison.OrdinalIgnoreCase))

@@ -123,6 +123,7 @@ namespace ModelingCommands
                 
                 list.Add((newGeo, attr));
             }
+            file.Dispose();
             return list;
         }
 

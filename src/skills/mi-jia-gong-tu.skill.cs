@@ -207,8 +207,9 @@ namespace ModelingCommands
                 double area = 0.0;
                 try
                 {
-                    Brep faceBrep = face.DuplicateFace(true);
-                    area = faceBrep != null ? AreaMassProperties.Compute(faceBrep)?.Area ?? 0.0 : 0.0;
+                    using Brep faceBrep = face.DuplicateFace(true);
+                    using AreaMassProperties faceAmp = faceBrep != null ? AreaMassProperties.Compute(faceBrep) : null;
+                    area = faceAmp?.Area ?? 0.0;
                 }
                 catch
                 {
@@ -529,7 +530,7 @@ namespace ModelingCommands
                     }
 
                     WriteCornerFitDiagnostic(FormattableString.Invariant($"[CornerFitFoldPick] {diagnosticTag} mode={mode} face={adjFaceIndex} inside={inside} normalDot={normalDot:F6} areaPending=YES"));
-                    if (requireNormalMatch && hasDesired && Math.Abs(normalDot) < InnerFaceNormalCosThreshold)
+                    if (requireNormalMatch && hasDesired && (double.IsNegativeInfinity(normalDot) || Math.Abs(normalDot) < InnerFaceNormalCosThreshold))
                         continue;
 
                     using AreaMassProperties amp = AreaMassProperties.Compute(adjFace);

@@ -104,6 +104,22 @@ public sealed class JiaGongTuTests : IDisposable
     }
 
     [Fact]
+    public void ACornerTemplateOutlineIsInsertedAtItsConcaveCorner()
+    {
+        var outline = new GeometryBase[] { new PolylineCurve(new[] { new Point3d(0, 0, 0), new Point3d(100, 0, 0), new Point3d(100, 40, 0),
+            new Point3d(40, 40, 0), new Point3d(40, 100, 0), new Point3d(0, 100, 0), new Point3d(0, 0, 0) }) };
+        var withDir = new object?[] { outline, null, null };
+        var pointOnly = new object?[] { outline, null };
+        MethodInfo method(string name) => typeof(ModelingCommands.JiaGongTuCommand).GetMethod(name, BindingFlags.Static | BindingFlags.NonPublic)!;
+
+        Assert.True((bool)method("TryGetCornerInsertionAndInnerDir").Invoke(null, withDir)!);
+        Assert.True((bool)method("TryFindCornerInsertionPoint").Invoke(null, pointOnly)!);
+        Assert.Equal((new Point3d(40, 40, 0), new Point3d(40, 40, 0)), ((Point3d)withDir[1]!, (Point3d)pointOnly[1]!));
+        var innerDir = (Vector3d)withDir[2]!;
+        Assert.Equal((0.7071, 0.7071, 0.0), (Math.Round(innerDir.X, 4), Math.Round(innerDir.Y, 4), Math.Round(innerDir.Z, 4)));
+    }
+
+    [Fact]
     public void EmptySelectionCancelsBeforeTheDistancePrompt()
     {
         var (doc, _, _) = TwoParts();

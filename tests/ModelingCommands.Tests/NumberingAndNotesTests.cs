@@ -159,19 +159,20 @@ public sealed class NumberingAndNotesTests : IDisposable
     }
 
     [Fact]
-    public void MarkCornerInnerFaceTagsAPickedFaceCopyThenAWholePartClearingTheFirst()
+    public void MarkCornerInnerFaceTagsAPickedFaceCopyThenAWholePartDeletingTheCopy()
     {
         var (doc, parts) = Parts();
 
         var (first, _) = Run("MarkCornerInnerFaceCommand", doc, "2/f0\n");
         var marker = doc.Objects.Last();
+        Assert.Equal(("CornerInnerFace", "1", "CornerInnerFace"), (marker.Attributes.Name, marker.Attributes.GetUserString("CornerInnerFace"), marker.Attributes.GetUserString("TargetLayer")));
         var (second, _) = Run("MarkCornerInnerFaceCommand", doc, "1\n");
 
         Assert.Equal((Result.Success, Result.Success), (first, second));
-        Assert.Equal(4, doc.Objects.Count());
+        Assert.Equal(3, doc.Objects.Count());
+        Assert.Null(doc.Objects.FindId(marker.Id));
         Assert.Equal(AreaMassProperties.Compute(((Brep)parts[1].Geometry).Faces[0])!.Area, AreaMassProperties.Compute((Brep)marker.Geometry)!.Area, 6);
         Assert.Equal((1, parts[1].Attributes.LayerIndex), (((Brep)marker.Geometry).Faces.Count, marker.Attributes.LayerIndex));
-        Assert.Equal((string.Empty, null, null), (marker.Attributes.Name, marker.Attributes.GetUserString("CornerInnerFace"), marker.Attributes.GetUserString("TargetLayer")));
         Assert.Equal(("CornerInnerFace", "1", "CornerInnerFace"),
             (parts[0].Attributes.Name, parts[0].Attributes.GetUserString("CornerInnerFace"), parts[0].Attributes.GetUserString("TargetLayer")));
     }

@@ -681,7 +681,7 @@ namespace ModelingCommands
                 }
 
                 var cross = v0.X * v1.Y - v0.Y * v1.X;
-                if (Math.Abs(cross) <= RhinoMath.ZeroTolerance || Math.Sign(cross) == sense)
+                if (Math.Abs(cross) <= RhinoMath.ZeroTolerance || Math.Sign(cross) != sense)
                 {
                     continue;
                 }
@@ -745,7 +745,7 @@ namespace ModelingCommands
                 }
 
                 var cross = v0.X * v1.Y - v0.Y * v1.X;
-                if (Math.Abs(cross) <= RhinoMath.ZeroTolerance || Math.Sign(cross) == sense)
+                if (Math.Abs(cross) <= RhinoMath.ZeroTolerance || Math.Sign(cross) != sense)
                 {
                     continue;
                 }

@@ -575,7 +575,7 @@ namespace ModelingCommands
                                 out Point3d closestPoint,
                                 out ComponentIndex _,
                                 out double _, out double _,
-                                Math.Max(tolerance, 1e-3),
+                                5.0,
                                 out Vector3d _))
                         {
                             double dist = sample.DistanceTo(closestPoint);

@@ -20,6 +20,8 @@ namespace Rhino.DocObjects
         public Color Color { get; set; } = Color.Black;
         public bool IsVisible { get; set; } = true;
         public Guid ParentLayerId { get; set; }
+        /// <summary>The stand-in document never deletes layers.</summary>
+        public bool IsDeleted { get; internal set; }
 
         /// <summary>Names from the top parent down, joined by "::".</summary>
         public string FullPath

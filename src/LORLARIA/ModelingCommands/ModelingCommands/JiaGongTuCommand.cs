@@ -260,7 +260,7 @@ namespace ModelingCommands
             for (int i = 0; i < doc.Layers.Count; i++)
             {
                 Layer layer = doc.Layers[i];
-                if (layer != null && layer.Name == name && layer.ParentLayerId == parentId)
+                if (layer != null && !layer.IsDeleted && layer.Name == name && layer.ParentLayerId == parentId)
                     return i;
             }
             return -1;

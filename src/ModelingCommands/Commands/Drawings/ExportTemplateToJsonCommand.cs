@@ -55,6 +55,7 @@ public sealed class ExportTemplateToJsonCommand : ExpiringCommandBase
             Name = Path.GetFileNameWithoutExtension(path) ?? string.Empty,
             Objects = SimpleTemplateDto.FromFile3dm(file3dm)
         };
+        file3dm.Dispose();
 
         var dllDir = Path.GetDirectoryName(typeof(ExportTemplateToJsonCommand).Assembly.Location)
             ?? Environment.CurrentDirectory;
