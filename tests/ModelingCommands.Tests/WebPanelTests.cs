@@ -154,7 +154,7 @@ public class WebPanelTests : IDisposable
         Assert.Equal(HttpStatusCode.Forbidden, await Post("api/run/bianhao", "http://evil.example"));
         Assert.False(CommandInputBridge.TryConsumeBianhaoPrefix(out _));
         Assert.Equal(HttpStatusCode.OK, await Post("api/plugin-auth/callback?session=none", "https://auth.example"));
-        Assert.Equal(HttpStatusCode.OK, await Post("api/settings/bianhao-click", _server.BaseUrl.TrimEnd('/')));
+        Assert.Equal(HttpStatusCode.OK, await Post("api/textdot/diagnostics/clear", _server.BaseUrl.TrimEnd('/')));
     }
 
     [Fact]
