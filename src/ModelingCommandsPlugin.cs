@@ -113,13 +113,13 @@ namespace ModelingCommands
 
                 var objectName = attr.Name ?? string.Empty;
                 var userTag = attr.GetUserString(CornerInnerFaceTag) ?? string.Empty;
-                var arr = attr.GetUserString(LayerUserKey) ?? string.Empty;
+                var targetLayer = attr.GetUserString(LayerUserKey) ?? string.Empty;
 
                 var nameMatches = !string.IsNullOrWhiteSpace(objectName) && objectName.Equals(CornerInnerFaceTag, StringComparison.OrdinalIgnoreCase);
                 var tagMatches = !string.IsNullOrWhiteSpace(userTag);
-                var arrMatches = !string.IsNullOrWhiteSpace(arr) && arr.Equals(CornerInnerFaceTag, StringComparison.OrdinalIgnoreCase);
+                var layerMatches = !string.IsNullOrWhiteSpace(targetLayer) && targetLayer.Equals(CornerInnerFaceTag, StringComparison.OrdinalIgnoreCase);
 
-                if (!nameMatches && !tagMatches && !arrMatches)
+                if (!nameMatches && !tagMatches && !layerMatches)
                     continue;
 
                 // 子面辅助对象：重新标记时删除，不保留未标记的面副本
