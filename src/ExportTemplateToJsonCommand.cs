@@ -53,7 +53,7 @@ public sealed class ExportTemplateToJsonCommand : ExpiringCommandBase
         var template = new SimpleTemplateDto
         {
             Name = Path.GetFileNameWithoutExtension(path) ?? string.Empty,
-            Objects = SimpleTemplateDto.FromFile3dm(file3dm)
+            Objects = SimpleTemplateDto.ObjectsFromFile3dm(file3dm)
         };
         file3dm.Dispose();
 
@@ -81,7 +81,7 @@ public sealed class ExportTemplateToJsonCommand : ExpiringCommandBase
         public string Name { get; set; } = string.Empty;
         public TemplateObjectDto[] Objects { get; set; } = Array.Empty<TemplateObjectDto>();
 
-        public static TemplateObjectDto[] FromFile3dm(Rhino.FileIO.File3dm file)
+        public static TemplateObjectDto[] ObjectsFromFile3dm(Rhino.FileIO.File3dm file)
         {
             var list = new List<TemplateObjectDto>();
 
@@ -96,8 +96,7 @@ public sealed class ExportTemplateToJsonCommand : ExpiringCommandBase
                         layer = l.Name;
                 }
 
-                var geom = obj.Geometry;
-                switch (geom)
+                switch (obj.Geometry)
                 {
                     case LineCurve lc:
                         list.Add(TemplateObjectDto.FromLineCurve(lc, layer));
