@@ -780,13 +780,13 @@ namespace ModelingCommands
                 return null;
             }
 
-            var centroid = AreaMassProperties.Compute(target);
-            if (centroid == null)
+            var targetAmp = AreaMassProperties.Compute(target);
+            if (targetAmp == null)
             {
                 return null;
             }
 
-            if (!target.ClosestPoint(centroid.Centroid, out double u, out double v))
+            if (!target.ClosestPoint(targetAmp.Centroid, out double u, out double v))
             {
                 u = target.Domain(0).ParameterAt(0.5);
                 v = target.Domain(1).ParameterAt(0.5);
@@ -815,15 +815,15 @@ namespace ModelingCommands
                 return 1;
             }
 
-            if (TryParseQuantity(obj.Attributes.GetUserString(QuantityUserKey), out var geometryQuantity))
+            if (TryParseQuantity(obj.Attributes.GetUserString(QuantityUserKey), out var quantity))
             {
-                return geometryQuantity;
+                return quantity;
             }
 
             if (obj.Geometry is Brep geometry &&
-                TryParseQuantity(geometry.GetUserString(QuantityUserKey), out geometryQuantity))
+                TryParseQuantity(geometry.GetUserString(QuantityUserKey), out quantity))
             {
-                return geometryQuantity;
+                return quantity;
             }
 
             return 1;

@@ -40,9 +40,9 @@ namespace ModelingCommands
             if (prefixResult != Result.Success)
                 return prefixResult;
 
-            var breps = TryCollectBreps(doc, out var inputs);
-            if (breps != Result.Success)
-                return breps;
+            var collectResult = TryCollectBreps(doc, out var inputs);
+            if (collectResult != Result.Success)
+                return collectResult;
 
             var tol = Math.Max(doc.ModelAbsoluteTolerance, MinTolerance);
 
