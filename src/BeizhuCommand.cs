@@ -62,7 +62,7 @@ namespace ModelingCommands
           continue;
         }
 
-        var noteText = string.Join(Environment.NewLine, activeFields.Select(@field => @field.DisplayName + "：" + @field.Value));
+        var noteText = string.Join(Environment.NewLine, activeFields.Select(field => field.DisplayName + "：" + field.Value));
         if (string.IsNullOrWhiteSpace(noteText))
         {
           continue;
@@ -89,16 +89,16 @@ namespace ModelingCommands
 
     private static List<BeizhuField> ResolveActiveFieldsForTarget(RhinoDoc doc, RhinoObject? target, BeizhuOptions options)
     {
-      string? resolvedMaterial = null;
+      string? colorOverride = null;
       if (options.ColorEnabled && options.ColorFromLayer && target != null)
       {
         if (TryGetLeafLayerName(doc, target.Attributes.LayerIndex, out var leafLayer))
         {
-          resolvedMaterial = leafLayer;
+          colorOverride = leafLayer;
         }
       }
 
-      return options.GetActiveFields(resolvedMaterial).ToList();
+      return options.GetActiveFields(colorOverride).ToList();
     }
 
     private static bool TryGetLeafLayerName(RhinoDoc doc, int layerIndex, out string layerName)
@@ -320,12 +320,12 @@ namespace ModelingCommands
         return layer.Index;
       }
 
-      var begin = new Layer
+      var newLayer = new Layer
       {
         Name = layerName
       };
 
-      var addedIndex = doc.Layers.Add(begin);
+      var addedIndex = doc.Layers.Add(newLayer);
       if (addedIndex >= 0)
       {
         return addedIndex;
