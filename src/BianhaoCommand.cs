@@ -715,15 +715,13 @@ namespace ModelingCommands
             if (layer != null)
                 return layer.Index;
 
-            var colorCandidate = source?.Attributes?.DrawColor(doc);
-            var color = colorCandidate ?? System.Drawing.Color.White;
+            var color = source?.Attributes?.DrawColor(doc) ?? System.Drawing.Color.White;
 
             var index = doc.Layers.Add(LabelLayerName, color);
             if (index >= 0)
                 return index;
 
-            var sourceLayerIndex = source?.Attributes?.LayerIndex;
-            return sourceLayerIndex ?? doc.Layers.CurrentLayerIndex;
+            return source?.Attributes?.LayerIndex ?? doc.Layers.CurrentLayerIndex;
         }
     }
 }

@@ -83,8 +83,7 @@ namespace ModelingCommands
                         return go.CommandResult();
                     }
 
-                    var targetObject = go.Object(0)?.ObjectId ?? Guid.Empty;
-                    targetId = targetObject;
+                    targetId = go.Object(0)?.ObjectId ?? Guid.Empty;
                 }
             }
 
