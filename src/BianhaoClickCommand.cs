@@ -13,7 +13,6 @@ using Rhino.Input;
 using Rhino.Input.Custom;
 using Rhino.UI;
 using RhinoCommand = Rhino.Commands.Command;
-using RhinoForms = Rhino.UI;
 
 namespace ModelingCommands
 {
