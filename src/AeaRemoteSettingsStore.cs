@@ -332,19 +332,19 @@ namespace ModelingCommands
 
         private static IEnumerable<string> EnumerateBundledDefaultPaths()
         {
-            string? assemblyDir = null;
+            string? assemblyPath = null;
             try
             {
-                assemblyDir = Assembly.GetExecutingAssembly().Location;
+                assemblyPath = Assembly.GetExecutingAssembly().Location;
             }
             catch
             {
-                assemblyDir = null;
+                assemblyPath = null;
             }
 
-            if (!string.IsNullOrWhiteSpace(assemblyDir))
+            if (!string.IsNullOrWhiteSpace(assemblyPath))
             {
-                var directory = Path.GetDirectoryName(assemblyDir);
+                var directory = Path.GetDirectoryName(assemblyPath);
                 if (!string.IsNullOrWhiteSpace(directory))
                     yield return Path.Combine(directory, RelativeDefaultSettingsPath);
             }

@@ -76,16 +76,16 @@ namespace ModelingCommands
         {
             if (brep != null)
             {
-                var breadbaordLabel = NormalizeResolvedLabel(brep.GetUserString(NumberUserKey));
-                if (!string.IsNullOrWhiteSpace(breadbaordLabel))
+                var brepLabel = NormalizeResolvedLabel(brep.GetUserString(NumberUserKey));
+                if (!string.IsNullOrWhiteSpace(brepLabel))
                 {
-                    return breadbaordLabel;
+                    return brepLabel;
                 }
 
-                breadbaordLabel = NormalizeResolvedLabel(brep.GetUserString("编号"));
-                if (!string.IsNullOrWhiteSpace(breadbaordLabel))
+                brepLabel = NormalizeResolvedLabel(brep.GetUserString("编号"));
+                if (!string.IsNullOrWhiteSpace(brepLabel))
                 {
-                    return breadbaordLabel;
+                    return brepLabel;
                 }
             }
 
@@ -121,7 +121,7 @@ namespace ModelingCommands
         {
             public int AnnotationIndex { get; set; }
 
-            public int CandidateIndex { get; set; }
+            public int BrepIndex { get; set; }
 
             public double DistanceSquared { get; set; }
         }
@@ -246,9 +246,9 @@ namespace ModelingCommands
             for (var annotationIndex = 0; annotationIndex < annotations.Count; annotationIndex++)
             {
                 var annotation = annotations[annotationIndex];
-                for (var breadboardIndex = 0; breadboardIndex < breps.Count; breadboardIndex++)
+                for (var brepIndex = 0; brepIndex < breps.Count; brepIndex++)
                 {
-                    if (!TryGetClosestDistanceSquared(breps[breadboardIndex], annotation.Point, out var distanceSquared))
+                    if (!TryGetClosestDistanceSquared(breps[brepIndex], annotation.Point, out var distanceSquared))
                     {
                         continue;
                     }
@@ -261,7 +261,7 @@ namespace ModelingCommands
                     pairs.Add(new AnnotationDistanceCandidate
                     {
                         AnnotationIndex = annotationIndex,
-                        CandidateIndex = breadboardIndex,
+                        BrepIndex = brepIndex,
                         DistanceSquared = distanceSquared,
                     });
                 }
@@ -273,25 +273,25 @@ namespace ModelingCommands
             }
 
             var assignedAnnotations = new HashSet<int>();
-            var assignedCandidates = new HashSet<int>();
-            AssignPairs(pairs.Where(pair => pair.DistanceSquared <= preferredDistanceSq), assignedAnnotations, assignedCandidates, matches, annotations);
-            AssignPairs(pairs.Where(pair => pair.DistanceSquared > preferredDistanceSq), assignedAnnotations, assignedCandidates, matches, annotations);
+            var assignedBreps = new HashSet<int>();
+            AssignPairs(pairs.Where(pair => pair.DistanceSquared <= preferredDistanceSq), assignedAnnotations, assignedBreps, matches, annotations);
+            AssignPairs(pairs.Where(pair => pair.DistanceSquared > preferredDistanceSq), assignedAnnotations, assignedBreps, matches, annotations);
             return matches;
         }
 
-        private static void AssignPairs(IEnumerable<AnnotationDistanceCandidate> pairs, ISet<int> assignedAnnotations, ISet<int> assignedCandidates, IDictionary<int, AnnotationCandidate> matches, IReadOnlyList<AnnotationCandidate> annotations)
+        private static void AssignPairs(IEnumerable<AnnotationDistanceCandidate> pairs, ISet<int> assignedAnnotations, ISet<int> assignedBreps, IDictionary<int, AnnotationCandidate> matches, IReadOnlyList<AnnotationCandidate> annotations)
         {
-            foreach (var pair in pairs.OrderBy(x => x.DistanceSquared).ThenBy(x => x.AnnotationIndex).ThenBy(x => x.CandidateIndex))
+            foreach (var pair in pairs.OrderBy(x => x.DistanceSquared).ThenBy(x => x.AnnotationIndex).ThenBy(x => x.BrepIndex))
             {
                 if (assignedAnnotations.Contains(pair.AnnotationIndex)
-                    || assignedCandidates.Contains(pair.CandidateIndex))
+                    || assignedBreps.Contains(pair.BrepIndex))
                 {
                     continue;
                 }
 
                 assignedAnnotations.Add(pair.AnnotationIndex);
-                assignedCandidates.Add(pair.CandidateIndex);
-                matches[pair.CandidateIndex] = annotations[pair.AnnotationIndex];
+                assignedBreps.Add(pair.BrepIndex);
+                matches[pair.BrepIndex] = annotations[pair.AnnotationIndex];
             }
         }
 
