@@ -503,7 +503,7 @@ internal static partial class LorlariaRemoteCommandRunner
             }
 
             double deltaX = nextCursorX - importedBounds.Min.X;
-            if (Math.Abs(deltaX) > 2.3283064365386963e-10)
+            if (Math.Abs(deltaX) > RhinoMath.ZeroTolerance)
             {
                 Transform move = Transform.Translation(deltaX, 0.0, 0.0);
                 foreach (Guid id in importedIds)

@@ -53,7 +53,7 @@ namespace ModelingCommands
                 defaultFoldHeightMin = temp;
             }
 
-            var thicknessOption = new OptionDouble(defaultThickness, 2.3283064365386963e-10, double.MaxValue);
+            var thicknessOption = new OptionDouble(defaultThickness, RhinoMath.ZeroTolerance, double.MaxValue);
             var foldHeightMinOption = new OptionDouble(defaultFoldHeightMin, 0.0, double.MaxValue);
             var foldHeightMaxOption = new OptionDouble(defaultFoldHeightMax, 0.0, double.MaxValue);
             var minArcSagittaOption = new OptionDouble(defaultMinArcSagitta, 0.0, double.MaxValue);

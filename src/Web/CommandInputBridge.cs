@@ -7,8 +7,8 @@ internal static class CommandInputBridge
     private static readonly object SyncRoot = new();
     private static string? _pendingBianhaoPrefix;
     private static BianhaoClickOptions? _pendingBianhaoClickOptions;
-    private static string _globalBianhaoClickPrefixToNumberSeparator = "-";
-    private static string _globalBianhaoClickNumberToSuffixSeparator = "-";
+    private static string _globalBianhaoClickPrefixToNumberSeparator = DefaultBianhaoClickSeparator;
+    private static string _globalBianhaoClickNumberToSuffixSeparator = DefaultBianhaoClickSeparator;
     private static string? _pendingJiaGongTuDistance;
     private static string? _pendingJiaGongTuDimStyle;
     private static bool? _pendingJiaGongTuSkipEmpty;
