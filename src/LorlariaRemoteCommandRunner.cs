@@ -11,7 +11,6 @@ using Rhino.Commands;
 using Rhino.DocObjects;
 using Rhino.FileIO;
 using Rhino.Geometry;
-using GeometryBaseObject = Rhino.FileIO.File3dmObject;
 
 namespace ModelingCommands;
 
@@ -646,7 +645,7 @@ internal static partial class LorlariaRemoteCommandRunner
 
         BoundingBox result = BoundingBox.Empty;
         bool initialized = false;
-        foreach (GeometryBaseObject? fileObject in file.Objects)
+        foreach (File3dmObject? fileObject in file.Objects)
         {
             GeometryBase? geometry = fileObject?.Geometry;
             if (geometry is null)

@@ -13,22 +13,14 @@ using System.Text.Json.Serialization;
 using System.Diagnostics;
 using System.Threading;
 using Newtonsoft.Json;
-using NetJsonProperty = Newtonsoft.Json.JsonPropertyAttribute;
 using Rhino;
 using Rhino.Commands;
 using Rhino.Geometry;
 using Rhino.UI;
 using Rhino.Input.Custom;
 
-// 显式使用 Rhino 类型和 System.Drawing 类型
-using RhinoPoint3d = Rhino.Geometry.Point3d;
-using RhinoColor = Rhino.Display.Color4f;
 using Rhino.DocObjects;
 using Rhino.DocObjects.Tables;
-using SystemDrawing = System.Drawing;
-using SystemPoint = System.Drawing.Point;
-using SystemSize = System.Drawing.Size;
-using SystemColor = System.Drawing.Color;
 
 namespace ModelingCommands
 {
