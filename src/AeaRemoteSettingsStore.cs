@@ -207,7 +207,7 @@ namespace ModelingCommands
             if (value is bool boolean)
                 return new JValue(boolean);
             if (value is int integer)
-                return new JValue((long)integer);
+                return new JValue(integer);
             if (value is double number)
                 return new JValue(number);
             if (value is string text)

@@ -80,7 +80,7 @@ namespace ModelingCommands
                 }
             };
 
-            var root = (Control)new TableLayout
+            var root = new TableLayout
             {
                 Padding = Padding.Empty,
                 Spacing = Size.Empty,

@@ -267,7 +267,7 @@ namespace ModelingCommands
                 FoldHeightMin = parameters.FoldHeightMin,
                 FoldHeightMax = parameters.FoldHeightMax,
                 MinArcSagitta = parameters.MinArcSagitta,
-                MinArcLength = parameters.IncludeMinArcLength ? (double?)(parameters.MinArcLength) : null,
+                MinArcLength = parameters.IncludeMinArcLength ? parameters.MinArcLength : null,
                 ReturnFile = true,
                 ReturnStatus = false,
                 ReturnError = true
@@ -395,7 +395,7 @@ namespace ModelingCommands
                 ?? ReadToken(selected, "Totals")
                 ?? selected;
 
-            var stats = new LorlariaRemoteManufacturingStats
+            return new LorlariaRemoteManufacturingStats
             {
                 WeldLengthMeters = ReadFiniteNumber(totals, "weld_length_m", "WeldLengthM", "weldLengthM"),
                 BendKnifeCount = ReadFiniteNumber(totals, "bend_knife_count", "BendKnifeCount", "bendKnifeCount"),
@@ -413,8 +413,6 @@ namespace ModelingCommands
                     "PricingAreaActiveM2",
                     "pricingAreaActiveM2")
             };
-
-            return stats;
         }
 
         private static void AppendWorkpieceTokens(List<JToken> target, JToken source)
@@ -652,7 +650,7 @@ namespace ModelingCommands
 
         private static HttpRequestMessage BuildRequest(HttpMethod method, string url, string apiKey)
         {
-            var request = new HttpRequestMessage(method, url)
+            return new HttpRequestMessage(method, url)
             {
                 Headers =
                 {
@@ -660,7 +658,6 @@ namespace ModelingCommands
                     Accept = { new MediaTypeWithQualityHeaderValue("application/json") }
                 }
             };
-            return request;
         }
 
         private static void EnsureSuccess(HttpResponseMessage response)
