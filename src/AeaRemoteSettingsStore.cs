@@ -207,7 +207,7 @@ namespace ModelingCommands
             if (value is bool boolean)
                 return new JValue(boolean);
             if (value is int integer)
-                return new JValue((long)integer);
+                return new JValue(integer);
             if (value is double number)
                 return new JValue(number);
             if (value is string text)
@@ -332,19 +332,19 @@ namespace ModelingCommands
 
         private static IEnumerable<string> EnumerateBundledDefaultPaths()
         {
-            string? assemblyDir = null;
+            string? assemblyPath = null;
             try
             {
-                assemblyDir = Assembly.GetExecutingAssembly().Location;
+                assemblyPath = Assembly.GetExecutingAssembly().Location;
             }
             catch
             {
-                assemblyDir = null;
+                assemblyPath = null;
             }
 
-            if (!string.IsNullOrWhiteSpace(assemblyDir))
+            if (!string.IsNullOrWhiteSpace(assemblyPath))
             {
-                var directory = Path.GetDirectoryName(assemblyDir);
+                var directory = Path.GetDirectoryName(assemblyPath);
                 if (!string.IsNullOrWhiteSpace(directory))
                     yield return Path.Combine(directory, RelativeDefaultSettingsPath);
             }
