@@ -14,7 +14,7 @@ internal static class ViewportUtilities
 {
     private const double DefaultAngleToleranceDegrees = 5.0;
 
-    internal static string ClassifyViewport(RhinoViewport? viewport, out Plane constructionPlane, double angTolDeg = 5.0)
+    internal static string ClassifyViewport(RhinoViewport? viewport, out Plane constructionPlane, double angTolDeg = DefaultAngleToleranceDegrees)
     {
         constructionPlane = viewport?.ConstructionPlane() ?? Plane.WorldXY;
         if (viewport is null)
@@ -28,39 +28,38 @@ internal static class ViewportUtilities
             return "ORTHO";
         }
 
-        var maxAngle = angTolDeg;
         // Z 轴正方向 = TOP
-        if (AngleTo(cpNormal, Vector3d.ZAxis) <= maxAngle)
+        if (AngleTo(cpNormal, Vector3d.ZAxis) <= angTolDeg)
         {
             return "TOP";
         }
 
         // Z 轴反方向 = BOTTOM
-        if (AngleTo(cpNormal, -Vector3d.ZAxis) <= maxAngle)
+        if (AngleTo(cpNormal, -Vector3d.ZAxis) <= angTolDeg)
         {
             return "BOTTOM";
         }
 
         // Y 轴反方向 = FRONT（前视图工作平面法向指向 -Y）
-        if (AngleTo(cpNormal, -Vector3d.YAxis) <= maxAngle)
+        if (AngleTo(cpNormal, -Vector3d.YAxis) <= angTolDeg)
         {
             return "FRONT";
         }
 
         // Y 轴正方向 = BACK
-        if (AngleTo(cpNormal, Vector3d.YAxis) <= maxAngle)
+        if (AngleTo(cpNormal, Vector3d.YAxis) <= angTolDeg)
         {
             return "BACK";
         }
 
         // X 轴正方向 = RIGHT
-        if (AngleTo(cpNormal, Vector3d.XAxis) <= maxAngle)
+        if (AngleTo(cpNormal, Vector3d.XAxis) <= angTolDeg)
         {
             return "RIGHT";
         }
 
         // X 轴反方向 = LEFT
-        if (AngleTo(cpNormal, -Vector3d.XAxis) <= maxAngle)
+        if (AngleTo(cpNormal, -Vector3d.XAxis) <= angTolDeg)
         {
             return "LEFT";
         }
