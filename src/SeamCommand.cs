@@ -31,7 +31,7 @@ namespace ModelingCommands
         {
             var preselectedLineId = Guid.Empty;
             var selectorSource = Guid.Empty;
-            var preselectedBreadboardIds = new List<Guid>();
+            var preselectedBrepIds = new List<Guid>();
 
             var selectedObjects = doc.Objects.GetSelectedObjects(false, false);
             if (selectedObjects != null)
@@ -51,14 +51,14 @@ namespace ModelingCommands
                     }
 
                     if (IsConvertibleBrepGeometry(obj.Geometry))
-                        preselectedBreadboardIds.Add(obj.Id);
+                        preselectedBrepIds.Add(obj.Id);
                 }
 
                 if (preselectedLineId != Guid.Empty)
                     RhinoApp.WriteLine("使用已选择的直线");
             }
 
-            if (!TryResolveGeometry(doc, ref preselectedBreadboardIds, ref preselectedLineId, ref selectorSource))
+            if (!TryResolveGeometry(doc, ref preselectedBrepIds, ref preselectedLineId, ref selectorSource))
                 return Result.Cancel;
 
             // 如果 Web 已预设参数，直接消费
@@ -66,7 +66,7 @@ namespace ModelingCommands
             {
                 RhinoApp.WriteLine("使用 Web 预设胶缝参数。");
                 var workflow = new SeamWorkflow(doc);
-                return workflow.Run(webOptions, preselectedLineId, Guid.Empty, preselectedBreadboardIds, selectorSource);
+                return workflow.Run(webOptions, preselectedLineId, Guid.Empty, preselectedBrepIds, selectorSource);
             }
 
             var seamWidth = new OptionDouble(60.0, 1.0, double.MaxValue);
@@ -123,10 +123,10 @@ namespace ModelingCommands
                 textHeight.CurrentValue);
 
             var seamWorkflow = new SeamWorkflow(doc);
-            return seamWorkflow.Run(options, preselectedLineId, Guid.Empty, preselectedBreadboardIds, selectorSource);
+            return seamWorkflow.Run(options, preselectedLineId, Guid.Empty, preselectedBrepIds, selectorSource);
         }
 
-        private static bool TryResolveGeometry(RhinoDoc doc, ref List<Guid> preselectedBreadboardIds, ref Guid preselectedLineId, ref Guid selectorSource)
+        private static bool TryResolveGeometry(RhinoDoc doc, ref List<Guid> preselectedBrepIds, ref Guid preselectedLineId, ref Guid selectorSource)
         {
             if (!IsPlanarViewport(doc))
             {
@@ -151,17 +151,17 @@ namespace ModelingCommands
                 selectorSource = preselectedLineId;
             }
 
-            preselectedBreadboardIds = FilterBreadboards(preselectedBreadboardIds, new[] { preselectedLineId });
+            preselectedBrepIds = FilterBrepIds(preselectedBrepIds, new[] { preselectedLineId });
 
-            if (preselectedBreadboardIds.Count == 0)
+            if (preselectedBrepIds.Count == 0)
             {
-                if (!TryPickBreadboards(doc, new[] { preselectedLineId }, out var pickedBreadboards))
+                if (!TryPickBreps(doc, new[] { preselectedLineId }, out var pickedBrepIds))
                     return false;
 
-                preselectedBreadboardIds = pickedBreadboards;
+                preselectedBrepIds = pickedBrepIds;
             }
 
-            if (preselectedBreadboardIds.Count == 0)
+            if (preselectedBrepIds.Count == 0)
             {
                 RhinoApp.WriteLine("没有可用的 Brep。");
                 return false;
@@ -170,7 +170,7 @@ namespace ModelingCommands
             return true;
         }
 
-        private static bool TryPickBreadboards(RhinoDoc doc, IEnumerable<Guid> excludeIds, out List<Guid> brepIds)
+        private static bool TryPickBreps(RhinoDoc doc, IEnumerable<Guid> excludeIds, out List<Guid> brepIds)
         {
             brepIds = new List<Guid>();
             var excludeSet = new HashSet<Guid>((excludeIds ?? Array.Empty<Guid>()).Where(id => id != Guid.Empty));
@@ -188,30 +188,30 @@ namespace ModelingCommands
                 if (obj == null)
                     continue;
 
-                Brep breadboard;
+                Brep candidate;
                 switch (obj.Geometry)
                 {
                     case Brep brep when brep.Faces != null && brep.Faces.Count >= 1:
-                        breadboard = brep;
+                        candidate = brep;
                         break;
                     case Extrusion extrusion:
-                        breadboard = extrusion.ToBrep();
+                        candidate = extrusion.ToBrep();
                         break;
                     case Surface surface:
-                        breadboard = surface.ToBrep();
+                        candidate = surface.ToBrep();
                         break;
                     default:
-                        breadboard = null;
+                        candidate = null;
                         break;
                 }
 
-                if (breadboard == null)
+                if (candidate == null)
                 {
                     RhinoApp.WriteLine("跳过无效 Brep：{0}", obj.Name ?? id.ToString());
                     continue;
                 }
 
-                if (breadboard.Faces == null || breadboard.Faces.Count == 0)
+                if (candidate.Faces == null || candidate.Faces.Count == 0)
                 {
                     RhinoApp.WriteLine("跳过空 Brep：{0}", obj.Name ?? id.ToString());
                     continue;
@@ -236,7 +236,7 @@ namespace ModelingCommands
             return view?.ActiveViewport?.IsParallelProjection == true;
         }
 
-        private static List<Guid> FilterBreadboards(IEnumerable<Guid> source, IEnumerable<Guid> excludes)
+        private static List<Guid> FilterBrepIds(IEnumerable<Guid> source, IEnumerable<Guid> excludes)
         {
             var result = new List<Guid>();
             var excludeSet = new HashSet<Guid>((excludes ?? Array.Empty<Guid>()).Where(id => id != Guid.Empty));
