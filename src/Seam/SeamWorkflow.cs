@@ -203,9 +203,9 @@ internal sealed class SeamWorkflow
         }
 
         var sourceBreps = new List<(Brep Piece, ObjectAttributes? Attributes)>();
-        foreach (var breptId in selectedBreps)
+        foreach (var brepId in selectedBreps)
         {
-            var rhinoObj = _doc.Objects.FindId(breptId);
+            var rhinoObj = _doc.Objects.FindId(brepId);
             if (rhinoObj is not null)
             {
                 var brep = Brep.TryConvertBrep(rhinoObj.Geometry);
@@ -217,68 +217,66 @@ internal sealed class SeamWorkflow
             }
         }
 
-        var breps = new List<(Brep Piece, ObjectAttributes? Attributes)>();
-        var breps2 = new List<(Brep Piece, ObjectAttributes? Attributes)>();
+        var sourceSidePieces = new List<(Brep Piece, ObjectAttributes? Attributes)>();
+        var targetInputs = new List<(Brep Piece, ObjectAttributes? Attributes)>();
         foreach (var sourceInput in sourceBreps)
         {
             var sourceBrep = sourceInput.Piece;
             var sourceInputAttributes = sourceInput.Attributes;
-            var split2 = SeamGeometry.SplitWithPlaneSurfaceCoveringProjection(sourceBrep, sourcePlane, tolerance, 0.05).ToList();
-            if (split2.Count == 0)
+            var splitPieces = SeamGeometry.SplitWithPlaneSurfaceCoveringProjection(sourceBrep, sourcePlane, tolerance, 0.05).ToList();
+            if (splitPieces.Count == 0)
             {
-                split2.Add(sourceBrep);
+                splitPieces.Add(sourceBrep);
             }
 
-            foreach (var piece in split2)
+            foreach (var piece in splitPieces)
             {
                 var centroid = SeamGeometry.BrepCentroid(piece);
                 if (Math.Abs(sourcePlane.DistanceTo(centroid)) < Math.Abs(targetPlane.DistanceTo(centroid)))
                 {
-                    breps.Add((piece, sourceInputAttributes));
+                    sourceSidePieces.Add((piece, sourceInputAttributes));
                 }
                 else
                 {
-                    breps2.Add((piece, sourceInputAttributes));
+                    targetInputs.Add((piece, sourceInputAttributes));
                 }
             }
         }
 
-        var breps3 = new List<Brep>();
-        var breps4 = new List<(Brep Piece, ObjectAttributes? Attributes)>();
-        foreach (var targetInput in breps2)
+        var seamPieces = new List<Brep>();
+        var targetSidePieces = new List<(Brep Piece, ObjectAttributes? Attributes)>();
+        foreach (var targetInput in targetInputs)
         {
             var targetBrep = targetInput.Piece;
             var targetAttributes = targetInput.Attributes;
-            var split2 = SeamGeometry.SplitWithPlaneSurfaceCoveringProjection(targetBrep, targetPlane, tolerance, 0.05).ToList();
-            if (split2.Count == 0)
+            var splitPieces = SeamGeometry.SplitWithPlaneSurfaceCoveringProjection(targetBrep, targetPlane, tolerance, 0.05).ToList();
+            if (splitPieces.Count == 0)
             {
-                split2.Add(targetBrep);
+                splitPieces.Add(targetBrep);
             }
 
-            foreach (var piece in split2)
+            foreach (var piece in splitPieces)
             {
                 var centroid = SeamGeometry.BrepCentroid(piece);
-                var sourceProj = SeamGeometry.VectorCenterToPlanePerp(centroid, targetPlane, tolerance);
-                var sourceProjVector = sourceProj.Item1;
+                var toTargetPlane = SeamGeometry.VectorCenterToPlanePerp(centroid, targetPlane, tolerance).dir;
 
-                var targetProj = SeamGeometry.VectorCenterToPlanePerp(centroid, sourcePlane, tolerance);
-                var targetProjVector = targetProj.Item1;
+                var toSourcePlane = SeamGeometry.VectorCenterToPlanePerp(centroid, sourcePlane, tolerance).dir;
 
-                var additionProj = sourceProjVector + targetProjVector;
-                if (additionProj.Length < sourceProjVector.Length || additionProj.Length < targetProjVector.Length)
+                var additionProj = toTargetPlane + toSourcePlane;
+                if (additionProj.Length < toTargetPlane.Length || additionProj.Length < toSourcePlane.Length)
                 {
-                    breps3.Add(piece);
+                    seamPieces.Add(piece);
                 }
                 else
                 {
-                    breps4.Add((piece, targetAttributes));
+                    targetSidePieces.Add((piece, targetAttributes));
                 }
             }
         }
 
-        foreach (var breptId in selectedBreps)
+        foreach (var brepId in selectedBreps)
         {
-            _doc.Objects.Delete(breptId, true);
+            _doc.Objects.Delete(brepId, true);
         }
 
         if (hasLinePreselection)
@@ -286,14 +284,14 @@ internal sealed class SeamWorkflow
             _doc.Objects.Delete(cutLineId, true);
         }
 
-        var foldEdges01 = new List<BrepEdge>();
-        var foldEdges02 = new List<BrepEdge>();
+        var sourceFoldEdges = new List<BrepEdge>();
+        var targetFoldEdges = new List<BrepEdge>();
         var fullJoinCount = 0;
         var partialJoinCount = 0;
         var noJoinCount = 0;
 
-        var dir0 = SeamGeometry.GetDirection(sourcePlane, targetPlane, options.SeamLength);
-        foreach (var (piece, sourceAttributes) in breps)
+        var sourceDirection = SeamGeometry.GetDirection(sourcePlane, targetPlane, options.SeamLength);
+        foreach (var (piece, sourceAttributes) in sourceSidePieces)
         {
             var sourceEdges = SeamGeometry.BrepEdgesOnPlane(piece, sourcePlane, tolerance);
             if (sourceEdges.Count == 0)
@@ -302,15 +300,15 @@ internal sealed class SeamWorkflow
                 continue;
             }
 
-            var facade = new SeamFace(options.FoldHeight, sourceEdges, sourcePlane, -dir0, tolerance: tolerance, angleToleranceRadians: angleToleranceRadians);
-            foldEdges01.AddRange(facade.Bottom);
-            var outcome = TryJoinPieceWithFolds(piece, facade.Faces, tolerance, angleToleranceRadians, out var outputBreps);
+            var seamFace = new SeamFace(options.FoldHeight, sourceEdges, sourcePlane, -sourceDirection, tolerance: tolerance, angleToleranceRadians: angleToleranceRadians);
+            sourceFoldEdges.AddRange(seamFace.Bottom);
+            var outcome = TryJoinPieceWithFolds(piece, seamFace.Faces, tolerance, angleToleranceRadians, out var outputBreps);
             AddBrepsWithAttributes(outputBreps, sourceAttributes);
             CollectJoinOutcome(outcome, ref fullJoinCount, ref partialJoinCount, ref noJoinCount);
         }
 
-        var dir1 = SeamGeometry.GetDirection(targetPlane, sourcePlane, options.SeamLength);
-        foreach (var (piece, targetAttributes) in breps4)
+        var targetDirection = SeamGeometry.GetDirection(targetPlane, sourcePlane, options.SeamLength);
+        foreach (var (piece, targetAttributes) in targetSidePieces)
         {
             var targetEdges = SeamGeometry.BrepEdgesOnPlane(piece, targetPlane, tolerance);
             if (targetEdges.Count == 0)
@@ -319,15 +317,15 @@ internal sealed class SeamWorkflow
                 continue;
             }
 
-            var facade = new SeamFace(options.FoldHeight, targetEdges, targetPlane, -dir1, tolerance: tolerance, angleToleranceRadians: angleToleranceRadians);
-            foldEdges02.AddRange(facade.Bottom);
-            var outcome = TryJoinPieceWithFolds(piece, facade.Faces, tolerance, angleToleranceRadians, out var outputBreps);
+            var seamFace = new SeamFace(options.FoldHeight, targetEdges, targetPlane, -targetDirection, tolerance: tolerance, angleToleranceRadians: angleToleranceRadians);
+            targetFoldEdges.AddRange(seamFace.Bottom);
+            var outcome = TryJoinPieceWithFolds(piece, seamFace.Faces, tolerance, angleToleranceRadians, out var outputBreps);
             AddBrepsWithAttributes(outputBreps, targetAttributes);
             CollectJoinOutcome(outcome, ref fullJoinCount, ref partialJoinCount, ref noJoinCount);
         }
 
         var seamLayerAttributes = CreateSeamLayerAttributes(_doc);
-        foreach (var piece in breps3)
+        foreach (var piece in seamPieces)
         {
             if (seamLayerAttributes is not null)
             {
@@ -340,12 +338,12 @@ internal sealed class SeamWorkflow
 
         if (options.CreateAnnotations)
         {
-            SeamGeometry.AddEdgeDim(_doc, foldEdges01, options.UpperStartLength, options.HoleInterval, options.HoleHeight, options.TextHeight, "角码备注", "Arial");
-            SeamGeometry.AddEdgeDim(_doc, foldEdges02, options.LowerStartLength, options.HoleInterval, options.HoleHeight, options.TextHeight, "角码备注", "Arial");
+            SeamGeometry.AddEdgeDim(_doc, sourceFoldEdges, options.UpperStartLength, options.HoleInterval, options.HoleHeight, options.TextHeight, "角码备注", "Arial");
+            SeamGeometry.AddEdgeDim(_doc, targetFoldEdges, options.LowerStartLength, options.HoleInterval, options.HoleHeight, options.TextHeight, "角码备注", "Arial");
         }
 
-        var mergedSummary = fullJoinCount + partialJoinCount + noJoinCount;
-        if (mergedSummary > 0)
+        var totalJoinCount = fullJoinCount + partialJoinCount + noJoinCount;
+        if (totalJoinCount > 0)
         {
             RhinoApp.WriteLine($"折边合并统计：完全并入 {fullJoinCount}，部分并入 {partialJoinCount}，未并入 {noJoinCount}。");
         }
