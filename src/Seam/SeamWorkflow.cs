@@ -420,8 +420,8 @@ internal sealed class SeamWorkflow
 
     private static double[] BuildJoinToleranceAttempts(double tol)
     {
-        var baseTol = Math.Max(tol, 2.3283064365386963E-10);
-        return new[] { baseTol, Math.Max(baseTol * 2.0, 2.3283064365386963E-10), Math.Max(baseTol * 5.0, 2.3283064365386963E-10) };
+        var baseTol = Math.Max(tol, RhinoMath.ZeroTolerance);
+        return new[] { baseTol, Math.Max(baseTol * 2.0, RhinoMath.ZeroTolerance), Math.Max(baseTol * 5.0, RhinoMath.ZeroTolerance) };
     }
 
     private static bool TryJoinBrepsIncrementally(Brep? baseBrep, Brep? foldBrep, IReadOnlyList<double> toleranceAttempts, double cleanupTol, double angleTol, out Brep? merged)
