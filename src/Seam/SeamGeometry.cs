@@ -83,9 +83,9 @@ internal static class SeamGeometry
 
         usedDirection = dir;
 
-        var t1 = Transform.Translation(dir * offset);
+        var translation = Transform.Translation(dir * offset);
         var dup = curve.DuplicateCurve();
-        if (!dup.Transform(t1))
+        if (!dup.Transform(translation))
         {
             RhinoApp.WriteLine("[错误] 平移失败。");
             return false;
@@ -206,10 +206,10 @@ internal static class SeamGeometry
         var n = cpNormal;
         n.Unitize();
 
-        var xLine = Vector3d.CrossProduct(dir, n);
-        if (!xLine.Unitize() || xLine.IsTiny(tol)) return false;
+        var planeNormal = Vector3d.CrossProduct(dir, n);
+        if (!planeNormal.Unitize() || planeNormal.IsTiny(tol)) return false;
 
-        plane = new Plane(origin, xLine);
+        plane = new Plane(origin, planeNormal);
         return true;
     }
 
@@ -231,18 +231,16 @@ internal static class SeamGeometry
                     candidate = existing;
                     break;
 
-                case Extrusion when allowConvert:
-                    candidate = ((Extrusion)obj.Geometry).ToBrep();
+                case Extrusion extrusion when allowConvert:
+                    candidate = extrusion.ToBrep();
                     break;
 
-                case Surface when allowConvert:
-                    candidate = Brep.CreateFromSurface((Surface)obj.Geometry);
+                case Surface surface when allowConvert:
+                    candidate = Brep.CreateFromSurface(surface);
                     break;
 
                 case Mesh mesh when allowConvert:
-                    var converted = Brep.CreateFromMesh(mesh, false);
-                    if (converted is not null)
-                        candidate = converted;
+                    candidate = Brep.CreateFromMesh(mesh, false);
                     break;
             }
 
@@ -377,7 +375,7 @@ internal static class SeamGeometry
         string? fontName,
         bool italic = false, bool bold = false)
     {
-        var sToTextDim = $"起始{startLen}间隔{interval}角码高度{holeHeight}";
+        var dimText = $"起始{startLen}间隔{interval}角码高度{holeHeight}";
 
         static Point3d Midpoint(BrepEdge edge)
         {
@@ -458,7 +456,7 @@ internal static class SeamGeometry
             var dim = new LinearDimension(dimPlane, uv0, uv1, uvText);
 
             dim.TextHeight = textHeight;
-            dim.PlainText = sToTextDim;
+            dim.PlainText = dimText;
 
             var attrCopy = attr.Duplicate();
 
