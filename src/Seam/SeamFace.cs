@@ -754,7 +754,7 @@ namespace ModelingCommands.Seam
 
 
         /// <summary>
-        /// step2: 分组共面边（根据平面距离）
+        /// 分组共面边（根据平面距离）
         /// </summary>
         /// <param name="edges">显式 auto_zhebian 输入边</param>
         /// <param name="plane">切铣平面</param>
@@ -793,7 +793,7 @@ namespace ModelingCommands.Seam
         }
 
         /// <summary>
-        /// step3：找出外边（只被一个面包含）
+        /// 找出外边（只被一个面包含）
         /// </summary>
         static List<BrepEdge> FindOuterEdges(Brep brep, double tolerance)
         {
