@@ -855,43 +855,43 @@ namespace ModelingCommands.Seam
             var curves = new List<Curve>();
 
             // 处理起点连接
-            List<Curve> curve1;
-            Point3d temp1;
+            List<Curve> startSideCurves;
+            Point3d startTop;
             if (!IsPointConnected(edge, startPoint, group, tol))
             {
-                (curve1, temp1) = BuildAdvancedSideCurve(edge, startPoint, normal, height, cutPlane, tol);
-                curves.AddRange(curve1);
+                (startSideCurves, startTop) = BuildAdvancedSideCurve(edge, startPoint, normal, height, cutPlane, tol);
+                curves.AddRange(startSideCurves);
             }
             else
             {
-                temp1 = TryGetSharedCornerTopPoint(sharedCornerTopPoints, edge, true, tol, out var sharedTopStart)
+                startTop = TryGetSharedCornerTopPoint(sharedCornerTopPoints, edge, true, tol, out var sharedTopStart)
                     ? sharedTopStart
                     : startPoint + normal * height;
-                curve1 = new List<Curve> { new LineCurve(startPoint, temp1) };
-                curves.AddRange(curve1);
+                startSideCurves = new List<Curve> { new LineCurve(startPoint, startTop) };
+                curves.AddRange(startSideCurves);
             }
 
             // 处理终点连接
-            List<Curve> curve2;
-            Point3d temp2;
+            List<Curve> endSideCurves;
+            Point3d endTop;
             if (!IsPointConnected(edge, endPoint, group, tol))
             {
-                (curve2, temp2) = BuildAdvancedSideCurve(edge, endPoint, normal, height, cutPlane, tol);
-                curves.AddRange(curve2);
+                (endSideCurves, endTop) = BuildAdvancedSideCurve(edge, endPoint, normal, height, cutPlane, tol);
+                curves.AddRange(endSideCurves);
             }
             else
             {
-                temp2 = TryGetSharedCornerTopPoint(sharedCornerTopPoints, edge, false, tol, out var sharedTopEnd)
+                endTop = TryGetSharedCornerTopPoint(sharedCornerTopPoints, edge, false, tol, out var sharedTopEnd)
                     ? sharedTopEnd
                     : endPoint + normal * height;
-                curve2 = new List<Curve> { new LineCurve(endPoint, temp2) };
-                curves.AddRange(curve2);
+                endSideCurves = new List<Curve> { new LineCurve(endPoint, endTop) };
+                curves.AddRange(endSideCurves);
             }
 
             curves.Add(edge.DuplicateCurve());
             var topCurve = IsEdgeLinear(edge, tol)
                 ? null
-                : BuildTopEdgeCurve(edge, temp1, temp2, brep, cutPlane, normal, height, tol, preferSurfaceNormalOffsets);
+                : BuildTopEdgeCurve(edge, startTop, endTop, brep, cutPlane, normal, height, tol, preferSurfaceNormalOffsets);
             if (topCurve is not null)
             {
                 topCurve.Reverse();
@@ -899,7 +899,7 @@ namespace ModelingCommands.Seam
             }
             else
             {
-                curves.Add(new LineCurve(temp2, temp1));
+                curves.Add(new LineCurve(endTop, startTop));
             }
 
             Brep? surface = null;
@@ -951,8 +951,8 @@ namespace ModelingCommands.Seam
                         return (reverseCurves, reverseTop);
                     }
 
-                    var temp = start + normal * height;
-                    return (new List<Curve> { new LineCurve(start, temp) }, temp);
+                    var top = start + normal * height;
+                    return (new List<Curve> { new LineCurve(start, top) }, top);
                 }
                 else
                 {
@@ -961,14 +961,14 @@ namespace ModelingCommands.Seam
                         return (positiveCurves, positiveTop);
                     }
 
-                    var temp = start + normal * height;
-                    return (new List<Curve> { new LineCurve(start, temp) }, temp);
+                    var top = start + normal * height;
+                    return (new List<Curve> { new LineCurve(start, top) }, top);
                 }
             }
             else
             {
-                var temp = start + normal * height;
-                return (new List<Curve> { new LineCurve(start, temp) }, temp);
+                var top = start + normal * height;
+                return (new List<Curve> { new LineCurve(start, top) }, top);
             }
         }
 
@@ -1019,18 +1019,18 @@ namespace ModelingCommands.Seam
                 return false;
             }
 
-            var tempVal = ptVec.Length;
+            var ptVecLength = ptVec.Length;
             var topDistance = SolveCos(ptVec, normal, height, tol);
             ptVec.Unitize();
             topPoint = start + ptVec * topDistance;
             curves.Add(new LineCurve(start, topPoint));
 
-            if (topDistance <= tempVal)
+            if (topDistance <= ptVecLength)
             {
                 return true;
             }
 
-            topPoint = start + ptVec * tempVal;
+            topPoint = start + ptVec * ptVecLength;
             curves[0] = new LineCurve(start, topPoint);
             if (!IsCurve2Positive(brep, curve2Edge, edge, tol))
             {
@@ -1041,8 +1041,8 @@ namespace ModelingCommands.Seam
                         ? curve2.PointAtStart
                         : curve2.PointAtEnd) - curve2End;
                     curve2Vec.Unitize();
-                    var new_dis2 = SolveX(height, topDistance, tempVal);
-                    var topPoint2 = topPoint + curve2Vec * new_dis2;
+                    var curve2Distance = SolveX(height, topDistance, ptVecLength);
+                    var topPoint2 = topPoint + curve2Vec * curve2Distance;
                     curves.Add(new LineCurve(topPoint, topPoint2));
                     topPoint = topPoint2;
                     return true;
@@ -1583,9 +1583,7 @@ namespace ModelingCommands.Seam
                 return topPoint.IsValid;
             }
 
-            var (curves, resolvedTopPoint) = BuildAdvancedSideCurve(edge, point, normal, height, cutPlane, tol);
-            _ = curves;
-            topPoint = resolvedTopPoint;
+            (_, topPoint) = BuildAdvancedSideCurve(edge, point, normal, height, cutPlane, tol);
             return topPoint.IsValid;
         }
 
@@ -1871,11 +1869,11 @@ namespace ModelingCommands.Seam
                 return false;
             }
 
-            var edgeBarrier = firstIsStart ? -firstEdge.TangentAtStart : firstEdge.TangentAtEnd;
-            var edgeSecond = secondIsStart ? secondEdge.TangentAtStart : -secondEdge.TangentAtEnd;
+            var firstEdgeDirection = firstIsStart ? -firstEdge.TangentAtStart : firstEdge.TangentAtEnd;
+            var secondEdgeDirection = secondIsStart ? secondEdge.TangentAtStart : -secondEdge.TangentAtEnd;
 
-            var edgeCross = Vector3d.CrossProduct(edgeBarrier, edgeSecond);
-            var offsetMask = Vector3d.CrossProduct(edgeBarrier, firstCornerVec);
+            var edgeCross = Vector3d.CrossProduct(firstEdgeDirection, secondEdgeDirection);
+            var offsetCross = Vector3d.CrossProduct(firstEdgeDirection, firstCornerVec);
 
             var cutNormal = cutPlane.Normal;
             if (!cutNormal.Unitize())
@@ -1883,12 +1881,12 @@ namespace ModelingCommands.Seam
                 cutNormal = Vector3d.ZAxis;
             }
 
-            var orientRef = Vector3d.Multiply(edgeCross, cutNormal);
-            var maskRef = Vector3d.Multiply(offsetMask, cutNormal);
-            var reverseCornerTurn = orientRef * maskRef;
+            var edgeSign = Vector3d.Multiply(edgeCross, cutNormal);
+            var offsetSign = Vector3d.Multiply(offsetCross, cutNormal);
+            var reverseCornerTurn = edgeSign * offsetSign;
             ZidongZhebianDiagnostics.Log(
                 "ReverseCornerCheck",
-                FormattableString.Invariant($"pair={firstEdge.EdgeIndex}-{secondEdge.EdgeIndex}; edgeSign={orientRef:F6}; offsetSign={maskRef:F6}; cornerTurn={reverseCornerTurn:F6}"));
+                FormattableString.Invariant($"pair={firstEdge.EdgeIndex}-{secondEdge.EdgeIndex}; edgeSign={edgeSign:F6}; offsetSign={offsetSign:F6}; cornerTurn={reverseCornerTurn:F6}"));
 
             if (reverseCornerTurn >= 0)
             {
@@ -2320,10 +2318,10 @@ namespace ModelingCommands.Seam
         /// <summary>
         /// 解决内外圆角问题
         /// </summary>
-        static BrepFace? GetOtherFaceWithPoint(int[] fi1, BrepEdge edge, Point3d startPt, double tol)
+        static BrepFace? GetOtherFaceWithPoint(int[] adjacentFaces, BrepEdge edge, Point3d startPt, double tol)
         {
             var brep = edge.Brep;
-            var fi2 = new HashSet<int>(fi1.Select(i => i));
+            var adjacentFaceSet = new HashSet<int>(adjacentFaces);
             double tolSq = tol * tol;
             var edgeIndex = edge.EdgeIndex;
 
@@ -2344,7 +2342,7 @@ namespace ModelingCommands.Seam
             {
                 foreach (var i in e.AdjacentFaces())
                 {
-                    if (!fi2.Contains(i))
+                    if (!adjacentFaceSet.Contains(i))
                         return brep.Faces[i];
                 }
             }
@@ -2594,8 +2592,8 @@ namespace ModelingCommands.Seam
 
         static List<Brep> RemoveOverlap(IReadOnlyList<Brep> faces, Curve outerCurve, Plane plane, double tol)
         {
-            var toDelete = new HashSet<Brep>();
-            var toCut = new HashSet<Brep>();
+            var keptFaces = new HashSet<Brep>();
+            var bottomPieces = new HashSet<Brep>();
             var floatingPieces = new List<Brep>();
             var splitMultiCount = 0;
 
@@ -2606,7 +2604,7 @@ namespace ModelingCommands.Seam
                 var splits = a.Split(others, tol);
                 if (splits == null || splits.Length <= 1)
                 {
-                    toDelete.Add(a);
+                    keptFaces.Add(a);
                     continue;
                 }
 
@@ -2617,7 +2615,7 @@ namespace ModelingCommands.Seam
                     var overlapCount = (overlap1?.Length ?? 0) + (overlap2?.Length ?? 0);
                     if (isIntersect && overlapCount >= 1)
                     {
-                        toCut.Add(s);
+                        bottomPieces.Add(s);
                     }
                     else
                     {
@@ -2627,7 +2625,7 @@ namespace ModelingCommands.Seam
             }
 
             // 优先保留与底边相交的片段
-            toDelete.UnionWith(toCut);
+            keptFaces.UnionWith(bottomPieces);
 
             var filteredFloating = RemoveIncluded(floatingPieces, plane, tol);
             var duplicatesMarked = MarkDouble(filteredFloating, tol);
@@ -2636,7 +2634,7 @@ namespace ModelingCommands.Seam
             {
                 if (!string.Equals(fs.GetUserString(DuplicateFaceTag), "double", StringComparison.OrdinalIgnoreCase))
                 {
-                    toDelete.Add(fs);
+                    keptFaces.Add(fs);
                     keptFloating++;
                 }
             }
@@ -2644,14 +2642,14 @@ namespace ModelingCommands.Seam
             LogOverlapDiagnostics(
                 faces.Count,
                 splitMultiCount,
-                toCut.Count,
+                bottomPieces.Count,
                 floatingPieces.Count,
                 filteredFloating.Count,
                 duplicatesMarked,
                 keptFloating,
-                toDelete.Count);
+                keptFaces.Count);
 
-            return toDelete.ToList();
+            return keptFaces.ToList();
         }
 
         static int MarkDouble(IReadOnlyCollection<Brep> faces, double tol)
