@@ -133,14 +133,12 @@ namespace ModelingCommands
                 if (TryJoinWithOriginal(doc, brep, objectId, folds, tolerance, singleEdges, foldHeight, sourceAttributes, useExperimentalMode, experimentalEndpointTargets))
                 {
                     RhinoApp.WriteLine($"[{label}] 折边已与原模型合并，共生成 {folds.Count} 个折边面。");
-                    var diagLabel = "ZidongZhebian";
-                    ZidongZhebianDiagnostics.Log(diagLabel, $"[{label}] join_with_original=success; foldBreps={folds.Count}; singleEdges={(hasSingleEdge ? singleEdges.Count : 0)}");
+                    ZidongZhebianDiagnostics.Log("ZidongZhebian", $"[{label}] join_with_original=success; foldBreps={folds.Count}; singleEdges={(hasSingleEdge ? singleEdges.Count : 0)}");
                 }
                 else
                 {
                     RhinoApp.WriteLine($"[{label}] 折边已单独加入文档（与原模型合并失败，请手动检查）。");
-                    var diagLabel = "ZidongZhebian";
-                    ZidongZhebianDiagnostics.Log(diagLabel, $"[{label}] join_with_original=failed; foldBreps={folds.Count}; singleEdges={(hasSingleEdge ? singleEdges.Count : 0)}");
+                    ZidongZhebianDiagnostics.Log("ZidongZhebian", $"[{label}] join_with_original=failed; foldBreps={folds.Count}; singleEdges={(hasSingleEdge ? singleEdges.Count : 0)}");
                     foreach (var fold in folds)
                         doc.Objects.AddBrep(fold, sourceAttributes);
                     var placed = new List<Brep>(folds.Prepend(brep));
@@ -162,8 +160,7 @@ namespace ModelingCommands
             }
 
             RhinoApp.WriteLine($"ZidongZhebian 完成，共处理 {processedBreps} 个 Brep，生成 {createdFaces} 个折边面。");
-            var completionLabel = "ZidongZhebian";
-            ZidongZhebianDiagnostics.Log(completionLabel, $"completed; processed={processedBreps}; totalCreatedFaces={createdFaces}");
+            ZidongZhebianDiagnostics.Log("ZidongZhebian", $"completed; processed={processedBreps}; totalCreatedFaces={createdFaces}");
 
             return Result.Success;
         }
@@ -171,8 +168,7 @@ namespace ModelingCommands
         private static void LogGroupSummary(string label, IReadOnlyList<EdgeGroupData> groups, IReadOnlyList<BrepEdge> singleEdges)
         {
             var singleCount = singleEdges?.Count ?? 0;
-            var summaryLabel = "GroupSummary";
-            ZidongZhebianDiagnostics.Log(summaryLabel, $"[{label}] groups={groups.Count}; singleEdges={singleCount}");
+            ZidongZhebianDiagnostics.Log("GroupSummary", $"[{label}] groups={groups.Count}; singleEdges={singleCount}");
             for (var groupIndex = 0; groupIndex < groups.Count; groupIndex++)
             {
                 var group = groups[groupIndex];
@@ -184,8 +180,7 @@ namespace ModelingCommands
                         : string.Join(",", adjacentFaces.Select(index => index.ToString(CultureInfo.InvariantCulture)));
                     return $"edge={edge.EdgeIndex},len={edge.GetLength().ToString("F3", CultureInfo.InvariantCulture)},faces={faces}";
                 });
-                var groupLabel = "GroupSummary";
-                ZidongZhebianDiagnostics.Log(groupLabel, $"[{label}] group[{groupIndex}] edges={group.Edges.Count}; {string.Join(" | ", edgeDescriptions)}");
+                ZidongZhebianDiagnostics.Log("GroupSummary", $"[{label}] group[{groupIndex}] edges={group.Edges.Count}; {string.Join(" | ", edgeDescriptions)}");
             }
 
             if (singleEdges == null || singleEdges.Count == 0)
@@ -193,8 +188,7 @@ namespace ModelingCommands
 
             foreach (var edge in singleEdges)
             {
-                var singleLabel = "GroupSummary";
-                ZidongZhebianDiagnostics.Log(singleLabel, $"[{label}] single edge={edge.EdgeIndex}; len={edge.GetLength().ToString("F3", CultureInfo.InvariantCulture)}");
+                ZidongZhebianDiagnostics.Log("GroupSummary", $"[{label}] single edge={edge.EdgeIndex}; len={edge.GetLength().ToString("F3", CultureInfo.InvariantCulture)}");
             }
         }
 
@@ -218,8 +212,7 @@ namespace ModelingCommands
                 }
             }
 
-            var diagLabel = "SingleEdgeTargets";
-            ZidongZhebianDiagnostics.Log(diagLabel, $"count={result.Count}");
+            ZidongZhebianDiagnostics.Log("SingleEdgeTargets", $"count={result.Count}");
 
             return result;
         }
@@ -1477,8 +1470,7 @@ namespace ModelingCommands
             }
 
             var joined = Brep.JoinBreps(joinSet, tolerance);
-            var joinDiagLabel = "TryJoinWithOriginal";
-            ZidongZhebianDiagnostics.Log(joinDiagLabel, $"inputBreps={joinSet.Count}; joinResultCount={(joined == null ? 0 : joined.Length)}; singleEdges={(singleEdges == null ? 0 : singleEdges.Count)}");
+            ZidongZhebianDiagnostics.Log("TryJoinWithOriginal", $"inputBreps={joinSet.Count}; joinResultCount={(joined == null ? 0 : joined.Length)}; singleEdges={(singleEdges == null ? 0 : singleEdges.Count)}");
             if (joined == null || joined.Length == 0)
                 return false;
 
@@ -1727,8 +1719,7 @@ namespace ModelingCommands
 
             if (joined != null && joined.Length == 1 && joined[0].IsClosed)
             {
-                var planarResolved = Brep.CreatePlanarBreps(joined, tolerance)?.FirstOrDefault(brep => brep != null && brep.IsValid);
-                resolved = planarResolved;
+                resolved = Brep.CreatePlanarBreps(joined, tolerance)?.FirstOrDefault(brep => brep != null && brep.IsValid);
             }
 
             if (resolved == null || !resolved.IsValid)
@@ -1963,8 +1954,7 @@ namespace ModelingCommands
 
             if (!TryFindConnectedNakedEdge(edge, isStart, tolerance, out var neighbor, out var neighborAtStart))
             {
-                var lookupLabel = "SingleEdgeTargets";
-                ZidongZhebianDiagnostics.Log(lookupLabel, $"edge={edge.EdgeIndex}; endpoint={(isStart ? "start" : "end")}; neighbor_lookup=failed");
+                ZidongZhebianDiagnostics.Log("SingleEdgeTargets", $"edge={edge.EdgeIndex}; endpoint={(isStart ? "start" : "end")}; neighbor_lookup=failed");
                 return false;
             }
 
@@ -1973,8 +1963,7 @@ namespace ModelingCommands
                         experimentalEndpointTargets.TryGetValue(neighborKey, out topPoint) &&
                         topPoint.IsValid;
 
-            var diagLabel = "SingleEdgeTargets";
-            ZidongZhebianDiagnostics.Log(diagLabel, $"edge={edge.EdgeIndex}; endpoint={(isStart ? "start" : "end")}; neighbor={neighbor.EdgeIndex}; neighborKey={neighborKey}; found={found}");
+            ZidongZhebianDiagnostics.Log("SingleEdgeTargets", $"edge={edge.EdgeIndex}; endpoint={(isStart ? "start" : "end")}; neighbor={neighbor.EdgeIndex}; neighborKey={neighborKey}; found={found}");
             return found;
         }
 
@@ -2221,8 +2210,7 @@ namespace ModelingCommands
             if (!SeamFace.TryResolveCornerTopPointForPair(edge, isStart, neighbor, neighborAtStart, height, sourcePlane, tolerance, out topPoint))
                 return false;
 
-            var diagLabel = "BuildSingleEdgeFold";
-            ZidongZhebianDiagnostics.Log(diagLabel, $"edge={edge.EdgeIndex}; endpoint={(isStart ? "start" : "end")}; neighbor={neighbor.EdgeIndex}; top={FormatPoint(topPoint)}");
+            ZidongZhebianDiagnostics.Log("BuildSingleEdgeFold", $"edge={edge.EdgeIndex}; endpoint={(isStart ? "start" : "end")}; neighbor={neighbor.EdgeIndex}; top={FormatPoint(topPoint)}");
             return true;
         }
 
@@ -2306,8 +2294,7 @@ namespace ModelingCommands
                 return null;
 
             var best = SelectSingleFacePiece(clippedPieces, tolerance, anchorPoint);
-            var diagLabel = "ClipSingleFace";
-            ZidongZhebianDiagnostics.Log(diagLabel, $"edge={edgeIndex}; pieces={clippedPieces.Count}; anchorMode={(anchorPoint.HasValue ? "midpoint" : "largest")}; selectedArea={SafeArea(best):F6}");
+            ZidongZhebianDiagnostics.Log("ClipSingleFace", $"edge={edgeIndex}; pieces={clippedPieces.Count}; anchorMode={(anchorPoint.HasValue ? "midpoint" : "largest")}; selectedArea={SafeArea(best):F6}");
             return best;
         }
 
