@@ -1208,7 +1208,7 @@ namespace ModelingCommands
             try
             {
                 var preferSurfaceNormalOffsets = ShouldPreferSurfaceNormalOffsets(group, tolerance);
-                var forceFlipOnNakedEdge = !useExperimentalMode;
+                var allowSimpleCornerDirect = !useExperimentalMode;
                 var useSharedCornerTopPoints = ShouldForceSharedCornerTopPointsExperimental(
                     useExperimentalMode,
                     group,
@@ -1223,7 +1223,7 @@ namespace ModelingCommands
                     tolerance,
                     angleTolerance,
                     preferSurfaceNormalOffsets,
-                    forceFlipOnNakedEdge,
+                    allowSimpleCornerDirect,
                     useSharedCornerTopPoints);
 
                 if (seam.Faces.Count == 0)
@@ -1426,8 +1426,8 @@ namespace ModelingCommands
             if (curve == null)
                 return true;
 
-            var angleTolerance = tolerance > RhinoMath.ZeroTolerance ? tolerance : RhinoMath.ZeroTolerance;
-            return curve.IsLinear(angleTolerance);
+            var linearTolerance = tolerance > RhinoMath.ZeroTolerance ? tolerance : RhinoMath.ZeroTolerance;
+            return curve.IsLinear(linearTolerance);
         }
 
         private static bool TryJoinWithOriginal(RhinoDoc doc, Brep source, Guid objectId, List<Brep> folds, double tolerance, IReadOnlyList<BrepEdge> singleEdges, double foldHeight, ObjectAttributes attributes, bool useExperimentalMode, IReadOnlyDictionary<string, Point3d> experimentalEndpointTargets)
@@ -1608,9 +1608,9 @@ namespace ModelingCommands
                     }
 
                     var curvedSurfaceCurve = BuildSingleEdgeTopCurveFromLocalOffsets(edge, height, normal);
-                    var curvedBrep2 = TryBuildSingleEdgeFromResolvedEndpoints(edge, bottom, offset, pt1, pt2, tolerance, defaultBrep, curvedStartTop, curvedEndTop, curvedSurfaceCurve);
-                    if (curvedBrep2 != null)
-                        return curvedBrep2;
+                    var curvedSurfaceBrep = TryBuildSingleEdgeFromResolvedEndpoints(edge, bottom, offset, pt1, pt2, tolerance, defaultBrep, curvedStartTop, curvedEndTop, curvedSurfaceCurve);
+                    if (curvedSurfaceBrep != null)
+                        return curvedSurfaceBrep;
                 }
 
                 return defaultBrep;
@@ -2165,13 +2165,13 @@ namespace ModelingCommands
 
             topCurve.Reverse();
 
-            var reversed = new Line(pt1 + offset, pt1).ToNurbsCurve();
-            var forwardRectangle = new Line(pt2, pt2 + offset).ToNurbsCurve();
-            var joined = Curve.JoinCurves(new Curve[] { bottomCurve, forwardRectangle, topCurve, reversed }, tolerance, true);
+            var startSide = new Line(pt1 + offset, pt1).ToNurbsCurve();
+            var endSide = new Line(pt2, pt2 + offset).ToNurbsCurve();
+            var joined = Curve.JoinCurves(new Curve[] { bottomCurve, endSide, topCurve, startSide }, tolerance, true);
             if (joined == null || joined.Length != 1 || !joined[0].IsClosed)
                 return null;
 
-            return Brep.CreateEdgeSurface(new Curve[] { bottomCurve, forwardRectangle, topCurve, reversed });
+            return Brep.CreateEdgeSurface(new Curve[] { bottomCurve, endSide, topCurve, startSide });
         }
 
         private static bool TryBuildSingleEdgeResolvedTopPoints(
@@ -2234,8 +2234,8 @@ namespace ModelingCommands
 
                 var distanceStart = point.DistanceTo(candidate.PointAtStart);
                 var distanceEnd = point.DistanceTo(candidate.PointAtEnd);
-                var whichEndpoint = distanceStart <= tolerance || distanceEnd <= tolerance;
-                if (!whichEndpoint)
+                var touchesEndpoint = distanceStart <= tolerance || distanceEnd <= tolerance;
+                if (!touchesEndpoint)
                     continue;
 
                 if (!AreEdgesParallel(sourceEdge, candidate, ParallelAngleThresholdRadians))
