@@ -115,14 +115,14 @@ namespace ModelingCommands
             curveTopMoved.Transform(move);
             curveTopMoved.Reverse();
 
-            NurbsCurve endSide1 = new Line(pEnd, pEdgeEnd).ToNurbsCurve();
-            NurbsCurve endSide2 = new Line(pEdgeStart, pStart).ToNurbsCurve();
+            NurbsCurve endSide = new Line(pEnd, pEdgeEnd).ToNurbsCurve();
+            NurbsCurve startSide = new Line(pEdgeStart, pStart).ToNurbsCurve();
 
             Curve[] frameCurves = {
                 curveBottom,
-                endSide1,
+                endSide,
                 curveTopMoved,
-                endSide2
+                startSide
             };
 
             Curve[] joinedFrame = Curve.JoinCurves(frameCurves, doc.ModelAbsoluteTolerance, true);
