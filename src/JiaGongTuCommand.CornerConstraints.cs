@@ -36,7 +36,7 @@ namespace ModelingCommands
 
             Transform result = baseTransform;
 
-            // Step 1：沿边方向（X轴）对齐
+            // 沿边方向（X轴）对齐
             Vector3d templateXAxis = template.PlacementPlane.XAxis;
             templateXAxis.Transform(result);
 
@@ -69,7 +69,7 @@ namespace ModelingCommands
                         diagnosticTag);
                 }
             }
-            // Step 2：否则按 Dir 或体积点方向判断。
+            // 否则按 Dir 或体积点方向判断。
             else if (s_cornerHasInnerDir)
             {
                 Vector3d templateInnerDir = s_cornerInnerDir;
@@ -99,7 +99,7 @@ namespace ModelingCommands
                 }
             }
 
-            // Step 3：内沿高度偏移，只取绝对值作为向内偏移量
+            // 内沿高度偏移，只取绝对值作为向内偏移量
             if (Math.Abs(foldHeightOffset) > DistanceTolerance)
             {
                 Vector3d normal = inwardDir;

@@ -47,7 +47,7 @@ namespace ModelingCommands
             }
 
             // -------------------------
-            // 1) 样式与布局参数
+            // 样式与布局参数
             // -------------------------
             RhinoDoc doc = RhinoDoc.ActiveDoc;
             DimensionStyle dimStyle = null;

@@ -378,7 +378,7 @@ namespace ModelingCommands
                 vText.Add(geo, attr);
             }
 
-            // 3. Position and Arrange
+            // Position and Arrange
             // Center all views at origin first
             vWallFront.CenterAt(Rhino.Geometry.Point3d.Origin);
             vWallTop.CenterAt(Rhino.Geometry.Point3d.Origin);
@@ -416,7 +416,7 @@ namespace ModelingCommands
                 FlattenViewToTargetZ(vText, ref flattenConfig, ref flattenContext);
             }
 
-            // 5. Add to Document
+            // Add to Document
             // Add geometries in order
             
             // We'll keep the outer geometry list and generated doc IDs for downstream operations.
