@@ -310,7 +310,7 @@ namespace ModelingCommands
                 nearestInward = normalVector;
             }
 
-            if (nearestDistance < double.MaxValue && nearestInward.IsValid && nearestInward.Length > 2.3283064365386963e-10)
+            if (nearestDistance < double.MaxValue && nearestInward.IsValid && nearestInward.Length > RhinoMath.ZeroTolerance)
             {
                 inward = nearestInward;
                 return true;
@@ -411,7 +411,7 @@ namespace ModelingCommands
             if (!face.ClosestPoint(point, out u, out v))
                 return false;
 
-            return face.IsPointOnFace(u, v) != 0;
+            return face.IsPointOnFace(u, v) != PointFaceRelation.Exterior;
         }
 
         private static Vector3d ResolveFoldInnerFaceNormal(
@@ -620,7 +620,7 @@ namespace ModelingCommands
                     {
                         WriteCornerFitDiagnostic(FormattableString.Invariant($"[CornerFitFoldPick] {diagnosticTag} warning: selected face={bestIndex} has no resolved strip width against boundary edge={sourceEdge.EdgeIndex}; will continue and allow boundary-edge fallback."));
                     }
-                    else if (maxContactOffset > 2.3283064365386963e-10 && selectedStripWidth > maxContactOffset + tolerance)
+                    else if (maxContactOffset > RhinoMath.ZeroTolerance && selectedStripWidth > maxContactOffset + tolerance)
                     {
                         WriteCornerFitDiagnostic(FormattableString.Invariant($"[CornerFitFoldPick] {diagnosticTag} rejected: selected face={bestIndex} stripWidth={selectedStripWidth:F4} exceeds maxContactOffset={maxContactOffset:F4}; large fold face is not eligible for corner placement/highlight."));
                         return false;
@@ -778,7 +778,7 @@ namespace ModelingCommands
 
             using AreaMassProperties amp = AreaMassProperties.Compute(face);
             area = amp?.Area ?? 0.0;
-            return area > 2.3283064365386963e-10;
+            return area > RhinoMath.ZeroTolerance;
         }
 
         private static bool TryResolveTemplateInnerFaceReference(

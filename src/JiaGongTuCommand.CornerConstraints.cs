@@ -427,7 +427,7 @@ namespace ModelingCommands
                     if (!candidatePoint.IsValid)
                         continue;
 
-                    faceOnPatch = candidateFace.IsPointOnFace(candidateU, candidateV) != 0;
+                    faceOnPatch = candidateFace.IsPointOnFace(candidateU, candidateV) != PointFaceRelation.Exterior;
                     double candidateDist = desiredPoint.DistanceTo(candidatePoint);
 
                     bool preferCandidate = false;

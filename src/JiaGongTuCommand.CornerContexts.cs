@@ -57,7 +57,7 @@ namespace ModelingCommands
                         placementContext.targetContactPoint,
                         foldContext.seg.Edge?.Edge != null && placementContext.activeFoldConstraint.EdgeIndex != foldContext.seg.Edge.Edge.EdgeIndex,
                         fitDistanceTol,
-                        2.0 * RhinoMath.UnitScale(UnitSystem.Millimeters, doc.ModelUnitSystem),
+                        CornerThicknessClearanceMm * RhinoMath.UnitScale(UnitSystem.Millimeters, doc.ModelUnitSystem),
                         placementContext.diagnosticTag,
                         out Transform bestXf))
                 {

@@ -50,7 +50,7 @@ namespace ModelingCommands
                 return null;
             }
 
-            var prism = 0.0 * RhinoMath.UnitScale(UnitSystem.Millimeters, doc.ModelUnitSystem);
+            var prism = CornerInnerFaceGapMm * RhinoMath.UnitScale(UnitSystem.Millimeters, doc.ModelUnitSystem);
             if (double.IsNaN(prism) || double.IsInfinity(prism))
                 prism = 0.0;
 
@@ -427,7 +427,7 @@ namespace ModelingCommands
                     var shortEdgeUprightFallback = shortEdgeUprightFallbackCandidate &&
                         activeFoldConstraint.EdgeLength <= uprightFallbackMaxEdgeLength + fitDistanceTol;
                     var multiFoldUprightFallback = shortEdgeUprightFallbackCandidate &&
-                        foldSegments.Count >= 2;
+                        foldSegments.Count >= UprightFallbackMinMultiFoldCount;
                     var deferUprightFallback = shortEdgeUprightFallback || multiFoldUprightFallback;
                     var transformToEmit = rigidTransform;
                     var recoveredByTranslationSnap = false;

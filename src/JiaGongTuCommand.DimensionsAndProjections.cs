@@ -38,7 +38,7 @@ namespace ModelingCommands
             List<AnnotationBase> createdSnapshot = new List<AnnotationBase>();
             if (textHeight <= 0.0)
             {
-                textHeight = 1.0;
+                textHeight = DefaultTextHeight;
             }
 
             if (lenTol <= RhinoMath.ZeroTolerance)
@@ -88,7 +88,7 @@ namespace ModelingCommands
             }
             double lineOffsetTolerance = Math.Max(lenTol, textHeight * 0.2);
             double parallelOverlapTolerance = Math.Max(lenTol, textHeight * 0.5);
-            double colinearDotTolerance = Math.Cos(RhinoMath.ToRadians(1.0));
+            double colinearDotTolerance = Math.Cos(RhinoMath.ToRadians(AngleToleranceDegrees));
 
             var linearCandidates = new List<LinearDimCandidate>();
             foreach (CurveProjection info in infos)
@@ -387,12 +387,12 @@ namespace ModelingCommands
             double width = allBoundsMaybe.Value.Max.X - allBoundsMaybe.Value.Min.X;
             double height = allBoundsMaybe.Value.Max.Y - allBoundsMaybe.Value.Min.Y;
             Point3d center = allBoundsMaybe.Value.Center;
-            double noteTextHeightEffective = noteTextHeight > RhinoMath.ZeroTolerance ? noteTextHeight : 1.0;
+            double noteTextHeightEffective = noteTextHeight > RhinoMath.ZeroTolerance ? noteTextHeight : DefaultTextHeight;
             double noteGridBaseTextHeightEffective = noteGridBaseTextHeight > RhinoMath.ZeroTolerance
                 ? noteGridBaseTextHeight
-                : 1.0;
+                : DefaultTextHeight;
             // 每行格高取 4 倍文字高度，且不小于 50。
-            double rowHeight = Math.Max(50.0, noteGridBaseTextHeightEffective * 4.0);
+            double rowHeight = Math.Max(MinNoteCellHeight, noteGridBaseTextHeightEffective * 4.0);
             var noteEntryRows = ResolveNoteEntryRowsWithPart(sourceAttributes, displayNumber, displayCount, applyCommonNotes);
             int rowCount = Math.Max(1, noteEntryRows.Count);
             double tableGridHeight = rowHeight * rowCount;

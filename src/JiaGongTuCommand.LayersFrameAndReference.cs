@@ -340,13 +340,13 @@ namespace ModelingCommands
             if (rows == null)
                 return;
 
-            double textHeight = noteTextHeight > RhinoMath.ZeroTolerance ? noteTextHeight : 1.0;
+            double textHeight = noteTextHeight > RhinoMath.ZeroTolerance ? noteTextHeight : DefaultTextHeight;
             Guid AddText(string text, double x, double y, string layer)
             {
                 return AddCenteredText(doc, text, new Point3d(x, y, planeZ), textHeight, layer, noteDimStyleId);
             }
 
-            double baseHeight = gridBaseTextHeight > RhinoMath.ZeroTolerance ? gridBaseTextHeight : 1.0;
+            double baseHeight = gridBaseTextHeight > RhinoMath.ZeroTolerance ? gridBaseTextHeight : DefaultTextHeight;
             double width = frameBox.Max.X - frameBox.Min.X;
             if (width <= RhinoMath.ZeroTolerance)
                 return;
@@ -355,7 +355,7 @@ namespace ModelingCommands
                 return;
 
             double top = frameBox.Min.Y;
-            double rowHeight = Math.Max(50.0, baseHeight * 4.0);
+            double rowHeight = Math.Max(MinNoteCellHeight, baseHeight * 4.0);
             double bottom = top - rowHeight * rowCount;
             double column = width / 10.0;
             if (column <= RhinoMath.ZeroTolerance)
@@ -436,7 +436,7 @@ namespace ModelingCommands
             if (doc == null || string.IsNullOrWhiteSpace(text) || !pt.IsValid)
                 return Guid.Empty;
 
-            double textHeight = height > RhinoMath.ZeroTolerance ? height : 1.0;
+            double textHeight = height > RhinoMath.ZeroTolerance ? height : DefaultTextHeight;
             var plane = new Plane(pt, Vector3d.XAxis, Vector3d.YAxis);
             var entity = new TextEntity
             {

@@ -880,7 +880,7 @@ namespace ModelingCommands
                 return oriented;
             }
 
-            var downward = new Vector3d(0, 0, 1);
+            var downward = Vector3d.ZAxis;
 
             var dot = Vector3d.Multiply(normal, downward);
             if (dot > 0.9999)

@@ -137,7 +137,7 @@ namespace ModelingCommands
         EdgeStart.IsValid &&
         EdgeEnd.IsValid &&
         EdgeDirection.IsValid &&
-        EdgeLength > 2.3283064365386963E-10;
+        EdgeLength > RhinoMath.ZeroTolerance;
 
       public FaceEdgeConstraintRef WithFaceNormal(Vector3d faceNormal)
       {
@@ -287,9 +287,9 @@ namespace ModelingCommands
         get
         {
           return Count > 0 &&
-                 Diameter > 2.3283064365386963E-10 &&
+                 Diameter > RhinoMath.ZeroTolerance &&
                  EdgeDistance >= 0.0 &&
-                 (Count <= 1 || Spacing > 2.3283064365386963E-10);
+                 (Count <= 1 || Spacing > RhinoMath.ZeroTolerance);
         }
       }
     }
@@ -310,7 +310,7 @@ namespace ModelingCommands
       public Curve? ToNurbsCurve()
       {
         Vector3d normal = Normal;
-        if (!Center.IsValid || !normal.IsValid || !normal.Unitize() || Radius <= 2.3283064365386963E-10)
+        if (!Center.IsValid || !normal.IsValid || !normal.Unitize() || Radius <= RhinoMath.ZeroTolerance)
           return null;
 
         Plane plane = new Plane(Center, normal);

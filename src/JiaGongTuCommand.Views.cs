@@ -38,7 +38,7 @@ namespace ModelingCommands
             IReadOnlyList<CornerCurveGroup>? cornerCurveGroups)
         {
             if (brep == null || doc == null) return null;
-            const double epsilon = 2.3283064365386963e-10;
+            const double epsilon = RhinoMath.ZeroTolerance;
             Guid referenceIdResult = Guid.Empty;
 
             // Settings
@@ -279,7 +279,7 @@ namespace ModelingCommands
                 doc.DimStyles.SetCurrent(styleIndex, true);
             }
             // Ensure text uses the target style height (template may use another style metric).
-            double h1 = component.TextHeight > epsilon ? component.TextHeight : 1.0;
+            double h1 = component.TextHeight > epsilon ? component.TextHeight : DefaultTextHeight;
             double frontTextHeight = vFront.TextHeight > epsilon ? vFront.TextHeight : h1;
             double topTextHeight = vTop.TextHeight > epsilon ? vTop.TextHeight : h1;
             double sideTextHeight = vSide.TextHeight > epsilon ? vSide.TextHeight : h1;

@@ -592,7 +592,7 @@ public sealed partial class JiaGongTuCommand : ExpiringCommandBase
                     continue;
                 }
 
-                var normalized = FormatBrep(brep, 1.0, doc.ModelAbsoluteTolerance, true);
+                var normalized = FormatBrep(brep, AngleToleranceDegrees, doc.ModelAbsoluteTolerance, true);
                 if (normalized is null)
                 {
                     continue;
@@ -710,7 +710,7 @@ public sealed partial class JiaGongTuCommand : ExpiringCommandBase
                 continue;
             }
 
-            var normalized = FormatBrep(brep, 1.0, doc.ModelAbsoluteTolerance, true);
+            var normalized = FormatBrep(brep, AngleToleranceDegrees, doc.ModelAbsoluteTolerance, true);
             if (normalized is null)
             {
                 continue;
