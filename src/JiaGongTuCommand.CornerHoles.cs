@@ -459,7 +459,7 @@ namespace ModelingCommands
             var bounds = sourceBrep.GetBoundingBox(true);
             var halfLength = bounds.IsValid ? bounds.Diagonal.Length * 3.0 : 0.0;
             halfLength = Math.Max(halfLength, entryHole.Radius * 8.0);
-            halfLength = Math.Max(halfLength, Math.Max(tolerance, DistanceTolerance) * ReferenceExtraYOffset);
+            halfLength = Math.Max(halfLength, Math.Max(tolerance, DistanceTolerance) * 100.0);
             if (halfLength <= RhinoMath.ZeroTolerance)
                 return false;
 
@@ -521,7 +521,7 @@ namespace ModelingCommands
         private static double GetMaxReasonableHoleWallDistance(HoleDefinition hole, double tolerance)
         {
             var radiusBased = hole.Radius > RhinoMath.ZeroTolerance ? hole.Radius * 20.0 : 0.0;
-            var minimumAbsolute = Math.Max(tolerance * ReferenceExtraYOffset, 1.0);
+            var minimumAbsolute = Math.Max(tolerance * 100.0, 1.0);
             return Math.Max(radiusBased, minimumAbsolute);
         }
 
@@ -761,7 +761,7 @@ namespace ModelingCommands
             var sourceBounds = sourceBrep.GetBoundingBox(true);
             var cutterHalfLength = sourceBounds.IsValid ? sourceBounds.Diagonal.Length * 3.0 : 0.0;
             cutterHalfLength = Math.Max(cutterHalfLength, hole.Radius * 8.0);
-            cutterHalfLength = Math.Max(cutterHalfLength, Math.Max(tolerance, DistanceTolerance) * ReferenceExtraYOffset);
+            cutterHalfLength = Math.Max(cutterHalfLength, Math.Max(tolerance, DistanceTolerance) * 100.0);
             if (cutterHalfLength <= RhinoMath.ZeroTolerance)
                 return false;
 

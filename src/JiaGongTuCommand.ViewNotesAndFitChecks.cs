@@ -199,7 +199,7 @@ namespace ModelingCommands
                 return false;
             }
 
-            double pad = Math.Max(Math.Max(tolerance, DistanceTolerance) * 10.0, diag * EdgeOnCosThreshold);
+            double pad = Math.Max(Math.Max(tolerance, DistanceTolerance) * 10.0, diag * 0.02);
             minX -= pad;
             maxX += pad;
             minY -= pad;
