@@ -205,8 +205,7 @@ namespace ModelingCommands
             transformedInnerPoint.Transform(result);
             double distanceToPlane = Vector3d.Multiply(transformedInnerPoint - foldPlanePoint, normal);
 
-            double fitCorrection = Math.Max(DistanceTolerance, DistanceTolerance);
-            if (Math.Abs(distanceToPlane) > fitCorrection)
+            if (Math.Abs(distanceToPlane) > DistanceTolerance)
             {
                 Transform snapToPlane = Transform.Translation(-normal * distanceToPlane);
                 if (snapToPlane.IsValid)

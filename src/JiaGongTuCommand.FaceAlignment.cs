@@ -59,7 +59,7 @@ namespace ModelingCommands
                     if (edge is null)
                         continue;
 
-                    if (((Curve)edge).IsLinear(tolerance))
+                    if (edge.IsLinear(tolerance))
                         result.Add(edge);
                 }
             }
@@ -109,10 +109,8 @@ namespace ModelingCommands
 
             foreach (BrepEdge edge in edges)
             {
-                Curve edgeCurve = edge;
-
-                Point3d pointStart = edgeCurve.PointAtStart;
-                Point3d pointEnd = edgeCurve.PointAtEnd;
+                Point3d pointStart = edge.PointAtStart;
+                Point3d pointEnd = edge.PointAtEnd;
 
                 Vector3d segment = new Vector3d(
                     pointEnd.X - pointStart.X,

@@ -268,7 +268,6 @@ namespace ModelingCommands
         {
             var currentX = 0.0;
             var currentY = 0.0;
-            var effectiveDistance = distance;
 
             for (var index = 0; index < groups.Count; index++)
             {
@@ -314,10 +313,9 @@ namespace ModelingCommands
                 }
 
                 var cornerInstances = BuildCornerInstances(doc, orientedBrep, representative.SourceId, attributes, tolerance, doc.ModelAngleToleranceRadians);
-                var layoutBrep = orientedBrep;
                 var views = GenerateViews(
                     doc,
-                    layoutBrep,
+                    orientedBrep,
                     targetCenter,
                     distance,
                     tolerance,
@@ -339,7 +337,7 @@ namespace ModelingCommands
                 if (!inPlace && views?.LayoutBounds is BoundingBox bounds && bounds.IsValid)
                 {
                     var width = bounds.Max.X - bounds.Min.X;
-                    currentX += width + effectiveDistance;
+                    currentX += width + distance;
                 }
                 else if (!inPlace)
                 {

@@ -257,19 +257,17 @@ namespace ModelingCommands
             }
 
             // Use front view text size for drawing-frame/common text so note annotations match.
-            var component = vFront;
-            var dimStyleForNotes = noteDimStyle ?? component;
-            if (dimStyleForNotes == null) dimStyleForNotes = component;
+            var dimStyleForNotes = noteDimStyle ?? vFront;
 
             // Set the dimension style as current in the document,
             // so it is used for new dimensions.
-            int styleIndex = component.Index;
+            int styleIndex = vFront.Index;
             
             // If we couldn't get the index directly (e.g. it's a new style not yet in doc?),
             // fetch by name.
             if (styleIndex < 0)
             {
-                 var temp = doc.DimStyles.FindName(component.Name);
+                 var temp = doc.DimStyles.FindName(vFront.Name);
                  if (temp != null) styleIndex = temp.Index;
             }
             
@@ -279,7 +277,7 @@ namespace ModelingCommands
                 doc.DimStyles.SetCurrent(styleIndex, true);
             }
             // Ensure text uses the target style height (template may use another style metric).
-            double h1 = component.TextHeight > epsilon ? component.TextHeight : DefaultTextHeight;
+            double h1 = vFront.TextHeight > epsilon ? vFront.TextHeight : DefaultTextHeight;
             double frontTextHeight = vFront.TextHeight > epsilon ? vFront.TextHeight : h1;
             double topTextHeight = vTop.TextHeight > epsilon ? vTop.TextHeight : h1;
             double sideTextHeight = vSide.TextHeight > epsilon ? vSide.TextHeight : h1;
@@ -287,7 +285,7 @@ namespace ModelingCommands
                 ? dimStyleForNotes.TextHeight
                 : h1;
 
-            var targetDimStyle = FindDimStyleIgnoreCase(doc, "LORLARIA-20") ?? component;
+            var targetDimStyle = FindDimStyleIgnoreCase(doc, "LORLARIA-20") ?? vFront;
             double noteTextHeight = (targetDimStyle != null && targetDimStyle.TextHeight > epsilon)
                 ? targetDimStyle.TextHeight
                 : h1;
@@ -467,7 +465,7 @@ namespace ModelingCommands
                 worldXY.Origin.Z,
                 commonNoteTextHeight,
                 noteTextHeight,
-                (dimStyleForNotes ?? component).Id,
+                (dimStyleForNotes ?? vFront).Id,
                 sourceAttributes,
                 beamCountText,
                 beamCountValue,
@@ -553,10 +551,8 @@ namespace ModelingCommands
         {
             if (doc == null || groupedCurveIds == null) return;
 
-            int idx = 0;
             foreach (var group in groupedCurveIds)
             {
-                idx++;
                 if (group == null || group.Count < 2) continue;
                     
                 var curveIds = new List<Guid>();

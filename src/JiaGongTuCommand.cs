@@ -121,11 +121,8 @@ public sealed partial class JiaGongTuCommand : ExpiringCommandBase
         {
             inPlace = parsedInPlace;
         }
-        var drawThicknessLines = false;
-        CommandInputBridge.TryConsumeJiaGongTuThicknessLines(out drawThicknessLines);
-        var applyCommonNotes = true;
-        CommandInputBridge.TryConsumeJiaGongTuApplyCommonNotes(out var parsedApplyCommonNotes);
-        applyCommonNotes = parsedApplyCommonNotes;
+        CommandInputBridge.TryConsumeJiaGongTuThicknessLines(out var drawThicknessLines);
+        CommandInputBridge.TryConsumeJiaGongTuApplyCommonNotes(out var applyCommonNotes);
         var forceFlattenZ0 = false;
         if (CommandInputBridge.TryConsumeJiaGongTuForceFlattenZ0(out var parsedForceFlattenZ0))
         {

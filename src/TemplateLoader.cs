@@ -141,8 +141,7 @@ namespace ModelingCommands
             }
 
             var newLayer = new Layer { Name = name };
-            var index = doc.Layers.Add(newLayer);
-            return index;
+            return doc.Layers.Add(newLayer);
         }
     }
 }
