@@ -351,15 +351,15 @@ namespace ModelingCommands
         private static Rhino.Geometry.Vector3d s_cornerInnerFaceNormal = Rhino.Geometry.Vector3d.Unset;
         private static Rhino.Geometry.Point3d s_cornerInnerFacePoint = Rhino.Geometry.Point3d.Unset;
 
-        internal static string ResolveTrueFalseFlag(Rhino.DocObjects.ObjectAttributes a, string yesNoKey, string tfKey, bool defaultYes)
+        internal static string ResolveTrueFalseFlag(Rhino.DocObjects.ObjectAttributes attributes, string yesNoKey, string tfKey, bool defaultYes)
         {
-            var tf = a?.GetUserString(tfKey) ?? string.Empty;
+            var tf = attributes?.GetUserString(tfKey) ?? string.Empty;
             if (string.Equals(tf, "T", StringComparison.OrdinalIgnoreCase))
                 return "T";
             if (string.Equals(tf, "F", StringComparison.OrdinalIgnoreCase))
                 return "F";
 
-            var yesNo = a?.GetUserString(yesNoKey) ?? string.Empty;
+            var yesNo = attributes?.GetUserString(yesNoKey) ?? string.Empty;
             if (string.Equals(yesNo, "是", StringComparison.Ordinal))
                 return "T";
             if (string.Equals(yesNo, "否", StringComparison.Ordinal))
@@ -368,7 +368,7 @@ namespace ModelingCommands
             return defaultYes ? "T" : "F";
         }
 
-        private static void AppendUniqueLines(string text, ref SeenLineSet a)
+        private static void AppendUniqueLines(string text, ref SeenLineSet lineSet)
         {
             if (string.IsNullOrWhiteSpace(text)) return;
             var normalized = text.Replace("\r\n", "\n").Replace("\r", "\n");
@@ -376,21 +376,21 @@ namespace ModelingCommands
             foreach (var part in parts)
             {
                 var line = (part ?? string.Empty).Trim();
-                if (!string.IsNullOrWhiteSpace(line) && a.seen.Add(line))
+                if (!string.IsNullOrWhiteSpace(line) && lineSet.seen.Add(line))
                 {
-                    a.lines.Add(line);
+                    lineSet.lines.Add(line);
                 }
             }
         }
 
-        private static int ComputePlacementTier(ref CornerPlacementContext a)
+        private static int ComputePlacementTier(ref CornerPlacementContext placement)
         {
-            int s = 0;
-            if (a.validation.IsPass) s += 8;
-            if (a.placementMetadata.InwardPass) s += 4;
-            if (a.placementMetadata.OrientationPass) s += 2;
-            if (a.placementMetadata.UprightPass) s++;
-            return s;
+            int tier = 0;
+            if (placement.validation.IsPass) tier += 8;
+            if (placement.placementMetadata.InwardPass) tier += 4;
+            if (placement.placementMetadata.OrientationPass) tier += 2;
+            if (placement.placementMetadata.UprightPass) tier++;
+            return tier;
         }
 
         private static double ComputeCurveExtent(System.Collections.Generic.IEnumerable<CurveProjection> infos, double fallback)
@@ -459,31 +459,31 @@ namespace ModelingCommands
             }
         }
 
-        private static void FlattenViewToTargetZ(ViewData view, ref GeneratedGeometryContext a, ref FlattenContext b)
+        private static void FlattenViewToTargetZ(ViewData view, ref GeneratedGeometryContext geometryContext, ref FlattenContext flattenContext)
         {
             if (view == null || !view.IsValid || !view.BoundingBox.IsValid) return;
 
             double curZRange = Math.Abs(view.BoundingBox.Max.Z - view.BoundingBox.Min.Z);
-            if (curZRange <= a.tolerance * 10.0)
+            if (curZRange <= geometryContext.tolerance * 10.0)
             {
-                double zt = b.targetZ - view.BoundingBox.Min.Z;
+                double zt = flattenContext.targetZ - view.BoundingBox.Min.Z;
                 if (Math.Abs(zt) > RhinoMath.ZeroTolerance)
                     view.Transform(Transform.Translation(0.0, 0.0, zt));
                 return;
             }
-            if (b.flatten.IsValid)
+            if (flattenContext.flatten.IsValid)
             {
-                view.Transform(b.flatten);
+                view.Transform(flattenContext.flatten);
                 if (view.BoundingBox.IsValid)
                 {
-                    double zt = b.targetZ - view.BoundingBox.Min.Z;
+                    double zt = flattenContext.targetZ - view.BoundingBox.Min.Z;
                     if (Math.Abs(zt) > RhinoMath.ZeroTolerance)
                         view.Transform(Transform.Translation(0.0, 0.0, zt));
                 }
             }
         }
 
-        private static void CommitViewToDocument(ViewData view, List<Guid>? idsByIndex, ref GeneratedGeometryContext a)
+        private static void CommitViewToDocument(ViewData view, List<Guid>? idsByIndex, ref GeneratedGeometryContext output)
         {
             if (!view.IsValid) return;
             for (int i = 0; i < view.Geometries.Count; i++)
@@ -491,19 +491,19 @@ namespace ModelingCommands
                 var g = view.Geometries[i];
                 var attr = view.Attributes[i] ?? CreateBlueAttributes();
                 var targetLayer = NormalizeLayerName(attr.GetUserString(LayerUserKey));
-                attr.LayerIndex = EnsureProcessingLayer(a.doc, targetLayer);
+                attr.LayerIndex = EnsureProcessingLayer(output.doc, targetLayer);
                 attr.DeleteUserString(LayerUserKey);
-                var id = a.doc.Objects.Add(g, attr);
-                a.generatedIds.Add(id);
+                var id = output.doc.Objects.Add(g, attr);
+                output.generatedIds.Add(id);
                 idsByIndex?.Add(id);
-                a.allGeoms.Add(g);
+                output.allGeoms.Add(g);
             }
         }
 
         private static System.Collections.Generic.IEnumerable<CurveProjection> EmptyIfNull(System.Collections.Generic.IReadOnlyList<CurveProjection> fallback) =>
             fallback ?? Array.Empty<CurveProjection>();
 
-        private static bool TryEvaluateOrientation(Transform solved, out double xDot, out double yDot, out double zDot, out bool orientationPass, ref TargetConstraintContext a)
+        private static bool TryEvaluateOrientation(Transform solved, out double xDot, out double yDot, out double zDot, out bool orientationPass, ref TargetConstraintContext target)
         {
             xDot = double.NaN;
             yDot = double.NaN;
@@ -518,9 +518,9 @@ namespace ModelingCommands
             if (!mated.IsValid)
                 return false;
 
-            var targetX = a.targetPlane.XAxis;
-            var targetY = a.targetPlane.YAxis;
-            var targetZ = a.targetPlane.ZAxis;
+            var targetX = target.targetPlane.XAxis;
+            var targetY = target.targetPlane.YAxis;
+            var targetZ = target.targetPlane.ZAxis;
             if (!targetX.Unitize() || !targetY.Unitize() || !targetZ.Unitize())
                 return false;
 
@@ -534,13 +534,13 @@ namespace ModelingCommands
             yDot = Vector3d.Multiply(mateY, targetY);
             zDot = Vector3d.Multiply(mateZ, targetZ);
 
-            orientationPass = xDot >= -a.orientationDotTolerance
-                && yDot >= -a.orientationDotTolerance
-                && zDot >= -a.orientationDotTolerance;
+            orientationPass = xDot >= -target.orientationDotTolerance
+                && yDot >= -target.orientationDotTolerance
+                && zDot >= -target.orientationDotTolerance;
             return true;
         }
 
-        private static bool TryEvaluateUpright(FaceEdgeConstraintRef source, Transform solved, out double uprightDot, out bool uprightPass, ref TargetConstraintContext a)
+        private static bool TryEvaluateUpright(FaceEdgeConstraintRef source, Transform solved, out double uprightDot, out bool uprightPass, ref TargetConstraintContext target)
         {
             uprightDot = double.NaN;
             uprightPass = true;
@@ -560,7 +560,7 @@ namespace ModelingCommands
             if (!uprightDir.Unitize()) return false;
 
             uprightDot = Vector3d.Multiply(uprightDir, Vector3d.ZAxis);
-            uprightPass = uprightDot >= -a.orientationDotTolerance;
+            uprightPass = uprightDot >= -target.orientationDotTolerance;
             return true;
         }
 
@@ -576,7 +576,7 @@ namespace ModelingCommands
             out string solvedOrientationText,
             out double solvedUprightDot,
             out bool solvedUprightPass,
-            ref TargetConstraintContext a)
+            ref TargetConstraintContext target)
         {
             solved = Transform.Identity;
             solvedValidation = CornerFitValidation.Invalid;
@@ -600,17 +600,17 @@ namespace ModelingCommands
 
             if (!TryBuildConstraintPlane(sourcePlaneOrigin, source.EdgeDirection, source.FaceNormal, out solvedSourcePlane)) return false;
 
-            solved = Transform.PlaneToPlane(solvedSourcePlane, a.targetPlane);
+            solved = Transform.PlaneToPlane(solvedSourcePlane, target.targetPlane);
             if (!solved.IsValid) return false;
 
             solvedValidation = EvaluateCornerFitConstraints(
                 solved,
                 source,
-                a.targetReference,
-                a.distanceTolerance,
-                a.angleToleranceRad);
+                target.targetReference,
+                target.distanceTolerance,
+                target.angleToleranceRad);
 
-            if (!a.hasInward) return true;
+            if (!target.hasInward) return true;
 
             var sourceInward = Vector3d.CrossProduct(source.FaceNormal, source.EdgeDirection);
             if (!sourceInward.Unitize())
@@ -626,17 +626,17 @@ namespace ModelingCommands
                 return true;
             }
 
-            solvedInwardDot = Vector3d.Multiply(sourceInward, a.inward);
+            solvedInwardDot = Vector3d.Multiply(sourceInward, target.inward);
             solvedInwardPass = solvedInwardDot >= InnerFaceNormalCosThreshold;
 
             {
-                if (TryEvaluateOrientation(solved, out var xDot, out var yDot, out var zDot, out var orientationPass, ref a))
+                if (TryEvaluateOrientation(solved, out var xDot, out var yDot, out var zDot, out var orientationPass, ref target))
                 {
                     solvedOrientationScore = xDot + yDot + zDot;
                     solvedOrientationPass = orientationPass;
                     solvedOrientationText = string.Format(CultureInfo.InvariantCulture, "x={0:F6},y={1:F6},z={2:F6}", xDot, yDot, zDot);
                 }
-                if (TryEvaluateUpright(source, solved, out var uprightDot, out var uprightPass, ref a))
+                if (TryEvaluateUpright(source, solved, out var uprightDot, out var uprightPass, ref target))
                 {
                     solvedUprightDot = uprightDot;
                     solvedUprightPass = uprightPass;
@@ -646,71 +646,71 @@ namespace ModelingCommands
             return true;
         }
 
-        private static bool IsPointOnFoldFace(Point3d point, out double surfaceDistance, ref FoldProbeContext a)
+        private static bool IsPointOnFoldFace(Point3d point, out double surfaceDistance, ref FoldProbeContext probe)
         {
             surfaceDistance = double.MaxValue;
             if (!point.IsValid)
                 return false;
 
-            if (!a.targetFoldFace.ClosestPoint(point, out var u, out var v))
+            if (!probe.targetFoldFace.ClosestPoint(point, out var u, out var v))
                 return false;
 
-            var surfacePoint = a.targetFoldFace.PointAt(u, v);
+            var surfacePoint = probe.targetFoldFace.PointAt(u, v);
             if (!surfacePoint.IsValid)
                 return false;
 
             surfaceDistance = point.DistanceTo(surfacePoint);
-            if (surfaceDistance > a.surfaceDistanceTol)
+            if (surfaceDistance > probe.surfaceDistanceTol)
                 return false;
 
-            return a.targetFoldFace.IsPointOnFace(u, v) != PointFaceRelation.Exterior;
+            return probe.targetFoldFace.IsPointOnFace(u, v) != PointFaceRelation.Exterior;
         }
 
-        private static bool CheckAnchorProbes(Point3d anchor, string anchorName, Vector3d inwardDirection, ref FoldProbeContext a)
+        private static bool CheckAnchorProbes(Point3d anchor, string anchorName, Vector3d inwardDirection, ref FoldProbeContext probe)
         {
             if (!anchor.IsValid)
                 return false;
 
-            if (!IsPointOnFoldFace(anchor, out var surfaceDistance, ref a))
+            if (!IsPointOnFoldFace(anchor, out var surfaceDistance, ref probe))
             {
                 WriteCornerFitDiagnostic(
-                    $"[CornerFitOverlap] {a.diagnosticTag} {anchorName}: anchor not on fold-face interior/near-surface (dist={surfaceDistance:F4}).");
+                    $"[CornerFitOverlap] {probe.diagnosticTag} {anchorName}: anchor not on fold-face interior/near-surface (dist={surfaceDistance:F4}).");
                 return false;
             }
 
-            var inwardProbe = anchor + inwardDirection * a.probeDist;
-            if (!IsPointOnFoldFace(inwardProbe, out var inwardDistance, ref a))
+            var inwardProbe = anchor + inwardDirection * probe.probeDist;
+            if (!IsPointOnFoldFace(inwardProbe, out var inwardDistance, ref probe))
             {
                 WriteCornerFitDiagnostic(
-                    $"[CornerFitOverlap] {a.diagnosticTag} {anchorName}: inward probe outside fold-face interior/near-surface (dist={inwardDistance:F4}).");
+                    $"[CornerFitOverlap] {probe.diagnosticTag} {anchorName}: inward probe outside fold-face interior/near-surface (dist={inwardDistance:F4}).");
                 return false;
             }
 
-            var diagonalProbe = anchor + inwardDirection * a.probeDist + a.sourceEdgeDir * a.probeDist;
-            if (!IsPointOnFoldFace(diagonalProbe, out var diagonalDistance, ref a))
+            var diagonalProbe = anchor + inwardDirection * probe.probeDist + probe.sourceEdgeDir * probe.probeDist;
+            if (!IsPointOnFoldFace(diagonalProbe, out var diagonalDistance, ref probe))
             {
                 WriteCornerFitDiagnostic(
-                    $"[CornerFitOverlap] {a.diagnosticTag} {anchorName}: diagonal probe outside fold-face interior/near-surface (dist={diagonalDistance:F4}).");
+                    $"[CornerFitOverlap] {probe.diagnosticTag} {anchorName}: diagonal probe outside fold-face interior/near-surface (dist={diagonalDistance:F4}).");
                 return false;
             }
 
             return true;
         }
 
-        private static bool CheckAnchorWithReverseFallback(Point3d anchor, string anchorName, ref FoldProbeContext a)
+        private static bool CheckAnchorWithReverseFallback(Point3d anchor, string anchorName, ref FoldProbeContext probe)
         {
-            if (CheckAnchorProbes(anchor, anchorName, a.sourceInward, ref a))
+            if (CheckAnchorProbes(anchor, anchorName, probe.sourceInward, ref probe))
                 return true;
 
-            var reversed = -a.sourceInward;
+            var reversed = -probe.sourceInward;
             if (!reversed.Unitize())
                 return false;
 
-            if (!CheckAnchorProbes(anchor, anchorName + ":reverse-inward", reversed, ref a))
+            if (!CheckAnchorProbes(anchor, anchorName + ":reverse-inward", reversed, ref probe))
                 return false;
 
             WriteCornerFitDiagnostic(
-                $"[CornerFitOverlap] {a.diagnosticTag} {anchorName}: accepted after reversing inward probe direction.");
+                $"[CornerFitOverlap] {probe.diagnosticTag} {anchorName}: accepted after reversing inward probe direction.");
             return true;
         }
     }
