@@ -778,14 +778,14 @@ namespace ModelingCommands
                     domain.ParameterAt(0.75)
                 };
 
-                bool isVisible = true;
+                bool isHidden = true;
                 foreach (double t in testNormalizedParams)
                 {
                     Vector3d dir = edgeCurve.PointAt(t) - cameraPoint;
                     double maxT = dir.Length;
                     if (maxT <= RhinoMath.ZeroTolerance)
                     {
-                        isVisible = false;
+                        isHidden = false;
                         break;
                     }
 
@@ -795,7 +795,7 @@ namespace ModelingCommands
 
                     if (hitT < 0 || hitT >= maxT - tolerance * 10.0)
                     {
-                        isVisible = false;
+                        isHidden = false;
                         break;
                     }
                 }
@@ -842,7 +842,7 @@ namespace ModelingCommands
                 if (projectedPoly.IsValid && projectedPoly.Count >= 2)
                 {
                     var polyCrv = new PolylineCurve(projectedPoly);
-                    projections.Add(new CurveProjection(polyCrv, CurveLength(edgeCurve), isVisible, -1));
+                    projections.Add(new CurveProjection(polyCrv, CurveLength(edgeCurve), isHidden, -1));
                 }
             }
 

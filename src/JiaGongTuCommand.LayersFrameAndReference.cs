@@ -56,14 +56,14 @@ namespace ModelingCommands
                 Interval domain = edge.Domain;
                 double[] samples = { domain.ParameterAt(0.25), domain.ParameterAt(0.5), domain.ParameterAt(0.75) };
 
-                bool visible = true;
+                bool hidden = true;
                 foreach (double t in samples)
                 {
                     Point3d start = edge.PointAt(t) - direction * rayLength;
                     double hit = Intersection.MeshRay(mesh, new Ray3d(start, direction));
                     if (hit < 0.0 || hit >= rayLength - tolerance * 10.0)
                     {
-                        visible = false;
+                        hidden = false;
                         break;
                     }
                 }
@@ -79,7 +79,7 @@ namespace ModelingCommands
                                 continue;
                             Curve placed = result.DuplicateCurve() ?? result;
                             placed.Transform(toTarget);
-                            projections.Add(new CurveProjection(placed, length, visible, edgeIndex));
+                            projections.Add(new CurveProjection(placed, length, hidden, edgeIndex));
                             projected = true;
                         }
                     }
@@ -92,7 +92,7 @@ namespace ModelingCommands
                     {
                         fallback.Transform(flatten);
                         fallback.Transform(toTarget);
-                        projections.Add(new CurveProjection(fallback, length, visible, edgeIndex));
+                        projections.Add(new CurveProjection(fallback, length, hidden, edgeIndex));
                     }
                 }
             }
