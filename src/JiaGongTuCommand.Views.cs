@@ -70,7 +70,7 @@ namespace ModelingCommands
                 viewDir = new Vector3d(1, 1, -1);
                 viewDir.Unitize();
             }
-            var camTargetAxon = (axonBBox.IsValid ? axonBBox.Center : Point3d.Origin) - viewDir * camOffset;
+            var axonCameraPoint = (axonBBox.IsValid ? axonBBox.Center : Point3d.Origin) - viewDir * camOffset;
 
             // Project Projections
             // Orthographic: Use fixed planes. Parameter Distance matches object size.
@@ -94,7 +94,7 @@ namespace ModelingCommands
             var groupedIndexRanges = new System.Collections.Generic.List<(int Start, int Count)>();
 
             // Axon Projection: true perspective (center of projection = camera position).
-            var infoAxonRaw = PerspectiveProjectCurves(axonSource, planeAxon, camTargetAxon, tolerance);
+            var infoAxonRaw = PerspectiveProjectCurves(axonSource, planeAxon, axonCameraPoint, tolerance);
             var finalInfoAxon = FilterCurves(infoAxonRaw).ToList();
 
             var xT = Transform.Rotation(-Math.PI / 2.0, Vector3d.XAxis, Point3d.Origin);
@@ -122,7 +122,7 @@ namespace ModelingCommands
                         var groupOccluderBreps = new System.Collections.Generic.List<Brep>(group.Breps.Count + 1) { axonSource };
                         groupOccluderBreps.AddRange(group.Breps);
                         var groupOccluderMesh = BuildPerspectiveOccluderMesh(groupOccluderBreps);
-                        var projected = PerspectiveProjectBreps(group.Breps, planeAxon, camTargetAxon, tolerance, groupOccluderMesh);
+                        var projected = PerspectiveProjectBreps(group.Breps, planeAxon, axonCameraPoint, tolerance, groupOccluderMesh);
                         foreach (var info in projected)
                         {
                             if (info.Curve == null || !info.Curve.IsValid) continue;
@@ -139,7 +139,7 @@ namespace ModelingCommands
 
                     if (group.Curves != null && group.Curves.Count > 0)
                     {
-                        var projected = PerspectiveProjectRawCurves(group.Curves, planeAxon, camTargetAxon, tolerance);
+                        var projected = PerspectiveProjectRawCurves(group.Curves, planeAxon, axonCameraPoint, tolerance);
                         foreach (var info in projected)
                         {
                             if (info.Curve == null || !info.Curve.IsValid) continue;
@@ -165,7 +165,7 @@ namespace ModelingCommands
                 // Legacy API compatibility: retain single merged cutter path.
                 if (extraBreps != null && extraBreps.Count > 0)
                 {
-                    var extraProjected = PerspectiveProjectBreps(extraBreps, planeAxon, camTargetAxon, tolerance);
+                    var extraProjected = PerspectiveProjectBreps(extraBreps, planeAxon, axonCameraPoint, tolerance);
                     foreach (var info in extraProjected)
                     {
                         if (info.Curve == null || !info.Curve.IsValid) continue;
@@ -178,7 +178,7 @@ namespace ModelingCommands
 
                 if (extraCurves != null && extraCurves.Count > 0)
                 {
-                    var rawProjected = PerspectiveProjectRawCurves(extraCurves, planeAxon, camTargetAxon, tolerance);
+                    var rawProjected = PerspectiveProjectRawCurves(extraCurves, planeAxon, axonCameraPoint, tolerance);
                     foreach (var info in rawProjected)
                     {
                         if (info.Curve == null || !info.Curve.IsValid) continue;
@@ -233,16 +233,16 @@ namespace ModelingCommands
                 return computed > epsilon ? computed : fallback;
             }
 
-            DimensionStyle vFront;
-            DimensionStyle vTop;
-            DimensionStyle vSide;
+            DimensionStyle frontDimStyle;
+            DimensionStyle topDimStyle;
+            DimensionStyle sideDimStyle;
 
             if (!string.IsNullOrWhiteSpace(dimStyleOverrideName))
             {
                 DimensionStyle forced = ResolveDimensionStyle(doc, dimStyleOverrideName, inputSize);
-                vFront = forced;
-                vTop = forced;
-                vSide = forced;
+                frontDimStyle = forced;
+                topDimStyle = forced;
+                sideDimStyle = forced;
             }
             else
             {
@@ -251,24 +251,24 @@ namespace ModelingCommands
                 double cTop = ComputeViewSizeFromCurves(finalDisplayTop, cFront);
                 double cSide = ComputeViewSizeFromCurves(finalDisplaySide, cFront);
 
-                vFront = ResolveDimensionStyle(doc, null, cFront);
-                vTop   = ResolveDimensionStyle(doc, null, cTop);
-                vSide  = ResolveDimensionStyle(doc, null, cSide);
+                frontDimStyle = ResolveDimensionStyle(doc, null, cFront);
+                topDimStyle   = ResolveDimensionStyle(doc, null, cTop);
+                sideDimStyle  = ResolveDimensionStyle(doc, null, cSide);
             }
 
             // Use front view text size for drawing-frame/common text so note annotations match.
-            var dimStyleForNotes = noteDimStyle ?? vFront;
+            var dimStyleForNotes = noteDimStyle ?? frontDimStyle;
 
             // Set the dimension style as current in the document,
             // so it is used for new dimensions.
-            int styleIndex = vFront.Index;
+            int styleIndex = frontDimStyle.Index;
             
             // If we couldn't get the index directly (e.g. it's a new style not yet in doc?),
             // fetch by name.
             if (styleIndex < 0)
             {
-                 var temp = doc.DimStyles.FindName(vFront.Name);
-                 if (temp != null) styleIndex = temp.Index;
+                 var namedStyle = doc.DimStyles.FindName(frontDimStyle.Name);
+                 if (namedStyle != null) styleIndex = namedStyle.Index;
             }
             
             if (styleIndex >= 0)
@@ -277,18 +277,18 @@ namespace ModelingCommands
                 doc.DimStyles.SetCurrent(styleIndex, true);
             }
             // Ensure text uses the target style height (template may use another style metric).
-            double h1 = vFront.TextHeight > epsilon ? vFront.TextHeight : DefaultTextHeight;
-            double frontTextHeight = vFront.TextHeight > epsilon ? vFront.TextHeight : h1;
-            double topTextHeight = vTop.TextHeight > epsilon ? vTop.TextHeight : h1;
-            double sideTextHeight = vSide.TextHeight > epsilon ? vSide.TextHeight : h1;
+            double baseTextHeight = frontDimStyle.TextHeight > epsilon ? frontDimStyle.TextHeight : DefaultTextHeight;
+            double frontTextHeight = frontDimStyle.TextHeight > epsilon ? frontDimStyle.TextHeight : baseTextHeight;
+            double topTextHeight = topDimStyle.TextHeight > epsilon ? topDimStyle.TextHeight : baseTextHeight;
+            double sideTextHeight = sideDimStyle.TextHeight > epsilon ? sideDimStyle.TextHeight : baseTextHeight;
             double commonNoteTextHeight = (dimStyleForNotes != null && dimStyleForNotes.TextHeight > epsilon)
                 ? dimStyleForNotes.TextHeight
-                : h1;
+                : baseTextHeight;
 
-            var targetDimStyle = FindDimStyleIgnoreCase(doc, "LORLARIA-20") ?? vFront;
+            var targetDimStyle = FindDimStyleIgnoreCase(doc, "LORLARIA-20") ?? frontDimStyle;
             double noteTextHeight = (targetDimStyle != null && targetDimStyle.TextHeight > epsilon)
                 ? targetDimStyle.TextHeight
-                : h1;
+                : baseTextHeight;
 
             double offsetDist = distance * 0.05;
             if (offsetDist < 10) offsetDist = 10; // Small padding
@@ -312,17 +312,17 @@ namespace ModelingCommands
             var vCutInner    = new ViewData(); // Inner cut lines (嵌套)
             var vText = new ViewData();
 
-            AddCurvesAndDimensionsToView(vWallFront, finalDisplayFront, finalInfoFront, frontTextHeight, vFront.Id, tolerance, true, true);
-            AddCurvesAndDimensionsToView(vWallTop, finalDisplayTop, finalInfoTop, topTextHeight, vTop.Id, tolerance, true, true);
-            AddCurvesAndDimensionsToView(vWallSide, finalDisplaySide, finalInfoSide, sideTextHeight, vSide.Id, tolerance, true, true);
-            AddCurvesAndDimensionsToView(vCutInner, finalInfoAxonTransformed, null, h1, vFront.Id, tolerance, true, false);
+            AddCurvesAndDimensionsToView(vWallFront, finalDisplayFront, finalInfoFront, frontTextHeight, frontDimStyle.Id, tolerance, true, true);
+            AddCurvesAndDimensionsToView(vWallTop, finalDisplayTop, finalInfoTop, topTextHeight, topDimStyle.Id, tolerance, true, true);
+            AddCurvesAndDimensionsToView(vWallSide, finalDisplaySide, finalInfoSide, sideTextHeight, sideDimStyle.Id, tolerance, true, true);
+            AddCurvesAndDimensionsToView(vCutInner, finalInfoAxonTransformed, null, baseTextHeight, frontDimStyle.Id, tolerance, true, false);
             if (groupedInfoAll.Count > 0)
             {
                 foreach (var groupedAxon in groupedInfoAll)
                 {
                     if (groupedAxon == null || groupedAxon.Count == 0) continue;
                     int start = vCutInner.Geometries.Count;
-                    AddCurvesAndDimensionsToView(vCutInner, groupedAxon, null, h1, vFront.Id, tolerance, true, false);
+                    AddCurvesAndDimensionsToView(vCutInner, groupedAxon, null, baseTextHeight, frontDimStyle.Id, tolerance, true, false);
                     int count = vCutInner.Geometries.Count - start;
                     if (count > 0)
                     {
@@ -332,7 +332,7 @@ namespace ModelingCommands
             }
             else if (infoAll.Count > 0)
             {
-                AddCurvesAndDimensionsToView(vCutInner, infoAll, null, h1, vFront.Id, tolerance, true, false);
+                AddCurvesAndDimensionsToView(vCutInner, infoAll, null, baseTextHeight, frontDimStyle.Id, tolerance, true, false);
             }
             
             // Add Thickness Lines (实厚度线)
@@ -456,7 +456,7 @@ namespace ModelingCommands
                 }
             }
 
-            ParsePartInfo(partNumber, out string? beamCountText, out int beamCountValue);
+            ParsePartInfo(partNumber, out string? displayNumber, out int displayCount);
 
             // Add Drawing Frame
             var bbox = AddDrawingFrameAndNotes(
@@ -465,10 +465,10 @@ namespace ModelingCommands
                 worldXY.Origin.Z,
                 commonNoteTextHeight,
                 noteTextHeight,
-                (dimStyleForNotes ?? vFront).Id,
+                (dimStyleForNotes ?? frontDimStyle).Id,
                 sourceAttributes,
-                beamCountText,
-                beamCountValue,
+                displayNumber,
+                displayCount,
                 generatedIds,
                 applyCommonNotes);
             
