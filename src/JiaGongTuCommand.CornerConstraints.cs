@@ -521,7 +521,7 @@ namespace ModelingCommands
             double bestAnchorDist = double.MaxValue;
             double bestMidSqDist = double.MaxValue;
             double bestLength = double.NegativeInfinity;
-            double angularLimit = Math.Max(tolerance, DistanceTolerance);
+            double linearTolerance = Math.Max(tolerance, DistanceTolerance);
 
             foreach (int edgeIndex in edgeIndices)
             {
@@ -531,7 +531,7 @@ namespace ModelingCommands
                 BrepEdge candidateEdge = brep.Edges[edgeIndex];
                 if (candidateEdge == null || !candidateEdge.IsValid)
                     continue;
-                if (!candidateEdge.IsLinear(angularLimit))
+                if (!candidateEdge.IsLinear(linearTolerance))
                     continue;
 
                 Point3d edgeStart = candidateEdge.PointAtStart;
@@ -629,9 +629,9 @@ namespace ModelingCommands
             }
 
             Brep brep = face.Brep;
-            int breRef = brep != null && brep.IsValid ? brep.GetHashCode() : -1;
+            int brepRef = brep != null && brep.IsValid ? brep.GetHashCode() : -1;
             constraintReference = new FaceEdgeConstraintRef(
-                breRef,
+                brepRef,
                 faceIndex,
                 edge.EdgeIndex,
                 facePoint,
@@ -661,8 +661,8 @@ namespace ModelingCommands
             if (face == null || boundaryEdge == null)
                 return false;
 
-            Vector3d edgeNormalizer = foldDirection;
-            if (!edgeNormalizer.Unitize())
+            Vector3d foldDir = foldDirection;
+            if (!foldDir.Unitize())
                 return false;
 
             Vector3d normal = faceNormal;
@@ -670,7 +670,7 @@ namespace ModelingCommands
                 return false;
 
             // 折边面内垂直于折边方向的侧向量
-            Vector3d seamNormal = Vector3d.CrossProduct(normal, edgeNormalizer);
+            Vector3d seamNormal = Vector3d.CrossProduct(normal, foldDir);
             if (!seamNormal.Unitize())
                 return false;
 
@@ -693,7 +693,7 @@ namespace ModelingCommands
                     face,
                     faceIndex,
                     boundaryEdge,
-                    edgeNormalizer,
+                    foldDir,
                     normal,
                     boundaryMid,
                     tolerance,

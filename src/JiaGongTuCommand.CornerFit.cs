@@ -335,10 +335,10 @@ public sealed partial class JiaGongTuCommand : ExpiringCommandBase
             {
                 if (!string.IsNullOrWhiteSpace(probeName))
                 {
-                    var directionX = probePoint - targetFoldFace.PointAt(0.5, 0.5);
-                    var dirGeometric = Vector3d.Multiply(directionX, targetFoldFace.NormalAt(0.5, 0.5));
+                    var fromFaceCenter = probePoint - targetFoldFace.PointAt(0.5, 0.5);
+                    var fallbackPlaneOffset = Vector3d.Multiply(fromFaceCenter, targetFoldFace.NormalAt(0.5, 0.5));
                     WriteCornerFitDiagnostic(
-                        $"[CornerFitInside] {probeName} probe PASS closest(fallback) plane={dirGeometric:F4}");
+                        $"[CornerFitInside] {probeName} probe PASS closest(fallback) plane={fallbackPlaneOffset:F4}");
                 }
                 return true;
             }
@@ -351,13 +351,13 @@ public sealed partial class JiaGongTuCommand : ExpiringCommandBase
             var surfacePoint = targetFoldFace.PointAt(u, v);
             var distance = surfacePoint.DistanceTo(probePoint);
             var direction = probePoint - surfacePoint;
-            var dir = Vector3d.Multiply(direction, targetFoldFace.NormalAt(u, v));
-            var insideByPlane = dir >= -distanceTolerance;
+            var planeOffset = Vector3d.Multiply(direction, targetFoldFace.NormalAt(u, v));
+            var insideByPlane = planeOffset >= -distanceTolerance;
             var insideByDist = distance <= surfaceDistanceTol;
             if (!string.IsNullOrWhiteSpace(probeName))
             {
                 WriteCornerFitDiagnostic(
-                    $"[CornerFitInside] {probeName} probe {((insideByPlane || insideByDist) ? "PASS" : "FAIL")} dist={distance:F4} plane={dir:F4} dU={(u - 0.5):F4} dV={(v - 0.5):F4}");
+                    $"[CornerFitInside] {probeName} probe {((insideByPlane || insideByDist) ? "PASS" : "FAIL")} dist={distance:F4} plane={planeOffset:F4} dU={(u - 0.5):F4} dV={(v - 0.5):F4}");
             }
             return insideByPlane || insideByDist;
         }
@@ -671,7 +671,7 @@ public sealed partial class JiaGongTuCommand : ExpiringCommandBase
             }
 
             var minimumSnapDistance = Math.Max(distanceTolerance * 4.0, 0.2);
-            var MaxCornerAnchorSnapDistance = 50.0;
+            const double MaxCornerAnchorSnapDistance = 50.0;
             if (deltaLength <= minimumSnapDistance || deltaLength > MaxCornerAnchorSnapDistance)
             {
                 return false;
@@ -743,7 +743,7 @@ public sealed partial class JiaGongTuCommand : ExpiringCommandBase
             return false;
         }
 
-        var MaxCornerAnchorSnapDistance = 50.0;
+        const double MaxCornerAnchorSnapDistance = 50.0;
         var minimumSnapDistance = Math.Max(distanceTolerance * 4.0, 0.2);
         if (vectorLength <= minimumSnapDistance || vectorLength > MaxCornerAnchorSnapDistance)
         {

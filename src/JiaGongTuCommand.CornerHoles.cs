@@ -30,7 +30,7 @@ namespace ModelingCommands
                     targetFoldFace,
                     tolerance,
                     diagnosticTag,
-                    out var localCenters,
+                    out var worldCenters,
                     out var worldNormal))
             {
                 return null;
@@ -40,10 +40,10 @@ namespace ModelingCommands
             if (radius <= RhinoMath.ZeroTolerance)
                 return null;
 
-            var holes = new List<HoleDefinition>(localCenters.Count);
-            foreach (var localCenter in localCenters)
+            var holes = new List<HoleDefinition>(worldCenters.Count);
+            foreach (var worldCenter in worldCenters)
             {
-                holes.Add(new HoleDefinition(localCenter, worldNormal, radius));
+                holes.Add(new HoleDefinition(worldCenter, worldNormal, radius));
             }
 
             if (holes.Count == 0)
@@ -111,11 +111,11 @@ namespace ModelingCommands
                 return false;
             }
 
-            var worldEdgeMid = sourceReference.EdgeMidPoint;
+            var localEdgeMid = sourceReference.EdgeMidPoint;
 
             foreach (var offsetAlongEdge in BuildSymmetricHoleOffsets(holeSpec.Count, holeSpec.Spacing))
             {
-                var localCenter = worldEdgeMid + outerDirection * effectiveEdgeDistance + edgeDirection * offsetAlongEdge;
+                var localCenter = localEdgeMid + outerDirection * effectiveEdgeDistance + edgeDirection * offsetAlongEdge;
                 if (!IsPointOnFaceInterior(sourceFace, localCenter))
                 {
                     WriteCornerFitDiagnostic(FormattableString.Invariant(
@@ -333,15 +333,15 @@ namespace ModelingCommands
 
             if (breps.Count == 1)
             {
-                var dualTaskSingleBrep = breps[0];
-                if (dualTaskSingleBrep == null || !dualTaskSingleBrep.IsValid)
+                var singleBrep = breps[0];
+                if (singleBrep == null || !singleBrep.IsValid)
                     return;
 
-                if (TryBooleanSubtractHoles(dualTaskSingleBrep, placement.Holes, tolerance, out var dualTaskBase)
-                    && dualTaskBase != null
-                    && dualTaskBase.IsValid)
+                if (TryBooleanSubtractHoles(singleBrep, placement.Holes, tolerance, out var brepWithHoles)
+                    && brepWithHoles != null
+                    && brepWithHoles.IsValid)
                 {
-                    breps[0] = dualTaskBase;
+                    breps[0] = brepWithHoles;
                 }
                 return;
             }

@@ -50,9 +50,9 @@ namespace ModelingCommands
                 return null;
             }
 
-            var prism = CornerInnerFaceGapMm * RhinoMath.UnitScale(UnitSystem.Millimeters, doc.ModelUnitSystem);
-            if (double.IsNaN(prism) || double.IsInfinity(prism))
-                prism = 0.0;
+            var cornerInnerFaceGap = CornerInnerFaceGapMm * RhinoMath.UnitScale(UnitSystem.Millimeters, doc.ModelUnitSystem);
+            if (double.IsNaN(cornerInnerFaceGap) || double.IsInfinity(cornerInnerFaceGap))
+                cornerInnerFaceGap = 0.0;
 
             double fitDistanceTol;
             double fitAngleTol;
@@ -312,12 +312,12 @@ namespace ModelingCommands
                                 boundaryEstimatedPoint,
                                 boundaryEdge,
                                 dir,
-                                out var namedBoundaryEdgeFallback) &&
-                                namedBoundaryEdgeFallback.IsValid)
+                                out var boundaryEdgeFallback) &&
+                                boundaryEdgeFallback.IsValid)
                             {
                                 WriteCornerFitDiagnostic($"[CornerFit] seg={i} warning: fallback to boundary-edge constraint.");
                                 resolvedFoldInnerFaceConstraintEdge = OrientConstraintEdgeToInward(
-                                    namedBoundaryEdgeFallback,
+                                    boundaryEdgeFallback,
                                     constraintInward);
                                 usedFallbackConstraint = true;
                             }
@@ -339,8 +339,8 @@ namespace ModelingCommands
                     if (!TryProjectPointToConstraintEdge(activeFoldConstraint, foldBasePoint, out var targetContactPoint))
                         targetContactPoint = foldBasePoint;
                     var targetConstructionPoint = targetContactPoint;
-                    if (Math.Abs(prism) > DistanceTolerance)
-                        targetConstructionPoint += activeFoldConstraint.FaceNormal * prism;
+                    if (Math.Abs(cornerInnerFaceGap) > DistanceTolerance)
+                        targetConstructionPoint += activeFoldConstraint.FaceNormal * cornerInnerFaceGap;
                     var solvedRigidTransform = TrySolveCornerRigidTransform(
                         template.ConstraintReference,
                         activeFoldConstraint,

@@ -178,16 +178,16 @@ namespace ModelingCommands
                                         targetFoldFace,
                                         distanceTolerance,
                                         shiftedTag,
-                                        out Transform snappedShiftedTransform2) &&
+                                        out Transform finalSnappedTransform) &&
                                     IsCornerInnerFaceInsideFoldFace(
-                                        snappedShiftedTransform2,
+                                        finalSnappedTransform,
                                         sourceReference,
                                         targetFoldFace,
                                         Vector3d.Unset,
                                         distanceTolerance,
                                         shiftedTag + ":final-snap"))
                                 {
-                                    selectedTransform = snappedShiftedTransform2;
+                                    selectedTransform = finalSnappedTransform;
                                 }
                                 else
                                 {

@@ -652,9 +652,9 @@ namespace ModelingCommands
                 return false;
             }
 
-            var perimeter = polyline.Count - 1;
+            var vertexCount = polyline.Count - 1;
             var signedArea = 0.0;
-            for (int i = 0; i < perimeter; i++)
+            for (int i = 0; i < vertexCount; i++)
             {
                 var a = polyline[i];
                 var b = polyline[i + 1];
@@ -667,11 +667,11 @@ namespace ModelingCommands
             }
 
             var found = false;
-            for (int i = 0; i < perimeter; i++)
+            for (int i = 0; i < vertexCount; i++)
             {
-                var prev = polyline[(i - 1 + perimeter) % perimeter];
+                var prev = polyline[(i - 1 + vertexCount) % vertexCount];
                 var curr = polyline[i];
-                var next = polyline[(i + 1) % perimeter];
+                var next = polyline[(i + 1) % vertexCount];
 
                 var v0 = new Vector3d(prev.X - curr.X, prev.Y - curr.Y, 0.0);
                 var v1 = new Vector3d(next.X - curr.X, next.Y - curr.Y, 0.0);
@@ -723,7 +723,7 @@ namespace ModelingCommands
                 return false;
             }
 
-            var perimeter = polyline.Count - 1;
+            var vertexCount = polyline.Count - 1;
             var sense = Math.Sign(SignedArea2d(pts2d));
             if (Math.Abs(sense) <= RhinoMath.ZeroTolerance)
             {
@@ -731,11 +731,11 @@ namespace ModelingCommands
             }
 
             var found = false;
-            for (int i = 0; i < perimeter; i++)
+            for (int i = 0; i < vertexCount; i++)
             {
-                var p0 = pts2d[(i - 1 + perimeter) % perimeter];
+                var p0 = pts2d[(i - 1 + vertexCount) % vertexCount];
                 var p1 = pts2d[i];
-                var p2 = pts2d[(i + 1) % perimeter];
+                var p2 = pts2d[(i + 1) % vertexCount];
 
                 var v0 = new Vector2d(p0.X - p1.X, p0.Y - p1.Y);
                 var v1 = new Vector2d(p2.X - p1.X, p2.Y - p1.Y);
@@ -757,9 +757,9 @@ namespace ModelingCommands
                 }
 
                 angle = interior;
-                prev = polyline[(i - 1 + perimeter) % perimeter];
+                prev = polyline[(i - 1 + vertexCount) % vertexCount];
                 curr = polyline[i];
-                next = polyline[(i + 1) % perimeter];
+                next = polyline[(i + 1) % vertexCount];
                 found = true;
             }
 
