@@ -117,10 +117,10 @@ namespace ModelingCommands
                 return segments;
 
             // Rule: The first segment must start at the corner with max left (-X) and max top (Y=Max) of the bounding box.
-            BoundingBox bboxRuleA = brep.GetBoundingBox(true);
-            var ruleAStartTarget = new Point3d(bboxRuleA.Min.X, bboxRuleA.Max.Y, bboxRuleA.Center.Z);
+            BoundingBox bounds = brep.GetBoundingBox(true);
+            var startTarget = new Point3d(bounds.Min.X, bounds.Max.Y, bounds.Center.Z);
 
-            Point3d startPoint = FindClosestEndpoint(boundaryEdges, ruleAStartTarget, tolerance, out int seedIndex);
+            Point3d startPoint = FindClosestEndpoint(boundaryEdges, startTarget, tolerance, out int seedIndex);
             if (seedIndex < 0)
                 return segments;
 
@@ -136,13 +136,13 @@ namespace ModelingCommands
 
             for (int guard = 0; guard < boundaryEdges.Count + 5; guard++)
             {
-                if (!TryOrientEdge(boundaryEdges[currentEdgeIndex], currentPoint, tolerance, out Point3d outStart, out Vector3d dir))
+                if (!TryOrientEdge(boundaryEdges[currentEdgeIndex], currentPoint, tolerance, out Point3d segmentEnd, out Vector3d dir))
                     break;
 
                 segments.Add(new LoopSegment(
                     boundaryEdges[currentEdgeIndex],
                     currentPoint,
-                    outStart,
+                    segmentEnd,
                     dir,
                     boundaryEdges[currentEdgeIndex].Length,
                     boundaryEdges[currentEdgeIndex].IsFold));
@@ -150,14 +150,14 @@ namespace ModelingCommands
                 visited.Add(currentEdgeIndex);
 
                 // Check if loop has closed
-                if (segments.Count > 1 && PointsClose(outStart, startPoint, tolerance))
+                if (segments.Count > 1 && PointsClose(segmentEnd, startPoint, tolerance))
                     break;
 
-                if (!TryGetNextEdgeIndex(endpointToEdges, boundaryEdges, currentEdgeIndex, outStart, dir, visited, tolerance, out int nextEdgeIndex))
+                if (!TryGetNextEdgeIndex(endpointToEdges, boundaryEdges, currentEdgeIndex, segmentEnd, dir, visited, tolerance, out int nextEdgeIndex))
                     break;
 
                 currentEdgeIndex = nextEdgeIndex;
-                currentPoint = outStart;
+                currentPoint = segmentEnd;
             }
 
             if (segments.Count < 2)
@@ -179,7 +179,7 @@ namespace ModelingCommands
                 isClockwise = true;
             }
 
-            int anchorIndex = FindSegmentIndexClosestTo(segments, ruleAStartTarget);
+            int anchorIndex = FindSegmentIndexClosestTo(segments, startTarget);
             if (anchorIndex > 0)
                 segments = RotateSegments(segments, anchorIndex);
 
@@ -616,7 +616,7 @@ namespace ModelingCommands
                         mid,
                         tolerance,
                         out double selectedStripWidth,
-                        out Vector3d localInwardNormal))
+                        out Vector3d _))
                     {
                         WriteCornerFitDiagnostic(FormattableString.Invariant($"[CornerFitFoldPick] {diagnosticTag} warning: selected face={bestIndex} has no resolved strip width against boundary edge={sourceEdge.EdgeIndex}; will continue and allow boundary-edge fallback."));
                     }
@@ -636,12 +636,12 @@ namespace ModelingCommands
                         mid,
                         tolerance,
                         out var refChosen,
-                        out var lineReference,
+                        out var contactOffset,
                         out var selectedInward,
                         maxContactOffset))
                     {
                         constraintReference = refChosen;
-                        contactOffsetFromBoundary = lineReference;
+                        contactOffsetFromBoundary = contactOffset;
                         inwardFromFace = selectedInward;
                     }
                     else

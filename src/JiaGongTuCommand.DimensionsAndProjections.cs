@@ -35,7 +35,7 @@ namespace ModelingCommands
                 return a0 <= b1 + tol && a1 >= b0 - tol;
             }
 
-            List<AnnotationBase> createdSnapshot = new List<AnnotationBase>();
+            List<AnnotationBase> dimensions = new List<AnnotationBase>();
             if (textHeight <= 0.0)
             {
                 textHeight = DefaultTextHeight;
@@ -114,7 +114,7 @@ namespace ModelingCommands
                         TextHeight = textHeight,
                         PlainText = length.ToString("F0", CultureInfo.InvariantCulture)
                     };
-                    createdSnapshot.Add(angular);
+                    dimensions.Add(angular);
                     continue;
                 }
 
@@ -272,12 +272,12 @@ namespace ModelingCommands
                             ld.DimensionStyleId = dimStyleId;
                             ld.PlainText = candidate.Length.ToString("F0", CultureInfo.InvariantCulture);
                             ld.TextHeight = textHeight;
-                            createdSnapshot.Add(ld);
+                            dimensions.Add(ld);
                         }
                     }
                 }
             }
-            return createdSnapshot;
+            return dimensions;
         }
 
         private static void ArrangeViews(
@@ -471,7 +471,7 @@ namespace ModelingCommands
             Curve frame = CreateFrameCurve(minX, maxX, frameMinY, frameMaxY, planeZ);
             if (frame != null)
             {
-                ObjectAttributes frameAttrs = CreateBlueAttributes(FrameCurveName);
+                ObjectAttributes frameAttrs = CreateLayerColorAttributes(FrameCurveName);
                 frameAttrs.LayerIndex = EnsureProcessingLayer(doc, "总图框");
                 ids.Add(doc.Objects.AddCurve(frame, frameAttrs));
             }
@@ -506,8 +506,8 @@ namespace ModelingCommands
             }
             if (countIndex >= 0)
             {
-                int countToken = countIndex + countPrefix.Length;
-                string countText = partLabel.Substring(countToken).Trim();
+                int countStart = countIndex + countPrefix.Length;
+                string countText = partLabel.Substring(countStart).Trim();
                 if (!int.TryParse(countText, NumberStyles.Integer, CultureInfo.InvariantCulture, out count))
                 {
                     count = 1;

@@ -325,7 +325,7 @@ namespace ModelingCommands
             }
         }
 
-        private static ObjectAttributes CreateBlueAttributes(string name = null)
+        private static ObjectAttributes CreateLayerColorAttributes(string name = null)
         {
             var attributes = new ObjectAttributes { ColorSource = ObjectColorSource.ColorFromLayer };
             if (!string.IsNullOrWhiteSpace(name))
@@ -425,7 +425,7 @@ namespace ModelingCommands
             var line = new Line(a, b);
             if (!line.IsValid)
                 return Guid.Empty;
-            ObjectAttributes attributes = CreateBlueAttributes(null);
+            ObjectAttributes attributes = CreateLayerColorAttributes(null);
             if (!string.IsNullOrWhiteSpace(layerName))
                 attributes.LayerIndex = EnsureProcessingLayer(doc, layerName);
             return doc.Objects.AddLine(line, attributes);
@@ -446,7 +446,7 @@ namespace ModelingCommands
                 Justification = TextJustification.MiddleCenter,
                 DimensionStyleId = dimStyleId != Guid.Empty ? dimStyleId : doc.DimStyles.Current.Id
             };
-            ObjectAttributes attributes = CreateBlueAttributes(null);
+            ObjectAttributes attributes = CreateLayerColorAttributes(null);
             if (!string.IsNullOrWhiteSpace(layerName))
                 attributes.LayerIndex = EnsureProcessingLayer(doc, layerName);
             return doc.Objects.AddText(entity, attributes);
@@ -477,7 +477,7 @@ namespace ModelingCommands
 
             reference.Transform(move);
             ApplyGeneratedCornerHighlightMetadata(reference, sourceId, sourceName, "reference-workpiece");
-            ObjectAttributes referenceAttributes = CreateBlueAttributes(null);
+            ObjectAttributes referenceAttributes = CreateLayerColorAttributes(null);
             referenceAttributes.LayerIndex = EnsureProcessingLayer(doc, "LORLARIA_三维模型");
             ids.Add(doc.Objects.AddBrep(reference, referenceAttributes));
 
@@ -492,7 +492,7 @@ namespace ModelingCommands
                         continue;
                     copy.Transform(move);
                     ApplyGeneratedCornerHighlightMetadata(copy, sourceId, sourceName, "reference-extra-brep");
-                    ObjectAttributes attributes = CreateBlueAttributes(null);
+                    ObjectAttributes attributes = CreateLayerColorAttributes(null);
                     string layerName = NormalizeLayerName(copy.GetUserString(LayerUserKey));
                     attributes.LayerIndex = EnsureProcessingLayer(doc, layerName);
                     ids.Add(doc.Objects.AddBrep(copy, attributes));
@@ -510,7 +510,7 @@ namespace ModelingCommands
                         continue;
                     copy.Transform(move);
                     ApplyGeneratedCornerHighlightMetadata(copy, sourceId, sourceName, "reference-extra-curve");
-                    ObjectAttributes attributes = CreateBlueAttributes(null);
+                    ObjectAttributes attributes = CreateLayerColorAttributes(null);
                     string layerName = NormalizeLayerName(copy.GetUserString(LayerUserKey));
                     attributes.LayerIndex = EnsureProcessingLayer(doc, layerName);
                     ids.Add(doc.Objects.AddCurve(copy, attributes));
@@ -528,7 +528,7 @@ namespace ModelingCommands
                         continue;
                     copy.Transform(move);
                     ApplyGeneratedCornerHighlightMetadata(copy, sourceId, sourceName, "reference-highlight");
-                    ObjectAttributes attributes = CreateBlueAttributes(null);
+                    ObjectAttributes attributes = CreateLayerColorAttributes(null);
                     string layerName = NormalizeLayerName(copy.GetUserString(LayerUserKey));
                     attributes.LayerIndex = EnsureProcessingLayer(doc, layerName);
                     ids.Add(doc.Objects.AddBrep(copy, attributes));

@@ -350,8 +350,8 @@ namespace ModelingCommands
 
                 if (group.SourceIds is { Count: > 0 })
                 {
-                    var dotId = string.IsNullOrWhiteSpace(normalizedNumber) ? "<未编号>" : normalizedNumber!;
-                    var noteRows = ResolveNoteEntryRowsWithPart(attributes, dotId, group.Count, applyCommonNotes);
+                    var dotNumber = string.IsNullOrWhiteSpace(normalizedNumber) ? "<未编号>" : normalizedNumber!;
+                    var noteRows = ResolveNoteEntryRowsWithPart(attributes, dotNumber, group.Count, applyCommonNotes);
                     var secondaryText = BuildModelDotSecondaryText(
                         noteRows,
                         group.Count);
@@ -359,12 +359,12 @@ namespace ModelingCommands
                     {
                         foreach (var sourceId in group.SourceIds)
                         {
-                            _ = UpsertSourceNumberDot(doc, sourceId, dotId, secondaryText, tolerance, preferExistingDot: true, placeBelowObject: false);
+                            _ = UpsertSourceNumberDot(doc, sourceId, dotNumber, secondaryText, tolerance, preferExistingDot: true, placeBelowObject: false);
                         }
                     }
                     else if (views != null && views.PrimaryReferenceId != Guid.Empty)
                     {
-                        _ = UpsertSourceNumberDot(doc, views.PrimaryReferenceId, dotId, secondaryText, tolerance, preferExistingDot: false, placeBelowObject: false);
+                        _ = UpsertSourceNumberDot(doc, views.PrimaryReferenceId, dotNumber, secondaryText, tolerance, preferExistingDot: false, placeBelowObject: false);
                     }
                 }
 
@@ -426,7 +426,7 @@ namespace ModelingCommands
                 quantity = 0;
             }
 
-            var q = quantity.ToString(CultureInfo.InvariantCulture);
+            var quantityText = quantity.ToString(CultureInfo.InvariantCulture);
 
             fancyColorTf = NormalizeTf(fancyColorTf, false);
             holeBoardTf = NormalizeTf(holeBoardTf, false);
@@ -445,7 +445,7 @@ namespace ModelingCommands
                         geometry.SetUserString(NumberUserKey, number!);
                     }
 
-                    geometry.SetUserString(QuantityUserKey, q);
+                    geometry.SetUserString(QuantityUserKey, quantityText);
 
                     geometry.SetUserString("FancyColor", fancyColorTf);
                     geometry.SetUserString("HoleBoard", holeBoardTf);
@@ -474,7 +474,7 @@ namespace ModelingCommands
                 attributes.SetUserString(NumberUserKey, number!);
             }
 
-            attributes.SetUserString(QuantityUserKey, q);
+            attributes.SetUserString(QuantityUserKey, quantityText);
             attributes.SetUserString("FancyColor", fancyColorTf);
             attributes.SetUserString("HoleBoard", holeBoardTf);
             attributes.SetUserString("SpecialReinforce", specialReinforceTf);
@@ -878,9 +878,9 @@ namespace ModelingCommands
                 return oriented;
             }
 
-            var downward = Vector3d.ZAxis;
+            var upward = Vector3d.ZAxis;
 
-            var dot = Vector3d.Multiply(normal, downward);
+            var dot = Vector3d.Multiply(normal, upward);
             if (dot > 0.9999)
             {
                 return AlignFaceEdgesToXAxis(oriented, center, tolerance) ?? oriented;
@@ -899,7 +899,7 @@ namespace ModelingCommands
             }
             else
             {
-                var axis = Vector3d.CrossProduct(normal, downward);
+                var axis = Vector3d.CrossProduct(normal, upward);
                 if (!axis.Unitize())
                 {
                     axis = FindLongestEdgeDirection(linearEdges);
@@ -907,11 +907,11 @@ namespace ModelingCommands
 
                 if (!axis.Unitize())
                 {
-                    transform = Transform.Rotation(normal, downward, center);
+                    transform = Transform.Rotation(normal, upward, center);
                 }
                 else
                 {
-                    var angle = Vector3d.VectorAngle(normal, downward, axis);
+                    var angle = Vector3d.VectorAngle(normal, upward, axis);
                     transform = Transform.Rotation(angle, axis, center);
                 }
             }

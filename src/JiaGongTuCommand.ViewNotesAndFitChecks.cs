@@ -489,7 +489,7 @@ namespace ModelingCommands
             for (int i = 0; i < view.Geometries.Count; i++)
             {
                 var g = view.Geometries[i];
-                var attr = view.Attributes[i] ?? CreateBlueAttributes();
+                var attr = view.Attributes[i] ?? CreateLayerColorAttributes();
                 var targetLayer = NormalizeLayerName(attr.GetUserString(LayerUserKey));
                 attr.LayerIndex = EnsureProcessingLayer(output.doc, targetLayer);
                 attr.DeleteUserString(LayerUserKey);

@@ -79,13 +79,13 @@ namespace ModelingCommands
                         if (!string.IsNullOrWhiteSpace(text))
                         {
                             string? replacement = null;
-                            var tt = text.Trim();
+                            var trimmed = text.Trim();
                             
-                            if (tt == "70" && !string.IsNullOrEmpty(options.LayoutStart1)) replacement = options.LayoutStart1;
-                            else if (tt == "150" && !string.IsNullOrEmpty(options.LayoutStart2)) replacement = options.LayoutStart2;
-                            else if ((tt == "350" || tt == "@350") && !string.IsNullOrEmpty(options.LayoutStart3)) replacement = "@" + options.LayoutStart3;
-                            else if (tt == "20" && !string.IsNullOrEmpty(options.DetailFoldHeight)) replacement = options.DetailFoldHeight;
-                            else if (tt == "30" && !string.IsNullOrEmpty(options.DetailCodeHeight)) replacement = options.DetailCodeHeight;
+                            if (trimmed == "70" && !string.IsNullOrEmpty(options.LayoutStart1)) replacement = options.LayoutStart1;
+                            else if (trimmed == "150" && !string.IsNullOrEmpty(options.LayoutStart2)) replacement = options.LayoutStart2;
+                            else if ((trimmed == "350" || trimmed == "@350") && !string.IsNullOrEmpty(options.LayoutStart3)) replacement = "@" + options.LayoutStart3;
+                            else if (trimmed == "20" && !string.IsNullOrEmpty(options.DetailFoldHeight)) replacement = options.DetailFoldHeight;
+                            else if (trimmed == "30" && !string.IsNullOrEmpty(options.DetailCodeHeight)) replacement = options.DetailCodeHeight;
 
                             if (replacement != null)
                             {
@@ -95,14 +95,14 @@ namespace ModelingCommands
                     }
                     else if (newGeo is TextDot td)
                     {
-                        var tt = td.Text.Trim();
+                        var trimmed = td.Text.Trim();
                         string? replacement = null;
                         
-                        if (tt == "70" && !string.IsNullOrEmpty(options.LayoutStart1)) replacement = options.LayoutStart1;
-                        else if (tt == "150" && !string.IsNullOrEmpty(options.LayoutStart2)) replacement = options.LayoutStart2;
-                        else if ((tt == "350" || tt == "@350") && !string.IsNullOrEmpty(options.LayoutStart3)) replacement = "@" + options.LayoutStart3;
-                        else if (tt == "20" && !string.IsNullOrEmpty(options.DetailFoldHeight)) replacement = options.DetailFoldHeight;
-                        else if (tt == "30" && !string.IsNullOrEmpty(options.DetailCodeHeight)) replacement = options.DetailCodeHeight;
+                        if (trimmed == "70" && !string.IsNullOrEmpty(options.LayoutStart1)) replacement = options.LayoutStart1;
+                        else if (trimmed == "150" && !string.IsNullOrEmpty(options.LayoutStart2)) replacement = options.LayoutStart2;
+                        else if ((trimmed == "350" || trimmed == "@350") && !string.IsNullOrEmpty(options.LayoutStart3)) replacement = "@" + options.LayoutStart3;
+                        else if (trimmed == "20" && !string.IsNullOrEmpty(options.DetailFoldHeight)) replacement = options.DetailFoldHeight;
+                        else if (trimmed == "30" && !string.IsNullOrEmpty(options.DetailCodeHeight)) replacement = options.DetailCodeHeight;
 
                         if (replacement != null)
                         {
