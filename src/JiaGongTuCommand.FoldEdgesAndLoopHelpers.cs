@@ -400,12 +400,12 @@ namespace ModelingCommands
                 }
 
                 Point3d edgeStart = edge.PointAtStart;
-                Vector3d edgeOther = edge.PointAtEnd - edgeStart;
-                if (!edgeOther.Unitize())
+                Vector3d candidateDir = edge.PointAtEnd - edgeStart;
+                if (!candidateDir.Unitize())
                 {
                     continue;
                 }
-                if (Math.Abs(Vector3d.Multiply(edgeOther, dir)) < 0.98)
+                if (Math.Abs(Vector3d.Multiply(candidateDir, dir)) < 0.98)
                 {
                     continue;
                 }
@@ -455,32 +455,32 @@ namespace ModelingCommands
             double maxDistance,
             double tolerance)
         {
-            Vector3d A = edge.Dir;
-            foreach (EdgeLineInfo B in allEdges)
+            Vector3d dir = edge.Dir;
+            foreach (EdgeLineInfo candidate in allEdges)
             {
-                if (object.ReferenceEquals(B.Edge, edge.Edge))
+                if (object.ReferenceEquals(candidate.Edge, edge.Edge))
                 {
                     continue;
                 }
-                double vectorAngle = Vector3d.VectorAngle(A, B.Dir);
+                double vectorAngle = Vector3d.VectorAngle(dir, candidate.Dir);
                 if (vectorAngle > angleToleranceRad && Math.Abs(Math.PI - vectorAngle) > angleToleranceRad)
                 {
                     continue;
                 }
-                Vector3d p = B.Start - edge.Start;
-                Vector3d distVec = p - A * (p * A);
+                Vector3d p = candidate.Start - edge.Start;
+                Vector3d distVec = p - dir * (p * dir);
                 if (distVec.Length > maxDistance + tolerance)
                 {
                     continue;
                 }
-                double sA0 = 0.0;
-                double sA1 = edge.Length;
-                double sB0 = Vector3d.Multiply(B.Start - edge.Start, A);
-                double sB1 = Vector3d.Multiply(B.End - edge.Start, A);
-                double sB_min = Math.Min(sB0, sB1);
-                double sB_max = Math.Max(sB0, sB1);
-                double overlapStart = Math.Max(sA0, sB_min);
-                double overlapEnd = Math.Min(sA1, sB_max);
+                double edgeMinParam = 0.0;
+                double edgeMaxParam = edge.Length;
+                double cStart = Vector3d.Multiply(candidate.Start - edge.Start, dir);
+                double cEnd = Vector3d.Multiply(candidate.End - edge.Start, dir);
+                double candidateMinParam = Math.Min(cStart, cEnd);
+                double candidateMaxParam = Math.Max(cStart, cEnd);
+                double overlapStart = Math.Max(edgeMinParam, candidateMinParam);
+                double overlapEnd = Math.Min(edgeMaxParam, candidateMaxParam);
                 if (overlapStart > overlapEnd + tolerance)
                 {
                     continue;
