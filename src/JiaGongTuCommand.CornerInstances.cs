@@ -175,7 +175,6 @@ namespace ModelingCommands
                     faceNormalCandidate.Unitize();
                 }
 
-                var yAxis = Vector3d.Zero;
                 var foldInnerFaceNormal = ResolveFoldInnerFaceNormal(segInfo, inward, faceNormalCandidate);
                 var constraintInward = inward;
                 var foldResolved = false;
@@ -202,7 +201,6 @@ namespace ModelingCommands
 
                 if (foldResolved)
                 {
-                    yAxis = contactOffset;
                     if (foldInnerFaceBrep != null && foldInnerFaceBrep.IsValid)
                     {
                         var sourceBrepRef = segInfo.Edge?.Edge?.Brep;
@@ -255,7 +253,7 @@ namespace ModelingCommands
                             if (segInfo.Edge?.Edge != null &&
                                 resolvedFoldInnerFaceConstraintEdge.EdgeIndex != segInfo.Edge.Edge.EdgeIndex)
                             {
-                                var seamInward = -yAxis;
+                                var seamInward = -contactOffset;
                                 if (seamInward.IsValid && seamInward.Unitize())
                                 {
                                     constraintInward = seamInward;
@@ -335,7 +333,7 @@ namespace ModelingCommands
                 {
                     var diagnosticTag = $"seg={i},d={d:0.###}";
                     var activeFoldConstraint = resolvedFoldInnerFaceConstraintEdge;
-                    var foldBasePoint = segInfo.Start + dir * d + yAxis;
+                    var foldBasePoint = segInfo.Start + dir * d + contactOffset;
                     if (!TryProjectPointToConstraintEdge(activeFoldConstraint, foldBasePoint, out var targetContactPoint))
                         targetContactPoint = foldBasePoint;
                     var targetConstructionPoint = targetContactPoint;

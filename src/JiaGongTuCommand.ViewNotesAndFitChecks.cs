@@ -442,11 +442,11 @@ namespace ModelingCommands
         {
             foreach (var info in displayInfos)
             {
-                var dup = info.Curve;
-                if (dup == null || !dup.IsValid) continue;
+                var curve = info.Curve;
+                if (curve == null || !curve.IsValid) continue;
                 var atr = (colorHiddenEdges && info.IsHidden) ? CreateHiddenLineAttributes() : CreateSolidLineAttributes();
                 atr.SetUserString(LayerUserKey, (colorHiddenEdges && info.IsHidden) ? "LORLARIA_虚线" : "LORLARIA_实线");
-                view.Add(dup, atr);
+                view.Add(curve, atr);
             }
             if (generateDimensions)
             {

@@ -24,7 +24,7 @@ namespace ModelingCommands
             double tolerance,
             ObjectAttributes? sourceAttributes,
             Guid sourceId,
-            string? partNumber,
+            string? partLabel,
             string? dimStyleOverrideName,
             DimensionStyle? noteDimStyle,
             bool inPlace,
@@ -456,7 +456,7 @@ namespace ModelingCommands
                 }
             }
 
-            ParsePartInfo(partNumber, out string? displayNumber, out int displayCount);
+            ParsePartInfo(partLabel, out string? displayNumber, out int displayCount);
 
             // Add Drawing Frame
             var bbox = AddDrawingFrameAndNotes(
