@@ -1,992 +1,776 @@
-using Newtonsoft.Json;
-using Newtonsoft.Json.Linq;
-using Rhino;
-using Rhino.Collections;
-using Rhino.DocObjects;
-using Rhino.FileIO;
-using Rhino.Geometry;
-using Rhino.UI;
-using System;
-using System.Collections.Concurrent;
-using System.Collections.Generic;
 using System.Globalization;
-using System.Linq;
-using System.Net.Http;
-using System.Net.WebSockets;
-using System.Runtime.CompilerServices;
-using System.Runtime.InteropServices;
-using System.Diagnostics.CodeAnalysis;
+using System.Text;
+using Eto.Drawing;
+using ModelingCommands.Styles;
+using ModelingCommands.Web;
+using Rhino;
+using Rhino.Commands;
+using Rhino.DocObjects;
+using Rhino.Geometry;
+using Rhino.Input;
+using Rhino.Input.Custom;
+using Rhino.Runtime;
 
-namespace ModelingCommands
+namespace ModelingCommands;
+
+/// <summary>
+/// 从当前文档获取 Brep，复制到内存中，调整高度后排版成加工图。
+/// </summary>
+public sealed partial class JiaGongTuCommand : ExpiringCommandBase
 {
-    public sealed partial class JiaGongTuCommand : ExpiringCommandBase
+    private const string NumberUserKey = "num";
+    private const string QuantityUserKey = "Quantity";
+    private const string DotUserKey = "auto_number_label";
+    private const double DefaultDistance = 9000;
+    private const double MinDistance = 0.0;
+    private const double DistanceTolerance = 1e-6;
+
+    private const double DefaultTextHeight = 1.0;
+    private const double AngleToleranceDegrees = 1;
+    private static CornerTemplate? s_cornerTemplate;
+    private static bool s_cornerHasInnerDir;
+    private static bool s_cornerHasInnerFaceNormal;
+    private static bool s_cornerHasInnerFacePoint;
+    private const int MaxMergeIterations = 30;
+    private const double FramePadding = 50.0;
+    private const double MinNoteCellHeight = 50.0;
+    private const double NoteTableHeightRatio = 0.15;
+    private const string FrameCurveName = "box_crv";
+    private const string MainLayerName = "画图匠加工图";
+    private const string LayerUserKey = "TargetLayer";
+    private const string ThicknessUserKey = "thickness";
+    private const double DefaultLayoutStart1 = 70.0;
+    private const double DefaultLayoutStart2 = 150.0;
+    private const double DefaultLayoutInterval = 350.0;
+    private const double CornerInnerFaceGapMm = 0.0;
+    private const double CornerThicknessClearanceMm = 2.0;
+    private const double UprightFallbackMaxEdgeLengthMm = 600.0;
+    private const double UprightFallbackMinDot = -0.2;
+    private const int UprightFallbackMinMultiFoldCount = 2;
+    private const string CornerHoleCountUserKey = "corner_hole_count";
+    private const string CornerHoleSpacingUserKey = "corner_hole_spacing";
+    private const string CornerHoleDiameterUserKey = "corner_hole_diameter";
+    private const string CornerHoleEdgeDistanceUserKey = "corner_hole_edge_distance";
+    private const double MaxFoldParallelDistance = 25.0;
+    private const double FoldFaceParallelRefCosThreshold = 0.95;
+    private const double EdgeOnCosThreshold = 0.02;
+    private const double ReferenceExtraYOffset = 100.0;
+    private const double NonInPlaceDotBelowOffset = 400.0;
+    private const string CornerInnerFaceTag = "CornerInnerFace";
+    private const string CornerInnerFaceHighlightLayer = "LORLARIA_角码内沿面";
+    private const string FoldInnerFaceHighlightLayer = "LORLARIA_折边内沿面";
+    private const string FoldInnerFaceRejectedHighlightLayer = "LORLARIA_折边内沿面_未加角码";
+    private const string FoldHighlightFaceIndexKey = "LORLARIA_FoldHighlightFaceIndex";
+    private const string FoldHighlightFaceLabelKey = "LORLARIA_FoldHighlightFaceLabel";
+    private const double InnerFaceNormalCosThreshold = 0.985;
+    private const double FoldSupportMinOverlapToOffsetRatio = 0.40;
+    private const string CornerFitDebugLayer = "LORLARIA_CornerFitDebug";
+    private const string CornerFitLogFileName = "ModelingCommands_CornerFit.log";
+    private const string CornerMetaMarkerKey = "LORLARIA_CornerMeta";
+    private const string CornerMetaRoleKey = "LORLARIA_CornerRole";
+    private const string CornerMetaSourceNameKey = "LORLARIA_CornerSourceName";
+    private const string CornerMetaSourceIdKey = "LORLARIA_CornerSourceId";
+    private const string CornerMetaDiagnosticTagKey = "LORLARIA_CornerDiagnosticTag";
+    private const string CornerMetaSegmentIndexKey = "LORLARIA_CornerSegmentIndex";
+    private const string CornerMetaDistanceKey = "LORLARIA_CornerDistance";
+    private const string CornerMetaIsRedSegmentKey = "LORLARIA_CornerIsRedSegment";
+    private const string CornerMetaFallbackKey = "LORLARIA_CornerUsedFallbackConstraint";
+    private const string CornerMetaTranslationSnapKey = "LORLARIA_CornerRecoveredByTranslationSnap";
+    private const string CornerMetaReversedSourceKey = "LORLARIA_CornerUsedReversedSourceEdge";
+    private const string CornerMetaOverlapPassKey = "LORLARIA_CornerOverlapPass";
+    private const string CornerMetaValidationPassKey = "LORLARIA_CornerValidationPass";
+    private const string CornerMetaInwardPassKey = "LORLARIA_CornerInwardPass";
+    private const string CornerMetaOrientationPassKey = "LORLARIA_CornerOrientationPass";
+    private const string CornerMetaUprightPassKey = "LORLARIA_CornerUprightPass";
+    private const string CornerMetaStatusKey = "LORLARIA_CornerStatus";
+    private const string CornerMetaOrientationAxesKey = "LORLARIA_CornerOrientationAxes";
+    private const string CornerMetaXDotKey = "LORLARIA_CornerXDot";
+    private const string CornerMetaYDotKey = "LORLARIA_CornerYDot";
+    private const string CornerMetaZDotKey = "LORLARIA_CornerZDot";
+    private const string CornerMetaUprightDotKey = "LORLARIA_CornerUprightDot";
+    private const string CornerMetaInwardDotKey = "LORLARIA_CornerInwardDot";
+    private const string CornerMetaFaceErrorKey = "LORLARIA_CornerFaceError";
+    private const string CornerMetaEdgeErrorKey = "LORLARIA_CornerEdgeError";
+    private const string CornerMetaNormalDotKey = "LORLARIA_CornerNormalDot";
+
+    public override string EnglishName => "JiaGongTu";
+
+    protected override Result RunCommandImpl(RhinoDoc doc, RunMode mode)
     {
-        /// <summary>
-        /// Checks that candidateEdge overlaps boundaryEdge along edgeDirection and is offset from it
-        /// (measured along inPlanePerp) by more than a small minimum distance.
-        /// </summary>
-        private static bool TryGetParallelEdgeOffsetAndOverlap(
-            BrepEdge boundaryEdge,
-            Point3d boundaryMid,
-            BrepEdge candidateEdge,
-            Vector3d edgeDirection,
-            Vector3d inPlanePerp,
-            double tolerance,
-            out double signedOffset,
-            out double absOffset,
-            out double overlapLength)
+        if (doc is null)
         {
-            signedOffset = 0.0;
-            absOffset = 0.0;
-            overlapLength = 0.0;
-
-            if (boundaryEdge == null || candidateEdge == null || !boundaryMid.IsValid)
-            {
-                return false;
-            }
-
-            Vector3d dir = edgeDirection;
-            if (!dir.Unitize())
-            {
-                return false;
-            }
-
-            Vector3d perp = inPlanePerp;
-            if (!perp.Unitize())
-            {
-                return false;
-            }
-
-
-            // ---- Check 1: overlap along the main direction ----
-            // Project the candidate along `dir`; its projected span must overlap the boundary's span.
-            Point3d bStart = boundaryEdge.PointAtStart;
-            Point3d bEnd = boundaryEdge.PointAtEnd;
-            Vector3d bLine = bEnd - bStart;
-            if (!bLine.Unitize())
-            {
-                return false;
-            }
-            if (Vector3d.Multiply(bLine, dir) < 0.0)
-            {
-                Point3d swap = bStart;
-                bStart = bEnd;
-                bEnd = swap;
-            }
-
-            double bLength = boundaryEdge.GetLength();
-            if (bLength <= tolerance)
-            {
-                return false;
-            }
-
-            Point3d cStart = candidateEdge.PointAtStart;
-            Point3d cEnd = candidateEdge.PointAtEnd;
-            double tA = Vector3d.Multiply(cStart - bStart, dir);
-            double tB = Vector3d.Multiply(cEnd - bStart, dir);
-            double sMin = Math.Min(tA, tB);
-            double sMax = Math.Max(tA, tB);   
-            double overlapStart = Math.Max(0.0, sMin);
-            double overlapEnd = Math.Min(bLength, sMax);
-            overlapLength = overlapEnd - overlapStart;
-            if (overlapLength <= tolerance)
-            {
-                return false;
-            }
-
-            // ---- Check 2: offset from the boundary ----
-            // Measure the candidate midpoint's offset along `perp` and require it to exceed a small minimum.
-            Point3d candidateMid = 0.5 * (cStart + cEnd);
-            signedOffset = Vector3d.Multiply(candidateMid - boundaryMid, perp);
-            absOffset = Math.Abs(signedOffset);
-
-            double minOffset = Math.Max(tolerance * 10.0, 0.0001);
-            return absOffset > minOffset;
+            return Result.Failure;
+        }
+        ResetCornerFitLog();
+        // 每次运行都清理角码缓存
+        s_cornerTemplate = null;
+        s_cornerInnerDir = Vector3d.Unset;
+        s_cornerHasInnerDir = false;
+        s_cornerInnerFaceNormal = Vector3d.Unset;
+        s_cornerHasInnerFaceNormal = false;
+        s_cornerInnerFacePoint = Point3d.Unset;
+        s_cornerHasInnerFacePoint = false;
+        JiaGongTuNoteOptions? notes = null;
+        if (CommandInputBridge.TryConsumeJiaGongTuNotes(out var parsedNotes))
+        {
+            notes = parsedNotes;
         }
 
-        private static bool TryFindParallelFoldSupportEdge(
-            BrepFace face,
-            int faceIndex,
-            BrepEdge boundaryEdge,
-            Vector3d edgeDirection,
-            Vector3d faceNormal,
-            Point3d boundaryMid,
-            double tolerance,
-            double maxOffset,
-            out BrepEdge supportEdge,
-            out Vector3d resolvedDirection,
-            out Vector3d inwardFromFace,
-            out Vector3d contactOffsetFromBoundary,
-            out double currentFaceArea,
-            out double otherFaceArea,
-            out double supportOffset,
-            out double overlapLength)
+        var inPlace = true;
+        if (CommandInputBridge.TryConsumeJiaGongTuInPlace(out var parsedInPlace))
         {
-            supportEdge = null;
-            resolvedDirection = Vector3d.Unset;
-            inwardFromFace = Vector3d.Unset;
-            contactOffsetFromBoundary = Vector3d.Zero;
-            currentFaceArea = 0.0;
-            otherFaceArea = 0.0;
-            supportOffset = 0.0;
-            overlapLength = 0.0;
+            inPlace = parsedInPlace;
+        }
+        CommandInputBridge.TryConsumeJiaGongTuThicknessLines(out var drawThicknessLines);
+        CommandInputBridge.TryConsumeJiaGongTuApplyCommonNotes(out var applyCommonNotes);
+        var forceFlattenZ0 = false;
+        if (CommandInputBridge.TryConsumeJiaGongTuForceFlattenZ0(out var parsedForceFlattenZ0))
+        {
+            forceFlattenZ0 = parsedForceFlattenZ0;
+        }
 
-            if (face == null || boundaryEdge == null || !boundaryMid.IsValid)
+        if (drawThicknessLines)
+        {
+            EnsureProcessingLayer(doc, "LORLARIA_料厚线");
+        }
+
+        var collectResult = TryCollectBreps(doc, inPlace, out var items);
+        if (collectResult != Result.Success)
+        {
+            return collectResult;
+        }
+
+        var distance = PromptForDistance(out var distanceResult);
+        if (distanceResult != Result.Success)
+        {
+            return distanceResult;
+        }
+
+        if (distance < 0)
+        {
+            distance = 0;
+        }
+
+        if (items.Count == 0)
+        {
+            RhinoApp.WriteLine("未找到可用于加工图的 Brep。");
+            return Result.Cancel;
+        }
+
+        var lorlariaDimStyle = DimStyleManager.EnsureLorlariaDimStyles(doc);
+        // 指定标注样式（可选）：由 CommandInputBridge 注入
+        string? requestedDimStyleName = null;
+        if (CommandInputBridge.TryConsumeJiaGongTuDimStyle(out var consumedDimStyleName))
+        {
+            requestedDimStyleName = consumedDimStyleName;
+        }
+        var dimStyle = FindDimStyleIgnoreCase(doc, "LORLARIA-50") ?? lorlariaDimStyle ?? doc.DimStyles.Current;
+        if (dimStyle is null && doc.DimStyles.Count > 0)
+        {
+            dimStyle = doc.DimStyles[0];
+        }
+        // 传入的标注样式只做匹配校验，找不到时改为自动匹配
+        if (!string.IsNullOrWhiteSpace(requestedDimStyleName))
+        {
+            var matched = FindDimStyleIgnoreCase(doc, requestedDimStyleName!);
+            if (matched is null)
             {
-                return false;
+                RhinoApp.WriteLine("未找到标注样式 {0}，将改为自动匹配。", requestedDimStyleName);
+                requestedDimStyleName = null;
             }
+        }
 
-            Vector3d dir = edgeDirection;
-            if (!dir.Unitize())
+        if (notes is not null)
+        {
+            foreach (var item in items)
             {
-                return false;
+                ApplyNoteOptionsToAttributes(doc, notes, item.Attributes, applyCommonNotes);
             }
+        }
 
-            Vector3d normal = faceNormal;
-            if (!normal.IsValid || !normal.Unitize())
+        if (drawThicknessLines && notes is not null && !string.IsNullOrWhiteSpace(notes.Thickness))
+        {
+            var thicknessValue = notes.Thickness!.Trim();
+            HashSet<Guid> touchedSourceIds = new();
+            foreach (var item in items)
             {
-                if (!face.ClosestPoint(boundaryMid, out double u, out double v))
-                {
-                    return false;
-                }
-
-                normal = face.NormalAt(u, v);
-                if (!normal.Unitize())
-                {
-                    return false;
-                }
-            }
-
-            Vector3d perp = Vector3d.CrossProduct(normal, dir);
-            if (!perp.Unitize())
-            {
-                return false;
-            }
-
-            double probeDistance = Math.Max(tolerance * 10.0, 1.0);
-            Point3d positiveProbe = boundaryMid + perp * probeDistance;
-            Point3d negativeProbe = boundaryMid - perp * probeDistance;
-            bool positiveInside = IsPointOnFaceInterior(face, positiveProbe);
-            bool negativeInside = IsPointOnFaceInterior(face, negativeProbe);
-
-            if (positiveInside != negativeInside)
-            {
-                inwardFromFace = positiveInside ? perp : -perp;
-            }
-            else
-            {
-                // If interior probing is ambiguous, keep the local plane-space perpendicular direction.
-                inwardFromFace = perp;
-            }
-
-            if (!TryGetFaceArea(face, out currentFaceArea))
-            {
-                return false;
-            }
-
-            double minOffsetLimit = Math.Max(tolerance * 10.0, 0.0001);
-            double maxOffsetLimit = maxOffset > RhinoMath.ZeroTolerance && !double.IsInfinity(maxOffset)
-                ? maxOffset + tolerance
-                : double.MaxValue;
-            double bestOffset = double.MaxValue;
-            double bestOverlap = double.NegativeInfinity;
-            double bestOtherArea = double.NegativeInfinity;
-
-            int[] adjacentEdgeIndices = face.AdjacentEdges();
-            Brep brep = face.Brep;
-            if (adjacentEdgeIndices == null || adjacentEdgeIndices.Length == 0 || brep == null || !brep.IsValid)
-            {
-                return false;
-            }
-
-            foreach (int adjacentEdgeIndex in adjacentEdgeIndices)
-            {
-                if (adjacentEdgeIndex < 0 || adjacentEdgeIndex >= brep.Edges.Count)
+                if (item is null)
                 {
                     continue;
                 }
 
-                BrepEdge candidateEdge = brep.Edges[adjacentEdgeIndex];
-                if (candidateEdge == null ||
-                    !candidateEdge.IsValid ||
-                    !candidateEdge.IsLinear(Math.Max(tolerance, DistanceTolerance)) ||
-                    candidateEdge.EdgeIndex == boundaryEdge.EdgeIndex)
+                // 仅为“缺少厚度”的工件统一补上本次文本框中的厚度，不覆盖已有厚度值。
+                if (item.Attributes is not null && string.IsNullOrWhiteSpace(item.Attributes.GetUserString(ThicknessUserKey)))
                 {
-                    continue;
+                    item.Attributes.SetUserString(ThicknessUserKey, thicknessValue);
                 }
 
-                int[] candidateFaces = candidateEdge.AdjacentFaces();
-                if (candidateFaces == null || candidateFaces.Length < 2)
+                if (item.SourceId != Guid.Empty && touchedSourceIds.Add(item.SourceId))
                 {
-                    continue;
-                }
-
-                int otherFaceIndex = -1;
-                foreach (int adjacentFaceIndex in candidateFaces)
-                {
-                    if (adjacentFaceIndex == faceIndex)
+                    var sourceObject = doc.Objects.FindId(item.SourceId);
+                    if (sourceObject is not null)
                     {
-                        continue;
-                    }
-
-                    otherFaceIndex = adjacentFaceIndex;
-                    break;
-                }
-
-                if (otherFaceIndex < 0 ||
-                    otherFaceIndex >= brep.Faces.Count ||
-                    !TryGetFaceArea(brep.Faces[otherFaceIndex], out double otherArea))
-                {
-                    continue;
-                }
-
-                // The face on the other side of the support edge must be larger than the current face.
-                if (currentFaceArea >= otherArea - Math.Max(tolerance, DistanceTolerance))
-                {
-                    continue;
-                }
-
-                Vector3d candidateDir = candidateEdge.PointAtEnd - candidateEdge.PointAtStart;
-                if (!candidateDir.Unitize() || Math.Abs(Vector3d.Multiply(candidateDir, dir)) < 0.98)
-                {
-                    continue;
-                }
-
-                if (!TryGetParallelEdgeOffsetAndOverlap(
-                        boundaryEdge,
-                        boundaryMid,
-                        candidateEdge,
-                        dir,
-                        inwardFromFace,
-                        tolerance,
-                        out double signedOffset,
-                        out double offset,
-                        out double overlap))
-                {
-                    continue;
-                }
-
-                // The overlap must be at least a fraction of the offset.
-                var minOverlapFromOffsetRatio = Math.Max(minOffsetLimit, offset * FoldSupportMinOverlapToOffsetRatio);
-                if (overlap + tolerance < minOverlapFromOffsetRatio)
-                {
-                    continue;
-                }
-
-                if (offset <= minOffsetLimit || offset > maxOffsetLimit)
-                {
-                    continue;
-                }
-
-                var becomeBest = false;
-                if (supportEdge == null)
-                {
-                    becomeBest = true;
-                }
-                else
-                {
-                    if (offset < bestOffset - Math.Max(tolerance, DistanceTolerance))
-                    {
-                        becomeBest = true;
-                    }
-                    else if (Math.Abs(offset - bestOffset) <= Math.Max(tolerance, DistanceTolerance))
-                    {
-                        if (overlap > bestOverlap + Math.Max(tolerance, DistanceTolerance))
+                        if (string.IsNullOrWhiteSpace(sourceObject.Attributes.GetUserString(ThicknessUserKey)))
                         {
-                            becomeBest = true;
-                        }
-                        else if (Math.Abs(overlap - bestOverlap) <= Math.Max(tolerance, DistanceTolerance))
-                        {
-                            // Near ties: prefer the larger other face.
-                            if (otherArea > bestOtherArea + Math.Max(tolerance, DistanceTolerance))
-                            {
-                                becomeBest = true;
-                            }
+                            var updatedAttributes = sourceObject.Attributes.Duplicate();
+                            updatedAttributes.SetUserString(ThicknessUserKey, thicknessValue);
+                            doc.Objects.ModifyAttributes(item.SourceId, updatedAttributes, true);
                         }
                     }
                 }
-
-                if (becomeBest)
-                {
-                    supportEdge = candidateEdge;
-                    resolvedDirection = candidateDir;
-                    if (Vector3d.Multiply(resolvedDirection, dir) < 0.0)
-                    {
-                        resolvedDirection = -resolvedDirection;
-                    }
-
-                    contactOffsetFromBoundary = inwardFromFace * signedOffset;
-
-                    otherFaceArea = otherArea;
-                    supportOffset = offset;
-                    overlapLength = overlap;
-                    bestOffset = offset;
-                    bestOverlap = overlap;
-                    bestOtherArea = otherArea;
-                }
             }
-
-            return supportEdge != null && resolvedDirection.IsValid;
         }
 
-        /// <summary>
-        /// 计算 fold 面内与 boundaryEdge 平行的内部 edge 相对 boundaryEdge 的偏移向量。
-        /// 偏移向量沿 inPlanePerp 方向，取两条 edge 中点在该方向上的投影差。
-        /// 找不到平行内部 edge 时返回 false。
-        /// </summary>
-        private static bool TryGetFaceParallelEdgeOffset(
-            BrepFace face,
-            BrepEdge boundaryEdge,
-            Vector3d edgeDir,
-            Point3d boundaryMid,
-            Vector3d inPlanePerp,
-            double tolerance,
-            out Vector3d offset)
+        bool skipEmptyNumbers;
+        if (CommandInputBridge.TryConsumeJiaGongTuSkipEmpty(out var parsedSkip))
         {
-            offset = Vector3d.Zero;
-            if (face == null)
+            skipEmptyNumbers = parsedSkip;
+        }
+        else
+        {
+            skipEmptyNumbers = false;
+        }
+        var itemsForLayout = skipEmptyNumbers
+            ? items.Where(i => !string.IsNullOrWhiteSpace(i.Number)).ToList()
+            : items;
+
+        if (skipEmptyNumbers && itemsForLayout.Count == 0)
+        {
+            RhinoApp.WriteLine("没有编号工件可生成");
+            return Result.Cancel;
+        }
+
+        var groups = GroupByNumber(itemsForLayout);
+        var gridSize = ComputeGridSize(groups.Count);
+        var tolerance = Math.Max(doc.ModelAbsoluteTolerance, DistanceTolerance);
+
+        var initialViewRedrawEnabled = doc.Views.RedrawEnabled;
+        doc.Views.RedrawEnabled = false;
+        try
+        {
+            var preferredTextStyle = dimStyle ?? doc.DimStyles.Current ?? (doc.DimStyles.Count > 0 ? doc.DimStyles[0] : new DimensionStyle());
+            ExecuteLayout(
+                doc,
+                groups,
+                gridSize,
+                distance,
+                tolerance,
+                requestedDimStyleName,
+                preferredTextStyle,
+                inPlace,
+                drawThicknessLines,
+                applyCommonNotes,
+                forceFlattenZ0);
+        }
+        finally
+        {
+            doc.Views.RedrawEnabled = initialViewRedrawEnabled;
+            doc.Views.Redraw();
+        }
+
+        RhinoApp.WriteLine("加工图排版完成，唯一编号 {0} 个，总工件 {1} 个。", groups.Count, itemsForLayout.Count);
+
+        if (skipEmptyNumbers)
+        {
+            var skippedCount = items.Count - itemsForLayout.Count;
+            if (skippedCount > 0)
             {
-                return false;
+                RhinoApp.WriteLine("已排除未编号工件 {0} 个。", skippedCount);
             }
+        }
 
-            Vector3d dir = edgeDir;
-            if (!dir.Unitize())
-            {
-                return false;
-            }
+        return Result.Success;
+    }
 
-            Vector3d perp = inPlanePerp;
-            if (!perp.Unitize())
-            {
-                return false;
-            }
+    private static string GetCornerFitLogPath()
+    {
+        try
+        {
+            return Path.Combine(Path.GetTempPath(), CornerFitLogFileName);
+        }
+        catch
+        {
+            return CornerFitLogFileName;
+        }
+    }
 
-            Brep brep = face.Brep;
-            if (brep == null || !brep.IsValid)
-            {
-                return false;
-            }
+    private static void ResetCornerFitLog()
+    {
+        try
+        {
+            File.WriteAllText(GetCornerFitLogPath(), string.Empty, new UTF8Encoding(false));
+        }
+        catch
+        {
+            // 忽略日志清理失败
+        }
+    }
 
-            int[] adjacentEdgeIndices = face.AdjacentEdges();
-            if (adjacentEdgeIndices == null || adjacentEdgeIndices.Length == 0)
-            {
-                return false;
-            }
+    private static void WriteCornerFitDiagnostic(string message)
+    {
+        if (string.IsNullOrWhiteSpace(message))
+        {
+            return;
+        }
 
-            int boundaryEdgeIndex = boundaryEdge != null ? boundaryEdge.EdgeIndex : -1;
-            double minOffsetLimit = Math.Max(tolerance * 10.0, 0.0001);
+        RhinoApp.WriteLine(message);
+        try
+        {
+            var line = string.Format(
+                CultureInfo.InvariantCulture,
+                "{0} {1}{2}",
+                DateTime.Now.ToString("O", CultureInfo.InvariantCulture),
+                message,
+                Environment.NewLine);
+            File.AppendAllText(GetCornerFitLogPath(), line, new UTF8Encoding(false));
+        }
+        catch
+        {
+            // 忽略日志写入失败
+        }
+    }
 
-            // 找一条与 boundaryEdge 平行的「内部 edge」。
-            // 内部 edge 是当前 fold 面 adjacent 的另一条直线段，方向必须跟 edgeDir 极接近平行（|cos| ≥ 0.98）。
-            // 如果有多条内部平行 edge，选择偏移最小的那条。
-            bool supportFound = false;
-            double supportOffset = double.MaxValue;
-            double supportSigned = 0.0;
-            foreach (int idx in adjacentEdgeIndices)
-            {
-                if (idx < 0 || idx >= brep.Edges.Count)
-                {
-                    continue;
-                }
-                BrepEdge edge = brep.Edges[idx];
-                if (edge == null || !edge.IsValid || !edge.IsLinear(DistanceTolerance))
-                {
-                    continue;
-                }
-                if (boundaryEdgeIndex >= 0 && edge.EdgeIndex == boundaryEdgeIndex)
-                {
-                    // 跳过 boundaryEdge 自身
-                    continue;
-                }
+    private static string FormatCornerMetaDouble(double value)
+    {
+        return double.IsNaN(value) || double.IsInfinity(value)
+            ? string.Empty
+            : value.ToString("G17", CultureInfo.InvariantCulture);
+    }
 
-                Point3d edgeStart = edge.PointAtStart;
-                Vector3d edgeOther = edge.PointAtEnd - edgeStart;
-                if (!edgeOther.Unitize())
-                {
-                    continue;
-                }
-                if (Math.Abs(Vector3d.Multiply(edgeOther, dir)) < 0.98)
-                {
-                    continue;
-                }
+    private static void ApplyCornerPlacementMetadata(
+        GeometryBase geometry,
+        CornerPlacementMetadata? metadata,
+        string role)
+    {
+        if (geometry is null || metadata is null)
+        {
+            return;
+        }
 
-                if (!TryGetParallelEdgeOffsetAndOverlap(
-                        boundaryEdge,
-                        boundaryMid,
-                        edge,
-                        dir,
-                        perp,
-                        tolerance,
-                        out double signedOffset,
-                        out double offsetFromEdge,
-                        out _))
-                {
-                    continue;
-                }
-                if (offsetFromEdge <= minOffsetLimit)
-                {
-                    continue;
-                }
-                if (offsetFromEdge < supportOffset)
-                {
-                    supportOffset = offsetFromEdge;
-                    supportSigned = signedOffset;
-                    supportFound = true;
-                }
-            }
+        geometry.SetUserString(CornerMetaMarkerKey, "1");
+        geometry.SetUserString(CornerMetaRoleKey, role ?? string.Empty);
+        geometry.SetUserString(CornerMetaSourceNameKey, metadata.SourceName ?? string.Empty);
+        geometry.SetUserString(CornerMetaSourceIdKey, metadata.SourceIdText ?? string.Empty);
+        geometry.SetUserString(CornerMetaDiagnosticTagKey, metadata.DiagnosticTag ?? string.Empty);
+        geometry.SetUserString(CornerMetaSegmentIndexKey,
+            metadata.SegmentIndex >= 0
+                ? metadata.SegmentIndex.ToString(CultureInfo.InvariantCulture)
+                : string.Empty);
+        geometry.SetUserString(CornerMetaDistanceKey, FormatCornerMetaDouble(metadata.Distance));
+        geometry.SetUserString(CornerMetaIsRedSegmentKey, metadata.IsRedSegment ? "1" : "0");
+        geometry.SetUserString(CornerMetaFallbackKey, metadata.UsedFallbackConstraint ? "1" : "0");
+        geometry.SetUserString(CornerMetaTranslationSnapKey, metadata.RecoveredByTranslationSnap ? "1" : "0");
+        geometry.SetUserString(CornerMetaReversedSourceKey, metadata.UsedReversedSourceEdge ? "1" : "0");
+        geometry.SetUserString(CornerMetaOverlapPassKey, metadata.OverlapPass ? "1" : "0");
+        geometry.SetUserString(CornerMetaValidationPassKey, metadata.ValidationPass ? "1" : "0");
+        geometry.SetUserString(CornerMetaInwardPassKey, metadata.InwardPass ? "1" : "0");
+        geometry.SetUserString(CornerMetaOrientationPassKey, metadata.OrientationPass ? "1" : "0");
+        geometry.SetUserString(CornerMetaUprightPassKey, metadata.UprightPass ? "1" : "0");
+        geometry.SetUserString(CornerMetaStatusKey, metadata.Status ?? string.Empty);
+        geometry.SetUserString(CornerMetaOrientationAxesKey, metadata.OrientationAxes ?? string.Empty);
+        geometry.SetUserString(CornerMetaXDotKey, FormatCornerMetaDouble(metadata.XDot));
+        geometry.SetUserString(CornerMetaYDotKey, FormatCornerMetaDouble(metadata.YDot));
+        geometry.SetUserString(CornerMetaZDotKey, FormatCornerMetaDouble(metadata.ZDot));
+        geometry.SetUserString(CornerMetaUprightDotKey, FormatCornerMetaDouble(metadata.UprightDot));
+        geometry.SetUserString(CornerMetaInwardDotKey, FormatCornerMetaDouble(metadata.InwardDot));
+        geometry.SetUserString(CornerMetaFaceErrorKey, FormatCornerMetaDouble(metadata.FaceError));
+        geometry.SetUserString(CornerMetaEdgeErrorKey, FormatCornerMetaDouble(metadata.EdgeError));
+        geometry.SetUserString(CornerMetaNormalDotKey, FormatCornerMetaDouble(metadata.NormalDot));
+    }
 
-            if (!supportFound)
-            {
-                return false;
-            }
+    private static bool IsGeneratedCornerObject(RhinoObject? obj)
+    {
+        if (obj is null)
+        {
+            return false;
+        }
 
-            offset = perp * supportSigned;
+        var hasAttributesMarker = string.Equals(obj.Attributes?.GetUserString(CornerMetaMarkerKey) ?? string.Empty, "1", StringComparison.Ordinal);
+        if (hasAttributesMarker)
+        {
             return true;
         }
 
-        /// <summary>
-        /// Returns true when another edge is parallel or antiparallel to the edge within the angle tolerance,
-        /// lies within maxDistance of its line, and overlaps it along its direction.
-        /// </summary>
-        private static bool HasParallelEdgeWithinDistance(
-            EdgeLineInfo edge,
-            List<EdgeLineInfo> allEdges,
-            double angleToleranceRad,
-            double maxDistance,
-            double tolerance)
-        {
-            Vector3d A = edge.Dir;
-            foreach (EdgeLineInfo B in allEdges)
-            {
-                if (object.ReferenceEquals(B.Edge, edge.Edge))
-                {
-                    continue;
-                }
-                double vectorAngle = Vector3d.VectorAngle(A, B.Dir);
-                if (vectorAngle > angleToleranceRad && Math.Abs(Math.PI - vectorAngle) > angleToleranceRad)
-                {
-                    continue;
-                }
-                Vector3d p = B.Start - edge.Start;
-                Vector3d distVec = p - A * (p * A);
-                if (distVec.Length > maxDistance + tolerance)
-                {
-                    continue;
-                }
-                double sA0 = 0.0;
-                double sA1 = edge.Length;
-                double sB0 = Vector3d.Multiply(B.Start - edge.Start, A);
-                double sB1 = Vector3d.Multiply(B.End - edge.Start, A);
-                double sB_min = Math.Min(sB0, sB1);
-                double sB_max = Math.Max(sB0, sB1);
-                double overlapStart = Math.Max(sA0, sB_min);
-                double overlapEnd = Math.Min(sA1, sB_max);
-                if (overlapStart > overlapEnd + tolerance)
-                {
-                    continue;
-                }
-                return true;
-            }
-            return false;
-        }
-
-        private static bool TryGetFoldFaceStripWidth(
-            BrepFace face,
-            BrepEdge boundaryEdge,
-            Vector3d edgeDirection,
-            Vector3d faceNormal,
-            Point3d boundaryMid,
-            double tolerance,
-            out double stripWidth,
-            out Vector3d stripOffset)
-        {
-            stripWidth = 0.0;
-            stripOffset = Vector3d.Zero;
-
-            if (face == null || boundaryEdge == null || !boundaryMid.IsValid)
-            {
-                return false;
-            }
-
-            Vector3d dir = edgeDirection;
-            if (!dir.Unitize())
-            {
-                return false;
-            }
-
-            Vector3d normal = faceNormal;
-            if (!normal.IsValid || !normal.Unitize())
-            {
-                if (!face.ClosestPoint(boundaryMid, out double u, out double v))
-                {
-                    return false;
-                }
-
-                normal = face.NormalAt(u, v);
-                if (!normal.Unitize())
-                {
-                    return false;
-                }
-            }
-
-            Vector3d perp = Vector3d.CrossProduct(normal, dir);
-            if (!perp.Unitize())
-            {
-                return false;
-            }
-
-            // 用面内内部 edge 与 boundaryEdge 的偏移向量作为 fold 条带的方向与宽度
-            if (!TryGetFaceParallelEdgeOffset(face, boundaryEdge, dir, boundaryMid, perp, tolerance, out stripOffset))
-            {
-                return false;
-            }
-
-            stripWidth = stripOffset.Length;
-            double minWidth = Math.Max(tolerance * 10.0, 0.0001);
-            return stripWidth > minWidth;
-        }
-
-        private static bool HasParallelInternalFoldEdge(
-            BrepFace face,
-            BrepEdge boundaryEdge,
-            Vector3d edgeDirection,
-            Vector3d faceNormal,
-            Point3d boundaryMid,
-            double tolerance,
-            double maxDistance)
-        {
-            if (face == null || boundaryEdge == null || !boundaryMid.IsValid)
-            {
-                return false;
-            }
-
-            Vector3d dir = edgeDirection;
-            if (!dir.Unitize())
-            {
-                return false;
-            }
-
-            Vector3d normal = faceNormal;
-            if (!normal.IsValid || !normal.Unitize())
-            {
-                if (!face.ClosestPoint(boundaryMid, out double u, out double v))
-                {
-                    return false;
-                }
-
-                normal = face.NormalAt(u, v);
-                if (!normal.Unitize())
-                {
-                    return false;
-                }
-            }
-
-            Vector3d perp = Vector3d.CrossProduct(normal, dir);
-            if (!perp.Unitize())
-            {
-                return false;
-            }
-
-            Brep brep = face.Brep;
-            if (brep == null || !brep.IsValid)
-            {
-                return false;
-            }
-
-            int[] adjacentEdgeIndices = face.AdjacentEdges();
-            if (adjacentEdgeIndices == null || adjacentEdgeIndices.Length == 0)
-            {
-                return false;
-            }
-
-            int boundaryEdgeIndex = boundaryEdge.EdgeIndex;
-            double minOffsetLimit = Math.Max(tolerance * 10.0, 0.0001);
-            double maxOffsetLimit = maxDistance > RhinoMath.ZeroTolerance ? maxDistance + tolerance : double.MaxValue;
-
-            foreach (int adjacentEdgeIndex in adjacentEdgeIndices)
-            {
-                if (adjacentEdgeIndex < 0 || adjacentEdgeIndex >= brep.Edges.Count || adjacentEdgeIndex == boundaryEdgeIndex)
-                {
-                    continue;
-                }
-
-                BrepEdge candidateEdge = brep.Edges[adjacentEdgeIndex];
-                if (candidateEdge == null ||
-                    !candidateEdge.IsValid ||
-                    !candidateEdge.IsLinear(Math.Max(tolerance, DistanceTolerance)))
-                {
-                    continue;
-                }
-
-                int[] candidateAdjacentFaces = candidateEdge.AdjacentFaces();
-                if (candidateAdjacentFaces == null || candidateAdjacentFaces.Length < 2)
-                {
-                    continue;
-                }
-
-                Vector3d candidateDir = candidateEdge.PointAtEnd - candidateEdge.PointAtStart;
-                if (!candidateDir.Unitize() || Math.Abs(Vector3d.Multiply(candidateDir, dir)) < 0.98)
-                {
-                    continue;
-                }
-
-                if (!TryGetParallelEdgeOffsetAndOverlap(
-                        boundaryEdge,
-                        boundaryMid,
-                        candidateEdge,
-                        dir,
-                        perp,
-                        tolerance,
-                        out _,
-                        out double normalOffset,
-                        out _))
-                {
-                    continue;
-                }
-
-                if (normalOffset <= minOffsetLimit || normalOffset > maxOffsetLimit)
-                {
-                    continue;
-                }
-
-                return true;
-            }
-
-            return false;
-        }
-
-        private static bool IsBoundaryEdgeOnFoldLikeFace(EdgeLineInfo edge, double tolerance, double maxContactOffset)
-        {
-            if (edge == null || edge.Edge == null)
-            {
-                return false;
-            }
-
-            int[] adjacentFaces = edge.Edge.AdjacentFaces();
-            if (adjacentFaces == null || adjacentFaces.Length != 1)
-            {
-                return false;
-            }
-
-            Brep brep = edge.Edge.Brep;
-            if (brep == null || !brep.IsValid)
-            {
-                return false;
-            }
-
-            int faceIndex = adjacentFaces[0];
-            if (faceIndex < 0 || faceIndex >= brep.Faces.Count)
-            {
-                return false;
-            }
-
-            BrepFace face = brep.Faces[faceIndex];
-            if (face == null)
-            {
-                return false;
-            }
-
-            Point3d boundaryMid = edge.Edge.PointAtNormalizedLength(0.5);
-            Vector3d edgeDir = edge.Dir;
-            if (!edgeDir.Unitize())
-            {
-                return false;
-            }
-
-            Vector3d normal = Vector3d.Unset;
-            if (face.ClosestPoint(boundaryMid, out double u, out double v))
-            {
-                normal = face.NormalAt(u, v);
-                normal.Unitize();
-            }
-
-            bool isFold = TryFindParallelFoldSupportEdge(
-                face,
-                faceIndex,
-                edge.Edge,
-                edgeDir,
-                normal,
-                boundaryMid,
-                tolerance,
-                maxContactOffset > RhinoMath.ZeroTolerance ? maxContactOffset : double.PositiveInfinity,
-                out BrepEdge supportEdge,
-                out _,
-                out _,
-                out _,
-                out double currentArea,
-                out double supportArea,
-                out double offset,
-                out double overlap);
-
-            WriteCornerFitDiagnostic(string.Format(
-                CultureInfo.InvariantCulture,
-                "[CornerFitFoldClass] boundaryEdge={0} face={1} isFold={2} supportEdge={3} faceArea={4:F4} supportFaceArea={5:F4} offset={6:F4} overlap={7:F4}",
-                edge.Edge.EdgeIndex,
-                faceIndex,
-                isFold,
-                supportEdge != null ? supportEdge.EdgeIndex.ToString(CultureInfo.InvariantCulture) : "<none>",
-                currentArea,
-                supportArea,
-                offset,
-                overlap));
-
-            return isFold;
-        }
-
-        private static bool IsOppositeDirection(Vector3d a, Vector3d b, double angleToleranceRad)
-        {
-            if (!a.Unitize() || !b.Unitize())
-            {
-                return false;
-            }
-
-            double cosLimit = Math.Cos(angleToleranceRad);
-            double dot = Vector3d.Multiply(a, b);
-            return dot < -cosLimit;
-        }
-
-        private static bool TryOrientEdge(BoundaryEdgeInfo edge, Point3d currentPoint, double tolerance, out Point3d nextPoint, out Vector3d direction)
-        {
-            if (PointsClose(edge.Start, currentPoint, tolerance))
-            {
-                nextPoint = edge.End;
-                direction = edge.End - edge.Start;
-                direction.Unitize();
-                return true;
-            }
-
-            if (PointsClose(edge.End, currentPoint, tolerance))
-            {
-                nextPoint = edge.Start;
-                direction = edge.Start - edge.End;
-                direction.Unitize();
-                return true;
-            }
-
-            nextPoint = Point3d.Unset;
-            direction = Vector3d.Unset;
-            return false;
-        }
-
-        private static bool TryGetNextEdgeIndex(
-            Dictionary<PointKey, List<int>> adjacency,
-            List<BoundaryEdgeInfo> edges,
-            int currentEdgeIndex,
-            Point3d currentPoint,
-            Vector3d currentDir,
-            HashSet<int> usedEdges,
-            double tolerance,
-            out int nextEdgeIndex)
-        {
-            nextEdgeIndex = -1;
-            PointKey key = new PointKey(currentPoint, tolerance);
-            if (!adjacency.TryGetValue(key, out List<int> candidates) || candidates.Count == 0)
-            {
-                return false;
-            }
-
-            double bestDot = double.NegativeInfinity;
-            foreach (int candidate in candidates)
-            {
-                if (candidate == currentEdgeIndex)
-                {
-                    continue;
-                }
-
-                if (usedEdges.Contains(candidate) && candidates.Count > 1)
-                {
-                    continue;
-                }
-
-                if (!TryOrientEdge(edges[candidate], currentPoint, tolerance, out Point3d _, out Vector3d nextDir))
-                {
-                    continue;
-                }
-
-                double dot = Vector3d.Multiply(currentDir, nextDir);
-                if (dot > bestDot)
-                {
-                    bestDot = dot;
-                    nextEdgeIndex = candidate;
-                }
-            }
-
-            return nextEdgeIndex >= 0;
-        }
-
-        private static Dictionary<PointKey, List<int>> BuildEndpointAdjacency(List<BoundaryEdgeInfo> edges, double tolerance)
-        {
-            Dictionary<PointKey, List<int>> map = new Dictionary<PointKey, List<int>>();
-            for (int i = 0; i < edges.Count; i++)
-            {
-                AddAdjacency(map, edges[i].Start, i, tolerance);
-                AddAdjacency(map, edges[i].End, i, tolerance);
-            }
-
-            return map;
-        }
-
-        private static void AddAdjacency(Dictionary<PointKey, List<int>> map, Point3d point, int index, double tolerance)
-        {
-            PointKey key = new PointKey(point, tolerance);
-            if (!map.TryGetValue(key, out List<int> list))
-            {
-                list = new List<int>();
-                map[key] = list;
-            }
-
-            list.Add(index);
-        }
-
-        private static Point3d FindClosestEndpoint(List<BoundaryEdgeInfo> edges, Point3d target, double tolerance, out int edgeIndex)
-        {
-            edgeIndex = -1;
-            Point3d best = Point3d.Unset;
-            double bestDist = double.MaxValue;
-
-            for (int i = 0; i < edges.Count; i++)
-            {
-                BoundaryEdgeInfo edge = edges[i];
-                double d0 = edge.Start.DistanceToSquared(target);
-                if (d0 < bestDist)
-                {
-                    bestDist = d0;
-                    best = edge.Start;
-                    edgeIndex = i;
-                }
-
-                double d1 = edge.End.DistanceToSquared(target);
-                if (d1 < bestDist)
-                {
-                    bestDist = d1;
-                    best = edge.End;
-                    edgeIndex = i;
-                }
-            }
-
-            if (edgeIndex < 0)
-            {
-                return Point3d.Unset;
-            }
-
-            return best;
-        }
-
-        private static int FindEdgeAtPoint(List<BoundaryEdgeInfo> edges, Point3d point, double tolerance, bool preferFold)
-        {
-            int bestIndex = -1;
-            for (int i = 0; i < edges.Count; i++)
-            {
-                BoundaryEdgeInfo edge = edges[i];
-                if (!PointsClose(edge.Start, point, tolerance) && !PointsClose(edge.End, point, tolerance))
-                {
-                    continue;
-                }
-
-                if (preferFold && edge.IsFold)
-                {
-                    return i;
-                }
-
-                if (bestIndex < 0)
-                {
-                    bestIndex = i;
-                }
-            }
-
-            return bestIndex;
-        }
-
-        private static bool PointsClose(Point3d a, Point3d b, double tolerance)
-        {
-            if (!a.IsValid || !b.IsValid)
-            {
-                return false;
-            }
-
-            double toleranceLocal = Math.Max(tolerance, DistanceTolerance);
-            return a.DistanceToSquared(b) <= toleranceLocal * toleranceLocal;
-        }
-
-        private static double SignedArea(IReadOnlyList<Point3d> points)
-        {
-            if (points == null || points.Count < 3)
-            {
-                return 0.0;
-            }
-
-            double area = 0.0;
-            for (int i = 0; i < points.Count; i++)
-            {
-                Point3d p0 = points[i];
-                Point3d p1 = points[(i + 1) % points.Count];
-                area += p0.X * p1.Y - p1.X * p0.Y;
-            }
-
-            return area * 0.5;
-        }
-
-        /// <summary>
-        /// 在 plane 的平面坐标中计算有符号面积；plane 无效时按世界 XY 计算。
-        /// </summary>
-        private static double SignedArea(IReadOnlyList<Point3d> points, Plane plane)
-        {
-            if (points == null || points.Count < 3)
-            {
-                return 0.0;
-            }
-
-            if (!plane.IsValid)
-            {
-                return SignedArea(points);
-            }
-
-            double area = 0.0;
-            for (int i = 0; i < points.Count; i++)
-            {
-                Point3d a = points[i];
-                Point3d b = points[(i + 1) % points.Count];
-                if (!plane.RemapToPlaneSpace(a, out Point3d a2)
-                    || !plane.RemapToPlaneSpace(b, out Point3d b2))
-                {
-                    continue;
-                }
-
-                area += a2.X * b2.Y - b2.X * a2.Y;
-            }
-
-            return area * 0.5;
-        }
-
-        private static int FindSegmentIndexClosestTo(List<LoopSegment> segments, Point3d target)
-        {
-            int bestIndex = 0;
-            double bestDist = double.MaxValue;
-            for (int i = 0; i < segments.Count; i++)
-            {
-                double dist = segments[i].Start.DistanceToSquared(target);
-                if (dist < bestDist)
-                {
-                    bestDist = dist;
-                    bestIndex = i;
-                }
-            }
-            return bestIndex;
-        }
-
-        private static List<LoopSegment> RotateSegments(List<LoopSegment> segments, int startIndex)
-        {
-            if (segments == null || segments.Count == 0 || startIndex <= 0)
-            {
-                return segments ?? new List<LoopSegment>();
-            }
-            List<LoopSegment> rotated = new List<LoopSegment>(segments.Count);
-            for (int i = 0; i < segments.Count; i++)
-            {
-                int index = (startIndex + i) % segments.Count;
-                rotated.Add(segments[index]);
-            }
-            return rotated;
-        }
+        return string.Equals(obj.Geometry?.GetUserString(CornerMetaMarkerKey) ?? string.Empty, "1", StringComparison.Ordinal);
     }
+
+    private static bool IsGeneratedCornerHelperLayer(RhinoDoc? doc, RhinoObject? obj)
+    {
+        if (doc is null || obj is null)
+        {
+            return false;
+        }
+
+        var layerIndex = obj.Attributes?.LayerIndex ?? -1;
+        if (layerIndex < 0 || layerIndex >= doc.Layers.Count)
+        {
+            return false;
+        }
+
+        var fullLayerName = NormalizeLayerName(doc.Layers[layerIndex].Name);
+        return string.Equals(fullLayerName, "LORLARIA_三维模型", StringComparison.OrdinalIgnoreCase)
+            || string.Equals(fullLayerName, "LORLARIA_其它线", StringComparison.OrdinalIgnoreCase)
+            || string.Equals(fullLayerName, FoldInnerFaceHighlightLayer, StringComparison.OrdinalIgnoreCase)
+            || string.Equals(fullLayerName, CornerInnerFaceHighlightLayer, StringComparison.OrdinalIgnoreCase);
+    }
+
+    private static bool ShouldSkipCornerSourceObject(RhinoDoc doc, RhinoObject? obj)
+    {
+        return IsGeneratedCornerObject(obj) || IsGeneratedCornerHelperLayer(doc, obj);
+    }
+
+    private static string GetGeneratedCornerSourceId(RhinoObject? obj)
+    {
+        if (obj is null)
+        {
+            return string.Empty;
+        }
+
+        var attrValue = obj.Attributes?.GetUserString(CornerMetaSourceIdKey) ?? string.Empty;
+        if (!string.IsNullOrWhiteSpace(attrValue))
+        {
+            return attrValue.Trim();
+        }
+
+        return (obj.Geometry?.GetUserString(CornerMetaSourceIdKey) ?? string.Empty).Trim();
+    }
+
+    private static void ApplyGeneratedCornerHighlightMetadata(
+        GeometryBase geometry,
+        Guid sourceId,
+        string sourceName,
+        string role)
+    {
+        if (geometry is null)
+        {
+            return;
+        }
+
+        geometry.SetUserString(CornerMetaMarkerKey, "1");
+        geometry.SetUserString(CornerMetaRoleKey, role ?? string.Empty);
+        geometry.SetUserString(CornerMetaSourceNameKey, sourceName ?? string.Empty);
+        geometry.SetUserString(CornerMetaSourceIdKey, sourceId == Guid.Empty ? string.Empty : sourceId.ToString("D"));
+    }
+
+    private static void ApplyFoldHighlightFaceMetadata(Brep faceBrep, int faceIndex)
+    {
+        if (faceBrep is null || !faceBrep.IsValid || faceIndex < 0)
+        {
+            return;
+        }
+
+        var text = faceIndex.ToString(CultureInfo.InvariantCulture);
+        faceBrep.SetUserString(FoldHighlightFaceIndexKey, text);
+        faceBrep.SetUserString(FoldHighlightFaceLabelKey, "F" + text);
+    }
+
+    private static bool TryGetFoldHighlightLabel(
+        Brep? faceBrep,
+        out string label,
+        out Point3d anchor)
+    {
+        label = string.Empty;
+        anchor = Point3d.Unset;
+        if (faceBrep is null || !faceBrep.IsValid)
+        {
+            return false;
+        }
+
+        label = (faceBrep.GetUserString(FoldHighlightFaceLabelKey) ?? string.Empty).Trim();
+        if (string.IsNullOrWhiteSpace(label))
+        {
+            return false;
+        }
+
+        if (faceBrep.Faces.Count <= 0)
+        {
+            return false;
+        }
+
+        var face = faceBrep.Faces[0];
+        if (face is null || !TryGetFaceSample(face, out _, out anchor, out _))
+        {
+            return false;
+        }
+
+        return anchor.IsValid;
+    }
+
+    private static int DeleteGeneratedCornerObjectsForSource(RhinoDoc doc, Guid sourceId)
+    {
+        if (doc is null || sourceId == Guid.Empty)
+        {
+            return 0;
+        }
+
+        var sourceIdText = sourceId.ToString("D");
+        var idsToDelete = new List<Guid>();
+        var allObjects = doc.Objects.GetObjectList(ObjectType.AnyObject);
+        if (allObjects is null)
+        {
+            return 0;
+        }
+
+        foreach (var obj in allObjects)
+        {
+            if (obj is null || obj.IsDeleted || !IsGeneratedCornerObject(obj))
+            {
+                continue;
+            }
+
+            if (!string.Equals(GetGeneratedCornerSourceId(obj), sourceIdText, StringComparison.OrdinalIgnoreCase))
+            {
+                continue;
+            }
+
+            idsToDelete.Add(obj.Id);
+        }
+
+        foreach (var id in idsToDelete)
+        {
+            if (id != Guid.Empty)
+            {
+                doc.Objects.Delete(id, true);
+            }
+        }
+
+        return idsToDelete.Count;
+    }
+
+    private static Result TryCollectBreps(RhinoDoc doc, bool inPlace, out List<BrepItem> items)
+    {
+        items = new List<BrepItem>();
+
+        if (inPlace)
+        {
+            using var go = new GetObject();
+            go.SetCommandPrompt("选择需要原位直出加工图的 Brep（可多选）");
+            go.GeometryFilter = ObjectType.Brep | ObjectType.Surface | ObjectType.PolysrfFilter;
+            go.EnablePreSelect(true, true);
+            go.DeselectAllBeforePostSelect = false;
+            go.SubObjectSelect = false;
+            go.AcceptNothing(false);
+            go.GroupSelect = true;
+            if (go.GetMultiple(1, 0) == GetResult.Cancel)
+            {
+                return Result.Cancel;
+            }
+
+            if (go.CommandResult() != Result.Success)
+            {
+                return go.CommandResult();
+            }
+
+            for (var i = 0; i < go.ObjectCount; i++)
+            {
+                var objRef = go.Object(i);
+                var rhObj = objRef.Object();
+                if (rhObj is null)
+                {
+                    continue;
+                }
+                if (ShouldSkipCornerSourceObject(doc, rhObj))
+                {
+                    continue;
+                }
+
+                var brep = objRef.Brep();
+                if (brep is null)
+                {
+                    var surface = objRef.Surface();
+                    if (surface is not null)
+                    {
+                        brep = surface.ToBrep();
+                    }
+                }
+
+                if (brep is null || !brep.IsValid)
+                {
+                    continue;
+                }
+
+                var normalized = FormatBrep(brep, AngleToleranceDegrees, doc.ModelAbsoluteTolerance, true);
+                if (normalized is null)
+                {
+                    continue;
+                }
+
+                var boundingBox = rhObj.Geometry.GetBoundingBox(true);
+                if (!boundingBox.IsValid)
+                {
+                    continue;
+                }
+
+                var number = rhObj.Attributes.GetUserString(NumberUserKey);
+                if (string.IsNullOrWhiteSpace(number))
+                {
+                    number = rhObj.Name;
+                }
+
+                if (string.IsNullOrWhiteSpace(number))
+                {
+                    var textObjects = doc.Objects.FindByObjectType(ObjectType.Annotation | ObjectType.TextDot);
+                    if (textObjects is not null)
+                    {
+                        foreach (var textObj in textObjects)
+                        {
+                            if (textObj.Id == rhObj.Id)
+                            {
+                                continue;
+                            }
+                            if (!AnnotationTextUtil.TryGetTextAndAnchor(textObj.Geometry, out var text, out var anchor))
+                            {
+                                continue;
+                            }
+                            if (!boundingBox.Contains(anchor))
+                            {
+                                continue;
+                            }
+                            number = text;
+                            break;
+                        }
+                    }
+                }
+
+                if (string.IsNullOrWhiteSpace(number))
+                {
+                    number = normalized.GetUserString(NumberUserKey) ?? string.Empty;
+                }
+
+                var normalizedNumber = number ?? string.Empty;
+                var width = Math.Abs(boundingBox.Max.X - boundingBox.Min.X);
+                var height = Math.Abs(boundingBox.Max.Y - boundingBox.Min.Y);
+                var thickness = Math.Abs(boundingBox.Max.Z - boundingBox.Min.Z);
+                var order = ParseIdentifier(normalizedNumber);
+                var attributes = rhObj.Attributes?.Duplicate() ?? doc.CreateDefaultAttributes();
+                items.Add(new BrepItem(normalized, normalizedNumber, order, boundingBox.Center, width, height, thickness, attributes, rhObj.Id));
+            }
+
+            if (items.Count <= 0)
+            {
+                return Result.Cancel;
+            }
+
+            return Result.Success;
+        }
+
+        while (true)
+        {
+            using var get = new GetObject();
+            get.SetCommandPrompt(items.Count == 0
+                ? "逐个点击需要排版的 Brep（回车结束）"
+                : "继续点击下一个 Brep（回车结束）");
+            get.GeometryFilter = ObjectType.Brep | ObjectType.Surface | ObjectType.PolysrfFilter;
+            get.EnablePreSelect(false, false);
+            get.DeselectAllBeforePostSelect = false;
+            get.SubObjectSelect = false;
+            get.AcceptNothing(true);
+            var result = get.Get();
+            if (result == GetResult.Cancel)
+            {
+                return Result.Cancel;
+            }
+
+            if (result == GetResult.Nothing)
+            {
+                break;
+            }
+
+            if (get.CommandResult() != Result.Success)
+            {
+                return get.CommandResult();
+            }
+
+            var objRef = get.Object(0);
+            var rhObj = objRef.Object();
+            if (rhObj is null)
+            {
+                continue;
+            }
+            if (ShouldSkipCornerSourceObject(doc, rhObj))
+            {
+                continue;
+            }
+
+            var brep = objRef.Brep();
+            if (brep is null)
+            {
+                var surface = objRef.Surface();
+                if (surface is not null)
+                {
+                    brep = surface.ToBrep();
+                }
+            }
+
+            if (brep is null || !brep.IsValid)
+            {
+                continue;
+            }
+
+            var normalized = FormatBrep(brep, AngleToleranceDegrees, doc.ModelAbsoluteTolerance, true);
+            if (normalized is null)
+            {
+                continue;
+            }
+
+            var boundingBox = rhObj.Geometry.GetBoundingBox(true);
+            if (!boundingBox.IsValid)
+            {
+                continue;
+            }
+
+            var number = rhObj.Attributes.GetUserString(NumberUserKey);
+            if (string.IsNullOrWhiteSpace(number))
+            {
+                number = rhObj.Name;
+            }
+
+            if (string.IsNullOrWhiteSpace(number))
+            {
+                var textObjects = doc.Objects.FindByObjectType(ObjectType.Annotation | ObjectType.TextDot);
+                if (textObjects is not null)
+                {
+                    foreach (var textObj in textObjects)
+                    {
+                        if (textObj.Id == rhObj.Id)
+                        {
+                            continue;
+                        }
+                        if (!AnnotationTextUtil.TryGetTextAndAnchor(textObj.Geometry, out var text, out var anchor))
+                        {
+                            continue;
+                        }
+                        if (!boundingBox.Contains(anchor))
+                        {
+                            continue;
+                        }
+                        number = text;
+                        break;
+                    }
+                }
+            }
+
+            if (string.IsNullOrWhiteSpace(number))
+            {
+                number = normalized.GetUserString(NumberUserKey) ?? string.Empty;
+            }
+
+            var normalizedNumber = number ?? string.Empty;
+            var width = Math.Abs(boundingBox.Max.X - boundingBox.Min.X);
+            var height = Math.Abs(boundingBox.Max.Y - boundingBox.Min.Y);
+            var thickness = Math.Abs(boundingBox.Max.Z - boundingBox.Min.Z);
+            var order = ParseIdentifier(normalizedNumber);
+            var attributesForItem = rhObj.Attributes?.Duplicate() ?? doc.CreateDefaultAttributes();
+            items.Add(new BrepItem(normalized, normalizedNumber, order, boundingBox.Center, width, height, thickness, attributesForItem, rhObj.Id));
+        }
+
+        if (items.Count == 0)
+        {
+            RhinoApp.WriteLine("未找到有效的 Brep，或者它们缺少 \"Quantity\" 属性。");
+            return Result.Cancel;
+        }
+
+        return Result.Success;
+    }
+
 }

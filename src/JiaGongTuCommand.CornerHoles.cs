@@ -30,7 +30,7 @@ namespace ModelingCommands
                     targetFoldFace,
                     tolerance,
                     diagnosticTag,
-                    out var localCenters,
+                    out var worldCenters,
                     out var worldNormal))
             {
                 return null;
@@ -40,10 +40,10 @@ namespace ModelingCommands
             if (radius <= RhinoMath.ZeroTolerance)
                 return null;
 
-            var holes = new List<HoleDefinition>(localCenters.Count);
-            foreach (var localCenter in localCenters)
+            var holes = new List<HoleDefinition>(worldCenters.Count);
+            foreach (var worldCenter in worldCenters)
             {
-                holes.Add(new HoleDefinition(localCenter, worldNormal, radius));
+                holes.Add(new HoleDefinition(worldCenter, worldNormal, radius));
             }
 
             if (holes.Count == 0)
@@ -111,11 +111,11 @@ namespace ModelingCommands
                 return false;
             }
 
-            var worldEdgeMid = sourceReference.EdgeMidPoint;
+            var localEdgeMid = sourceReference.EdgeMidPoint;
 
             foreach (var offsetAlongEdge in BuildSymmetricHoleOffsets(holeSpec.Count, holeSpec.Spacing))
             {
-                var localCenter = worldEdgeMid + outerDirection * effectiveEdgeDistance + edgeDirection * offsetAlongEdge;
+                var localCenter = localEdgeMid + outerDirection * effectiveEdgeDistance + edgeDirection * offsetAlongEdge;
                 if (!IsPointOnFaceInterior(sourceFace, localCenter))
                 {
                     WriteCornerFitDiagnostic(FormattableString.Invariant(
@@ -333,15 +333,15 @@ namespace ModelingCommands
 
             if (breps.Count == 1)
             {
-                var dualTaskSingleBrep = breps[0];
-                if (dualTaskSingleBrep == null || !dualTaskSingleBrep.IsValid)
+                var singleBrep = breps[0];
+                if (singleBrep == null || !singleBrep.IsValid)
                     return;
 
-                if (TryBooleanSubtractHoles(dualTaskSingleBrep, placement.Holes, tolerance, out var dualTaskBase)
-                    && dualTaskBase != null
-                    && dualTaskBase.IsValid)
+                if (TryBooleanSubtractHoles(singleBrep, placement.Holes, tolerance, out var brepWithHoles)
+                    && brepWithHoles != null
+                    && brepWithHoles.IsValid)
                 {
-                    breps[0] = dualTaskBase;
+                    breps[0] = brepWithHoles;
                 }
                 return;
             }
@@ -459,7 +459,7 @@ namespace ModelingCommands
             var bounds = sourceBrep.GetBoundingBox(true);
             var halfLength = bounds.IsValid ? bounds.Diagonal.Length * 3.0 : 0.0;
             halfLength = Math.Max(halfLength, entryHole.Radius * 8.0);
-            halfLength = Math.Max(halfLength, Math.Max(tolerance, DistanceTolerance) * ReferenceExtraYOffset);
+            halfLength = Math.Max(halfLength, Math.Max(tolerance, DistanceTolerance) * 100.0);
             if (halfLength <= RhinoMath.ZeroTolerance)
                 return false;
 
@@ -521,7 +521,7 @@ namespace ModelingCommands
         private static double GetMaxReasonableHoleWallDistance(HoleDefinition hole, double tolerance)
         {
             var radiusBased = hole.Radius > RhinoMath.ZeroTolerance ? hole.Radius * 20.0 : 0.0;
-            var minimumAbsolute = Math.Max(tolerance * ReferenceExtraYOffset, 1.0);
+            var minimumAbsolute = Math.Max(tolerance * 100.0, 1.0);
             return Math.Max(radiusBased, minimumAbsolute);
         }
 
@@ -761,7 +761,7 @@ namespace ModelingCommands
             var sourceBounds = sourceBrep.GetBoundingBox(true);
             var cutterHalfLength = sourceBounds.IsValid ? sourceBounds.Diagonal.Length * 3.0 : 0.0;
             cutterHalfLength = Math.Max(cutterHalfLength, hole.Radius * 8.0);
-            cutterHalfLength = Math.Max(cutterHalfLength, Math.Max(tolerance, DistanceTolerance) * ReferenceExtraYOffset);
+            cutterHalfLength = Math.Max(cutterHalfLength, Math.Max(tolerance, DistanceTolerance) * 100.0);
             if (cutterHalfLength <= RhinoMath.ZeroTolerance)
                 return false;
 

@@ -56,14 +56,14 @@ namespace ModelingCommands
                 Interval domain = edge.Domain;
                 double[] samples = { domain.ParameterAt(0.25), domain.ParameterAt(0.5), domain.ParameterAt(0.75) };
 
-                bool visible = true;
+                bool hidden = true;
                 foreach (double t in samples)
                 {
                     Point3d start = edge.PointAt(t) - direction * rayLength;
                     double hit = Intersection.MeshRay(mesh, new Ray3d(start, direction));
                     if (hit < 0.0 || hit >= rayLength - tolerance * 10.0)
                     {
-                        visible = false;
+                        hidden = false;
                         break;
                     }
                 }
@@ -79,7 +79,7 @@ namespace ModelingCommands
                                 continue;
                             Curve placed = result.DuplicateCurve() ?? result;
                             placed.Transform(toTarget);
-                            projections.Add(new CurveProjection(placed, length, visible, edgeIndex));
+                            projections.Add(new CurveProjection(placed, length, hidden, edgeIndex));
                             projected = true;
                         }
                     }
@@ -92,7 +92,7 @@ namespace ModelingCommands
                     {
                         fallback.Transform(flatten);
                         fallback.Transform(toTarget);
-                        projections.Add(new CurveProjection(fallback, length, visible, edgeIndex));
+                        projections.Add(new CurveProjection(fallback, length, hidden, edgeIndex));
                     }
                 }
             }
@@ -325,7 +325,7 @@ namespace ModelingCommands
             }
         }
 
-        private static ObjectAttributes CreateBlueAttributes(string name = null)
+        private static ObjectAttributes CreateLayerColorAttributes(string name = null)
         {
             var attributes = new ObjectAttributes { ColorSource = ObjectColorSource.ColorFromLayer };
             if (!string.IsNullOrWhiteSpace(name))
@@ -340,13 +340,13 @@ namespace ModelingCommands
             if (rows == null)
                 return;
 
-            double textHeight = noteTextHeight > RhinoMath.ZeroTolerance ? noteTextHeight : 1.0;
+            double textHeight = noteTextHeight > RhinoMath.ZeroTolerance ? noteTextHeight : DefaultTextHeight;
             Guid AddText(string text, double x, double y, string layer)
             {
                 return AddCenteredText(doc, text, new Point3d(x, y, planeZ), textHeight, layer, noteDimStyleId);
             }
 
-            double baseHeight = gridBaseTextHeight > RhinoMath.ZeroTolerance ? gridBaseTextHeight : 1.0;
+            double baseHeight = gridBaseTextHeight > RhinoMath.ZeroTolerance ? gridBaseTextHeight : DefaultTextHeight;
             double width = frameBox.Max.X - frameBox.Min.X;
             if (width <= RhinoMath.ZeroTolerance)
                 return;
@@ -355,7 +355,7 @@ namespace ModelingCommands
                 return;
 
             double top = frameBox.Min.Y;
-            double rowHeight = Math.Max(50.0, baseHeight * 4.0);
+            double rowHeight = Math.Max(MinNoteCellHeight, baseHeight * 4.0);
             double bottom = top - rowHeight * rowCount;
             double column = width / 10.0;
             if (column <= RhinoMath.ZeroTolerance)
@@ -425,7 +425,7 @@ namespace ModelingCommands
             var line = new Line(a, b);
             if (!line.IsValid)
                 return Guid.Empty;
-            ObjectAttributes attributes = CreateBlueAttributes(null);
+            ObjectAttributes attributes = CreateLayerColorAttributes(null);
             if (!string.IsNullOrWhiteSpace(layerName))
                 attributes.LayerIndex = EnsureProcessingLayer(doc, layerName);
             return doc.Objects.AddLine(line, attributes);
@@ -436,7 +436,7 @@ namespace ModelingCommands
             if (doc == null || string.IsNullOrWhiteSpace(text) || !pt.IsValid)
                 return Guid.Empty;
 
-            double textHeight = height > RhinoMath.ZeroTolerance ? height : 1.0;
+            double textHeight = height > RhinoMath.ZeroTolerance ? height : DefaultTextHeight;
             var plane = new Plane(pt, Vector3d.XAxis, Vector3d.YAxis);
             var entity = new TextEntity
             {
@@ -446,7 +446,7 @@ namespace ModelingCommands
                 Justification = TextJustification.MiddleCenter,
                 DimensionStyleId = dimStyleId != Guid.Empty ? dimStyleId : doc.DimStyles.Current.Id
             };
-            ObjectAttributes attributes = CreateBlueAttributes(null);
+            ObjectAttributes attributes = CreateLayerColorAttributes(null);
             if (!string.IsNullOrWhiteSpace(layerName))
                 attributes.LayerIndex = EnsureProcessingLayer(doc, layerName);
             return doc.Objects.AddText(entity, attributes);
@@ -477,7 +477,7 @@ namespace ModelingCommands
 
             reference.Transform(move);
             ApplyGeneratedCornerHighlightMetadata(reference, sourceId, sourceName, "reference-workpiece");
-            ObjectAttributes referenceAttributes = CreateBlueAttributes(null);
+            ObjectAttributes referenceAttributes = CreateLayerColorAttributes(null);
             referenceAttributes.LayerIndex = EnsureProcessingLayer(doc, "LORLARIA_三维模型");
             ids.Add(doc.Objects.AddBrep(reference, referenceAttributes));
 
@@ -492,7 +492,7 @@ namespace ModelingCommands
                         continue;
                     copy.Transform(move);
                     ApplyGeneratedCornerHighlightMetadata(copy, sourceId, sourceName, "reference-extra-brep");
-                    ObjectAttributes attributes = CreateBlueAttributes(null);
+                    ObjectAttributes attributes = CreateLayerColorAttributes(null);
                     string layerName = NormalizeLayerName(copy.GetUserString(LayerUserKey));
                     attributes.LayerIndex = EnsureProcessingLayer(doc, layerName);
                     ids.Add(doc.Objects.AddBrep(copy, attributes));
@@ -510,7 +510,7 @@ namespace ModelingCommands
                         continue;
                     copy.Transform(move);
                     ApplyGeneratedCornerHighlightMetadata(copy, sourceId, sourceName, "reference-extra-curve");
-                    ObjectAttributes attributes = CreateBlueAttributes(null);
+                    ObjectAttributes attributes = CreateLayerColorAttributes(null);
                     string layerName = NormalizeLayerName(copy.GetUserString(LayerUserKey));
                     attributes.LayerIndex = EnsureProcessingLayer(doc, layerName);
                     ids.Add(doc.Objects.AddCurve(copy, attributes));
@@ -528,7 +528,7 @@ namespace ModelingCommands
                         continue;
                     copy.Transform(move);
                     ApplyGeneratedCornerHighlightMetadata(copy, sourceId, sourceName, "reference-highlight");
-                    ObjectAttributes attributes = CreateBlueAttributes(null);
+                    ObjectAttributes attributes = CreateLayerColorAttributes(null);
                     string layerName = NormalizeLayerName(copy.GetUserString(LayerUserKey));
                     attributes.LayerIndex = EnsureProcessingLayer(doc, layerName);
                     ids.Add(doc.Objects.AddBrep(copy, attributes));

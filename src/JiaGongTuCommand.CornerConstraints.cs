@@ -36,7 +36,7 @@ namespace ModelingCommands
 
             Transform result = baseTransform;
 
-            // Step 1：沿边方向（X轴）对齐
+            // 沿边方向（X轴）对齐
             Vector3d templateXAxis = template.PlacementPlane.XAxis;
             templateXAxis.Transform(result);
 
@@ -69,7 +69,7 @@ namespace ModelingCommands
                         diagnosticTag);
                 }
             }
-            // Step 2：否则按 Dir 或体积点方向判断。
+            // 否则按 Dir 或体积点方向判断。
             else if (s_cornerHasInnerDir)
             {
                 Vector3d templateInnerDir = s_cornerInnerDir;
@@ -99,7 +99,7 @@ namespace ModelingCommands
                 }
             }
 
-            // Step 3：内沿高度偏移，只取绝对值作为向内偏移量
+            // 内沿高度偏移，只取绝对值作为向内偏移量
             if (Math.Abs(foldHeightOffset) > DistanceTolerance)
             {
                 Vector3d normal = inwardDir;
@@ -205,8 +205,7 @@ namespace ModelingCommands
             transformedInnerPoint.Transform(result);
             double distanceToPlane = Vector3d.Multiply(transformedInnerPoint - foldPlanePoint, normal);
 
-            double fitCorrection = Math.Max(DistanceTolerance, DistanceTolerance);
-            if (Math.Abs(distanceToPlane) > fitCorrection)
+            if (Math.Abs(distanceToPlane) > DistanceTolerance)
             {
                 Transform snapToPlane = Transform.Translation(-normal * distanceToPlane);
                 if (snapToPlane.IsValid)
@@ -427,7 +426,7 @@ namespace ModelingCommands
                     if (!candidatePoint.IsValid)
                         continue;
 
-                    faceOnPatch = candidateFace.IsPointOnFace(candidateU, candidateV) != 0;
+                    faceOnPatch = candidateFace.IsPointOnFace(candidateU, candidateV) != PointFaceRelation.Exterior;
                     double candidateDist = desiredPoint.DistanceTo(candidatePoint);
 
                     bool preferCandidate = false;
@@ -522,7 +521,7 @@ namespace ModelingCommands
             double bestAnchorDist = double.MaxValue;
             double bestMidSqDist = double.MaxValue;
             double bestLength = double.NegativeInfinity;
-            double angularLimit = Math.Max(tolerance, DistanceTolerance);
+            double linearTolerance = Math.Max(tolerance, DistanceTolerance);
 
             foreach (int edgeIndex in edgeIndices)
             {
@@ -532,7 +531,7 @@ namespace ModelingCommands
                 BrepEdge candidateEdge = brep.Edges[edgeIndex];
                 if (candidateEdge == null || !candidateEdge.IsValid)
                     continue;
-                if (!candidateEdge.IsLinear(angularLimit))
+                if (!candidateEdge.IsLinear(linearTolerance))
                     continue;
 
                 Point3d edgeStart = candidateEdge.PointAtStart;
@@ -630,9 +629,9 @@ namespace ModelingCommands
             }
 
             Brep brep = face.Brep;
-            int breRef = brep != null && brep.IsValid ? brep.GetHashCode() : -1;
+            int brepRef = brep != null && brep.IsValid ? brep.GetHashCode() : -1;
             constraintReference = new FaceEdgeConstraintRef(
-                breRef,
+                brepRef,
                 faceIndex,
                 edge.EdgeIndex,
                 facePoint,
@@ -662,8 +661,8 @@ namespace ModelingCommands
             if (face == null || boundaryEdge == null)
                 return false;
 
-            Vector3d edgeNormalizer = foldDirection;
-            if (!edgeNormalizer.Unitize())
+            Vector3d foldDir = foldDirection;
+            if (!foldDir.Unitize())
                 return false;
 
             Vector3d normal = faceNormal;
@@ -671,7 +670,7 @@ namespace ModelingCommands
                 return false;
 
             // 折边面内垂直于折边方向的侧向量
-            Vector3d seamNormal = Vector3d.CrossProduct(normal, edgeNormalizer);
+            Vector3d seamNormal = Vector3d.CrossProduct(normal, foldDir);
             if (!seamNormal.Unitize())
                 return false;
 
@@ -694,7 +693,7 @@ namespace ModelingCommands
                     face,
                     faceIndex,
                     boundaryEdge,
-                    edgeNormalizer,
+                    foldDir,
                     normal,
                     boundaryMid,
                     tolerance,

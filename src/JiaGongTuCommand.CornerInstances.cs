@@ -50,9 +50,9 @@ namespace ModelingCommands
                 return null;
             }
 
-            var prism = 0.0 * RhinoMath.UnitScale(UnitSystem.Millimeters, doc.ModelUnitSystem);
-            if (double.IsNaN(prism) || double.IsInfinity(prism))
-                prism = 0.0;
+            var cornerInnerFaceGap = CornerInnerFaceGapMm * RhinoMath.UnitScale(UnitSystem.Millimeters, doc.ModelUnitSystem);
+            if (double.IsNaN(cornerInnerFaceGap) || double.IsInfinity(cornerInnerFaceGap))
+                cornerInnerFaceGap = 0.0;
 
             double fitDistanceTol;
             double fitAngleTol;
@@ -175,7 +175,6 @@ namespace ModelingCommands
                     faceNormalCandidate.Unitize();
                 }
 
-                var yAxis = Vector3d.Zero;
                 var foldInnerFaceNormal = ResolveFoldInnerFaceNormal(segInfo, inward, faceNormalCandidate);
                 var constraintInward = inward;
                 var foldResolved = false;
@@ -202,7 +201,6 @@ namespace ModelingCommands
 
                 if (foldResolved)
                 {
-                    yAxis = contactOffset;
                     if (foldInnerFaceBrep != null && foldInnerFaceBrep.IsValid)
                     {
                         var sourceBrepRef = segInfo.Edge?.Edge?.Brep;
@@ -255,7 +253,7 @@ namespace ModelingCommands
                             if (segInfo.Edge?.Edge != null &&
                                 resolvedFoldInnerFaceConstraintEdge.EdgeIndex != segInfo.Edge.Edge.EdgeIndex)
                             {
-                                var seamInward = -yAxis;
+                                var seamInward = -contactOffset;
                                 if (seamInward.IsValid && seamInward.Unitize())
                                 {
                                     constraintInward = seamInward;
@@ -312,12 +310,12 @@ namespace ModelingCommands
                                 boundaryEstimatedPoint,
                                 boundaryEdge,
                                 dir,
-                                out var namedBoundaryEdgeFallback) &&
-                                namedBoundaryEdgeFallback.IsValid)
+                                out var boundaryEdgeFallback) &&
+                                boundaryEdgeFallback.IsValid)
                             {
                                 WriteCornerFitDiagnostic($"[CornerFit] seg={i} warning: fallback to boundary-edge constraint.");
                                 resolvedFoldInnerFaceConstraintEdge = OrientConstraintEdgeToInward(
-                                    namedBoundaryEdgeFallback,
+                                    boundaryEdgeFallback,
                                     constraintInward);
                                 usedFallbackConstraint = true;
                             }
@@ -335,12 +333,12 @@ namespace ModelingCommands
                 {
                     var diagnosticTag = $"seg={i},d={d:0.###}";
                     var activeFoldConstraint = resolvedFoldInnerFaceConstraintEdge;
-                    var foldBasePoint = segInfo.Start + dir * d + yAxis;
+                    var foldBasePoint = segInfo.Start + dir * d + contactOffset;
                     if (!TryProjectPointToConstraintEdge(activeFoldConstraint, foldBasePoint, out var targetContactPoint))
                         targetContactPoint = foldBasePoint;
                     var targetConstructionPoint = targetContactPoint;
-                    if (Math.Abs(prism) > DistanceTolerance)
-                        targetConstructionPoint += activeFoldConstraint.FaceNormal * prism;
+                    if (Math.Abs(cornerInnerFaceGap) > DistanceTolerance)
+                        targetConstructionPoint += activeFoldConstraint.FaceNormal * cornerInnerFaceGap;
                     var solvedRigidTransform = TrySolveCornerRigidTransform(
                         template.ConstraintReference,
                         activeFoldConstraint,
@@ -427,7 +425,7 @@ namespace ModelingCommands
                     var shortEdgeUprightFallback = shortEdgeUprightFallbackCandidate &&
                         activeFoldConstraint.EdgeLength <= uprightFallbackMaxEdgeLength + fitDistanceTol;
                     var multiFoldUprightFallback = shortEdgeUprightFallbackCandidate &&
-                        foldSegments.Count >= 2;
+                        foldSegments.Count >= UprightFallbackMinMultiFoldCount;
                     var deferUprightFallback = shortEdgeUprightFallback || multiFoldUprightFallback;
                     var transformToEmit = rigidTransform;
                     var recoveredByTranslationSnap = false;

@@ -35,10 +35,10 @@ namespace ModelingCommands
                 return a0 <= b1 + tol && a1 >= b0 - tol;
             }
 
-            List<AnnotationBase> createdSnapshot = new List<AnnotationBase>();
+            List<AnnotationBase> dimensions = new List<AnnotationBase>();
             if (textHeight <= 0.0)
             {
-                textHeight = 1.0;
+                textHeight = DefaultTextHeight;
             }
 
             if (lenTol <= RhinoMath.ZeroTolerance)
@@ -47,7 +47,7 @@ namespace ModelingCommands
             }
 
             // -------------------------
-            // 1) 样式与布局参数
+            // 样式与布局参数
             // -------------------------
             RhinoDoc doc = RhinoDoc.ActiveDoc;
             DimensionStyle dimStyle = null;
@@ -88,7 +88,7 @@ namespace ModelingCommands
             }
             double lineOffsetTolerance = Math.Max(lenTol, textHeight * 0.2);
             double parallelOverlapTolerance = Math.Max(lenTol, textHeight * 0.5);
-            double colinearDotTolerance = Math.Cos(RhinoMath.ToRadians(1.0));
+            double colinearDotTolerance = Math.Cos(RhinoMath.ToRadians(AngleToleranceDegrees));
 
             var linearCandidates = new List<LinearDimCandidate>();
             foreach (CurveProjection info in infos)
@@ -114,7 +114,7 @@ namespace ModelingCommands
                         TextHeight = textHeight,
                         PlainText = length.ToString("F0", CultureInfo.InvariantCulture)
                     };
-                    createdSnapshot.Add(angular);
+                    dimensions.Add(angular);
                     continue;
                 }
 
@@ -272,12 +272,12 @@ namespace ModelingCommands
                             ld.DimensionStyleId = dimStyleId;
                             ld.PlainText = candidate.Length.ToString("F0", CultureInfo.InvariantCulture);
                             ld.TextHeight = textHeight;
-                            createdSnapshot.Add(ld);
+                            dimensions.Add(ld);
                         }
                     }
                 }
             }
-            return createdSnapshot;
+            return dimensions;
         }
 
         private static void ArrangeViews(
@@ -387,12 +387,12 @@ namespace ModelingCommands
             double width = allBoundsMaybe.Value.Max.X - allBoundsMaybe.Value.Min.X;
             double height = allBoundsMaybe.Value.Max.Y - allBoundsMaybe.Value.Min.Y;
             Point3d center = allBoundsMaybe.Value.Center;
-            double noteTextHeightEffective = noteTextHeight > RhinoMath.ZeroTolerance ? noteTextHeight : 1.0;
+            double noteTextHeightEffective = noteTextHeight > RhinoMath.ZeroTolerance ? noteTextHeight : DefaultTextHeight;
             double noteGridBaseTextHeightEffective = noteGridBaseTextHeight > RhinoMath.ZeroTolerance
                 ? noteGridBaseTextHeight
-                : 1.0;
+                : DefaultTextHeight;
             // 每行格高取 4 倍文字高度，且不小于 50。
-            double rowHeight = Math.Max(50.0, noteGridBaseTextHeightEffective * 4.0);
+            double rowHeight = Math.Max(MinNoteCellHeight, noteGridBaseTextHeightEffective * 4.0);
             var noteEntryRows = ResolveNoteEntryRowsWithPart(sourceAttributes, displayNumber, displayCount, applyCommonNotes);
             int rowCount = Math.Max(1, noteEntryRows.Count);
             double tableGridHeight = rowHeight * rowCount;
@@ -471,7 +471,7 @@ namespace ModelingCommands
             Curve frame = CreateFrameCurve(minX, maxX, frameMinY, frameMaxY, planeZ);
             if (frame != null)
             {
-                ObjectAttributes frameAttrs = CreateBlueAttributes(FrameCurveName);
+                ObjectAttributes frameAttrs = CreateLayerColorAttributes(FrameCurveName);
                 frameAttrs.LayerIndex = EnsureProcessingLayer(doc, "总图框");
                 ids.Add(doc.Objects.AddCurve(frame, frameAttrs));
             }
@@ -506,8 +506,8 @@ namespace ModelingCommands
             }
             if (countIndex >= 0)
             {
-                int countToken = countIndex + countPrefix.Length;
-                string countText = partLabel.Substring(countToken).Trim();
+                int countStart = countIndex + countPrefix.Length;
+                string countText = partLabel.Substring(countStart).Trim();
                 if (!int.TryParse(countText, NumberStyles.Integer, CultureInfo.InvariantCulture, out count))
                 {
                     count = 1;
